@@ -1,0 +1,7 @@
+namespace VALVATOR.AddressableScripts
+{
+	public interface INpcAppearanceControllerConsumer
+	{
+		void SetNpcAppearanceController(NpcAppearanceController npcAppearanceController);
+	}
+}

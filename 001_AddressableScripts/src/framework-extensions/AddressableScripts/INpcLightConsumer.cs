@@ -1,0 +1,7 @@
+namespace VALVATOR.AddressableScripts
+{
+	public interface INpcLightConsumer
+	{
+		void SetNpcColor(string hexColor);
+	}
+}

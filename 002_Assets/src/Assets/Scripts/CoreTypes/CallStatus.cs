@@ -1,0 +1,10 @@
+namespace VALVATOR.CoreTypes
+{
+	public enum CallStatus
+	{
+		None,
+		OutgoingCall,
+		IncomingCall,
+		CallInProgress
+	}
+}

@@ -1,0 +1,14 @@
+namespace VALVATOR.CoreTypes
+{
+	public enum CharacterMotionStateEnum
+	{
+		HoldPosition,
+		Meander,
+		Follow,
+		AttackMotion,
+		GoToPoint,
+		Ram,
+		Patrol,
+		WarpOut
+	}
+}

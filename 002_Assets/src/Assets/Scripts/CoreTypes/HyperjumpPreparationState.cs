@@ -1,0 +1,10 @@
+namespace VALVATOR.CoreTypes
+{
+	public enum HyperjumpPreparationState
+	{
+		NotReady,
+		AwaitingAnotherSpecialProcedure,
+		Preparing,
+		Ready
+	}
+}

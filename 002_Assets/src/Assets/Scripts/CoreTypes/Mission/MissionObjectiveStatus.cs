@@ -1,0 +1,9 @@
+namespace VALVATOR.CoreTypes.Mission
+{
+	public enum MissionObjectiveStatus
+	{
+		Pending,
+		Completed,
+		Failed
+	}
+}

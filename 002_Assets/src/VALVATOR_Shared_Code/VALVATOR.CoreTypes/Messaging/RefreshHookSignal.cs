@@ -1,0 +1,5 @@
+using deVoid.Utils;
+
+namespace VALVATOR.CoreTypes.Messaging {
+    public class RefreshHookSignal : ASignal<int> { }
+}

@@ -1,0 +1,9 @@
+using deVoid.Utils;
+
+namespace VALVATOR.CoreTypes.Messaging
+{
+    public class DespawnCharacterByDynamicIdCommandSignal: ASignal<int>
+    {
+      
+    }
+}

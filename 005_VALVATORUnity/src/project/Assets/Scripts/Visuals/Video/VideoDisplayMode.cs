@@ -1,0 +1,10 @@
+namespace VALVATOR.Visuals.Video
+{
+    public enum VideoDisplayMode
+    {
+        Fullscreen,
+        WorldSpace,
+        ChromaKey,
+        Tbd
+    }
+}

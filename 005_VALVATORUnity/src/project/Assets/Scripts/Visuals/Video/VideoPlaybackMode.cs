@@ -1,0 +1,9 @@
+namespace VALVATOR.Visuals.Video
+{
+    public enum VideoPlaybackMode
+    {
+        OnceThenClose,
+        OnceThenHold,
+        Loop
+    }
+}

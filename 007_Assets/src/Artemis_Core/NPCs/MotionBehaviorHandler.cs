@@ -1,0 +1,69 @@
+using VALVATOR.Config;
+using VALVATOR.NPCs.Spawning;
+using VALVATOR.Scripting;
+using EditorAttributes;
+using UnityEngine;
+
+namespace VALVATOR.NPCs
+{
+    public class MotionBehaviorHandler : MonoBehaviour
+    {
+        [SerializeField]
+        private SpawnedObject spawnedObject;
+        
+        [SerializeField, ReadOnly]
+        private NpcBehaviorConfig behaviorConfig;
+        
+        // Per-event-type cooldown tracking
+        private float _lastArrivedTime;
+
+        internal void Initialize(NpcBehaviorConfig newBehaviorConfig)
+        {
+            behaviorConfig = newBehaviorConfig;
+        }
+
+        private static void ProcessNpcBehaviorTrigger(NpcBehaviorTrigger trigger, int targetObjectId)
+        {
+            if (trigger is null) return;
+            
+            // Check max trigger limit
+            if (trigger.maxTriggers > 0)
+            {
+                if (trigger.currentTriggerCount >= trigger.maxTriggers) return;
+                trigger.currentTriggerCount++;
+            }
+            
+            foreach (var cueFileName in trigger.cueCardIds)
+            {
+                Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { fileName = cueFileName }, targetObjectId);
+            }
+        }
+        
+        public void OnRamArrived(SpawnedObject target)
+        {
+            if (behaviorConfig is null) return;
+            if (Time.time - _lastArrivedTime < behaviorConfig.RamArrivedCooldown) return;
+
+            _lastArrivedTime = Time.time;
+            
+            ProcessNpcBehaviorTrigger(behaviorConfig.onRamArrivedSelf, spawnedObject.Id);
+            
+            if (target != null)
+            {
+                ProcessNpcBehaviorTrigger(behaviorConfig.onRamArrivedOther, target.Id);
+            }
+        }
+
+        public void OnTractorBeamed(SpawnedObject towingObject)
+        {
+            if (behaviorConfig is null) return;
+            
+            ProcessNpcBehaviorTrigger(behaviorConfig.onTractorBeamedSelf, spawnedObject.Id);
+            
+            if (towingObject != null)
+            {
+                ProcessNpcBehaviorTrigger(behaviorConfig.onTractorBeamedOther, towingObject.Id);
+            }
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace VALVATOR.NPCs.Combat
+{
+    public class BlasterState : WeaponStateBase
+    {
+    }
+}

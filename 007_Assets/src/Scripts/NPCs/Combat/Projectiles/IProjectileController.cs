@@ -1,0 +1,10 @@
+using System;
+using UnityEngine;
+
+namespace VALVATOR.NPCs.Combat
+{
+    public interface IProjectileController
+    {
+        event Action<Transform, Transform, float, float, float> OnLaunched;
+    }
+}

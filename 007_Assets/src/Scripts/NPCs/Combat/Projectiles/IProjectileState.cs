@@ -1,0 +1,7 @@
+namespace VALVATOR.NPCs.Combat
+{
+    public interface IProjectileState
+    {
+        bool IsAlive { get; }
+    }
+}

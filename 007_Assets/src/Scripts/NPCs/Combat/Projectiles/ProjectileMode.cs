@@ -1,0 +1,8 @@
+namespace VALVATOR.NPCs.Combat
+{
+    public enum ProjectileMode
+    {
+        Networked = 0,
+        Local = 1
+    }
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace VALVATOR.NPCs.Combat
+{
+    public class ProjectileController : ProjectileControllerBase
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace VALVATOR.UI.MainMenu
+{
+    public class SettingsUi : MonoBehaviour
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using Config;
+using System;
+using UnityEngine;
+
+namespace VALVATOR.Scripting
+{
+	[Serializable]
+	public class FireWeaponCue
+	{
+		public int targetId;
+		public string launcherId;
+		public int targetSystem;
+	}
+}

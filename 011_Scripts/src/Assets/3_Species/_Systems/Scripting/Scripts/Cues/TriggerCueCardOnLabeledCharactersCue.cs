@@ -1,0 +1,14 @@
+using UnityEngine;
+using System;
+using System.Collections.Generic;
+
+namespace VALVATOR.Scripting
+{
+	[Serializable]
+	public class TriggerCueCardOnLabeledCharactersCue 
+	{
+		public List<string> labels;
+		public string cueCardId;
+		public List<Cue> cues;
+	}
+}

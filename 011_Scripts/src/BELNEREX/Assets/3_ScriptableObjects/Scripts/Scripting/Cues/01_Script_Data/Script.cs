@@ -1,0 +1,54 @@
+using System;
+using UnityEngine;
+using System.Collections.Generic;
+using AYellowpaper.SerializedCollections;
+using System.Linq;
+using VALVATOR.UI;
+using Cysharp.Threading.Tasks;
+
+
+namespace VALVATOR.Scripting
+{
+	[Serializable]
+	public class Script
+	{
+		public string id;
+		public string label;
+		public List<CueCard> cueCards = new();
+
+		public void Initialize()
+		{
+			foreach (var cueCard in cueCards)
+			{
+				cueCard.OnExecuted += OnCueCardExecuted;
+			}
+		}
+
+		public async UniTask Execute(int targetObjectId)
+		{
+			if (cueCards.Count > 0)
+				await cueCards[0].Execute(targetObjectId);
+		}
+
+		public void ReorderCueCards(int fromIndex, int toIndex)
+		{
+			if (fromIndex == toIndex) return;
+			if (fromIndex < 0 || fromIndex >= cueCards.Count) return;
+			if (toIndex < 0 || toIndex >= cueCards.Count) return;
+
+			var cueCard = cueCards[fromIndex];
+			cueCards.RemoveAt(fromIndex);
+			cueCards.Insert(toIndex, cueCard);
+		}
+
+		private void OnCueCardExecuted(CueCard cueCard, int targetObjectId)
+		{
+			if (!cueCard.autoAdvance) return;
+
+			int currentIndex = cueCards.IndexOf(cueCard);
+			if (currentIndex >= cueCards.Count - 1) return;
+
+			cueCards[currentIndex + 1].Execute(targetObjectId).Forget();
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace VALVATOR.Scripting
+{
+    public interface INpc
+    {
+        bool TryGetIdIfHasLabel(string label, out int id);
+    }
+}

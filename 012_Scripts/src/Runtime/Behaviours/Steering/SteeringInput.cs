@@ -1,0 +1,8 @@
+namespace VALVATOR.Motion
+{
+    public interface ISteeringInputSource
+    {
+        float GetHorizontal();
+        float GetVertical();
+    }
+}

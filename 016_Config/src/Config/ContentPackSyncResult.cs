@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+
+namespace VALVATOR.Config
+{
+    [Serializable]
+    public class ContentPackSyncResult
+    {
+        public bool success;
+        public bool canceled;
+        public ContentPackSyncPhase finalPhase;
+        public string errorMessage = string.Empty;
+        public string remoteManifestUrl = string.Empty;
+        public List<string> remoteManifestUrls = new();
+        public string localManifestPath = string.Empty;
+        public string localContentPackPath = string.Empty;
+        public string startedAtUtc = string.Empty;
+        public string completedAtUtc = string.Empty;
+        public List<string> downloadedFiles = new();
+        public List<string> updatedFiles = new();
+        public List<string> potentialDeletions = new();
+    }
+}

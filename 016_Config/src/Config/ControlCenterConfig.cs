@@ -1,0 +1,13 @@
+using System;
+using UnityEngine;
+
+namespace VALVATOR.Config
+{
+    [Serializable]
+    public class ControlCenterConfig
+    {
+        public void Validate()
+        {
+        }
+    }
+}

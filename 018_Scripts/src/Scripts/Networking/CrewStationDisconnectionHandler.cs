@@ -1,0 +1,8 @@
+namespace VALVATOR.Networking
+{
+	public class CrewStationDisconnectionHandler : DisconnectionHandlerBase
+	{
+		protected override string SceneName => "CrewStationBase";
+		protected override string ReconnectionSceneName => "CrewStationReconnection";
+	}
+}

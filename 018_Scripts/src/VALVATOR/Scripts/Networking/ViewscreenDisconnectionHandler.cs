@@ -1,0 +1,8 @@
+namespace VALVATOR.Networking
+{
+    public class ViewscreenDisconnectionHandler : DisconnectionHandlerBase
+    {
+        protected override string SceneName => "Viewscreen";
+        protected override string ReconnectionSceneName => "ViewscreenReconnection";
+    }
+}

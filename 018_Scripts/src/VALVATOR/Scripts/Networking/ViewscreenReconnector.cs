@@ -1,0 +1,8 @@
+namespace VALVATOR.Networking
+{
+    public class ViewscreenReconnector : ReconnectorBase
+    {
+        protected override string SceneName => "Viewscreen";
+        protected override string ReconnectionSceneName => "ViewscreenReconnection";
+    }
+}
