@@ -1,0 +1,12 @@
+// Stand-in for UnityEngine.Rect (Unity engine): computes for real.
+namespace UnityEngine
+{
+    public partial struct Rect
+    {
+        public float x { get; set; }
+        public float y { get; set; }
+        public float width { get; set; }
+        public float height { get; set; }
+        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+    }
+}
