@@ -1,50 +1,80 @@
-// Stand-in for UnityEngine.Component / Behaviour / MonoBehaviour (Unity engine).
+// Stand-in for UnityEngine.Component and UnityEngine.Behaviour (Unity engine): a part of a GameObject; lookups go through it.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public partial class Component : Object
     {
-        public GameObject gameObject => throw new NotImplementedException();
-        public Transform transform => throw new NotImplementedException();
-        public string tag { get; set; }
-        public T GetComponent<T>() => throw new NotImplementedException();
-        public Component GetComponent(Type type) => throw new NotImplementedException();
-        public bool TryGetComponent<T>(out T component) => throw new NotImplementedException();
-        public T GetComponentInChildren<T>() => throw new NotImplementedException();
-        public T GetComponentInChildren<T>(bool includeInactive) => throw new NotImplementedException();
-        public T GetComponentInParent<T>() => throw new NotImplementedException();
-        public T[] GetComponents<T>() => throw new NotImplementedException();
-        public T[] GetComponentsInChildren<T>() => throw new NotImplementedException();
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => throw new NotImplementedException();
-        public void GetComponentsInChildren<T>(List<T> results) => throw new NotImplementedException();
-        public bool CompareTag(string tag) => throw new NotImplementedException();
+        internal GameObject m_GameObject;
+        internal bool m_Awoken;
+        internal bool m_Started;
+        internal bool m_EnabledCalled;
+
+        public GameObject gameObject => m_GameObject;
+        public Transform transform => m_GameObject?.m_Transform;
+
+        public string tag
+        {
+            get => m_GameObject.tag;
+            set => m_GameObject.tag = value;
+        }
+
+        internal override string GetNameInternal() => m_GameObject is null ? m_Name ?? "" : m_GameObject.name;
+
+        internal override void SetNameInternal(string value)
+        {
+            if (m_GameObject is null)
+            {
+                m_Name = value;
+            }
+            else
+            {
+                m_GameObject.name = value;
+            }
+        }
+
+        public T GetComponent<T>() => m_GameObject.GetComponent<T>();
+        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
+        public Component GetComponent(string type) => m_GameObject.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
+        public bool TryGetComponent(Type type, out Component component) => m_GameObject.TryGetComponent(type, out component);
+        public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
+        public Component GetComponentInChildren(Type type) => m_GameObject.GetComponentInChildren(type, false);
+        public Component GetComponentInChildren(Type type, bool includeInactive) => m_GameObject.GetComponentInChildren(type, includeInactive);
+        public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
+        public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
+        public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
+        public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
+        public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(List<T> results) => m_GameObject.GetComponentsInChildren(false, results);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInChildren(includeInactive, results);
+        public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>(false);
+        public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
+        public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
     }
 
     public partial class Behaviour : Component
     {
-        public bool enabled { get; set; }
-        public bool isActiveAndEnabled => throw new NotImplementedException();
-    }
+        internal bool m_Enabled = true;
 
-    public partial class MonoBehaviour : Behaviour
-    {
-        public Coroutine StartCoroutine(IEnumerator routine) => throw new NotImplementedException();
-        public void StopCoroutine(Coroutine routine) => throw new NotImplementedException();
-        public void StopCoroutine(IEnumerator routine) => throw new NotImplementedException();
-        public void StopAllCoroutines() => throw new NotImplementedException();
-        public void Invoke(string methodName, float time) => throw new NotImplementedException();
-        public void CancelInvoke() => throw new NotImplementedException();
-        public static void print(object message) => Debug.Log(message);
-    }
+        public bool enabled
+        {
+            get => m_Enabled;
+            set
+            {
+                if (m_Enabled == value)
+                {
+                    return;
+                }
+                m_Enabled = value;
+                EngineLoop.EnabledChanged(this);
+            }
+        }
 
-    public partial class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject => throw new NotImplementedException();
+        public bool isActiveAndEnabled => m_Enabled && !m_Destroyed && m_GameObject is not null && m_GameObject.activeInHierarchy;
     }
-
-    public partial class YieldInstruction { }
-    public sealed partial class Coroutine : YieldInstruction { }
 }

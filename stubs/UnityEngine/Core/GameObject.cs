@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.GameObject (Unity engine).
+// Stand-in for UnityEngine.GameObject (Unity engine): holds components and a transform, activation runs the lifecycle.
 using System;
 using System.Collections.Generic;
 
@@ -6,31 +6,311 @@ namespace UnityEngine
 {
     public sealed partial class GameObject : Object
     {
-        public GameObject() => throw new NotImplementedException();
-        public GameObject(string name) => throw new NotImplementedException();
-        public GameObject(string name, params Type[] components) => throw new NotImplementedException();
-        public Transform transform => throw new NotImplementedException();
+        internal readonly List<Component> m_Components = new List<Component>();
+        internal Transform m_Transform;
+        internal bool m_ActiveSelf = true;
+        internal bool m_IsAsset;
+        internal int m_SceneHandle;
+
+        public GameObject() : this("New Game Object")
+        {
+        }
+
+        public GameObject(string name)
+        {
+            m_Name = name;
+            m_IsAsset = EngineLoop.s_PrefabBuildDepth > 0;
+            // Every object gets a RectTransform (a Transform) so that UI code casting transform to RectTransform works.
+            m_Transform = new RectTransform();
+            m_Transform.m_GameObject = this;
+            m_Components.Add(m_Transform);
+            if (!m_IsAsset)
+            {
+                m_SceneHandle = SceneManagement.SceneManager.HandleForNewObject();
+                EngineLoop.s_GameObjects.Add(this);
+            }
+        }
+
+        public GameObject(string name, params Type[] components) : this(name)
+        {
+            foreach (var type in components)
+            {
+                AddComponent(type);
+            }
+        }
+
+        public Transform transform => m_Transform;
         public GameObject gameObject => this;
-        public bool activeSelf => throw new NotImplementedException();
-        public bool activeInHierarchy => throw new NotImplementedException();
-        public string tag { get; set; }
+        public bool activeSelf => m_ActiveSelf;
+
+        public bool activeInHierarchy
+        {
+            get
+            {
+                for (var t = m_Transform; t is not null; t = t.m_Parent)
+                {
+                    if (!t.m_GameObject.m_ActiveSelf)
+                    {
+                        return false;
+                    }
+                }
+                return !m_Destroyed;
+            }
+        }
+
+        public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
-        public SceneManagement.Scene scene => throw new NotImplementedException();
-        public void SetActive(bool value) => throw new NotImplementedException();
-        public T AddComponent<T>() where T : Component => throw new NotImplementedException();
-        public Component AddComponent(Type componentType) => throw new NotImplementedException();
-        public T GetComponent<T>() => throw new NotImplementedException();
-        public Component GetComponent(Type type) => throw new NotImplementedException();
-        public bool TryGetComponent<T>(out T component) => throw new NotImplementedException();
-        public T GetComponentInChildren<T>() => throw new NotImplementedException();
-        public T GetComponentInChildren<T>(bool includeInactive) => throw new NotImplementedException();
-        public T GetComponentInParent<T>() => throw new NotImplementedException();
-        public T[] GetComponents<T>() => throw new NotImplementedException();
-        public T[] GetComponentsInChildren<T>() => throw new NotImplementedException();
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => throw new NotImplementedException();
-        public bool CompareTag(string tag) => throw new NotImplementedException();
-        public static GameObject Find(string name) => throw new NotImplementedException();
-        public static GameObject FindWithTag(string tag) => throw new NotImplementedException();
-        public static GameObject[] FindGameObjectsWithTag(string tag) => throw new NotImplementedException();
+        public bool isStatic { get; set; }
+
+        public SceneManagement.Scene scene => new SceneManagement.Scene(m_Transform.root.m_GameObject.m_SceneHandle);
+
+        public void SetActive(bool value)
+        {
+            if (m_ActiveSelf == value || m_Destroyed)
+            {
+                return;
+            }
+            bool was = activeInHierarchy;
+            m_ActiveSelf = value;
+            bool now = activeInHierarchy;
+            if (was != now)
+            {
+                EngineLoop.ActivationChanged(this, now);
+            }
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type componentType) => EngineLoop.AddComponent(this, componentType, true);
+
+        public T GetComponent<T>()
+        {
+            foreach (var c in m_Components)
+            {
+                if (c is T t)
+                {
+                    return t;
+                }
+            }
+            return default;
+        }
+
+        public Component GetComponent(Type type)
+        {
+            foreach (var c in m_Components)
+            {
+                if (type.IsInstanceOfType(c))
+                {
+                    return c;
+                }
+            }
+            return null;
+        }
+
+        public Component GetComponent(string type)
+        {
+            foreach (var c in m_Components)
+            {
+                if (c.GetType().Name == type)
+                {
+                    return c;
+                }
+            }
+            return null;
+        }
+
+        public bool TryGetComponent<T>(out T component)
+        {
+            component = GetComponent<T>();
+            return component != null;
+        }
+
+        public bool TryGetComponent(Type type, out Component component)
+        {
+            component = GetComponent(type);
+            return component is not null;
+        }
+
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+
+        public T GetComponentInChildren<T>(bool includeInactive)
+        {
+            var list = new List<T>();
+            CollectInChildren(list, includeInactive, true);
+            return list.Count > 0 ? list[0] : default;
+        }
+
+        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
+
+        public Component GetComponentInChildren(Type type, bool includeInactive)
+        {
+            var list = new List<Component>();
+            CollectInChildren(list, includeInactive, false);
+            return list.Find(type.IsInstanceOfType);
+        }
+
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+
+        public T GetComponentInParent<T>(bool includeInactive)
+        {
+            for (var t = m_Transform; t is not null; t = t.m_Parent)
+            {
+                var go = t.m_GameObject;
+                if (!includeInactive && !go.activeInHierarchy)
+                {
+                    continue;
+                }
+                var found = go.GetComponent<T>();
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return default;
+        }
+
+        public T[] GetComponents<T>()
+        {
+            var list = new List<T>();
+            GetComponents(list);
+            return list.ToArray();
+        }
+
+        public void GetComponents<T>(List<T> results)
+        {
+            results.Clear();
+            foreach (var c in m_Components)
+            {
+                if (c is T t)
+                {
+                    results.Add(t);
+                }
+            }
+        }
+
+        public Component[] GetComponents(Type type) => m_Components.FindAll(type.IsInstanceOfType).ToArray();
+
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        {
+            var list = new List<T>();
+            CollectInChildren(list, includeInactive, false);
+            return list.ToArray();
+        }
+
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
+        {
+            results.Clear();
+            CollectInChildren(results, includeInactive, false);
+        }
+
+        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
+
+        public T[] GetComponentsInParent<T>(bool includeInactive)
+        {
+            var list = new List<T>();
+            for (var t = m_Transform; t is not null; t = t.m_Parent)
+            {
+                if (includeInactive || t.m_GameObject.activeInHierarchy)
+                {
+                    foreach (var c in t.m_GameObject.m_Components)
+                    {
+                        if (c is T x)
+                        {
+                            list.Add(x);
+                        }
+                    }
+                }
+            }
+            return list.ToArray();
+        }
+
+        // Depth-first over this object and its children (inactive ones skipped unless asked for).
+        internal void CollectInChildren<T>(List<T> results, bool includeInactive, bool firstOnly)
+        {
+            if (!includeInactive && !activeInHierarchy)
+            {
+                return;
+            }
+            Collect(this, results, includeInactive, firstOnly);
+        }
+
+        private static bool Collect<T>(GameObject go, List<T> results, bool includeInactive, bool firstOnly)
+        {
+            foreach (var c in go.m_Components)
+            {
+                if (c is T t)
+                {
+                    results.Add(t);
+                    if (firstOnly)
+                    {
+                        return true;
+                    }
+                }
+            }
+            foreach (var child in go.m_Transform.m_Children)
+            {
+                var cgo = child.m_GameObject;
+                if (!includeInactive && !cgo.m_ActiveSelf)
+                {
+                    continue;
+                }
+                if (Collect(cgo, results, includeInactive, firstOnly) && firstOnly)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public bool CompareTag(string tag) => this.tag == tag;
+
+
+        public static GameObject Find(string name)
+        {
+            foreach (var go in EngineLoop.s_GameObjects.ToArray())
+            {
+                if (go.m_Destroyed || !go.activeInHierarchy)
+                {
+                    continue;
+                }
+                if (name.Contains('/'))
+                {
+                    if (go.m_Transform.m_Parent is null)
+                    {
+                        var path = name.TrimStart('/');
+                        var first = path.Split('/')[0];
+                        if (go.name == first)
+                        {
+                            var rest = path.Length > first.Length ? path.Substring(first.Length + 1) : "";
+                            var found = rest.Length == 0 ? go.m_Transform : go.m_Transform.Find(rest);
+                            if (found is not null && found.m_GameObject.activeInHierarchy)
+                            {
+                                return found.m_GameObject;
+                            }
+                        }
+                    }
+                }
+                else if (go.name == name)
+                {
+                    return go;
+                }
+            }
+            return null;
+        }
+
+        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
+
+        public static GameObject FindGameObjectWithTag(string tag)
+        {
+            var all = FindGameObjectsWithTag(tag);
+            return all.Length > 0 ? all[0] : null;
+        }
+
+        public static GameObject[] FindGameObjectsWithTag(string tag)
+        {
+            return EngineLoop.s_GameObjects.FindAll(g => !g.m_Destroyed && g.activeInHierarchy && g.tag == tag).ToArray();
+        }
     }
 }

@@ -1,36 +1,141 @@
-// Stand-in for UnityEngine.Object (Unity engine): the object model's root, with Destroy, Instantiate and find.
+// Stand-in for UnityEngine.Object (Unity engine): identity, Unity's null semantics, Destroy, Instantiate and the finders.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public partial class Object
     {
-        public string name { get; set; }
-        public int GetInstanceID() => throw new NotImplementedException();
-        public static void Destroy(Object obj) => throw new NotImplementedException();
-        public static void Destroy(Object obj, float t) => throw new NotImplementedException();
-        public static void DestroyImmediate(Object obj) => throw new NotImplementedException();
-        public static void DontDestroyOnLoad(Object target) => throw new NotImplementedException();
-        public static T Instantiate<T>(T original) where T : Object => throw new NotImplementedException();
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => throw new NotImplementedException();
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => throw new NotImplementedException();
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => throw new NotImplementedException();
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => throw new NotImplementedException();
-        public static Object Instantiate(Object original) => throw new NotImplementedException();
-        public static T FindObjectOfType<T>() where T : Object => throw new NotImplementedException();
-        public static T FindFirstObjectByType<T>() where T : Object => throw new NotImplementedException();
-        public static T FindAnyObjectByType<T>() where T : Object => throw new NotImplementedException();
-        public static T[] FindObjectsOfType<T>() where T : Object => throw new NotImplementedException();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => throw new NotImplementedException();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => throw new NotImplementedException();
-        public static bool operator ==(Object x, Object y) => throw new NotImplementedException();
+        private static int s_NextInstanceID;
+        internal int m_InstanceID = ++s_NextInstanceID;
+        internal bool m_Destroyed;
+        internal string m_Name;
+
+        public string name
+        {
+            get => GetNameInternal();
+            set => SetNameInternal(value);
+        }
+
+        public HideFlags hideFlags { get; set; }
+
+        internal virtual string GetNameInternal() => m_Name ?? "";
+        internal virtual void SetNameInternal(string value) => m_Name = value;
+
+        public int GetInstanceID() => m_InstanceID;
+        internal static int NewInstanceID() => ++s_NextInstanceID;
+
+        public static void Destroy(Object obj) => EngineLoop.ScheduleDestroy(obj, 0f);
+        public static void Destroy(Object obj, float t) => EngineLoop.ScheduleDestroy(obj, t);
+        public static void DestroyImmediate(Object obj) => EngineLoop.DestroyNow(obj);
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => EngineLoop.DestroyNow(obj);
+        public static void DontDestroyOnLoad(Object target) => SceneManagement.SceneManager.MoveToDontDestroyOnLoad(target);
+
+        public static T Instantiate<T>(T original) where T : Object => (T)ObjectCloner.Clone(original, null, false, null, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)ObjectCloner.Clone(original, parent, false, null, null);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)ObjectCloner.Clone(original, parent, worldPositionStays, null, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)ObjectCloner.Clone(original, null, true, position, rotation);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)ObjectCloner.Clone(original, parent, true, position, rotation);
+        public static Object Instantiate(Object original) => ObjectCloner.Clone(original, null, false, null, null);
+        public static Object Instantiate(Object original, Transform parent) => ObjectCloner.Clone(original, parent, false, null, null);
+        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => ObjectCloner.Clone(original, parent, instantiateInWorldSpace, null, null);
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => ObjectCloner.Clone(original, null, true, position, rotation);
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => ObjectCloner.Clone(original, parent, true, position, rotation);
+
+        public static T FindObjectOfType<T>() where T : Object => FindFirst<T>(false);
+        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindFirst<T>(includeInactive);
+        public static T FindFirstObjectByType<T>() where T : Object => FindFirst<T>(false);
+        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindFirst<T>(findObjectsInactive == FindObjectsInactive.Include);
+        public static T FindAnyObjectByType<T>() where T : Object => FindFirst<T>(false);
+        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindFirst<T>(findObjectsInactive == FindObjectsInactive.Include);
+        public static T[] FindObjectsOfType<T>() where T : Object => FindAll<T>(false, false).ToArray();
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindAll<T>(includeInactive, false).ToArray();
+        public static T[] FindObjectsByType<T>() where T : Object => FindAll<T>(false, false).ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindAll<T>(false, sortMode == FindObjectsSortMode.InstanceID).ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindAll<T>(findObjectsInactive == FindObjectsInactive.Include, false).ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
+            => FindAll<T>(findObjectsInactive == FindObjectsInactive.Include, sortMode == FindObjectsSortMode.InstanceID).ToArray();
+
+        private static T FindFirst<T>(bool includeInactive) where T : Object
+        {
+            var all = FindAll<T>(includeInactive, false);
+            return all.Count > 0 ? all[0] : null;
+        }
+
+        // Every live scene object of type T (GameObjects, components), in creation order; assets (prefabs) are not included.
+        internal static List<T> FindAll<T>(bool includeInactive, bool sortById) where T : Object
+        {
+            var result = new List<T>();
+            foreach (var go in EngineLoop.s_GameObjects.ToArray())
+            {
+                if (go.m_Destroyed || (!includeInactive && !go.activeInHierarchy))
+                {
+                    continue;
+                }
+                if (go is T g)
+                {
+                    result.Add(g);
+                    continue;
+                }
+                foreach (var c in go.m_Components)
+                {
+                    if (!c.m_Destroyed && c is T t)
+                    {
+                        result.Add(t);
+                    }
+                }
+            }
+            if (sortById)
+            {
+                result.Sort((a, b) => a.m_InstanceID.CompareTo(b.m_InstanceID));
+            }
+            return result;
+        }
+
+        internal static bool IsNull(Object o) => o is null || o.m_Destroyed;
+
+        public static bool operator ==(Object x, Object y)
+        {
+            bool xNull = IsNull(x);
+            bool yNull = IsNull(y);
+            if (xNull || yNull)
+            {
+                return xNull && yNull;
+            }
+            return ReferenceEquals(x, y);
+        }
+
         public static bool operator !=(Object x, Object y) => !(x == y);
-        public static implicit operator bool(Object exists) => exists != null;
-        public override bool Equals(object other) => throw new NotImplementedException();
-        public override int GetHashCode() => throw new NotImplementedException();
-        public override string ToString() => name;
+        public static implicit operator bool(Object exists) => !IsNull(exists);
+
+        public override bool Equals(object other)
+        {
+            if (other is Object o)
+            {
+                return this == o;
+            }
+            return other == null && m_Destroyed;
+        }
+
+        public override int GetHashCode() => m_InstanceID;
+
+        public override string ToString() => m_Destroyed ? "null" : name + " (" + GetType().FullName + ")";
     }
 
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
+
+    [Flags]
+    public enum HideFlags
+    {
+        None = 0,
+        HideInHierarchy = 1,
+        HideInInspector = 2,
+        DontSaveInEditor = 4,
+        NotEditable = 8,
+        DontSaveInBuild = 16,
+        DontUnloadUnusedAsset = 32,
+        DontSave = 52,
+        HideAndDontSave = 61
+    }
 }

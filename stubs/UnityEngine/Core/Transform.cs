@@ -1,57 +1,227 @@
-// Stand-in for UnityEngine.Transform / RectTransform (Unity engine): the hierarchy and positions.
-using System;
+// Stand-in for UnityEngine.Transform (Unity engine): the hierarchy and positions composed through parents.
 using System.Collections;
+using System.Collections.Generic;
+using M = UnityEngine.TransformMath;
 
 namespace UnityEngine
 {
     public partial class Transform : Component, IEnumerable
     {
-        public Vector3 position { get; set; }
-        public Vector3 localPosition { get; set; }
-        public Quaternion rotation { get; set; }
-        public Quaternion localRotation { get; set; }
-        public Vector3 eulerAngles { get; set; }
-        public Vector3 localEulerAngles { get; set; }
-        public Vector3 localScale { get; set; }
-        public Vector3 lossyScale => throw new NotImplementedException();
-        public Vector3 forward { get; set; }
-        public Vector3 right { get; set; }
-        public Vector3 up { get; set; }
-        public Transform parent { get; set; }
-        public Transform root => throw new NotImplementedException();
-        public int childCount => throw new NotImplementedException();
-        public void SetParent(Transform parent) => throw new NotImplementedException();
-        public void SetParent(Transform parent, bool worldPositionStays) => throw new NotImplementedException();
-        public Transform GetChild(int index) => throw new NotImplementedException();
-        public Transform Find(string n) => throw new NotImplementedException();
-        public void SetAsFirstSibling() => throw new NotImplementedException();
-        public void SetAsLastSibling() => throw new NotImplementedException();
-        public void SetSiblingIndex(int index) => throw new NotImplementedException();
-        public int GetSiblingIndex() => throw new NotImplementedException();
-        public void DetachChildren() => throw new NotImplementedException();
-        public bool IsChildOf(Transform parent) => throw new NotImplementedException();
-        public void LookAt(Transform target) => throw new NotImplementedException();
-        public void LookAt(Vector3 worldPosition) => throw new NotImplementedException();
-        public void Rotate(Vector3 eulers) => throw new NotImplementedException();
-        public void Translate(Vector3 translation) => throw new NotImplementedException();
-        public Vector3 TransformPoint(Vector3 position) => throw new NotImplementedException();
-        public Vector3 InverseTransformPoint(Vector3 position) => throw new NotImplementedException();
-        public Vector3 TransformDirection(Vector3 direction) => throw new NotImplementedException();
-        public Vector3 InverseTransformDirection(Vector3 direction) => throw new NotImplementedException();
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) => throw new NotImplementedException();
-        public IEnumerator GetEnumerator() => throw new NotImplementedException();
-    }
+        internal Transform m_Parent;
+        internal readonly List<Transform> m_Children = new List<Transform>();
+        private Vector3 m_LocalPosition;
+        private Quaternion m_LocalRotation = new Quaternion(0f, 0f, 0f, 1f);
+        private Vector3 m_LocalScale = new Vector3(1f, 1f, 1f);
 
-    public partial class RectTransform : Transform
-    {
-        public enum Axis { Horizontal, Vertical }
-        public Vector2 anchoredPosition { get; set; }
-        public Vector2 sizeDelta { get; set; }
-        public Vector2 anchorMin { get; set; }
-        public Vector2 anchorMax { get; set; }
-        public Vector2 pivot { get; set; }
-        public Rect rect => throw new NotImplementedException();
-        public void SetSizeWithCurrentAnchors(Axis axis, float size) => throw new NotImplementedException();
-        public void GetWorldCorners(Vector3[] fourCornersArray) => throw new NotImplementedException();
+        public Vector3 localPosition
+        {
+            get => m_LocalPosition;
+            set => m_LocalPosition = value;
+        }
+
+        public Quaternion localRotation
+        {
+            get => m_LocalRotation;
+            set => m_LocalRotation = M.Normalize(value);
+        }
+
+        public Vector3 localScale
+        {
+            get => m_LocalScale;
+            set => m_LocalScale = value;
+        }
+
+        public Vector3 position
+        {
+            get => m_Parent is null ? m_LocalPosition : m_Parent.TransformPoint(m_LocalPosition);
+            set => m_LocalPosition = m_Parent is null ? value : m_Parent.InverseTransformPoint(value);
+        }
+
+        public Quaternion rotation
+        {
+            get => m_Parent is null ? m_LocalRotation : M.Mul(m_Parent.rotation, m_LocalRotation);
+            set => localRotation = m_Parent is null ? value : M.Mul(M.Inverse(m_Parent.rotation), value);
+        }
+
+        public Vector3 eulerAngles
+        {
+            get => M.ToEuler(rotation);
+            set => rotation = M.Euler(value);
+        }
+
+        public Vector3 localEulerAngles
+        {
+            get => M.ToEuler(m_LocalRotation);
+            set => localRotation = M.Euler(value);
+        }
+
+        public Vector3 lossyScale => m_Parent is null ? m_LocalScale : M.Mul(m_Parent.lossyScale, m_LocalScale);
+
+        public Vector3 forward
+        {
+            get => M.Rotate(rotation, new Vector3(0f, 0f, 1f));
+            set => rotation = M.LookRotation(value, new Vector3(0f, 1f, 0f));
+        }
+
+        public Vector3 right => M.Rotate(rotation, new Vector3(1f, 0f, 0f));
+        public Vector3 up => M.Rotate(rotation, new Vector3(0f, 1f, 0f));
+
+        public Transform parent
+        {
+            get => m_Parent;
+            set => SetParent(value, true);
+        }
+
+        public Transform root
+        {
+            get
+            {
+                var t = this;
+                while (t.m_Parent is not null)
+                {
+                    t = t.m_Parent;
+                }
+                return t;
+            }
+        }
+
+        public int childCount => m_Children.Count;
+        public bool hasChanged { get; set; }
+
+        public void SetParent(Transform parent) => SetParent(parent, true);
+
+        public void SetParent(Transform parent, bool worldPositionStays)
+        {
+            if (ReferenceEquals(parent, m_Parent) || (parent is not null && (parent.m_Destroyed || parent.IsChildOf(this))))
+            {
+                return;
+            }
+            var go = m_GameObject;
+            bool wasActive = go.activeInHierarchy;
+            var worldPos = position;
+            var worldRot = rotation;
+            var worldScale = lossyScale;
+            if (m_Parent is not null)
+            {
+                go.m_SceneHandle = root.m_GameObject.m_SceneHandle;
+                m_Parent.m_Children.Remove(this);
+            }
+            m_Parent = parent;
+            parent?.m_Children.Add(this);
+            if (worldPositionStays)
+            {
+                position = worldPos;
+                rotation = worldRot;
+                m_LocalScale = parent is null ? worldScale : M.Div(worldScale, parent.lossyScale);
+            }
+            bool nowActive = go.activeInHierarchy;
+            if (wasActive != nowActive)
+            {
+                EngineLoop.ActivationChanged(go, nowActive);
+            }
+        }
+
+        public Transform GetChild(int index) => m_Children[index];
+
+        public Transform Find(string n)
+        {
+            var t = this;
+            foreach (var part in n.Split('/'))
+            {
+                if (part.Length == 0)
+                {
+                    continue;
+                }
+                var next = t.m_Children.Find(c => c.m_GameObject.name == part);
+                if (next is null)
+                {
+                    return null;
+                }
+                t = next;
+            }
+            return t;
+        }
+
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+
+        public void SetSiblingIndex(int index)
+        {
+            var list = m_Parent?.m_Children;
+            if (list == null)
+            {
+                return;
+            }
+            list.Remove(this);
+            list.Insert(System.Math.Clamp(index, 0, list.Count), this);
+        }
+
+        public int GetSiblingIndex()
+        {
+            if (m_Parent is not null)
+            {
+                return m_Parent.m_Children.IndexOf(this);
+            }
+            var roots = EngineLoop.s_GameObjects.FindAll(g => g.m_Transform.m_Parent is null && g.m_SceneHandle == m_GameObject.m_SceneHandle);
+            return System.Math.Max(0, roots.IndexOf(m_GameObject));
+        }
+
+        public void DetachChildren()
+        {
+            foreach (var child in m_Children.ToArray())
+            {
+                child.SetParent(null, true);
+            }
+        }
+
+        public bool IsChildOf(Transform parent)
+        {
+            for (var t = this; t is not null; t = t.m_Parent)
+            {
+                if (ReferenceEquals(t, parent))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public void LookAt(Transform target) => LookAt(target.position);
+        public void LookAt(Vector3 worldPosition) => rotation = M.LookRotation(M.Sub(worldPosition, position), new Vector3(0f, 1f, 0f));
+        public void Rotate(Vector3 eulers) => localRotation = M.Mul(m_LocalRotation, M.Euler(eulers));
+        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle));
+        public void Translate(Vector3 translation) => position = M.Add(position, TransformDirection(translation));
+        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
+
+        public Vector3 TransformPoint(Vector3 position)
+        {
+            var v = M.Add(M.Rotate(m_LocalRotation, M.Mul(m_LocalScale, position)), m_LocalPosition);
+            return m_Parent is null ? v : m_Parent.TransformPoint(v);
+        }
+
+        public Vector3 InverseTransformPoint(Vector3 position)
+        {
+            var v = m_Parent is null ? position : m_Parent.InverseTransformPoint(position);
+            return M.Div(M.Rotate(M.Inverse(m_LocalRotation), M.Sub(v, m_LocalPosition)), m_LocalScale);
+        }
+
+        public Vector3 TransformDirection(Vector3 direction) => M.Rotate(rotation, direction);
+        public Vector3 InverseTransformDirection(Vector3 direction) => M.Rotate(M.Inverse(rotation), direction);
+        public Vector3 TransformVector(Vector3 vector) => M.Sub(TransformPoint(vector), TransformPoint(new Vector3(0f, 0f, 0f)));
+        public Vector3 InverseTransformVector(Vector3 vector) => M.Sub(InverseTransformPoint(vector), InverseTransformPoint(new Vector3(0f, 0f, 0f)));
+
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
+        {
+            this.position = position;
+            this.rotation = rotation;
+        }
+
+        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
+        {
+            this.localPosition = localPosition;
+            this.localRotation = localRotation;
+        }
+
+        public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
     }
 }

@@ -255,4 +255,113 @@ namespace VALVATOR.CoreTypes.Messaging
     
     public class RequestSaveMissionDataSignal : ASignal<Action<Saving.MissionSaveData>> { }
    
+    public class DeleteMailToShipCommandSignal : ASignal<int, string> {}
+    public class MailMessagesChangedSignal : ASignal<int, List<MailMessage>> {}
+    public class ResetMailCommandSignal : ASignal<int> {}
+    public class SendMailToShipCommandSignal : ASignal<int, string> {}
+    public class SetCallStatusCommandSignal : ASignal<int, string> {}
+    public class SetMailEncryptionCommandSignal : ASignal<int, string> {}
+
+    public class CrewStationConnectedChangedSignal : ASignal<int, string, bool> {}
+    public class CrewStationHealthChangedSignal : ASignal<int, string, float> {}
+    public class CrewStationHelpOverlayChanged : ASignal<bool> {}
+    public class CrewStationInitSignal : ASignal<string> {}
+    public class CrewStationLoginChangedSignal : ASignal<int, string, bool> {}
+    public class CrewStationNoControlsChangedSignal : ASignal<int, string, bool> {}
+    public class CrewStationOverlayChangedSignal : ASignal<int, string, string> {}
+    public class CrewStationRequestTabButtonAttentionIndicatorSignal : ASignal<int> {}
+    public class ModifyAllCrewStationHealthCommandSignal : ASignal<int, string> {}
+    public class ModifyCrewStationHealthCommandSignal : ASignal<int, string> {}
+    public class ModifyRandomCrewStationHealthCommandSignal : ASignal<int, string> {}
+    public class RequestCrewStationConnectedCountSignal : ASignal<Action<int>> {}
+    public class RequestCrewStationLoggedInCountSignal : ASignal<Action<int>> {}
+    public class RequestCrewStationLoggedInStateSignal : ASignal<string, Action<bool, bool>> {}
+    public class RequestCrewStationModuleAvailableSignal : ASignal<string, Action<bool>> {}
+    public class RequestCrewStationSpriteSignal : ASignal<string, Action<Sprite>> {}
+    public class SetAllCrewStationOverlaysCommandSignal : ASignal<int, string> {}
+    public class SetCrewStationConnectedCommandSignal : ASignal<int, string, NetworkConnectionToClient> {}
+    public class SetCrewStationHealthCommandSignal : ASignal<int, string> {}
+    public class SetCrewStationLoggedInCommandSignal : ASignal<int, string> {}
+    public class SetCrewStationOverlayCommandSignal : ASignal<int, string> {}
+
+    public class AddFlightDirectorNoteCommandSignal : ASignal<int, string> {}
+    public class AllowMenuButtonOnCrewStationsChangedSignal : ASignal<int, bool> {}
+    public class ClearFlightDirectorNotesCommandSignal : ASignal<int> {}
+    public class FlightDirectorNotesChangedSignal : ASignal<int, List<string>> {}
+    public class HeaderImageChangedSignal : ASignal<int, Sprite> {}
+    public class LoginImageChangedSignal : ASignal<int, Sprite> {}
+    public class ModuleIconChangedSignal : ASignal<int, Guid, Sprite> {}
+    public class RequestHeaderImageCommandSignal : ASignal<int, string, NetworkConnectionToClient> {}
+    public class RequestLoginImageCommandSignal : ASignal<int, string, NetworkConnectionToClient> {}
+    public class RequestModuleIconCommandSignal : ASignal<int, (string path, Guid transferId), NetworkConnectionToClient> {}
+
+    public class CurrentCommRangeChangedSignal : ASignal<int, float> {}
+    public class CurrentSensorRangeChangedSignal : ASignal<int, float> {}
+    public class FdRequestSensorSpriteSignal : ASignal<string, Action<Sprite>> {}
+    public class HighlightSensorsTargetOnViewscreenChangedSignal : ASignal<int, bool> {}
+    public class IdentificationViewChangedSignal : ASignal {}
+    public class MaxCommRangeChangedSignal : ASignal<int, float> {}
+    public class MaxSensorRangeChangedSignal : ASignal<int, float> {}
+    public class RequestSensorSpriteSignal : ASignal<string, Action<Sprite>> {}
+    public class SensorBlipVisibilityChangedSignal : ASignal<int, bool> {}
+    public class SensorsCurrentTargetIdChangedSignal : ASignal<int, int> {}
+    public class SetHighlightSensorsTargetOnViewscreenCommandSignal : ASignal<int, string> {}
+    public class SetMaxCommRangeCommandSignal : ASignal<int, string> {}
+    public class SetMaxSensorRangeCommandSignal : ASignal<int, string> {}
+    public class SetSensorBlipVisibilityCommandSignal : ASignal<int, string> {}
+    public class SetSensorsCurrentTargetIdCommandSignal : ASignal<int, string> {}
+
+    public class ExposedSystemListChangedSignal : ASignal<int, string> {}
+    public class ModifyAllSystemsHealthCommandSignal : ASignal<int, string> {}
+    public class ModifyRandomSystemHealthCommandSignal : ASignal<int, string> {}
+    public class ModifySystemHealthCommandSignal : ASignal<int, string> {}
+    public class ModifySystemPowerCommandSignal : ASignal<int, string> {}
+    public class ReinforcedSystemListChangedSignal : ASignal<int, string> {}
+    public class RequestReactorTemperatureSignal : ASignal<Action<float>> {}
+    public class RequestSystemHealthSignal : ASignal<string, Action<bool, float>> {}
+    public class RequestSystemPowerSignal : ASignal<string, Action<bool, float>> {}
+    public class SetSystemExposedCommandSignal : ASignal<int, string> {}
+    public class SetSystemHealthCommandSignal : ASignal<int, string> {}
+    public class SetSystemPowerCommandSignal : ASignal<int, string> {}
+    public class SetSystemReinforcedCommandSignal : ASignal<int, string> {}
+    public class SystemHealthPercentChangedSignal : ASignal<int, string, float> {}
+
+    public class CounterChangedSignal : ASignal<string, int> {}
+    public class CounterRemovedSignal : ASignal<string> {}
+    public class RemoveAllCountersCommandSignal : ASignal<string> {}
+    public class RemoveAllTimersCommandSignal : ASignal<int, string> {}
+    public class RemoveCounterCommandSignal : ASignal<string> {}
+    public class RemoveTimerCommandSignal : ASignal<int, string> {}
+    public class RequestCounterValueSignal : ASignal<string, Action<bool, int>> {}
+    public class RequestTimerSecondsRemainingSignal : ASignal<string, Action<bool, int>> {}
+    public class SetCounterCommandSignal : ASignal<string> {}
+    public class SetTimerCommandSignal : ASignal<int, string> {}
+    public class SetTimerRunningCommandSignal : ASignal<int, string> {}
+    public class TimerChangedSignal : ASignal<int, (string id, int secondsRemaining, bool running)> {}
+    public class TimerCueCardIdChangedSignal : ASignal<int, string, string> {}
+    public class TimerRemovedSignal : ASignal<int, string> {}
+    public class UpdateCounterCommandSignal : ASignal<string> {}
+
+    public class ActivateTractorBeamCommandSignal : ASignal<int, string> {}
+    public class ActivateTractorBeamCooldownChangedSignal : ASignal<int, float> {}
+    public class ActivateTractorBeamWindUpChangedSignal : ASignal<int, float> {}
+    public class AmmoChangedSignal : ASignal<int, string, int> {}
+    public class AmmoLabelChangedSignal : ASignal<int, string, string> {}
+    public class CurrentTractorBeamRangeChangedSignal : ASignal<int, float> {}
+    public class CurrentWeaponsRangeChangedSignal : ASignal<int, float> {}
+    public class DeactivateTractorBeamCommandSignal : ASignal<int> {}
+    public class FireWeaponCommandSignal : ASignal<int, string> {}
+    public class FireWeaponCooldownChangedSignal : ASignal<int, string, float> {}
+    public class FireWeaponWindUpChangedSignal : ASignal<int, string, float> {}
+    public class LoadedWeaponIdChangedSignal : ASignal<int, string, string> {}
+    public class LoadedWeaponLabelChangedSignal : ASignal<int, string, string> {}
+    public class MaxAmmoChangedSignal : ASignal<int, string, int> {}
+    public class MaxTractorBeamRangeChangedSignal : ASignal<int, float> {}
+    public class MaxWeaponsRangeChangedSignal : ASignal<int, float> {}
+    public class SetMaxTractorBeamRangeCommandSignal : ASignal<int, string> {}
+    public class SetMaxWeaponsRangeCommandSignal : ASignal<int, string> {}
+    public class TractorBeamAmmoChangedSignal : ASignal<int, int> {}
+    public class TractorBeamMaxAmmoChangedSignal : ASignal<int, int> {}
+    public class TractorBeamTargetChangedSignal : ASignal<int, int> {}
+
 } // namespace VALVATOR.CoreTypes.Messaging

@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace VALVATOR.Ship.Systems
 {
-    public class RepairCrewState : NetworkBehaviour
+    public partial class RepairCrewState : NetworkBehaviour
     {
         [SerializeField]
         private IdentifiableObject spawnedObject;

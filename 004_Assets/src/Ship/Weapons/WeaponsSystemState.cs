@@ -18,7 +18,7 @@ using UnityEngine;
 
 namespace VALVATOR.Ship.Weapons
 {
-    public class WeaponsSystemState : NetworkBehaviour
+    public partial class WeaponsSystemState : NetworkBehaviour
     {
         #region Fields
         [SerializeField] private CoreTypes.IdentifiableObject spawnedObject;

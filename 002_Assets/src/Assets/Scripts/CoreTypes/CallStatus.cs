@@ -5,6 +5,13 @@ namespace VALVATOR.CoreTypes
 		None,
 		OutgoingCall,
 		IncomingCall,
-		CallInProgress
+		CallInProgress,
+		Outgoing,
+		Incoming,
+		InProgress,
+		none,
+		incoming,
+		inProgress,
+		outgoing
 	}
 }

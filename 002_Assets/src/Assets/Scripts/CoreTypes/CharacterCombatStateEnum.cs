@@ -4,6 +4,14 @@ namespace VALVATOR.CoreTypes
 	{
 		HoldFire,
 		Auto,
-		Attack
+		Attack,
+		Engage,
+		Attacking,
+		Wander,
+		NotInCombat,
+		None,
+		Idle,
+		Combat,
+		Aggro
 	}
 }

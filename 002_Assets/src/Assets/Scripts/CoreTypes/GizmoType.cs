@@ -9,6 +9,9 @@ namespace VALVATOR.CoreTypes
 		FlipSwitchB,
 		ButtonA,
 		ButtonB,
-		KeyPress
+		KeyPress,
+		Button,
+		SwitchA,
+		SwitchB
 	}
 }

@@ -5,6 +5,15 @@ namespace VALVATOR.CoreTypes
 		NotReady,
 		AwaitingAnotherSpecialProcedure,
 		Preparing,
-		Ready
+		Ready,
+		Unprepared,
+		Prepared,
+		ProcedureActive,
+		LimitedPreparationComplete,
+		ReadyToJump,
+		NotPrepared,
+		WaitingForLimitedPreparationCrew,
+		WaitingForControlCenter,
+		LimitedPreparationOccurring
 	}
 }

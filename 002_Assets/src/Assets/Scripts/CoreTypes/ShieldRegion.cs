@@ -5,6 +5,7 @@ namespace VALVATOR.CoreTypes
 		Front,
 		Back,
 		Left,
-		Right
+		Right,
+		Rear
 	}
 }

@@ -14,7 +14,7 @@ using Template.Scripts.Utilities;
 
 namespace VALVATOR.Ship.FlightDirector
 {
-	public class FlightDirectorState : NetworkBehaviour
+	public partial class FlightDirectorState : NetworkBehaviour
 	{
 		[SerializeField]
 		private IdentifiableObject spawnedObject;

@@ -18,7 +18,7 @@ using Template.Scripts.Utilities;
 
 namespace VALVATOR.Ship.Defense
 {
-    public class DefenseState : NetworkBehaviour
+    public partial class DefenseState : NetworkBehaviour
     {
         [SerializeField] private IdentifiableObject spawnedObject;
         [SerializeField] private ShipController shipController;

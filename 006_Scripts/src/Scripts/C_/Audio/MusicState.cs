@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace VALVATOR.Audio
 {
-    public class MusicState : NetworkBehaviour
+    public partial class MusicState : NetworkBehaviour
     {
         [SerializeField] private IdentifiableObject spawnedObject;
 

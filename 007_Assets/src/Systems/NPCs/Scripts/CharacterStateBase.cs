@@ -18,7 +18,7 @@ using Random = UnityEngine.Random;
 
 namespace VALVATOR.NPCs
 {
-    public class CharacterStateBase : NetworkBehaviour
+    public partial class CharacterStateBase : NetworkBehaviour
     {
         [Space(10)]
         [SyncVar(hook = nameof(CharacterIdChangedHook))]

@@ -15,7 +15,7 @@ using UnityEngine;
 
 namespace VALVATOR.NPCs
 {
-    public class NpcHealthState : CharacterHealthBase, IWeaponHitConsumer
+    public partial class NpcHealthState : CharacterHealthBase, IWeaponHitConsumer
     {
         [Header("Health")]
         [SerializeField, ReadOnly, SyncVar(hook = nameof(HealthChangedHook))] private float health = 100;

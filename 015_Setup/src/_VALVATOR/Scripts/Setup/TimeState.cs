@@ -7,7 +7,7 @@ using Template.Scripts.Utilities;
 
 namespace VALVATOR.Setup
 {
-    public class TimeState : NetworkBehaviour
+    public partial class TimeState : NetworkBehaviour
     {
         private static TimeState Instance { get; set; }
         public static bool TimeRunning => Instance != null && Instance.timeRunning;

@@ -4,6 +4,8 @@ namespace VALVATOR.CoreTypes.Mission
 	{
 		Pending,
 		Completed,
-		Failed
+		Failed,
+		InProgress,
+		Complete
 	}
 }

@@ -17,7 +17,7 @@ using Signals = deVoid.Utils.Signals;
 
 namespace VALVATOR.Ship.Communications
 {
-    public class CommunicationsState : NetworkBehaviour
+    public partial class CommunicationsState : NetworkBehaviour
     {
         [SerializeField] private IdentifiableObject spawnedObject;
         [SerializeField] private SystemHealthController systemHealthController;

@@ -17,7 +17,7 @@ using JsonConverter = Newtonsoft.Json.JsonConverter;
 
 namespace VALVATOR.Ship.CrewStations
 {
-    public class CrewStationState : NetworkBehaviour
+    public partial class CrewStationState : NetworkBehaviour
     {
         // ── local data ────────────────────────────────────────────────
         [Space(10)]
@@ -47,7 +47,7 @@ namespace VALVATOR.Ship.CrewStations
 
         [Header("Logo")]
         [SerializeField] private ChunkedSpriteTransferer spriteTransferer;
-        [SerializeField] [Mirror.ReadOnly] private Sprite receivedSprite;
+        [SerializeField] [ReadOnly] private Sprite receivedSprite;
 
         private void Awake()
         {

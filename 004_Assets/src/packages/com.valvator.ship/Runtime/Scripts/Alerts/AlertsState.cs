@@ -16,7 +16,7 @@ namespace VALVATOR.Ship.Alerts
     /// various levels of the readiness of the vehicle, and to notify the bridge crew of any changes.  The server owns the alert
     /// system and sets the alert level.  Clients send requests to set the alert level.
     /// </summary>
-    public class AlertsState : NetworkBehaviour
+    public partial class AlertsState : NetworkBehaviour
     {
         #region Nested Classes
 

@@ -27,7 +27,7 @@ namespace VALVATOR.UI.Shared
 
 		[Header("Sprites")]
 		[SerializeField] protected Sprite unidentifiedSprite;
-		[SerializeField] [UnityEngine.UI.Extensions.ReadOnly] private Sprite assignedSprite;
+		[SerializeField] [ReadOnly] private Sprite assignedSprite;
 
 		[Header("UI References")] [SerializeField]
 		protected Button button;

@@ -1,0 +1,6 @@
+using deVoid.Utils;
+
+namespace VALVATOR.CoreTypes
+{
+    public class CallStatusChangedSignal : ASignal<int, CallStatus, string> {}
+}

@@ -1,0 +1,7 @@
+using System;
+
+namespace VALVATOR.CoreTypes.Saving {
+    [Serializable]
+    public class CounterSaveData {
+    }
+}

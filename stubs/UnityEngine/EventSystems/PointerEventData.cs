@@ -1,0 +1,34 @@
+// Stand-in for UnityEngine.EventSystems.BaseEventData / PointerEventData (Unity UI): the data handed to event handlers.
+namespace UnityEngine.EventSystems
+{
+    public partial class BaseEventData
+    {
+        public BaseEventData(EventSystem eventSystem)
+        {
+        }
+    }
+
+    public partial class PointerEventData : BaseEventData
+    {
+        public enum InputButton
+        {
+            Left = 0,
+            Right = 1,
+            Middle = 2
+        }
+
+        public PointerEventData(EventSystem eventSystem) : base(eventSystem)
+        {
+        }
+
+        public InputButton button { get; set; }
+        public Vector2 position { get; set; }
+        public Vector2 delta { get; set; }
+        public Vector2 pressPosition { get; set; }
+        public Vector2 scrollDelta { get; set; }
+        public int clickCount { get; set; }
+        public int pointerId { get; set; }
+        public Camera pressEventCamera { get; set; }
+        public Camera enterEventCamera { get; set; }
+    }
+}

@@ -1,0 +1,51 @@
+// Stand-in for UnityEngine.Sprite / TextAsset (Unity assets): plain data holders.
+using System.Text;
+
+namespace UnityEngine
+{
+    public sealed partial class Sprite : Object
+    {
+        [field: SerializeField] public Texture2D texture { get; private set; }
+        [field: SerializeField] public Rect rect { get; private set; }
+        public Rect textureRect => rect;
+        [field: SerializeField] public Vector2 pivot { get; private set; }
+        [field: SerializeField] public float pixelsPerUnit { get; private set; } = 100f;
+        public Bounds bounds => new Bounds(
+            new Vector3((rect.width * 0.5f - pivot.x) / pixelsPerUnit, (rect.height * 0.5f - pivot.y) / pixelsPerUnit, 0f),
+            new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
+
+        // pivot is normalized (0..1) as in Unity; Sprite.pivot reads back in pixels.
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
+        {
+            return new Sprite
+            {
+                texture = texture,
+                rect = rect,
+                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
+                pixelsPerUnit = pixelsPerUnit,
+                name = texture != null ? texture.name : string.Empty
+            };
+        }
+    }
+
+    public partial class TextAsset : Object
+    {
+        [SerializeField] private byte[] _bytes;
+
+        public TextAsset() : this(string.Empty)
+        {
+        }
+
+        public TextAsset(string text)
+        {
+            _bytes = Encoding.UTF8.GetBytes(text ?? string.Empty);
+        }
+
+        public string text => Encoding.UTF8.GetString(_bytes);
+        public byte[] bytes => (byte[])_bytes.Clone();
+        public long dataSize => _bytes.Length;
+        public override string ToString() => text;
+    }
+}

@@ -1,0 +1,82 @@
+// Stand-in for UnityEngine.UI.Graphic / MaskableGraphic (Unity UI): colour, material and raycast target of a UI element; drawing is a no-op.
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public abstract partial class Graphic : UIBehaviour
+    {
+        [SerializeField] private Color m_Color = new Color(1f, 1f, 1f, 1f);
+        [SerializeField] private bool m_RaycastTarget = true;
+        private Material m_Material;
+
+        public virtual Color color
+        {
+            get => m_Color;
+            set
+            {
+                m_Color = value;
+                SetVerticesDirty();
+            }
+        }
+
+        public virtual bool raycastTarget
+        {
+            get => m_RaycastTarget;
+            set => m_RaycastTarget = value;
+        }
+
+        public virtual Material material
+        {
+            get => m_Material;
+            set => m_Material = value;
+        }
+
+        public RectTransform rectTransform => transform as RectTransform;
+
+        public Canvas canvas => GetComponentInParent<Canvas>();
+
+        public CanvasRenderer canvasRenderer
+        {
+            get
+            {
+                CanvasRenderer renderer = GetComponent<CanvasRenderer>();
+                return renderer != null ? renderer : gameObject.AddComponent<CanvasRenderer>();
+            }
+        }
+
+        public virtual void SetAllDirty()
+        {
+            SetLayoutDirty();
+            SetVerticesDirty();
+            SetMaterialDirty();
+        }
+
+        public virtual void SetLayoutDirty()
+        {
+        }
+
+        public virtual void SetVerticesDirty()
+        {
+        }
+
+        public virtual void SetMaterialDirty()
+        {
+        }
+
+        // No animation here: the target colour / alpha is applied at once.
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
+        {
+            canvasRenderer.SetColor(targetColor);
+        }
+
+        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale)
+        {
+            canvasRenderer.SetAlpha(alpha);
+        }
+    }
+
+    public abstract partial class MaskableGraphic : Graphic
+    {
+        public bool maskable { get; set; } = true;
+    }
+}
