@@ -311,11 +311,11 @@ namespace VALVATOR.SaveSystem
                     Shields = data.shields,
                 };
 
-                var pos = (data.position.x, data.position.z, data.position.y);
-                var rot = (data.rotation.x, data.rotation.y, data.rotation.z);
+                var pos = new { x = data.position.x, y = data.position.z, z = data.position.y };
+                var rot = new { x = data.rotation.x, y = data.rotation.y, z = data.rotation.z };
                 Cue.CreateAndExecute(
                     "Stage.SpawnCharacter",
-                    new { characterIds = new List<string> { data.characterId }, position = pos, rotation = rot, overrides}
+                    new { ids = new List<string> { data.characterId }, position = pos, rotation = rot, overrides}
                 );
 
                 characetersLoaded++;
@@ -356,7 +356,7 @@ namespace VALVATOR.SaveSystem
                 case CharacterMotionStateEnum.Stationary:
                 case CharacterMotionStateEnum.Trawling:
                     Cue.CreateAndExecute("Character.SetMotionState",
-                        new { targetMotionState = data.motionState },
+                        new { state = data.motionState },
                         spawnedObject.Id);
                     break;
 
@@ -369,14 +369,14 @@ namespace VALVATOR.SaveSystem
                     if(followMotionTargetObject == null)
                         break;
                     Cue.CreateAndExecute("Character.SetMotionState",
-                        new { targetMotionState = data.motionState, targetId = followMotionTargetObject.Id},
+                        new { state = data.motionState, Id = followMotionTargetObject.Id},
                         spawnedObject.Id);
                     break;
 
                 case CharacterMotionStateEnum.EnRouteToPoint:
-                    var point = (data.targetPoint.x, data.targetPoint.y, data.targetPoint.z);
+                    var point = new { data.targetPoint.x, data.targetPoint.y, data.targetPoint.z };
                     Cue.CreateAndExecute("Character.SetMotionState",
-                        new { targetMotionState = data.motionState, destination = point },
+                        new { state = data.motionState, Point = point },
                         spawnedObject.Id);
                     break;
 
@@ -384,10 +384,10 @@ namespace VALVATOR.SaveSystem
                     var objs = new List<object>();
                     foreach (var waypoint in data.waypoints)
                     {
-                        objs.Add((waypoint.x, waypoint.y, waypoint.z));
+                        objs.Add(new { waypoint.x, waypoint.y, waypoint.z });
                     }
                     Cue.CreateAndExecute("Character.SetMotionState",
-                        new { targetMotionState = data.motionState, destinations = objs },
+                        new { state = data.motionState, waypoints = objs },
                         spawnedObject.Id);
                     break;
 
@@ -404,7 +404,7 @@ namespace VALVATOR.SaveSystem
                 case CharacterCombatStateEnum.Idle:
                 case CharacterCombatStateEnum.Wander:
                     Cue.CreateAndExecute("Character.SetCombatState",
-                        new { targetCombatState = data.combatState },
+                        new { state = data.combatState },
                         spawnedObject.Id);
                     break;
 
@@ -415,7 +415,7 @@ namespace VALVATOR.SaveSystem
                     if(combatTargetObject == null)
                         break;
                     Cue.CreateAndExecute("Character.SetCombatState",
-                    new { targetCombatState = data.combatState, targetId = combatTargetObject.Id},
+                    new { state = data.combatState, Id = combatTargetObject.Id},
                     spawnedObject.Id);
                     break;
 
@@ -453,7 +453,7 @@ namespace VALVATOR.SaveSystem
 
         Cue.CreateAndExecute(
             "TractorBeam.Activate",
-            new { id = spawnedObject.Id },
+            new { targetId = spawnedObject.Id },
             towingObject.Id);
     }
 
@@ -473,7 +473,7 @@ namespace VALVATOR.SaveSystem
 
                 Cue.CreateAndExecute(
                     "Character.SetIdentifiedBy",
-                    new { identifierId = identifierObject.Id, value = true },
+                    new { id = identifierObject.Id, value = true },
                     spawnedObject.Id);
             }
         }
@@ -490,7 +490,7 @@ namespace VALVATOR.SaveSystem
                     continue;
                 Cue.CreateAndExecute(
                     "Character.SetDeepScannedBy",
-                    new { scannerId = scannerObject.Id, value = true },
+                    new { id = scannerObject.Id, value = true },
                     spawnedObject.Id);
             }
         }

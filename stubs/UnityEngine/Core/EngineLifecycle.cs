@@ -94,6 +94,7 @@ namespace UnityEngine
             }
             c.m_GameObject = go;
             go.m_Components.Add(c);
+            FillSerializableValues(c);
             if (fillReferences && AutoFillReferences)
             {
                 FillReferences(c);
@@ -162,6 +163,44 @@ namespace UnityEngine
             finally
             {
                 s_FillDepth--;
+            }
+        }
+
+        // As Unity's serializer does: a null serialized field of a [Serializable] class, list or array gets a new, empty value
+        // (inside such values too).
+        private static void FillSerializableValues(object target, int depth = 0)
+        {
+            if (depth > 4)
+            {
+                return;
+            }
+            foreach (var f in SerializedFields(target.GetType()))
+            {
+                var type = f.FieldType;
+                if (typeof(Object).IsAssignableFrom(type) || type == typeof(string) || type.IsValueType || type.IsAbstract || type.IsInterface
+                    || typeof(Delegate).IsAssignableFrom(type))
+                {
+                    continue;
+                }
+                object value = f.GetValue(target);
+                if (value is null)
+                {
+                    if (type.IsArray)
+                    {
+                        f.SetValue(target, Array.CreateInstance(type.GetElementType(), 0));
+                        continue;
+                    }
+                    if (!type.IsSerializable || type.GetConstructor(Type.EmptyTypes) == null)
+                    {
+                        continue;
+                    }
+                    value = Activator.CreateInstance(type);
+                    f.SetValue(target, value);
+                }
+                if (!(value is System.Collections.IEnumerable) && type.Assembly != typeof(Object).Assembly)
+                {
+                    FillSerializableValues(value, depth + 1);
+                }
             }
         }
 

@@ -150,6 +150,7 @@ namespace UnityEngine
         [field: SerializeField] public float widthMultiplier { get; set; } = 1f;
         [field: SerializeField] public float time { get; set; } = 5f;
         [field: SerializeField] public bool emitting { get; set; } = true;
+        [field: SerializeField] public Gradient colorGradient { get; set; } = new Gradient();
 
         public void Clear()
         {

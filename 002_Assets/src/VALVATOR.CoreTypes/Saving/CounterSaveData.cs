@@ -1,7 +1,9 @@
 using System;
+using AYellowpaper.SerializedCollections;
 
 namespace VALVATOR.CoreTypes.Saving {
     [Serializable]
     public class CounterSaveData {
+        public SerializedDictionary<string, int> counters = new();
     }
 }

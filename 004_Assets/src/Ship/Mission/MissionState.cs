@@ -14,7 +14,7 @@ using ZLinq;
 
 namespace VALVATOR.Ship.Mission
 {
-    public class MissionState : NetworkBehaviour
+    public partial class MissionState : NetworkBehaviour
     {
         [SerializeField]
         private CoreTypes.IdentifiableObject spawnedObject;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Cues;
 using Cysharp.Threading.Tasks;
 using deVoid.Utils;
 using VALVATOR.Config;

@@ -302,7 +302,7 @@ namespace VALVATOR.FlightDirector.UI
             // Ensure size is valid
             value = Mathf.Clamp(value, 1f, 3000f);
             
-            detectabilityEntry.Populate(value);
+            sizeEntry.Populate(value, 1f, 3000f);
             
             Cue.CreateAndExecute("Character.SetSize", new { value }, fdSensors.SelectedObject.Id);
         }
@@ -320,7 +320,7 @@ namespace VALVATOR.FlightDirector.UI
             if (_pauseUiNotificationCueExecution)
                 return;
             
-            Cue.CreateAndExecute("Character.SetIdentifiedBy", new { shipId = fdSensors.AssignedShip.Id, value },
+            Cue.CreateAndExecute("Character.SetIdentifiedBy", new { id = fdSensors.AssignedShip.Id, value },
                 fdSensors.SelectedObject.Id);
         }
 
@@ -329,7 +329,7 @@ namespace VALVATOR.FlightDirector.UI
             if (_pauseUiNotificationCueExecution)
                 return;
             
-            Cue.CreateAndExecute("Character.SetDeepScannedBy", new { shipId = fdSensors.AssignedShip.Id, value },
+            Cue.CreateAndExecute("Character.SetDeepScannedBy", new { id = fdSensors.AssignedShip.Id, value },
                 fdSensors.SelectedObject.Id);
         }
 
@@ -367,7 +367,7 @@ namespace VALVATOR.FlightDirector.UI
                     .Cast<object>()
                     .ToArray();
             
-            Cue.CreateAndExecute("Character.SetLabels", new { values = valueArray }, 
+            Cue.CreateAndExecute("Character.SetLabels", new { labels = valueArray }, 
                 fdSensors.SelectedObject.Id);
         }
 
@@ -383,7 +383,7 @@ namespace VALVATOR.FlightDirector.UI
                     .Cast<object>()
                     .ToArray();
 
-            Cue.CreateAndExecute("Character.SetEnemies", new { values = valueArray }, 
+            Cue.CreateAndExecute("Character.SetEnemies", new { labels = valueArray }, 
                 fdSensors.SelectedObject.Id);
         }
 

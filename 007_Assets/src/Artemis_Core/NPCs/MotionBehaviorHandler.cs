@@ -35,7 +35,7 @@ namespace VALVATOR.NPCs
             
             foreach (var cueFileName in trigger.cueCardIds)
             {
-                Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { fileName = cueFileName }, targetObjectId);
+                Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { id = cueFileName }, targetObjectId);
             }
         }
         

@@ -12,7 +12,7 @@ using CharacterDamageData = VALVATOR.Scripting.MultipurposeFloatValueCue;
 
 namespace VALVATOR.NPCs
 {
-    public class CharacterHealthBase : NetworkBehaviour
+    public partial class CharacterHealthBase : NetworkBehaviour
     {
         [SerializeField] protected Spawning.SpawnedObject spawnedObject;
 
@@ -48,7 +48,7 @@ namespace VALVATOR.NPCs
             {
                 foreach (var cueCardId in _characterConfig.behavior.onSpawned.cueCardIds)
                 {
-                    Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { cueCardId }, spawnedObject.Id);
+                    Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { id = cueCardId }, spawnedObject.Id);
                 }
             }
         }
@@ -67,7 +67,7 @@ namespace VALVATOR.NPCs
             {
                 foreach (var cueCardId in _characterConfig.behavior.onDied.cueCardIds)
                 {
-                    Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { cueCardId }, spawnedObject.Id);
+                    Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { id = cueCardId }, spawnedObject.Id);
                 }
             }
 

@@ -37,8 +37,8 @@ namespace VALVATOR.Scripting
                 CreateAndExecute("Alerts.RegisterEvent",
                     new
                     {
-                        Severity = "FailedCondition",
-                        Message = $"Skipping {type} Cue because its conditions are not met.",
+                        type = "FailedCondition",
+                        value = $"Skipping {type} Cue because its conditions are not met.",
                     },
                     targetObjectId);
                 return;
@@ -669,7 +669,7 @@ namespace VALVATOR.Scripting
             Condition = ScriptUtility.Instance.ResolveConditionId(conditionId);
         }
 
-        public static void CreateAndExecute(string cueType, object dataObj, int targetObjectId)
+        public static void CreateAndExecute(string cueType, object dataObj, int targetObjectId = 0)
         {
             if (dataObj == null)
             {

@@ -4,7 +4,6 @@ using Cysharp.Threading.Tasks;
 using deVoid.Utils;
 using VALVATOR.Config;
 using VALVATOR.CoreTypes;
-using VALVATOR.CoreTypes.Event;
 using VALVATOR.CoreTypes.Messaging;
 using VALVATOR.CoreTypes.Saving;
 using VALVATOR.NPCs;
@@ -13,7 +12,6 @@ using VALVATOR.Setup;
 using VALVATOR.Ship.CrewStations;
 using VALVATOR.Ship.Systems;
 using VALVATOR.Utilities;
-using VALVATOR.Viewscreen;
 using VALVATOR.Weapons;
 using Mirror;
 using Template.Scripts.Utilities;
@@ -21,7 +19,7 @@ using UnityEngine;
 
 namespace VALVATOR.Motion
 {
-    public class HelmState : NetworkBehaviour
+    public partial class HelmState : NetworkBehaviour
     {
         [SerializeField] private IdentifiableObject spawnedObject;
 
@@ -440,7 +438,7 @@ namespace VALVATOR.Motion
         private void PlaySoundEffectById(string soundEffectId, int targetObjectId)
         {
             Cue.CreateAndExecute("Audio.PlaySoundEffect",
-                new MultipurposeStringValueCue(soundEffectId), targetObjectId);
+                new { id = soundEffectId }, targetObjectId);
         }
 
         private void OnShipSpeedRequested(Action<float> callback)

@@ -18,17 +18,23 @@ namespace VALVATOR.Visuals
         [SerializeField] private Camera cam;
         
         [SerializeField, ReadOnly] private bool allowCameraShake;
+
+        [SerializeField] private Vector3 firstPersonPosition = Vector3.zero;
+        
+        [SerializeField] private Vector3 thirdPersonPosition = new(0f, 3f, -15f);
         
         private void Awake()
         {
             Signals.Get<ViewscreenCameraShakenSignal>().AddListener(ShakeCamera);
             Signals.Get<AllowCameraShakeOnViewscreenChangedSignal>().AddListener(OnAllowCameraShakeOnViewscreenChanged);
+            Signals.Get<ViewscreenCameraPositionChangedSignal>().AddListener(OnViewscreenCameraPositionChanged);
         }
         
         private void OnDestroy()
         {
             Signals.Get<ViewscreenCameraShakenSignal>().RemoveListener(ShakeCamera);
             Signals.Get<AllowCameraShakeOnViewscreenChangedSignal>().RemoveListener(OnAllowCameraShakeOnViewscreenChanged);
+            Signals.Get<ViewscreenCameraPositionChangedSignal>().RemoveListener(OnViewscreenCameraPositionChanged);
         }
 
         [Button("Shake Camera")]
@@ -50,6 +56,12 @@ namespace VALVATOR.Visuals
         {
             if (assignedShip.Id != targetObjectId) return;
             allowCameraShake = value;
+        }
+        
+        private void OnViewscreenCameraPositionChanged(int targetObjectId, ViewscreenCameraPosition value)
+        {
+            if (assignedShip.Id != targetObjectId) return;
+            cam.transform.localPosition = value == ViewscreenCameraPosition.ThirdPerson ? thirdPersonPosition : firstPersonPosition;
         }
     }
 }

@@ -45,7 +45,7 @@ namespace VALVATOR.Networking
 				}
 
 				await UniTask.Delay(TimeSpan.FromSeconds(0.5f));
-				Cue.CreateAndExecute("CrewStations.SetConnected", Cue.Args(stationName, true), shipId);
+				Cue.CreateAndExecute("CrewStations.SetConnected", new { station = stationName, value = true }, shipId);
 				Signals.Get<CrewStationInitSignal>().Dispatch(stationName);
 
 				// If we get to this point, it means the player has successfully reconnected to their crew station

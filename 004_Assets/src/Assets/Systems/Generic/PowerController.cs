@@ -309,7 +309,7 @@ namespace VALVATOR.Ship.Systems
         private void BlowoutEffect()
         {
             Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile",
-                new { file = "BlowoutReactor" }, spawnedObject.Id);
+                new { id = "BlowoutReactor" }, spawnedObject.Id);
         }
 
         private void EmitEventHud(string key, float clampedNewValue)
@@ -329,7 +329,7 @@ namespace VALVATOR.Ship.Systems
 
                 _lastEventHudTime = Time.time;
                 Cue.CreateAndExecute("Alerts.RegisterEvent",
-                    new { alertType = "PoweredDown", data = displayName + " Powered Down" }, spawnedObject.Id);
+                    new { type = "PoweredDown", value = displayName + " Powered Down" }, spawnedObject.Id);
             }
             // Offline -> Online
             else if (currentValue <= offlineThreshold && clampedNewValue > offlineThreshold)
@@ -341,7 +341,7 @@ namespace VALVATOR.Ship.Systems
 
                 _lastEventHudTime = Time.time;
                 Cue.CreateAndExecute("Alerts.RegisterEvent",
-                    new { alertType = "PoweredUp", data = displayName + " Powered Up" }, spawnedObject.Id);
+                    new { type = "PoweredUp", value = displayName + " Powered Up" }, spawnedObject.Id);
             }
         }
         

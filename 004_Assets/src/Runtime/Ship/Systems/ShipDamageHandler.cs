@@ -34,7 +34,7 @@ namespace VALVATOR.Ship.Systems
     {
       Cue.CreateAndExecute(
         "Scripts.TriggerCueCardFromFile",
-        new { fileName = "ShipDamageSoundEffect" },
+        new { id = "ShipDamageSoundEffect" },
         spawnedObject.Id
       );
 
@@ -54,7 +54,7 @@ namespace VALVATOR.Ship.Systems
         _lastCameraShakeTime = Time.time;
         Cue.CreateAndExecute(
           "Scripts.TriggerCueCardFromFile",
-          new { fileName = "CameraShake" },
+          new { id = "CameraShake" },
           spawnedObject.Id
         );
       }

@@ -113,7 +113,7 @@ namespace VALVATOR.Ship.Systems
         var formattedKey = TextUtility.InsertCamelCaseSpaces(key);
         Cue.CreateAndExecute(
           "Alerts.RegisterEvent",
-          new { type = "Damage", message = $"Heavy Damage to {formattedKey}" },
+          new { type = "Damage", value = $"Heavy Damage to {formattedKey}" },
           spawnedObject.Id
         );
       }
@@ -125,7 +125,7 @@ namespace VALVATOR.Ship.Systems
         var formattedKey = TextUtility.InsertCamelCaseSpaces(key);
         Cue.CreateAndExecute(
           "Alerts.RegisterEvent",
-          new { type = "Repairs", message = $"Repairs to {formattedKey} Complete" },
+          new { type = "Repairs", value = $"Repairs to {formattedKey} Complete" },
           spawnedObject.Id
         );
       }

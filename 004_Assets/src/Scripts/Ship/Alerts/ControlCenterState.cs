@@ -18,7 +18,7 @@ using ZLinq;
 
 namespace VALVATOR.Ship.Alerts
 {
-    public class ControlCenterState : NetworkBehaviour
+    public partial class ControlCenterState : NetworkBehaviour
     {
         private const string ControlCenterModuleId = "ControlCenter";
         private const string DefaultProcedureTitle = "Special Procedure";
@@ -197,7 +197,7 @@ namespace VALVATOR.Ship.Alerts
 
             _cueCardId = cueCardId;
             // Trigger the start cue card.
-            Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new Data<string>("SpecialProcedureStarted"),
+            Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new TriggerCueOrCueCardByIdData { id = "SpecialProcedureStarted" },
                 spawnedObject.Id);
 
             // Cancel any in progress completion end state transitions.
@@ -269,7 +269,7 @@ namespace VALVATOR.Ship.Alerts
             if (spawnedObject.Id != targetObjectId) return;
 
             // Trigger the cancellation cue card.
-            Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new Data<string>("SpecialProcedureCanceled"),
+            Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new TriggerCueOrCueCardByIdData { id = "SpecialProcedureCanceled" },
                 spawnedObject.Id);
             ClearSpecialProcedure();
         }
@@ -294,14 +294,14 @@ namespace VALVATOR.Ship.Alerts
             UpdateProgress();
 
             // Trigger the completion cue card.
-            Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new Data<string>("SpecialProcedureCompleted"), spawnedObject.Id);
+            Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new TriggerCueOrCueCardByIdData { id = "SpecialProcedureCompleted" }, spawnedObject.Id);
 
             _completionTween = Tween.Delay(CompletionTweenDuration).OnComplete(() =>
             {
                 // Cue the resting station name.
                 if (!string.IsNullOrEmpty(_cueCardId))
                 {
-                    Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new Data<string>(_cueCardId),
+                    Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new TriggerCueOrCueCardByIdData { id = _cueCardId },
                         spawnedObject.Id);
                 }
 
@@ -1215,6 +1215,13 @@ namespace VALVATOR.Ship.Alerts
             public string title;
             public int tasksPerCrew;
             public string cueCardId;
+
+            public StartSpecialProcedureCue(string title, int tasksPerCrew, string cueCardId)
+            {
+                this.title = title;
+                this.tasksPerCrew = tasksPerCrew;
+                this.cueCardId = cueCardId;
+            }
         }
 
         [Serializable]

@@ -7,7 +7,7 @@ using VALVATOR.CoreTypes.Messaging;
 
 namespace VALVATOR.Ship.Alerts
 {
-    public class StatusState : NetworkBehaviour
+    public partial class StatusState : NetworkBehaviour
     {
         [SerializeField]
         private IdentifiableObject spawnedObject;

@@ -10,7 +10,7 @@ using UnityEngine;
 using VALVATOR.Scripting;
 
 namespace VALVATOR.Ship.Systems {
-    public class PowerState : NetworkBehaviour
+    public partial class PowerState : NetworkBehaviour
     {
         [SerializeField] private IdentifiableObject spawnedObject;
         [SerializeField] private PowerController powerController;
@@ -112,7 +112,7 @@ namespace VALVATOR.Ship.Systems {
 
         [Server] internal void SetReactorBlowout(bool value) {
             if (!blownOut & value) // becomes true
-                Cue.CreateAndExecute("Alerts.RegisterEvent", new b<string, string>("Alert", "Reactor " + blowoutName), spawnedObject.Id);
+                Cue.CreateAndExecute("Alerts.RegisterEvent", new Alerts.AlertsState.RegisterEventCue { type = "Alert", value = "Reactor " + blowoutName }, spawnedObject.Id);
             
             blownOut = value ;
         }
@@ -131,7 +131,7 @@ namespace VALVATOR.Ship.Systems {
 
         [Server] internal void SetBlowoutWarning(bool value) {
             if (!showBlowoutWarning & value) // becomes true
-                Cue.CreateAndExecute("Alerts.RegisterEvent", new b<string, string>("Alert", "Reactor Temperature Critical"), spawnedObject.Id);
+                Cue.CreateAndExecute("Alerts.RegisterEvent", new Alerts.AlertsState.RegisterEventCue { type = "Alert", value = "Reactor Temperature Critical" }, spawnedObject.Id);
             
             showBlowoutWarning = value ;
         }

@@ -34,6 +34,16 @@ namespace VALVATOR.Audio
             Accepted,
             Working,
             Alert,
+            ButtonComplete,
+            ButtonFailed,
+            MessageOpened,
+            Module,
+            Shield,
+            SynthesisCompleted,
+            SynthesisFailed,
+            TabChange,
+            Toggle,
+            WarningTemperature,
         }
 
         #region Serialized

@@ -9,11 +9,8 @@ using VALVATOR.CoreTypes.Messaging;
 using VALVATOR.CoreTypes.Saving;
 using VALVATOR.Networking;
 using VALVATOR.Scripting;
-using VALVATOR.Networking.ExtensionMethods;
 using Mirror;
-using Scripts.Utilities;
 using UnityEngine;
-using Utilities.Time;
 using Template.Scripts.Utilities;
 
 namespace VALVATOR.Ship.Defense

@@ -77,8 +77,8 @@ namespace VALVATOR.Ship.Defense
             
             if (previousValue == value) return;
 
-            Cue.CreateAndExecute("Audio.PlaySoundEffect", new { soundEffect = shieldsUp ? "ShieldsUp" : "ShieldsDown" }, spawnedObject.Id);
-            Cue.CreateAndExecute("Alerts.RegisterEvent", new { severity = shieldsUp ? "Good" : "Bad", message = $"Shields {(shieldsUp ? "Raised" : "Lowered")}" }, spawnedObject.Id);
+            Cue.CreateAndExecute("Audio.PlaySoundEffect", new { id = shieldsUp ? "ShieldsUp" : "ShieldsDown" }, spawnedObject.Id);
+            Cue.CreateAndExecute("Alerts.RegisterEvent", new { type = shieldsUp ? "Good" : "Bad", value = $"Shields {(shieldsUp ? "Raised" : "Lowered")}" }, spawnedObject.Id);
             
             if (value) stealthController.SetStealthOn(false);
         }

@@ -85,8 +85,8 @@ namespace VALVATOR.Ship.Defense
             
             if (previousValue == value) return;
             
-            Cue.CreateAndExecute("Audio.PlaySoundEffect", new { soundEffect = stealthOn ? "StealthOn" : "StealthOff" }, spawnedObject.Id);
-            Cue.CreateAndExecute("Alerts.RegisterEvent", new { severity = stealthOn ? "Good" : "Bad", message = stealthLabel+ " " + (stealthOn ? "Enabled" : "Disabled") }, spawnedObject.Id);
+            Cue.CreateAndExecute("Audio.PlaySoundEffect", new { id = stealthOn ? "StealthOn" : "StealthOff" }, spawnedObject.Id);
+            Cue.CreateAndExecute("Alerts.RegisterEvent", new { type = stealthOn ? "Good" : "Bad", value = stealthLabel+ " " + (stealthOn ? "Enabled" : "Disabled") }, spawnedObject.Id);
             
             if (value) shieldController.SetShieldsUp(false);
         }

@@ -17,7 +17,7 @@ using UnityEngine;
 
 namespace VALVATOR.Ship.Sensors
 {
-    public class SensorsState : NetworkBehaviour
+    public partial class SensorsState : NetworkBehaviour
     {
         [SyncVar(hook = nameof(CurrentSensorRangeChangedHook))]
         [SerializeField] private float currentSensorRange;

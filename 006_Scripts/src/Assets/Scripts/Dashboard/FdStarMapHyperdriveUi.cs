@@ -166,7 +166,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             if (!_starMapDisplayNameToIdDict.TryGetValue(starMapName, out string starMapId))
                 return;
 
-            Cue.CreateAndExecute("Hyperdrive.SetStarMap", new { StarMapId = starMapId }, assignedShip.Id);
+            Cue.CreateAndExecute("Hyperdrive.SetStarMap", new { id = starMapId }, assignedShip.Id);
         }
 
         private void OnCurrentLocationSelected(string item)
@@ -180,7 +180,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             foreach (var location in starMap.locations)
             {
                 if (location.name != item) continue;
-                Cue.CreateAndExecute("Hyperdrive.SetStarMapCurrentLocation", new { LocationId = location.id }, assignedShip.Id);
+                Cue.CreateAndExecute("Hyperdrive.SetStarMapCurrentLocation", new { value = location.id }, assignedShip.Id);
                 break;
             }
         }
@@ -246,7 +246,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             if (_pauseUiNotificationCueExecution) 
                 return;
 
-            Cue.CreateAndExecute("Hyperdrive.SetHyperjumpDuration", new { Duration = value }, assignedShip.Id);
+            Cue.CreateAndExecute("Hyperdrive.SetHyperjumpDuration", new { value = value }, assignedShip.Id);
         }
         
         private void OnTasksPerCrewChanged(float value)
@@ -254,7 +254,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             if (_pauseUiNotificationCueExecution) 
                 return;
             
-            Cue.CreateAndExecute("Hyperdrive.SetTasksPerCrew", new { TasksPerCrew = Mathf.RoundToInt(value) }, assignedShip.Id);
+            Cue.CreateAndExecute("Hyperdrive.SetTasksPerCrew", new { value = Mathf.RoundToInt(value) }, assignedShip.Id);
         }
 
         private void OnChargeChanged(float value)
@@ -262,7 +262,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             if (_pauseUiNotificationCueExecution) 
                 return;
 
-            Cue.CreateAndExecute("Hyperdrive.SetHyperdriveCharge", new { Charge = value }, assignedShip.Id);
+            Cue.CreateAndExecute("Hyperdrive.SetHyperdriveCharge", new { value = value }, assignedShip.Id);
         }
 
         private void OnChargeThresholdChanged(float value)
@@ -270,7 +270,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             if (_pauseUiNotificationCueExecution) 
                 return;
 
-            Cue.CreateAndExecute("Hyperdrive.SetHyperdriveChargeThreshold", new { ChargeThreshold = value }, assignedShip.Id);
+            Cue.CreateAndExecute("Hyperdrive.SetHyperdriveChargeThreshold", new { value = value }, assignedShip.Id);
         }
 
         private void OnPreparedToggle(bool value)
@@ -278,7 +278,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             if (_pauseUiNotificationCueExecution) 
                 return;
             
-            Cue.CreateAndExecute("Hyperdrive.SetPreparedForHyperjump", new { PreparedForHyperjump = value }, assignedShip.Id);
+            Cue.CreateAndExecute("Hyperdrive.SetPreparedForHyperjump", new { value = value }, assignedShip.Id);
         }
 
         private void OnHyperdriveLabelEntry(string value)
@@ -286,7 +286,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             if (_pauseUiNotificationCueExecution) 
                 return;
 
-            Cue.CreateAndExecute("Hyperdrive.SetHyperdriveLabel", new { Label = value }, assignedShip.Id);
+            Cue.CreateAndExecute("Hyperdrive.SetHyperdriveLabel", new { value = value }, assignedShip.Id);
         }
 
         private void OnHyperjumpLabelEntry(string value)
@@ -294,7 +294,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             if (_pauseUiNotificationCueExecution) 
                 return;
 
-            Cue.CreateAndExecute("Hyperdrive.SetHyperjumpLabel", new { Label = value }, assignedShip.Id);
+            Cue.CreateAndExecute("Hyperdrive.SetHyperjumpLabel", new { value = value }, assignedShip.Id);
         }
 
         private void OnHyperjumpVideoIdEntry(string value)
@@ -304,7 +304,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 
             _hyperdriveVideoId = value;
 
-            Cue.CreateAndExecute("Hyperdrive.SetHyperjumpVideoId", new { VideoId = value }, assignedShip.Id);
+            Cue.CreateAndExecute("Hyperdrive.SetHyperjumpVideoId", new { value = value }, assignedShip.Id);
         }
 
         private void OnVideoBrowseButton()
@@ -366,12 +366,12 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 
         private void OnJumpButton()
         {
-            Cue.CreateAndExecute("Hyperdrive.TriggerHyperjump", new { DestinationId = destinationId, VideoId = _hyperdriveVideoId, CheckRequirements = !_bypassChecks }, assignedShip.Id);
+            Cue.CreateAndExecute("Hyperdrive.TriggerHyperjump", new { locationId = destinationId, hyperspaceVideoId = _hyperdriveVideoId, performValidationChecks = !_bypassChecks }, assignedShip.Id);
         }
 
         private void OnExitHyperspaceButton()
         {
-            Cue.CreateAndExecute("Hyperdrive.ExitHyperspace", new { DestinationId = destinationId, NormalExit = false }, assignedShip.Id);
+            Cue.CreateAndExecute("Hyperdrive.ExitHyperspace", new { locationId = destinationId, NormalExit = false }, assignedShip.Id);
         }
 
         private void OnHyperdriveChargeChanged(int targetObjectId, float value)

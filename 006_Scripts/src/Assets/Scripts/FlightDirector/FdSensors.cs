@@ -123,7 +123,7 @@ namespace VALVATOR.FlightDirector
         protected override void OnCharacterClicked(int id, BlipType blipType)
         {
             // Only handle character clicks
-            if (blipType != BlipType.Character) return;
+            if (blipType != BlipType.FlightDirector) return;
             
             if (!spawnedObjects.ContainsKey(id))
             {
@@ -273,8 +273,7 @@ namespace VALVATOR.FlightDirector
                     continue;
                 
                 Cue.CreateAndExecute("Character.SetMotionState",
-                                     (int)CharacterMotionStateEnum.Following,
-                                     id,
+                                     new { state = (int)CharacterMotionStateEnum.Following, Id = id },
                                      selectedSpawnedObject.Id);
             }
             SetClickMode(SensorClickMode.Default);
@@ -289,8 +288,7 @@ namespace VALVATOR.FlightDirector
                     continue;
                 
                 Cue.CreateAndExecute("Character.SetMotionState",
-                                     (int)CharacterMotionStateEnum.Ramming,
-                                     id,
+                                     new { state = (int)CharacterMotionStateEnum.Ramming, Id = id },
                                      selectedSpawnedObject.Id);
             }
             SetClickMode(SensorClickMode.Default);
@@ -305,8 +303,7 @@ namespace VALVATOR.FlightDirector
                     continue;
                 
                 Cue.CreateAndExecute("Character.SetMotionState",
-                                     (int)CharacterMotionStateEnum.AttackingMotionTarget,
-                                     id,
+                                     new { state = (int)CharacterMotionStateEnum.AttackingMotionTarget, Id = id },
                                      selectedSpawnedObject.Id);
             }
 
@@ -322,8 +319,7 @@ namespace VALVATOR.FlightDirector
                     continue;
                 
                 Cue.CreateAndExecute("Character.SetCombatState",
-                                     (int)CharacterCombatStateEnum.Attacking,
-                                     id,
+                                     new { state = (int)CharacterCombatStateEnum.Attacking, Id = id },
                                      selectedSpawnedObject.Id);
             }
             
@@ -361,8 +357,7 @@ namespace VALVATOR.FlightDirector
 
                 // Send the cue
                 Cue.CreateAndExecute("Character.SetMotionState",
-                                     (int)CharacterMotionStateEnum.HoldingPosition,
-                                     position,
+                                     new { state = (int)CharacterMotionStateEnum.HoldingPosition, Point = position },
                                      selectedSpawnedObject.Id);
             }
 
@@ -420,8 +415,7 @@ namespace VALVATOR.FlightDirector
 
                 // Send the cue
                 Cue.CreateAndExecute("Character.SetMotionState",
-                                     (int)CharacterMotionStateEnum.Patrolling,
-                                     waypoints,
+                                     new { state = (int)CharacterMotionStateEnum.Patrolling, waypoints = waypoints },
                                      selectedSpawnedObject.Id);
             }
 
@@ -466,8 +460,7 @@ namespace VALVATOR.FlightDirector
 
                 // Send the cue
                 Cue.CreateAndExecute("Character.SetMotionState",
-                                     (int)CharacterMotionStateEnum.Patrolling,
-                                     waypoints,
+                                     new { state = (int)CharacterMotionStateEnum.Patrolling, waypoints = waypoints },
                                      selectedSpawnedObject.Id);
             }
 

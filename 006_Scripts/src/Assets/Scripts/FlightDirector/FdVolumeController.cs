@@ -1,7 +1,7 @@
 using deVoid.Utils;
 using Template.Scripts.Utilities;
 using VALVATOR.Audio;
-using VALVATOR.Audio.VolumeState;
+using static VALVATOR.Audio.VolumeState;
 using VALVATOR.CoreTypes;
 using VALVATOR.CoreTypes.Messaging;
 using UnityEngine;

@@ -75,7 +75,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 		/// <summary>
 		/// Only populate if not waiting for a pending value change.
 		/// </summary>
-		internal void Populate(float value, float min, float max)
+		internal void Populate(float value, float min = 0f, float max = 1f)
 		{
 			if (_valueChangedCts != null)
 			{

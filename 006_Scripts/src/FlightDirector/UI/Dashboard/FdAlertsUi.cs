@@ -50,7 +50,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 			{
 				return;
 			}
-			Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new {label = "GreenAlert"}, assignedShip.Id);
+			Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new {id = "GreenAlert"}, assignedShip.Id);
 		}
 
 
@@ -64,7 +64,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 			{
 				return;
 			}
-			Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new {label = "YellowAlert"}, assignedShip.Id);
+			Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new {id = "YellowAlert"}, assignedShip.Id);
 		}
 
 
@@ -78,7 +78,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 			{
 				return;
 			}
-			Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new {label = "RedAlert"}, assignedShip.Id);
+			Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new {id = "RedAlert"}, assignedShip.Id);
 		}
 
 

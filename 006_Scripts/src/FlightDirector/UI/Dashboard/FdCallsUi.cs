@@ -136,7 +136,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 		{
 			Cue.CreateAndExecute("Communications.SetCallStatus", new
 			{
-				newCallStatus = CommunicationsState.CallStatusToString(CallStatus.incoming),
+				status = CommunicationsState.CallStatusToString(CallStatus.incoming),
 				otherParty
 			}, communicationsAntenna.AssignedShip.Id);
 		}
@@ -146,7 +146,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 		{
 			Cue.CreateAndExecute("Communications.SetCallStatus", new
 			{
-				newCallStatus = CommunicationsState.CallStatusToString(CallStatus.inProgress),
+				status = CommunicationsState.CallStatusToString(CallStatus.inProgress),
 				otherParty
 			}, communicationsAntenna.AssignedShip.Id);
 		}
@@ -174,7 +174,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 		{
 			Cue.CreateAndExecute("Communications.SetCallStatus", new
 			{
-				newCallStatus = CommunicationsState.CallStatusToString(CallStatus.none),
+				status = CommunicationsState.CallStatusToString(CallStatus.none),
 				otherParty = ""
 			}, communicationsAntenna.AssignedShip.Id);
 		}
@@ -182,13 +182,13 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 
 		private void OnHailSoundButtonClicked()
 		{
-			Cue.CreateAndExecute("Audio.PlaySoundEffect", new {soundId = _settings.incomingCallSoundId}, communicationsAntenna.AssignedShip.Id);
+			Cue.CreateAndExecute("Audio.PlaySoundEffect", new {id = _settings.incomingCallSoundId}, communicationsAntenna.AssignedShip.Id);
 		}
 
 
 		private void OnStaticButtonClicked()
 		{
-			Cue.CreateAndExecute("Audio.PlaySoundEffect", new {soundId = _settings.staticSoundId}, communicationsAntenna.AssignedShip.Id);
+			Cue.CreateAndExecute("Audio.PlaySoundEffect", new {id = _settings.staticSoundId}, communicationsAntenna.AssignedShip.Id);
 		}
 	}
 

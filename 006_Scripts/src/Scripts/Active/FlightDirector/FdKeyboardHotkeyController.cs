@@ -73,7 +73,7 @@ namespace VALVATOR.FlightDirector
                     }
                     else
                     {
-                        Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { cueCardId = keyboardHotkeyConfig.cueCardId }, assignedShip.Id);
+                        Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { id = keyboardHotkeyConfig.cueCardId }, assignedShip.Id);
                         break;
                     }
                 }

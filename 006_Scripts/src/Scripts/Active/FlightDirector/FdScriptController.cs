@@ -2,7 +2,6 @@ using Cysharp.Threading.Tasks;
 using VALVATOR.Config;
 using VALVATOR.FlightDirector.UI;
 using VALVATOR.Scripting;
-using VALVATOR.Signals;
 using UnityEngine;
 using UnityEngine.UI;
 

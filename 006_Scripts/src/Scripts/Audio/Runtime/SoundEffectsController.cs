@@ -5,7 +5,6 @@ using VALVATOR.CoreTypes;
 using VALVATOR.CoreTypes.Messaging;
 using PrimeTween;
 using UnityEngine;
-using UnityEngine.Serialization;
 
 namespace VALVATOR.Audio
 {

@@ -1,25 +1,11 @@
 using VALVATOR.Scripting;
-using VALVATOR.LayerSelection;
-using VALVATOR.Payloads.Messaging;
-using VALVATOR.Payloads;
-using Landscape2;
 using Mirror;
 using UnityEngine;
-using VALVATOR.Auth.DataStores;
 using PrimeTween;
-using VALVATOR.Scripting.ScriptAssets;
 using System;
-using VALVATOR.Utils;
-using VALVATOR.Cues;
-using VALVATOR.HUDs.Components;
-using VALVATOR.VisualEffects.Feedback;
 using VALVATOR.Networking;
-using VALVATOR.Sounds.SFX.Positional;
 using Random = UnityEngine.Random;
 using ZLinq;
-using static Utilities.CachedCoroutines.WaitForSecondsRealtimeCoroutine;
-using VALVATOR.VisualEffects.ParticleFX;
-using VALVATOR.Sprites;
 using VALVATOR.NPCs.Spawning;
 using VALVATOR.Config;
 

@@ -83,7 +83,7 @@ namespace VALVATOR.NPCs.Steering
                 return;
             }
 
-            Cue.CreateAndExecute("Stage.DeleteCharacter", new DeleteCharacterContext(), _objectId);
+            Cue.CreateAndExecute("Stage.DeleteCharacter", new EmptyCue(), _objectId);
         }
 
         internal override void Stop()

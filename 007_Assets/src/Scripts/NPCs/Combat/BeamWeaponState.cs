@@ -1,11 +1,10 @@
-using Config;
 using VALVATOR.AddressableScripts;
 using Mirror;
 using UnityEngine;
 
 namespace VALVATOR.NPCs.Combat
 {
-    public class BeamWeaponState : WeaponStateBase
+    public partial class BeamWeaponState : WeaponStateBase
     {
         [SyncVar(hook = nameof(CharacterSizeChangedHook))][SerializeField][ReadOnly] private float characterSize;
         [SyncVar][SerializeField][ReadOnly] private Vector3 frontPoint;

@@ -84,7 +84,7 @@ namespace VALVATOR.NPCs.Combat
             }
 
             weaponToFire.Fire();
-            Cue.CreateAndExecute("Alerts.RegisterEvent", new { Category = "Combat", Message = "Incoming weapons fire" }, target.Id);
+            Cue.CreateAndExecute("Alerts.RegisterEvent", new { type = "Combat", value = "Incoming weapons fire" }, target.Id);
         }
 
         private static async UniTaskVoid FireBlasterAsync(Transform prefab, Transform launchPoint, SpawnedObject target, SpawnedObject source, Weapon weaponToFire, WeaponTarget targetSystem)

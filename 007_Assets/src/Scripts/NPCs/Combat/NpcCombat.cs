@@ -6,7 +6,6 @@ namespace VALVATOR.NPCs.Combat
     using VALVATOR.Scripting;
     using VALVATOR.Setup;
     using VALVATOR.Weapons;
-    using global::Config;
     using Cysharp.Threading.Tasks;
     using deVoid.Utils;
     using EditorAttributes;
@@ -112,7 +111,7 @@ namespace VALVATOR.NPCs.Combat
                     new
                     {
                         state = CharacterCombatStateEnum.Aggro,
-                        target = targetId
+                        Id = targetId
                     }, id);
 
                 // set move state if not already moving
@@ -124,7 +123,7 @@ namespace VALVATOR.NPCs.Combat
                         new
                         {
                             state = CharacterMotionStateEnum.Follow,
-                            target = targetId
+                            Id = targetId
                         }, id);
                 }
             }

@@ -15,7 +15,7 @@ using ZLinq;
 
 namespace VALVATOR.NPCs.Combat
 {
-    public class NpcCombatState : NetworkBehaviour
+    public partial class NpcCombatState : NetworkBehaviour
     {
         [SerializeField]
         SpawnedObject spawnedObject;

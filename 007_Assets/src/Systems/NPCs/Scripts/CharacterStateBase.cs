@@ -10,7 +10,6 @@ using deVoid.Utils;
 using VALVATOR.AddressableScripts;
 using VALVATOR.CoreTypes;
 using VALVATOR.Scripting;
-using VALVATOR.Vfx;
 using Mirror;
 using Template.Scripts.Utilities;
 using UnityEngine;
@@ -384,7 +383,7 @@ namespace VALVATOR.NPCs
                     foreach (string cueCardId in _behaviorConfig.onIdentifiedSelf.cueCardIds)
                     {
                         Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile",
-                            new { cueCardId }, spawnedObject.Id);
+                            new { id = cueCardId }, spawnedObject.Id);
                     }
                 }
                 
@@ -393,7 +392,7 @@ namespace VALVATOR.NPCs
                     foreach (string cueCardId in _behaviorConfig.onIdentifiedOther.cueCardIds)
                     {
                         Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile",
-                            new { cueCardId }, id);
+                            new { id = cueCardId }, id);
                     }
                 }
             }
@@ -461,7 +460,7 @@ namespace VALVATOR.NPCs
                     foreach (string cueCardId in _behaviorConfig.onDeepScannedSelf.cueCardIds)
                     {
                         Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile",
-                            new { cueCardId }, spawnedObject.Id);
+                            new { id = cueCardId }, spawnedObject.Id);
                     }
                 }
                 
@@ -470,7 +469,7 @@ namespace VALVATOR.NPCs
                     foreach (string cueCardId in _behaviorConfig.onDeepScannedOther.cueCardIds)
                     {
                         Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile",
-                            new { cueCardId }, id);
+                            new { id = cueCardId }, id);
                     }
                 }
                 
@@ -478,9 +477,9 @@ namespace VALVATOR.NPCs
                     Random.Range(0f, 1f) <= _behaviorConfig.AttackOnDeepScanProbability)
                 {
                     Cue.CreateAndExecute("Character.SetCombatState",
-                        new { state = CharacterCombatStateEnum.Attacking, targetId = id }, spawnedObject.Id);
+                        new { state = CharacterCombatStateEnum.Attacking, Id = id }, spawnedObject.Id);
                     Cue.CreateAndExecute("Character.SetMotionState",
-                        new { state = CharacterMotionStateEnum.Attacking, targetId = id }, spawnedObject.Id);
+                        new { state = CharacterMotionStateEnum.Attacking, Id = id }, spawnedObject.Id);
                 }
             }
             else

@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace VALVATOR.NPCs
 {
-    public class NpcAppearanceState : NetworkBehaviour
+    public partial class NpcAppearanceState : NetworkBehaviour
     {
         [Serializable]
         public class SetCharacterSensorSpriteCue

@@ -9,7 +9,6 @@ using VALVATOR.Setup;
 using VALVATOR.Weapons;
 using deVoid.Utils;
 using Mirror;
-using Template.Scripts.Extensions;
 using Template.Scripts.Utilities;
 using UnityEngine;
 

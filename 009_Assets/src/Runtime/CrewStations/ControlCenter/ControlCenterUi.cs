@@ -200,7 +200,7 @@ namespace VALVATOR.UI.CrewStations.ControlCenter
 
             var requestData = new
             {
-                StationName = _stationName,
+                Station = _stationName,
                 SpriteType = spriteType.ToString(),
                 RequesterId = requesterId.ToString()
             };
@@ -526,7 +526,7 @@ namespace VALVATOR.UI.CrewStations.ControlCenter
                 "ControlCenter.SetGizmoState",
                 new
                 {
-                    StationName = _stationName,
+                    Station = _stationName,
                     GizmoType = gizmoType.ToString(),
                     SliderValue = sliderValue,
                     SwitchValue = switchValue,

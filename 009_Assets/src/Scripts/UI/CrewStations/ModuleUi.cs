@@ -11,7 +11,6 @@ using Mirror;
 using Template.Scripts.UI;
 using UnityEngine;
 using UnityEngine.Events;
-using Utilities;
 
 namespace VALVATOR.UI.CrewStations
 {

@@ -70,7 +70,7 @@ namespace VALVATOR.UI.CrewStations.Navigation
                 return;
             }
 
-            Cue.CreateAndExecute("Helm.ShowGuidance", new { contactId = _selectedObject.Id }, assignedShip.Id);
+            Cue.CreateAndExecute("Helm.ShowGuidance", new { value = _selectedObject.Id }, assignedShip.Id);
         }
 
         private void OnCharacterSelected(SpawnedObject selectedObject)

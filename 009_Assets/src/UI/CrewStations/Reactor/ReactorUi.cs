@@ -366,7 +366,7 @@ namespace VALVATOR.UI.CrewStations.Reactor
 
         private void SendPowerLevelUpdate(string systemKey, float value)
         {
-            Cue.CreateAndExecute("Systems.SetSystemPowerLevel", new { systemKey, value }, assignedShip.Id);
+            Cue.CreateAndExecute("Systems.SetSystemPowerLevel", new { system = systemKey, value }, assignedShip.Id);
         }
 
         private void CancelPendingPowerLevelUpdate(string systemKey)

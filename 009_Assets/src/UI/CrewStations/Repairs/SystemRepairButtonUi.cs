@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 
-using VALVATOR.CoreTypes.Messaging.Config;
 
 using EditorAttributes;
 

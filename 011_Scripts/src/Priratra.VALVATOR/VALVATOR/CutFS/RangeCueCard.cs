@@ -30,7 +30,7 @@ namespace VALVATOR.Scripting
             { 
                 Debug.Log("[CueCard] Skipping Cue Card because its conditions are not met.");
                 Cue.CreateAndExecute("Alerts.RegisterEvent",
-                    new { type = "FailedCondition", message = "Skipping '" + label + "' Cue Card  because its conditions are not met." },
+                    new { type = "FailedCondition", value = "Skipping '" + label + "' Cue Card  because its conditions are not met." },
                     targetObjectId);
                 OnExecuted?.Invoke(this, targetObjectId);
                 return;

@@ -14,30 +14,30 @@ namespace VALVATOR.Scripting.Conditions.Types
 
         protected abstract bool TryGetCurrentValue(out T currentValue);
 
-        protected ComparisonConditionBase(JObject json, string valueTypeName)
-            : this(json, null, valueTypeName)
+        protected ComparisonConditionBase(JObject json, string expectedTypeDescription)
+            : this(json, null, expectedTypeDescription)
         {
         }
 
-        protected ComparisonConditionBase(JObject json, string idPropertyName, string valueTypeName)
+        protected ComparisonConditionBase(JObject json, string idFieldName, string expectedTypeDescription)
         {
             if (json == null)
             {
                 throw new ArgumentNullException(nameof(json));
             }
 
-            if (idPropertyName != null)
+            if (idFieldName != null)
             {
-                Id = (string)json[idPropertyName];
+                Id = (string)json[idFieldName];
                 if (string.IsNullOrWhiteSpace(Id))
                 {
-                    throw new ArgumentException($"{idPropertyName} is required.", nameof(json));
+                    throw new ArgumentException($"{idFieldName} is required.", nameof(json));
                 }
             }
 
             if (json["Threshold"] == null || !TryParseThreshold(Convert.ToString((json["Threshold"] as JValue)?.Value ?? json["Threshold"], CultureInfo.InvariantCulture), out var threshold))
             {
-                throw new ArgumentException($"Threshold must be {valueTypeName}.", nameof(json));
+                throw new ArgumentException($"Threshold must be {expectedTypeDescription}.", nameof(json));
             }
 
             Threshold = threshold;

@@ -14,6 +14,7 @@ namespace VALVATOR.Visuals.Effects
         [SerializeField] private AssignedShip assignedShip;
         [SerializeField] private GameObject spaceMotionEffects;
         [SerializeField] private GameObject infiniteGasCloud;
+        [SerializeField] private GameObject headlight;
         [SerializeField] private VolumeProfile globalVolumeProfile;
 
         [Header("Boost Effect"), SerializeField, Range(-1f, 1f)] 
@@ -46,6 +47,7 @@ namespace VALVATOR.Visuals.Effects
         {
             Signals.Get<SpaceMotionEffectsChangedSignal>().AddListener(SpaceMotionEffectsChanged);
             Signals.Get<InfiniteGasCloudChangedSignal>().AddListener(InfiniteGasCloudChanged);
+            Signals.Get<HeadlightChangedSignal>().AddListener(HeadlightChanged);
             Signals.Get<StageLightIntensityChangedSignal>().AddListener(StageLightIntensityChanged);
             Signals.Get<StageLightRotationChangedSignal>().AddListener(StageLightRotationChanged);
             Signals.Get<BloomChangedSignal>().AddListener(BloomChanged);
@@ -61,6 +63,7 @@ namespace VALVATOR.Visuals.Effects
         {
             Signals.Get<SpaceMotionEffectsChangedSignal>().RemoveListener(SpaceMotionEffectsChanged);
             Signals.Get<InfiniteGasCloudChangedSignal>().RemoveListener(InfiniteGasCloudChanged);
+            Signals.Get<HeadlightChangedSignal>().RemoveListener(HeadlightChanged);
             Signals.Get<StageLightIntensityChangedSignal>().RemoveListener(StageLightIntensityChanged);
             Signals.Get<StageLightRotationChangedSignal>().RemoveListener(StageLightRotationChanged);
             Signals.Get<BloomChangedSignal>().RemoveListener(BloomChanged);
@@ -120,6 +123,16 @@ namespace VALVATOR.Visuals.Effects
             }
             
             infiniteGasCloud.SetActive(value);
+        }
+
+        private void HeadlightChanged(int objectId, bool value)
+        {
+            if (assignedShip.Id != objectId)
+            {
+                return;
+            }
+            
+            headlight.SetActive(value);
         }
 
         private void StageLightIntensityChanged(int objectId, float value)

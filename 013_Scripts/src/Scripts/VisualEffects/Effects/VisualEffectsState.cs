@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace VALVATOR.Visuals.Effects
 {
-    public class VisualEffectsState : NetworkBehaviour
+    public partial class VisualEffectsState : NetworkBehaviour
     {
         #region Properties
 

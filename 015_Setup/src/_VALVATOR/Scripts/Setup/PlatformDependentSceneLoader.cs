@@ -37,7 +37,7 @@ namespace VALVATOR.Setup
             
             if (SceneManager.GetActiveScene().buildIndex != 0) return;
             if (platform == Platform.Debug) return;
-            SceneManager.LoadScene(platform == Platform.Desktop ? desktop : mobile);
+            SceneManager.LoadScene(platform == Platform.Headless ? headless : platform == Platform.Desktop ? desktop : mobile);
         }
 
         private void Update()

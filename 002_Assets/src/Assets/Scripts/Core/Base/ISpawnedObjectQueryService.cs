@@ -4,7 +4,7 @@ namespace VALVATOR.CoreTypes
 {
 	public interface ISpawnedObjectQueryService
 	{
-		(bool, Vector3) PositionByLabel(string label);
+		(bool success, Vector3 position) PositionByLabel(string label);
 		float HealthByLabel(string label);
 		int CountByLabel(string label);
 	}

@@ -4,6 +4,7 @@ namespace VALVATOR.CoreTypes.Messaging
 	{
 		FlightDirector,
 		NavigationAndSensors,
-		WeaponsAndTractorBeam
+		WeaponsAndTractorBeam,
+		Unknown
 	}
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AYellowpaper.SerializedCollections;
 using Cysharp.Threading.Tasks;
 using deVoid.Utils;
 using VALVATOR.CoreTypes;
@@ -703,7 +704,7 @@ namespace VALVATOR.Ship.CrewStations
             }
             
             loggedInDictionary.Set(stationName, value);
-            Cue.CreateAndExecute("Alerts.RegisterEvent", new { Category = "Admin", Message = $"{stationName} logged {(value ? "in" : "out")}" }, spawnedObject.Id);
+            Cue.CreateAndExecute("Alerts.RegisterEvent", new { type = "Admin", value = $"{stationName} logged {(value ? "in" : "out")}" }, spawnedObject.Id);
         }
 
         [Command(requiresAuthority = false)]

@@ -21,7 +21,7 @@ using Object = UnityEngine.Object;
 
 namespace VALVATOR.Ship.Hyperdrive
 {
-    public class HyperdriveState : NetworkBehaviour
+    public partial class HyperdriveState : NetworkBehaviour
     {
         #region Variables
 
@@ -602,8 +602,8 @@ namespace VALVATOR.Ship.Hyperdrive
             Cue.CreateAndExecute("ControlCenter.StartSpecialProcedure", new
             {
                 title = _preparationSpecialProcedureTitle,
-                numberOfTasks = preparationTasksPerCrew,
-                cueCardIdOnSpecialProcedureComplete = PreparationsCompleteCueCardId
+                tasksPerCrew = preparationTasksPerCrew,
+                cueCardId = PreparationsCompleteCueCardId
             }, spawnedObject.Id);
             UpdatePreparationState(decrementSecondsRemaining: false);
         }
@@ -819,7 +819,7 @@ namespace VALVATOR.Ship.Hyperdrive
             }
             if (!string.IsNullOrEmpty(newLocation.skybox))
             {
-                await Cue.CreateAndExecuteCueAsync("Visuals.SetSkybox", new { id = newLocation.skybox }, spawnedObject.Id);
+                await Cue.CreateAndExecuteCueAsync("Visuals.SetSkybox", new { skybox = newLocation.skybox }, spawnedObject.Id);
             }
             await Cue.CreateAndExecuteCueAsync("Sensors.SetBlipVisibility", new{value = false}, spawnedObject.Id);
             foreach (var cueCardId in newLocation.cueCardsToExecuteBeforeArrival)

@@ -11,7 +11,7 @@ using Template.Scripts.Utilities;
 
 namespace VALVATOR.Ship.Systems
 {
-    public class SystemHealthState : NetworkBehaviour
+    public partial class SystemHealthState : NetworkBehaviour
     {
         [SerializeField] private IdentifiableObject spawnedObject;
         [SerializeField] private SystemHealthController systemHealthController;

@@ -18,7 +18,7 @@ using UnityEngine;
 
 namespace VALVATOR.Ship.TractorBeam
 {
-    public class TractorBeamState : NetworkBehaviour
+    public partial class TractorBeamState : NetworkBehaviour
     {
         [SerializeField] private SpawnedObject spawnedObject;
         [SerializeField] private SystemHealthController systemHealthController;
@@ -433,8 +433,8 @@ namespace VALVATOR.Ship.TractorBeam
 
             Cue.CreateAndExecute("Alerts.RegisterEvent", new
             {
-                channel = SystemId,
-                message = $"Tractor Beam engaged on {target.CharacterState.CharacterName}"
+                type = SystemId,
+                value = $"Tractor Beam engaged on {target.CharacterState.CharacterName}"
             }, spawnedObject.Id);
         }
 
@@ -470,8 +470,8 @@ namespace VALVATOR.Ship.TractorBeam
 
             Cue.CreateAndExecute("Alerts.RegisterEvent", new
             {
-                channel = SystemId,
-                message = "Tractor Beam released"
+                type = SystemId,
+                value = "Tractor Beam released"
             }, spawnedObject.Id);
         }
 

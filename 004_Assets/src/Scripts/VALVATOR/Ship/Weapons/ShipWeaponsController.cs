@@ -62,9 +62,9 @@ namespace VALVATOR.Ship.Weapons
 
         private void FireWeapon(SpawnedObject target, Weapon weaponToFire, WeaponTarget targetSystem)
         {
-            Cue.CreateAndExecute("Alerts.RegisterEvent", new VALVATOR.Utilities.Tuple<string, string>(
-                    "Firing", "Firing to " + weaponToFire.config.label + " at " + target.CharacterState.CharacterName
-                ),
+            Cue.CreateAndExecute("Alerts.RegisterEvent", new Alerts.AlertsState.RegisterEventCue {
+                    type = "Firing", value = "Firing to " + weaponToFire.config.label + " at " + target.CharacterState.CharacterName
+                },
                 spawnedObject.Id);
 
             FireWeaponInternal(target, weaponToFire, targetSystem);

@@ -17,7 +17,6 @@ using ExtensionMethods;
 using Mirror;
 using Template.Scripts.Utilities;
 using UnityEngine;
-using UnityEngine.Scripting;
 using ZLinq;
 
 namespace VALVATOR.Ship.Inventory

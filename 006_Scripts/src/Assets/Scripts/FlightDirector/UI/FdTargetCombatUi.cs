@@ -357,7 +357,7 @@ namespace VALVATOR.FlightDirector.UI
                 foreach (var selectedObject in fdSensors.SelectedObjects)
                 {
                     if (selectedObject?.NpcCombatState?.CanAttack != true) continue;
-                    Cue.CreateAndExecute("Character.SetCombatState", CharacterCombatStateEnum.HoldFire, selectedObject.Id);
+                    Cue.CreateAndExecute("Character.SetCombatState", new { state = CharacterCombatStateEnum.HoldFire }, selectedObject.Id);
                 }
             }
             else if (!attackToggle.isOn) // Don't allow all toggles off
@@ -374,7 +374,7 @@ namespace VALVATOR.FlightDirector.UI
             foreach (var selectedObject in fdSensors.SelectedObjects)
             {
                 if (selectedObject?.NpcCombatState?.CanAttack != true) continue;
-                Cue.CreateAndExecute("Character.SetCombatState", CharacterCombatStateEnum.Auto, selectedObject.Id);
+                Cue.CreateAndExecute("Character.SetCombatState", new { state = CharacterCombatStateEnum.Auto }, selectedObject.Id);
             }
         }
 
@@ -394,7 +394,7 @@ namespace VALVATOR.FlightDirector.UI
                 if (selectedObject?.NpcAffiliationState == null) continue;
                 
                 Cue.CreateAndExecute("Character.RemoveEnemy", 
-                    new { enemy = "PlayerShip" }, 
+                    new { label = "PlayerShip" }, 
                     selectedObject.Id);
             }
         }
@@ -406,7 +406,7 @@ namespace VALVATOR.FlightDirector.UI
                 if (selectedObject?.NpcAffiliationState == null) continue;
                 
                 Cue.CreateAndExecute("Character.AddEnemy", 
-                    new { enemy = "PlayerShip" }, 
+                    new { label = "PlayerShip" }, 
                     selectedObject.Id);
             }
         }
@@ -426,14 +426,14 @@ namespace VALVATOR.FlightDirector.UI
                 
                 // Command NPC to attack the player ship
                 Cue.CreateAndExecute("Character.SetCombatState", 
-                    new { state = CharacterCombatStateEnum.Attack, targetId = fdSensors.AssignedShip.Id }, 
+                    new { state = CharacterCombatStateEnum.Attack, Id = fdSensors.AssignedShip.Id }, 
                     selectedObject.Id);
                 
                  // additionally, set the motion state to chase the player ship if possible
                  if (selectedObject?.NpcMotionState?.CanMove == true)
                  {
                      Cue.CreateAndExecute("Character.SetMotionState",
-                         new { state = CharacterMotionStateEnum.Chase, targetId = fdSensors.AssignedShip.Id }, 
+                         new { state = CharacterMotionStateEnum.Chase, Id = fdSensors.AssignedShip.Id }, 
                          selectedObject.Id);
                  }
             }

@@ -17,7 +17,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
         protected override string ClassName => nameof(FdSkyboxUi);
         protected override string TargetCueType => "Visuals.SetSkybox";
         protected override deVoid.Utils.ASignal<int, string> TargetSignal => deVoid.Utils.Signals.Get<SkyboxChangedSignal>();
-        protected override object DataObject => new MultipurposeStringIdCue(SelectedItem);
+        protected override object DataObject => new { skybox = SelectedItem };
 
         protected override void Awake()
         {
@@ -66,7 +66,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             if (_pauseUiNotificationCueExecution)
                 return;
             
-            Cue.CreateAndExecute("Visuals.SetSkyboxExposure", new FloatCue(value), assignedShip.Id);
+            Cue.CreateAndExecute("Visuals.SetSkyboxExposure", new MultipurposeFloatValueCue { value = value }, assignedShip.Id);
         }
 
         private void OnRotationValueChanged(float value)
@@ -74,7 +74,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             if (_pauseUiNotificationCueExecution)
                 return;
             
-            Cue.CreateAndExecute("Visuals.SetSkyboxRotation", new FloatCue(value), assignedShip.Id);
+            Cue.CreateAndExecute("Visuals.SetSkyboxRotation", new MultipurposeFloatValueCue { value = value }, assignedShip.Id);
         }
     }
 }

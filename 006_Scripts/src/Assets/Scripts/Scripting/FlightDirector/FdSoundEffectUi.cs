@@ -104,12 +104,12 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
         
         private void OnPlaySoundEffectButton(string id)
         {
-            Cue.CreateAndExecute("Audio.PlaySoundEffect", new StringCue(id), assignedShip.Id);
+            Cue.CreateAndExecute("Audio.PlaySoundEffect", new PlaySoundEffectCue { id = id }, assignedShip.Id);
         }
         
         private void OnStopSoundEffectButton(string id)
         {
-            Cue.CreateAndExecute("Audio.StopSoundEffect", new StringCue(id), assignedShip.Id);
+            Cue.CreateAndExecute("Audio.StopSoundEffect", new PlaySoundEffectCue { id = id }, assignedShip.Id);
         }
         
         private void OnStopAllSoundEffectsButton()

@@ -5,6 +5,7 @@ using VALVATOR.Config;
 using VALVATOR.CoreTypes;
 using VALVATOR.CoreTypes.Messaging;
 using VALVATOR.Scripting;
+using static VALVATOR.Ship.Alerts.ControlCenterState;
 using EditorAttributes;
 using SFB;
 using Template.Scripts.Utilities;

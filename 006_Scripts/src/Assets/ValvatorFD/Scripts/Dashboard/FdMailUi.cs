@@ -111,7 +111,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
         private void OnDeleteMailButtonClicked()
         {
             Cue.CreateAndExecute("Communications.DeleteMailToShip",
-                new { messageId = _selectedMailId },
+                new { id = _selectedMailId },
                 communicationsAntenna.AssignedShip.Id
             );
         }
@@ -122,7 +122,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
                 return;
 
             Cue.CreateAndExecute("Communications.SetMailEncrypted",
-                new { messageId = _selectedMailId, encrypted = value },
+                new { id = _selectedMailId, value = value },
                 communicationsAntenna.AssignedShip.Id
             );
         }
@@ -311,8 +311,8 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
                         mode = "Video",
                         style = "DataStream",
                         contentType = "Text",
-                        contentLines,
-                        primaryColor = "#00ABFA",
+                        text = contentLines,
+                        textColor = "#00ABFA",
                         vertAlignment = "Left",
                         horizAlignment = "Middle",
                         isUIOnly = true,

@@ -1,6 +1,5 @@
 using VALVATOR.CoreTypes;
 using VALVATOR.CoreTypes.Mission;
-using VALVATOR.FeedbackSystem;
 using VALVATOR.Scripting;
 using TMPro;
 using UnityEngine;
@@ -103,7 +102,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
         private void SetStatus(MissionObjectiveStatus value)
         {
             Cue.CreateAndExecute("Mission.UpdateObjectiveStatus",
-                new { objectiveId = _id, status = value.ToString() },
+                new { id = _id, status = value.ToString() },
                 _missionUi.AssignedShip.Id
             );
         }
@@ -111,7 +110,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
         private void OnDeleteButton()
         {
             Cue.CreateAndExecute("Mission.RemoveObjective",
-                new { objectiveId = _id },
+                new { id = _id },
                 _missionUi.AssignedShip.Id
             );
         }

@@ -81,7 +81,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             if (_pauseUiNotificationCueExecution)
                 return;
 
-            Cue.CreateAndExecute("Mission.SetMissionBriefing", new { briefing = value }, assignedShip.Id);
+            Cue.CreateAndExecute("Mission.SetMissionBriefing", new { value = value }, assignedShip.Id);
         }
 
         private void OnMissionBriefingChanged(int targetObjectId, string value)
@@ -138,7 +138,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
         private void OnAddButton()
         {
             Cue.CreateAndExecute("Mission.AddObjective",
-                new { objectiveId = addInputField.text },
+                new { id = addInputField.text },
                 assignedShip.Id
             );
 

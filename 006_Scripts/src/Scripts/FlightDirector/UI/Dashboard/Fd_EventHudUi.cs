@@ -85,7 +85,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             Cue.CreateAndExecute("Alerts.RegisterEvent", new
             {
                 type,
-                message = eventInputField.text
+                value = eventInputField.text
             }, assignedShip.Id);
         }
 
@@ -113,7 +113,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             
             Cue.CreateAndExecute("Alerts.ShowEventHudOnViewscreen", new
             {
-                enable = isOn
+                value = isOn
             }, assignedShip.Id);
         }
 
@@ -123,7 +123,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             
             Cue.CreateAndExecute("Alerts.ShowEventHudOnFdSensors", new
             {
-                enable = isOn
+                value = isOn
             }, assignedShip.Id);
         }
 

@@ -38,7 +38,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
         {
             Cue.CreateAndExecute("Inventory.SetItemQuantity", new
             {
-                itemId = _data.item.id,
+                id = _data.item.id,
                 quantity = Mathf.RoundToInt(value)
             }, _assignedShip.Id);
         }

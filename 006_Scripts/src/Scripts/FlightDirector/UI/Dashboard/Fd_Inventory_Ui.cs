@@ -4,7 +4,7 @@ using VALVATOR.Config;
 using VALVATOR.CoreTypes;
 using VALVATOR.CoreTypes.Inventory;
 using VALVATOR.CoreTypes.Messaging;
-using VALVATOR.Ship.Inventory.InventoryState;
+using static VALVATOR.Ship.Inventory.InventoryState;
 using VALVATOR.Scripting;
 using SFB;
 using TMPro;
@@ -205,7 +205,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
                 id,
                 quantity,
                 capacity,
-                autoCreateThreshold
+                createAutomaticallyIfLessThan = autoCreateThreshold
             }, assignedShip.Id);
 
             addIdInputField.text = string.Empty;

@@ -1,5 +1,4 @@
 using System;
-using CoreTypes;
 using VALVATOR.CoreTypes.Messaging;
 using VALVATOR.CoreTypes;
 using VALVATOR.Scripting;
@@ -318,7 +317,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             if (_pauseUiNotificationCueExecution)
                 return;
             
-            Cue.CreateAndExecute($"{nameof(Sensors)}.{nameof(Sensors.HighlightSensorTargetOnViewscreen)}", new object[] {isOn}, assignedShip.Id);
+            Cue.CreateAndExecute(CueType.SensorsHighlightSensorTargetOnViewscreen, new MultipurposeBoolValueCue { value = isOn }, assignedShip.Id);
         }
 
         private void OnShowBlipToggle(bool isOn)
@@ -326,7 +325,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             if (_pauseUiNotificationCueExecution)
                 return;
             
-            Cue.CreateAndExecute($"{nameof(Sensors)}.{nameof(Sensors.SetBlipVisibility)}", new object[] {isOn}, assignedShip.Id);
+            Cue.CreateAndExecute(CueType.SensorsSetBlipVisibility, new MultipurposeBoolValueCue { value = isOn }, assignedShip.Id);
         }
 
         private void OnHighlightTargetChanged(int targetObjectId, bool newValue)
@@ -359,7 +358,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             if (_pauseUiNotificationCueExecution)
                 return;
             
-            Cue.CreateAndExecute($"{nameof(Sensors)}.{nameof(Sensors.SetMaxSensorRange)}", new object[] {value}, assignedShip.Id);
+            Cue.CreateAndExecute(CueType.SensorsSetMaxSensorRange, new MultipurposeFloatValueCue { value = value }, assignedShip.Id);
         }
 
         private void OnMaxWeaponsRangeChanged(int targetObjectId, float newValue)
@@ -379,7 +378,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             if (_pauseUiNotificationCueExecution)
                 return;
             
-            Cue.CreateAndExecute($"{nameof(Weapons)}.{nameof(Weapons.SetMaxWeaponsRange)}", new object[] {value}, assignedShip.Id);
+            Cue.CreateAndExecute(CueType.WeaponsSetMaxWeaponsRange, new MultipurposeFloatValueCue { value = value }, assignedShip.Id);
         }
 
         private void OnMaxCommRangeChanged(int targetObjectId, float newValue)
@@ -399,7 +398,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             if (_pauseUiNotificationCueExecution)
                 return;
             
-            Cue.CreateAndExecute($"{nameof(Communications)}.{nameof(Communications.SetMaxCommRange)}", new object[] {value}, assignedShip.Id);
+            Cue.CreateAndExecute(CueType.CommunicationsSetMaxCommRange, new MultipurposeFloatValueCue { value = value }, assignedShip.Id);
         }
 
         private void OnMaxTractorBeamRangeChanged(int targetObjectId, float newValue)
@@ -433,7 +432,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             if (_pauseUiNotificationCueExecution)
                 return;
             
-            Cue.CreateAndExecute($"{nameof(TractorBeam)}.{nameof(TractorBeam.SetMaxRange)}", new object[] {value}, assignedShip.Id);
+            Cue.CreateAndExecute(CueType.TractorBeamSetMaxRange, new MultipurposeFloatValueCue { value = value }, assignedShip.Id);
         }
         
         [ContextMenu("Delete Sensor Ring Player Prefs")]

@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using CoreTypes;
 using VALVATOR.CoreTypes.Messaging;
 using Cysharp.Threading.Tasks;
 using VALVATOR.CoreTypes;
@@ -169,7 +168,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 
         private void SendDamageMultiplierUpdate(float value)
         {
-            Cue.CreateAndExecute($"{nameof(Defense)}.{nameof(Defense.SetDamageMultiplier)}", new object[] {value}, assignedShip.Id);
+            Cue.CreateAndExecute(CueType.DefenseSetDamageMultiplier, new MultipurposeFloatValueCue { value = value }, assignedShip.Id);
         }
 
         private void CancelPendingDamageMultiplierUpdate()

@@ -58,7 +58,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 
             _selectedStatus = item;
 
-            Cue.CreateAndExecute("Alerts.SetStatusText", new Vector1<string>(_selectedStatus), assignedShip.Id);
+            Cue.CreateAndExecute("Alerts.SetStatusText", new MultipurposeStringValueCue { value = _selectedStatus }, assignedShip.Id);
         }
 
         private void OnStatusChanged(int objectId, string value)

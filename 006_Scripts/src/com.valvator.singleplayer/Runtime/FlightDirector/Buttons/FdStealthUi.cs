@@ -49,7 +49,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 
         private void OnHasStealthSwitch(bool newState)
         {
-            Cue.CreateAndExecute("Defense.SetHasStealth", new Vector1<bool>(newState), assignedShip.Id);
+            Cue.CreateAndExecute("Defense.SetHasStealth", new MultipurposeBoolValueCue { value = newState }, assignedShip.Id);
         }
 
         protected override void OnHasStealthChanged(int targetObjectId, bool value)
@@ -70,7 +70,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
         private void OnStealthLabelEntryChanged(string value)
         {
             if (_pauseUiNotificationCueExecution) return;
-            Cue.CreateAndExecute("Defense.SetStealthLabel", new Vector1<string>(value), assignedShip.Id);
+            Cue.CreateAndExecute("Defense.SetStealthLabel", new MultipurposeStringValueCue { value = value }, assignedShip.Id);
         }
 
         private void OnStealthDetectabilityChangedSignal(int targetObjectId, float value)
@@ -84,7 +84,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
         private void OnStealthDetectabilitySliderChanged(float value)
         {
             if (_pauseUiNotificationCueExecution) return;
-            Cue.CreateAndExecute("Defense.SetStealthDetectability", new Vector1<float>(value), assignedShip.Id);
+            Cue.CreateAndExecute("Defense.SetStealthDetectability", new MultipurposeFloatValueCue { value = value }, assignedShip.Id);
         }
     }
 }

@@ -4,7 +4,6 @@ using VALVATOR.CoreTypes.Messaging;
 using TMPro;
 using Cysharp.Threading.Tasks;
 using VALVATOR.Networking;
-using ValvatorUi;
 using EditorAttributes;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,7 +1,6 @@
 using TMPro;
 using UnityEngine;
 
-using static VALVATOR.Scripting.FDScript;
 
 namespace VALVATOR.FlightDirector.UI
 {

@@ -3,7 +3,6 @@ using System.Globalization;
 using TMPro;
 using UnityEngine;
 
-using static VALVATOR.Scripting.FDScript;
 
 namespace VALVATOR.FlightDirector.UI
 {

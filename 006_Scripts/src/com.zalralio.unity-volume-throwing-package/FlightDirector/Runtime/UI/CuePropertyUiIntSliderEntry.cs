@@ -4,7 +4,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-using static VALVATOR.Scripting.FDScript;
 
 namespace VALVATOR.FlightDirector.UI
 {

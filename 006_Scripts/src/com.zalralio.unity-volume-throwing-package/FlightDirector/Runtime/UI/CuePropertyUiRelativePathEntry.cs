@@ -5,7 +5,6 @@ using Template.Scripts.Utilities;
 using UnityEngine;
 using UnityEngine.UI;
 
-using static VALVATOR.Scripting.FDScript;
 
 namespace VALVATOR.FlightDirector.UI
 {

@@ -2,7 +2,6 @@ using VALVATOR.Scripting;
 using TMPro;
 using UnityEngine;
 
-using static VALVATOR.Scripting.FDScript;
 
 namespace VALVATOR.FlightDirector.UI
 {

@@ -4,7 +4,6 @@ using TMPro;
 using UnityEngine;
 using JObject = Newtonsoft.Json.Linq.JObject;
 
-using static VALVATOR.Scripting.FDScript;
 
 namespace VALVATOR.FlightDirector.UI
 {

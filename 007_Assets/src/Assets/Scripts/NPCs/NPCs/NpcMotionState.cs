@@ -14,7 +14,7 @@ using UnityEngine;
 
 namespace VALVATOR.NPCs
 {
-    public class NpcMotionState : NetworkBehaviour
+    public partial class NpcMotionState : NetworkBehaviour
     {
         public event Action<bool, SpawnedObject> OnTowedChangedEvent;
         public event Action<bool> OnRootedChangedEvent;

@@ -261,7 +261,7 @@ namespace VALVATOR.NPCs.Spawning
             Signals.Get<InitializeShipSignal>().Dispatch(0, shipId, shipConfig);
             // Small delay to ensure the ship is fully spawned and initialized before triggering the script.
             await UniTask.Delay(100);
-            Cue.CreateAndExecute("Scripts.TriggerScriptFromFile", new { scriptId = ConfigManager.SelectedDefaultScriptId });
+            Cue.CreateAndExecute("Scripts.TriggerScriptFromFile", new { id = ConfigManager.SelectedDefaultScriptId });
             Cue.CreateAndExecute("Character.AddLabel", new { label = "PlayerShip" });
         }
 

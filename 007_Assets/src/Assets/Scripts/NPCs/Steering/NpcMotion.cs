@@ -468,7 +468,7 @@ namespace VALVATOR.NPCs.Steering
 					{
 						// Then, pick a target ID at random and execute an attack cue on it
 						int targetId = targetIdsWithinAggroRange.GetRandomItem();
-						Cue.CreateAndExecute("Character.SetMotionState", (CharacterMotionStateEnum.Attacking, targetId), myId);
+						Cue.CreateAndExecute("Character.SetMotionState", new { state = CharacterMotionStateEnum.Attacking, Id = targetId }, myId);
 					}
 				}
 			}

@@ -6,7 +6,6 @@ using VALVATOR.Scripting;
 using VALVATOR.Ship.CrewStations.Weapons;
 using VALVATOR.Weapons;
 using EditorAttributes;
-using TobiasWehrumUnityUtilities.Misc;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -76,9 +75,9 @@ namespace VALVATOR.UI.CrewStations.Weapons
             else if (enginesToggle.isOn && enginesToggle.gameObject.activeInHierarchy)
                 weaponTarget = WeaponTarget.engines;
 
-            Cue.CreateAndExecute("Weapons.FireWeapon", (weaponsSensors.SelectedObject.Id, launcherId,
-                weaponTarget
-            ), assignedShip.Id);
+            Cue.CreateAndExecute("Weapons.FireWeapon", new { targetId = weaponsSensors.SelectedObject.Id, launcherId,
+                targetSystem = (int)weaponTarget
+            }, assignedShip.Id);
         }
     }
 }

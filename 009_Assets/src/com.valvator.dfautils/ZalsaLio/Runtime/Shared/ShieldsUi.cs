@@ -78,7 +78,7 @@ namespace VALVATOR.UI.Shared
       SetShields(newState);
       Cue.CreateAndExecute(
         "Defense.SetShieldsUp",
-        new ValueCueData<bool>(newState),
+        new MultipurposeBoolValueCue { value = newState },
         assignedShip.Id);
     }
 
@@ -86,7 +86,7 @@ namespace VALVATOR.UI.Shared
     {
       Cue.CreateAndExecute(
               "Defense.EqualizeShields",
-              new EqualizeShieldsCueData(),
+              new EmptyCue(),
               assignedShip.Id);
     }
 

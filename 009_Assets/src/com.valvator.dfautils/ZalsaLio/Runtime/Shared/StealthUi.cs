@@ -42,7 +42,7 @@ namespace VALVATOR.UI.Shared
       SetStealth(newState);
       Cue.CreateAndExecute(
         "Defense.SetStealthOn",
-        new ValueCueData<bool>(newState),
+        new MultipurposeBoolValueCue { value = newState },
         assignedShip.Id);
     }
 

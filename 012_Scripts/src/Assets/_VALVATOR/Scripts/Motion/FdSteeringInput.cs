@@ -67,7 +67,7 @@ namespace VALVATOR.Motion
             overrideSteering = value;
             Cue.CreateAndExecute(
                 "Helm.SetFdOverrideSteering",
-                new ValueArg<bool>(value),
+                new MultipurposeBoolValueCue { value = value },
                 assignedShip.Id
             );
         }

@@ -72,7 +72,7 @@ namespace VALVATOR.Motion
             overrideThrottle = value;
             Cue.CreateAndExecute(
                 "Helm.SetFdOverrideThrottle",
-                new ValueArg<bool>(value),
+                new MultipurposeBoolValueCue { value = value },
                 assignedShip.Id
             );
         }

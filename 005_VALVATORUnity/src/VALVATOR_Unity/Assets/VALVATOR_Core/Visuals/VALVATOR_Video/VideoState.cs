@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace VALVATOR.Visuals.Video
 {
-    public class VideoState : NetworkBehaviour
+    public partial class VideoState : NetworkBehaviour
     {
         [SerializeField] private IdentifiableObject spawnedObject;
         

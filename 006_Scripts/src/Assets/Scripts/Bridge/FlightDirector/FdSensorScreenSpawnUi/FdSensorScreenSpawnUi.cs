@@ -163,7 +163,7 @@ namespace VALVATOR.FlightDirector.UI
 
             Vector3 sensorPoint = fdSensors.CalculateSensorPoint(
                 blipContainer,
-                viewAngleOffsetDegrees: 0f,
+                hiddenCoordinate: 0f,
                 Input.mousePosition,
                 viewAngleDegrees: fdSensorScreenUi.ViewAngleDegrees);
 
@@ -241,13 +241,13 @@ namespace VALVATOR.FlightDirector.UI
             Cue.CreateAndExecute("Stage.SpawnCharacter",
                 new
                 {
-                    id = new List<string> { _characterIdToSpawn },
+                    ids = new List<string> { _characterIdToSpawn },
                     positionLabel = positionLabelInputField.text.Trim(),
                     position = spawnPosition,
                     rotateToFace = defaultRotate,
-                    rotateOffset = rotateOffset,
-                    spawnTransitionDestination = spawnTransitionDestination,
-                    spawnOverrides = spawnOverrides,
+                    rotation = rotateOffset,
+                    style = spawnTransitionDestination,
+                    overrides = spawnOverrides,
                 });
 
             popupContainer.gameObject.SetActive(false);
@@ -329,7 +329,7 @@ namespace VALVATOR.FlightDirector.UI
 
             Vector3 sensorPoint = fdSensors.CalculateSensorPoint(
                 blipContainer,
-                viewAngleOffsetDegrees: 0f,
+                hiddenCoordinate: 0f,
                 Input.mousePosition,
                 viewAngleDegrees: fdSensorScreenUi.ViewAngleDegrees);
 
@@ -572,19 +572,19 @@ namespace VALVATOR.FlightDirector.UI
             Cue.CreateAndExecute("Stage.SpawnCharacter",
                 new
                 {
-                    id = characterIds,
+                    ids = characterIds,
                     count = count,
-                    spawnOrientation = spawnOrientation,
+                    shape = spawnOrientation,
                     positionLabel = spawnMultiplePositionLabelInputField.text.Trim(),
                     position = spawnPosition,
                     outerRadius = outerRadius,
                     innerRadius = innerRadius,
                     height = height,
                     rotateToFace = defaultRotate,
-                    rotateOffset = rotateOffset,
-                    spawnTransitionDestination = spawnTransitionDestination
+                    rotation = rotateOffset,
+                    style = spawnTransitionDestination
                 },
-                receiver: fdSensors.AssignedShip.Id);
+                targetObjectId: fdSensors.AssignedShip.Id);
 
             spawnMultiplePopupContainer.gameObject.SetActive(false);
         }

@@ -72,7 +72,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             {
                 return;
             }
-            Cue.CreateAndExecute("Scripts.SetTimerRunning", new { id = _id, running = true }, _assignedShipId);
+            Cue.CreateAndExecute("Scripts.SetTimerRunning", new { id = _id, value = true }, _assignedShipId);
         }
         
         private void OnPauseToggle(bool value)
@@ -81,7 +81,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             {
                 return;
             }
-            Cue.CreateAndExecute("Scripts.SetTimerRunning", new { id = _id, running = false }, _assignedShipId);
+            Cue.CreateAndExecute("Scripts.SetTimerRunning", new { id = _id, value = false }, _assignedShipId);
         }
         
         private void OnDeleteButton()

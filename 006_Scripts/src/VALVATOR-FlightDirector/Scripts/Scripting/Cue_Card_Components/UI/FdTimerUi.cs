@@ -123,8 +123,8 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             Cue.CreateAndExecute("Scripts.SetTimer", new
             {
                 id = idEntryField.text,
-                totalMinutes = minutes,
-                totalSeconds = seconds,
+                minutes = minutes,
+                seconds = seconds,
                 cueCardId = cueCardIdEntryField.text,
             }, assignedShip.Id);
             

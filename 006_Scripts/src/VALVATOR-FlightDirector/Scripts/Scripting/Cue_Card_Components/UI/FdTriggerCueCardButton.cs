@@ -29,7 +29,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
                 return;
             }
             
-            Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { cueCardId }, assignedShip.Id);
+            Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { id = cueCardId }, assignedShip.Id);
         }
     }
 }

@@ -122,7 +122,7 @@ namespace VALVATOR.FlightDirector.UI
                 return;
 
             float? targetHealth = sliderValue * fdSensors.SelectedObject.NpcHealthState?.MaxHealth;
-            Cue.CreateAndExecute("Character.SetHealth", new CueArguments<float?>(targetHealth), fdSensors.SelectedObject.Id);
+            Cue.CreateAndExecute("Character.SetHealth", new { value = targetHealth }, fdSensors.SelectedObject.Id);
         }
 
         private void OnShieldsSliderChanged(float sliderValue)
@@ -131,7 +131,7 @@ namespace VALVATOR.FlightDirector.UI
                 return;
 
             float? targetShields = sliderValue * fdSensors.SelectedObject.NpcHealthState?.MaxShields;
-            Cue.CreateAndExecute("Character.SetShields", new CueArguments<float?>(targetShields), fdSensors.SelectedObject.Id);
+            Cue.CreateAndExecute("Character.SetShields", new { value = targetShields }, fdSensors.SelectedObject.Id);
         }
 
         private void OnHealthRegenToggleChanged(bool isOn)
@@ -139,7 +139,7 @@ namespace VALVATOR.FlightDirector.UI
             if (_pauseUiNotificationCueExecution)
                 return;
 
-            Cue.CreateAndExecute("Character.SetHealthRegenEnabled", new CueArguments<bool>(isOn), fdSensors.SelectedObject.Id);
+            Cue.CreateAndExecute("Character.SetHealthRegenEnabled", new MultipurposeBoolValueCue { value = isOn }, fdSensors.SelectedObject.Id);
         }
 
         private void OnShieldsRegenToggleChanged(bool isOn)
@@ -147,7 +147,7 @@ namespace VALVATOR.FlightDirector.UI
             if (_pauseUiNotificationCueExecution)
                 return;
 
-            Cue.CreateAndExecute("Character.SetShieldsRegenEnabled", new CueArguments<bool>(isOn), fdSensors.SelectedObject.Id);
+            Cue.CreateAndExecute("Character.SetShieldsRegenEnabled", new MultipurposeBoolValueCue { value = isOn }, fdSensors.SelectedObject.Id);
         }
 
         private void OnDamageAbsorptionToggleChanged(bool isOn)
@@ -155,7 +155,7 @@ namespace VALVATOR.FlightDirector.UI
             if (_pauseUiNotificationCueExecution)
                 return;
 
-            Cue.CreateAndExecute("Character.SetDamageAbsorptionEnabled", new CueArguments<bool>(isOn), fdSensors.SelectedObject.Id);
+            Cue.CreateAndExecute("Character.SetDamageAbsorptionEnabled", new MultipurposeBoolValueCue { value = isOn }, fdSensors.SelectedObject.Id);
         }
     }
 }

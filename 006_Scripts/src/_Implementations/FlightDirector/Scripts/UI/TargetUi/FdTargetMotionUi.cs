@@ -320,7 +320,7 @@ namespace VALVATOR.FlightDirector.UI
                     continue;
                 Cue.CreateAndExecute(
                     "Character.SetMotionState",
-                    new CueEnumArguments<CharacterMotionStateEnum>(CharacterMotionStateEnum.Meander),
+                    new NpcMotionState.SetStateCue { state = CharacterMotionStateEnum.Meander.ToString() },
                     spawnedObject.Id
                 );
             }
@@ -337,7 +337,7 @@ namespace VALVATOR.FlightDirector.UI
                     continue;
                 Cue.CreateAndExecute(
                     "Character.SetMotionState",
-                    new CueEnumArguments<CharacterMotionStateEnum>(CharacterMotionStateEnum.HoldPosition),
+                    new NpcMotionState.SetStateCue { state = CharacterMotionStateEnum.HoldPosition.ToString() },
                     spawnedObject.Id
                 );
             }
@@ -372,7 +372,7 @@ namespace VALVATOR.FlightDirector.UI
                     continue;
                 Cue.CreateAndExecute(
                     "Character.SetNormalizedSpeed",
-                    new CueArguments<float>(sliderValue),
+                    new MultipurposeFloatValueCue { value = sliderValue },
                     spawnedObject.Id
                 );
             }
@@ -403,7 +403,7 @@ namespace VALVATOR.FlightDirector.UI
                     continue;
                 Cue.CreateAndExecute(
                     "Character.SetMotionState",
-                    new CueArguments<CharacterMotionStateEnum, int>(CharacterMotionStateEnum.FollowShip, fdSensors.AssignedShip.Id),
+                    new NpcMotionState.SetStateCue { state = CharacterMotionStateEnum.FollowShip.ToString(), Id = fdSensors.AssignedShip.Id },
                     spawnedObject.Id
                 );
             }
@@ -425,7 +425,7 @@ namespace VALVATOR.FlightDirector.UI
                     continue;
                 Cue.CreateAndExecute(
                     "Character.SetMotionState",
-                    new CueArguments<CharacterMotionStateEnum, int>(CharacterMotionStateEnum.AttackTarget, fdSensors.AssignedShip.Id),
+                    new NpcMotionState.SetStateCue { state = CharacterMotionStateEnum.AttackTarget.ToString(), Id = fdSensors.AssignedShip.Id },
                     spawnedObject.Id
                 );
             }

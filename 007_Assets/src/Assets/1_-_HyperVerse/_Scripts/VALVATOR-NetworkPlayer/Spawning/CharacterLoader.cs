@@ -112,7 +112,7 @@ namespace VALVATOR.NPCs.Spawning
                 );
 
                 // Load all character configs and build a lookup dictionary by ID
-                var parseTasks = allFiles.Select(async file =>
+                var parseTasks = allFiles.Select(async UniTask<(string id, string file)> (file) =>
                 {
                     string content = null;
                     if (await FileUtilities.TryReadFromFileAsync(file, c => content = c) &&

@@ -27,7 +27,7 @@ namespace VALVATOR.NPCs.Spawning
             return -1.0f;
         }
 
-        public (bool success, Vector3 position) PositionByLabel(string label)
+        public (bool, Vector3) PositionByLabel(string label)
         {
             var spawnedObject = SpawnedObject.AllSpawnedObjects.AsValueEnumerable().FirstOrDefault(x => x.NpcAffiliationState != null && x.NpcAffiliationState.Labels.AsValueEnumerable()
                 .Any(l => string.Equals(l, label, System.StringComparison.OrdinalIgnoreCase)));

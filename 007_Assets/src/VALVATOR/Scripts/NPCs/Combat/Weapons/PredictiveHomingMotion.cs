@@ -50,7 +50,7 @@ namespace VALVATOR.NPCs.Combat
 
         private void Awake()
         {
-            if (mode == ProjectileMode.RealWorld)
+            if (mode == ProjectileMode.Networked)
             {
                 _projectileController = this.projectileController;
                 _projectileState = this.projectileState;

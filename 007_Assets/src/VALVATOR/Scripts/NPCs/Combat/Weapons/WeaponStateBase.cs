@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace VALVATOR.NPCs.Combat
 {
-    public class WeaponStateBase : NetworkBehaviour, IProjectileState
+    public partial class WeaponStateBase : NetworkBehaviour, IProjectileState
     {
         [Space(10)]
         [ReadOnly, SerializeField, SyncVar(hook = nameof(IsAliveChangedHook))]

@@ -40,7 +40,7 @@ namespace VALVATOR.NPCs.Steering
 		#endregion
 		
 		#region CALLBACKS
-		private void OnArrival(Steering steering)
+		private void OnArrival(UnitySteer.Behaviors.Steering steering)
 		{
 			npcMotion.OnArrivedAtDestination();
 		}

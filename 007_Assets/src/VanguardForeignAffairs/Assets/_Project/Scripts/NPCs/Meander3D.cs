@@ -58,7 +58,7 @@ namespace VALVATOR.NPCs.Steering
 		#endregion
 
 		#region CALLBACKS
-		private void OnArrival(Steering steering)
+		private void OnArrival(UnitySteer.Behaviors.Steering steering)
 		{
 			FindNewTarget();
 		}

@@ -178,7 +178,7 @@ namespace VALVATOR.UI.Viewscreen
                     backgroundImage.gameObject.SetActive(false);
                     Cue.CreateAndExecute(
                         "Visuals.PlayVideo",
-                        new CueParameter<string>(cue.videoId),
+                        new MultipurposeStringIdCue { id = cue.videoId },
                         assignedShip.Id);
                     return;
 
@@ -356,7 +356,7 @@ namespace VALVATOR.UI.Viewscreen
             {
                 Cue.CreateAndExecute(
                     "Audio.PlaySoundEffect",
-                    new CueParameter<string>(soundEffectId),
+                    new MultipurposeStringIdCue { id = soundEffectId },
                     assignedShip.Id);
             }
         }
@@ -367,7 +367,7 @@ namespace VALVATOR.UI.Viewscreen
             {
                 Cue.CreateAndExecute(
                     "Audio.StopSoundEffect",
-                    new CueParameter<string>(soundEffectId),
+                    new MultipurposeStringIdCue { id = soundEffectId },
                     assignedShip.Id);
             }
         }
@@ -376,7 +376,7 @@ namespace VALVATOR.UI.Viewscreen
         {
             Cue.CreateAndExecute(
                 "Visuals.StopVideo",
-                new EmptyCueParameter(),
+                new EmptyCue(),
                 assignedShip.Id);
         }
 

@@ -243,8 +243,8 @@ namespace VALVATOR.UI.CrewStations.Communications
             
             var callPayload = new
             {
-                CallStatus = CommunicationsState.CallStatusToString(CallStatus.Outgoing),
-                Caller = otherParty
+                status = CommunicationsState.CallStatusToString(CallStatus.Outgoing),
+                otherParty = otherParty
             };
 
             Cue.CreateAndExecute("Communications.SetCallStatus", callPayload, communicationsAntenna.AssignedShip.Id);
@@ -254,8 +254,8 @@ namespace VALVATOR.UI.CrewStations.Communications
         {
             var callPayload = new
             {
-                CallStatus = CommunicationsState.CallStatusToString(CallStatus.InProgress),
-                Caller = otherParty
+                status = CommunicationsState.CallStatusToString(CallStatus.InProgress),
+                otherParty = otherParty
             };
             
             Cue.CreateAndExecute("Communications.SetCallStatus", callPayload, communicationsAntenna.AssignedShip.Id);
@@ -280,8 +280,8 @@ namespace VALVATOR.UI.CrewStations.Communications
         {
             var callPayload = new
             {
-                CallStatus = CommunicationsState.CallStatusToString(CallStatus.None),
-                Caller = ""
+                status = CommunicationsState.CallStatusToString(CallStatus.None),
+                otherParty = ""
             };
 
             Cue.CreateAndExecute("Communications.SetCallStatus", callPayload, communicationsAntenna.AssignedShip.Id);

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using BitWaveLabs;
 using VALVATOR.Config.CrewStations;
 using VALVATOR.CoreTypes;
 using VALVATOR.CoreTypes.Messaging;
 using VALVATOR.Scripting;
 using VALVATOR.Ship;
 using VALVATOR.Ship.CrewStations.Repairs;
-using VALVATOR.UI.CrewStations.Shared;
 using deVoid.UIFramework;
 using deVoid.Utils;
 using TMPro;
@@ -1141,7 +1139,7 @@ namespace VALVATOR.UI.CrewStations.Repairs
             if (string.IsNullOrEmpty(crewId)) return;
             if (string.IsNullOrEmpty(_selectedSystemId)) return;
 
-            Cue.CreateAndExecute("Repairs.AssignRepairCrew", new { systemKey = _selectedSystemId, crewId }, assignedShip.Id);
+            Cue.CreateAndExecute("Repairs.AssignRepairCrew", new { system = _selectedSystemId, crewId }, assignedShip.Id);
         }
 
         RepairCrewClientState GetOrCreateCrewState(string crewId)

@@ -1,7 +1,6 @@
 using VALVATOR.CoreTypes.Messaging;
 using EditorAttributes;
 using deVoid.Utils;
-using VALVATOR.Data;
 using UnityEngine;
 using VALVATOR.NPCs;
 using VALVATOR.NPCs.Spawning;
@@ -73,12 +72,12 @@ namespace VALVATOR.UI.CrewStations.TractorBeam
 
         private void ActivateTractorBeam()
         {
-            Cue.CreateAndExecute("TractorBeam.Activate", [sensors.SelectedObject.Id], assignedShip.Id);
+            Cue.CreateAndExecute("TractorBeam.Activate", new { targetId = sensors.SelectedObject.Id }, assignedShip.Id);
         }
 
         private void DeactivateTractorBeam()
         {
-            Cue.CreateAndExecute("TractorBeam.Deactivate", [], assignedShip.Id);
+            Cue.CreateAndExecute("TractorBeam.Deactivate", new EmptyCue(), assignedShip.Id);
         }
 
         private void OnTractorBeamTargetChanged(int targetObjectId, int tractorBeamTarget)

@@ -8,7 +8,7 @@ using VALVATOR.CoreTypes;
 using VALVATOR.CoreTypes.Inventory;
 using VALVATOR.CoreTypes.Messaging;
 using VALVATOR.Scripting;
-using VALVATOR.Ship.Inventory.InventoryState;
+using static VALVATOR.Ship.Inventory.InventoryState;
 using deVoid.Utils;
 using PrimeTween;
 using TMPro;
@@ -131,9 +131,9 @@ namespace VALVATOR.UI.CrewStations.SynthesisLab
             buttonContainer.SetActive(true);
             feedbackText.gameObject.SetActive(false);
 
-            welcomeShowAndHideEffect.Show(show: true);
-            synthesisShowAndHideEffect.Hide(show: true);
-            failureShowAndHideEffect.Hide(show: true);
+            welcomeShowAndHideEffect.Show(true);
+            synthesisShowAndHideEffect.Hide(true);
+            failureShowAndHideEffect.Hide(true);
         }
 
         private void OnDestroy()
@@ -665,11 +665,11 @@ namespace VALVATOR.UI.CrewStations.SynthesisLab
         {
             ClearWorkInProgress();
 
-            failureShowAndHideEffect.Hide(show: false);
+            failureShowAndHideEffect.Hide(false);
             buttonContainer.SetActive(true);
 
-            welcomeShowAndHideEffect.Hide(show: false);
-            synthesisShowAndHideEffect.Show(show: false);
+            welcomeShowAndHideEffect.Hide(false);
+            synthesisShowAndHideEffect.Show(false);
         }
 
         private void OnCancelButtonPressed()
@@ -681,11 +681,11 @@ namespace VALVATOR.UI.CrewStations.SynthesisLab
                 PopulateBlueprint(_selectedItem);
             }
 
-            failureShowAndHideEffect.Hide(show: false);
+            failureShowAndHideEffect.Hide(false);
             buttonContainer.SetActive(true);
 
-            welcomeShowAndHideEffect.Show(show: false);
-            synthesisShowAndHideEffect.Hide(show: false);
+            welcomeShowAndHideEffect.Show(false);
+            synthesisShowAndHideEffect.Hide(false);
         }
 
         private void OnStartButtonPressed()
@@ -696,7 +696,7 @@ namespace VALVATOR.UI.CrewStations.SynthesisLab
             }
 
             feedbackText.gameObject.SetActive(false);
-            failureShowAndHideEffect.Hide(show: false);
+            failureShowAndHideEffect.Hide(false);
             SynthesisAnimation();
         }
 
@@ -723,7 +723,7 @@ namespace VALVATOR.UI.CrewStations.SynthesisLab
             progressContainer.SetActive(false);
             ringGauge.SetPercentNow(0f);
             buttonContainer.SetActive(false);
-            failureShowAndHideEffect.Show(show: false);
+            failureShowAndHideEffect.Show(false);
 
             // Consume all items staged in work-in-progress.
             foreach (var (itemId, quantity) in _workInProgress)
@@ -742,7 +742,7 @@ namespace VALVATOR.UI.CrewStations.SynthesisLab
                 PopulateBlueprint(_selectedItem);
             }
 
-            failureShowAndHideEffect.Hide(show: false);
+            failureShowAndHideEffect.Hide(false);
             buttonContainer.SetActive(true);
         }
 
@@ -759,7 +759,7 @@ namespace VALVATOR.UI.CrewStations.SynthesisLab
 
         private void OnCombineCompleted()
         {
-            Cue.CreateAndExecute("Inventory.CreateItemFromBlueprint", new { blueprintId = _selectedItem.id }, assignedShip.Id);
+            Cue.CreateAndExecute("Inventory.CreateItemFromBlueprint", new { id = _selectedItem.id }, assignedShip.Id);
             Signals.Get<CrewStationSoundEffectController.PlayCrewStationSoundEffectSignal>().Dispatch(completedSoundEffect);
 
             Signals.Get<SynthesisCombineCompletedSignal>().Dispatch(_selectedItem.id);

@@ -1,7 +1,6 @@
 using VALVATOR.CoreTypes.Messaging;
 using UnityEngine;
 using PrimeTween;
-using UnityEngine.Serialization;
 
 namespace VALVATOR.UI
 {

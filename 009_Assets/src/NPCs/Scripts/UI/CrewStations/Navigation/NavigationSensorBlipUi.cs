@@ -1,7 +1,5 @@
 using VALVATOR.Ship.Shared;
 using VALVATOR.UI.Shared;
-using VALVATOR.UI.Utility;
-using VALVATOR.Utility;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,5 +1,4 @@
 using VALVATOR.UI.Shared;
-using VALVATOR.UI.Utility;
 using VALVATOR.Ship.Shared;
 using PrimeTween;
 using Template.UI;

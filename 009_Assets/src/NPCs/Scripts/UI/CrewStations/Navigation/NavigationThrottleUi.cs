@@ -2,7 +2,6 @@ using VALVATOR.CoreTypes;
 using VALVATOR.CoreTypes.Messaging;
 using VALVATOR.Ship.Shared;
 using VALVATOR.Scripting;
-using VALVATOR.UI.Utility;
 using deVoid.Utils;
 using EditorAttributes;
 using Template.Scripts.Utilities;
@@ -63,7 +62,7 @@ namespace VALVATOR.UI.CrewStations.Navigation
             }
             
             ClampThrottle();
-            Cue.CreateAndExecute("Helm.SetThrottle", new OneOf<float>(_throttle), assignedShip.Id);
+            Cue.CreateAndExecute("Helm.SetThrottle", new MultipurposeFloatValueCue { value = _throttle }, assignedShip.Id);
         }
 
         private void OnMaxConstrainedThrottleChanged(int targetObjectId, float value)

@@ -266,7 +266,7 @@ namespace VALVATOR.UI.CrewStations.Sensors
             
             Cue.CreateAndExecute("Character.SetIdentifiedBy", new
                 {
-                    ShipId = navigationSensors.AssignedShip.Id, 
+                    Id = navigationSensors.AssignedShip.Id, 
                     Value = true
                 },
                 _selectedObject.Id);
@@ -291,8 +291,8 @@ namespace VALVATOR.UI.CrewStations.Sensors
             Cue.CreateAndExecute("Alerts.RegisterEvent",
                 new
                 {
-                    EventId = "DeepScan",
-                    Message = $"Deep scanning {_selectedObject.CharacterState.CharacterName}"
+                    type = "DeepScan",
+                    value = $"Deep scanning {_selectedObject.CharacterState.CharacterName}"
                 },
                 navigationSensors.AssignedShip.Id);
         }
@@ -336,7 +336,7 @@ namespace VALVATOR.UI.CrewStations.Sensors
             
             Cue.CreateAndExecute("Character.SetDeepScannedBy", new
                 {
-                    ShipId = navigationSensors.AssignedShip.Id,
+                    Id = navigationSensors.AssignedShip.Id,
                     Value = true
                 },
                 _selectedObject.Id);

@@ -127,8 +127,8 @@ namespace VALVATOR.UI.CrewStations
                 
                 Cue.CreateAndExecute("Communications.SetMailEncrypted", new
                 {
-                    messageId = _selectedMessage.MessageId,
-                    encrypted = false
+                    id = _selectedMessage.MessageId,
+                    value = false
                 }, assignedShip.Id);
             }
         }

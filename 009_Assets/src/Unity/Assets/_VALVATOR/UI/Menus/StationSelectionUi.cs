@@ -277,8 +277,8 @@ namespace VALVATOR.UI.MainMenu
             
             Cue.CreateAndExecute("CrewStations.SetConnected", new
             {
-                stationName = selectedStationName,
-                connected = true
+                station = selectedStationName,
+                value = true
             }, selectedShipId);
             
             Signals.Get<CrewStationInitSignal>().Dispatch(selectedStationName);

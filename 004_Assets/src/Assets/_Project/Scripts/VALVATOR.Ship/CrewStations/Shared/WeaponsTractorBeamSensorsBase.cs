@@ -7,7 +7,6 @@ namespace VALVATOR.Ship.CrewStations.Shared
     using VALVATOR.NPCs.Spawning;
     using VALVATOR.Ship.Shared;
     using VALVATOR.Ship.Systems;
-    using VALVATOR.Ship.Systems.LifeSupport;
     using VALVATOR.Utilities;
     using deVoid.Utils;
     using PrimeTween;

@@ -4,7 +4,6 @@ namespace VALVATOR.Ship.CrewStations.TractorBeam
     using VALVATOR.CoreTypes.Messaging;
     using VALVATOR.NPCs.Spawning;
     using VALVATOR.Ship.CrewStations.Shared;
-    using VALVATOR.Ship.Systems.LifeSupport;
     using VALVATOR.Utilities;
     using deVoid.Utils;
     using PrimeTween;

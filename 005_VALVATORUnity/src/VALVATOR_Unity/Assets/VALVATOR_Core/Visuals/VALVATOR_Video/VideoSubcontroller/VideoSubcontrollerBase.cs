@@ -1,4 +1,5 @@
 using VALVATOR.CoreTypes;
+using VALVATOR.CoreTypes.Messaging;
 using deVoid.Utils;
 using UnityEngine;
 using UnityEngine.Video;
@@ -10,13 +11,44 @@ namespace VALVATOR.Visuals.Video
         [SerializeField] protected AssignedShip assignedShip;
         [SerializeField]
         private VideoPlayer videoPlayer;
+        [SerializeField] private VideoLoader videoLoader;
 
         private VideoPlaybackMode _currentPlaybackMode;
         
         protected virtual ASignal<int, string> RecordVideoPlayingSignal => null;
 
+        protected virtual bool PlaysDisplayMode(VideoDisplayMode displayMode) => false;
+
+        private void OnEnable()
+        {
+            Signals.Get<VideoPlayedSignal>().AddListener(OnVideoPlayed);
+            Signals.Get<VideoStoppedSignal>().AddListener(OnVideoStopped);
+        }
+
         private void OnDisable()
         {
+            Signals.Get<VideoPlayedSignal>().RemoveListener(OnVideoPlayed);
+            Signals.Get<VideoStoppedSignal>().RemoveListener(OnVideoStopped);
+            StopVideo();
+        }
+
+        private void OnVideoPlayed(int targetObjectId, string videoId)
+        {
+            if (assignedShip.Id != targetObjectId)
+                return;
+
+            Video video = videoLoader.GetVideoForId(videoId);
+            if (video == null || !PlaysDisplayMode(video.display))
+                return;
+
+            PlayVideo(VideoLoader.GetFullPath(video), video);
+        }
+
+        private void OnVideoStopped(int targetObjectId)
+        {
+            if (assignedShip.Id != targetObjectId)
+                return;
+
             StopVideo();
         }
 

@@ -21,6 +21,8 @@ namespace VALVATOR.Visuals.Video
         private AspectRatio _currentAspectRatio;
         
         protected override ASignal<int, string> RecordVideoPlayingSignal => Signals.Get<RecordFullscreenVideoPlayingCommandSignal>();
+
+        protected override bool PlaysDisplayMode(VideoDisplayMode displayMode) => displayMode is VideoDisplayMode.Fullscreen or VideoDisplayMode.ChromaKey;
         
         private void SetAspectRatio(float width, float height)
         {

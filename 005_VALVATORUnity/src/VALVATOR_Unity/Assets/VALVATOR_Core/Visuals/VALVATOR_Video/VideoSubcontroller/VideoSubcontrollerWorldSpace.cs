@@ -25,6 +25,8 @@ namespace VALVATOR.Visuals.Video
         private Texture _defaultTexture;
         
         protected override ASignal<int, string> RecordVideoPlayingSignal => Signals.Get<RecordWorldSpaceVideoPlayingCommandSignal>();
+
+        protected override bool PlaysDisplayMode(VideoDisplayMode displayMode) => displayMode == VideoDisplayMode.WorldSpace;
         
         private void Awake()
         {

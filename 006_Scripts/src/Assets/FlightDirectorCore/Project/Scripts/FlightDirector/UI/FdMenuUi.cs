@@ -13,7 +13,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Debug = UnityEngine.Debug;
-using EventTrigger = VALVATOR.FlightDirector.Utility.EventTrigger;
 
 namespace VALVATOR.FlightDirector.UI
 {

@@ -108,7 +108,7 @@ namespace VALVATOR.FlightDirector.UI
         {
             Cue.CreateAndExecute("Stage.SaveSnapshot", new
             {
-                filename = saveInputField.text.Trim()
+                name = saveInputField.text.Trim()
             }, assignedShip.Id);
         }
 
@@ -126,7 +126,7 @@ namespace VALVATOR.FlightDirector.UI
             };
             Cue.CreateAndExecute("Stage.LoadSnapshot", new
             {
-                filename = loadInputField.text.Trim(),
+                name = loadInputField.text.Trim(),
                 options = options
             }, assignedShip.Id);
         }

@@ -6,7 +6,6 @@ using UnityEngine.UI;
 using Template.Scripts.UI;
 using VALVATOR.CoreTypes.Messaging;
 using VALVATOR.Networking;
-using VALVATOR.NPCs.CharacterData;
 using VALVATOR.NPCs.Spawning;
 using VALVATOR.UI.Shared;
 using VALVATOR.Utilities;

@@ -70,7 +70,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 		{
 			Scripting.Cue.CreateAndExecute("Audio.PlaySoundEffect", new
 				{
-					File = id
+					id = id
 				}, this.assignedShip.Id);
 		}
 
@@ -78,7 +78,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 		{
 			Scripting.Cue.CreateAndExecute("Audio.StopSoundEffect", new
 				{
-					File = id
+					id = id
 				}, this.assignedShip.Id);
 		}
 	}

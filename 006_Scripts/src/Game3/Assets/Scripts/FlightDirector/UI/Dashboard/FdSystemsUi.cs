@@ -271,27 +271,27 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 
         private void OnDamageRandomSystemButtonClicked()
         {
-            Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { fileName = "DamageRandomSystem25" }, assignedShip.Id);
+            Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { id = "DamageRandomSystem25" }, assignedShip.Id);
         }
 
         private void OnDamageAllSystemsButtonClicked()
         {
-            Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { fileName = "SlightlyDamageAllSystems" }, assignedShip.Id);
+            Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { id = "SlightlyDamageAllSystems" }, assignedShip.Id);
         }
 
         private void OnRepairAllSystemsButtonClicked()
         {
-            Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { fileName = "SlightlyRepairAllSystems" }, assignedShip.Id);
+            Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { id = "SlightlyRepairAllSystems" }, assignedShip.Id);
         }
 
         private void OnImpactEffectButtonClicked()
         {
-            Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { fileName = "ImpactEffect" }, assignedShip.Id);
+            Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { id = "ImpactEffect" }, assignedShip.Id);
         }
 
         private void OnBlowoutReactorButtonClicked()
         {
-            Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { fileName = "BlowoutReactor" }, assignedShip.Id);
+            Cue.CreateAndExecute("Scripts.TriggerCueCardFromFile", new { id = "BlowoutReactor" }, assignedShip.Id);
         }
 
         private void OnRepairSpeedChanged(int id, float value)
@@ -398,13 +398,13 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
         private void OnUserSetReinforced(string systemKey, bool value)
         {
             if (_pauseUiNotificationCueExecution) { return; }
-            Cue.CreateAndExecute("Systems.SetReinforced", new { systemKey, value }, assignedShip.Id);
+            Cue.CreateAndExecute("Systems.SetReinforced", new { system = systemKey, value }, assignedShip.Id);
         }
 
         private void OnUserSetExposed(string systemKey, bool value)
         {
             if (_pauseUiNotificationCueExecution) { return; }
-            Cue.CreateAndExecute("Systems.SetExposed", new { systemKey, value }, assignedShip.Id);
+            Cue.CreateAndExecute("Systems.SetExposed", new { system = systemKey, value }, assignedShip.Id);
         }
 
         private void QueueHealthLevelUpdate(string systemKey, float value)
@@ -475,7 +475,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 
         private void SendHealthLevelUpdate(string systemKey, float value)
         {
-            Cue.CreateAndExecute("Systems.SetSystemHealth", new { systemKey, value }, assignedShip.Id);
+            Cue.CreateAndExecute("Systems.SetSystemHealth", new { system = systemKey, value }, assignedShip.Id);
         }
 
         private void CancelPendingHealthLevelUpdate(string systemKey)
@@ -577,7 +577,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 
         private void SendPowerLevelUpdate(string systemKey, float value)
         {
-            Cue.CreateAndExecute("Systems.SetSystemPowerLevel", new { systemKey, value }, assignedShip.Id);
+            Cue.CreateAndExecute("Systems.SetSystemPowerLevel", new { system = systemKey, value }, assignedShip.Id);
         }
 
         private void CancelPendingPowerLevelUpdate(string systemKey)

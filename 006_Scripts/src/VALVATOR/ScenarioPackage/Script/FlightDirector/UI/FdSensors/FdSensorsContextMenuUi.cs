@@ -6,7 +6,6 @@ using VALVATOR.NPCs;
 using VALVATOR.NPCs.Spawning;
 using VALVATOR.Scripting;
 using deVoid.Utils;
-using VALVATOR.ScenarioPackage.Script.FlightDirector.UI.Station;
 using Template.Scripts.UI;
 using UnityEngine;
 using UnityEngine.UI;
@@ -466,7 +465,7 @@ namespace VALVATOR.FlightDirector.UI
             // ensure object selected
             if (_spawnedObject == null) return;
 
-            Cue.CreateAndExecute("Helm.ShowGuidance", new VariableArgsOf<int>(_spawnedObject.Id), assignedShip.Id);
+            Cue.CreateAndExecute("Helm.ShowGuidance", new MultipurposeIntValueCue { value = _spawnedObject.Id }, assignedShip.Id);
         }
 
         void OnWarpOutButton()
@@ -482,7 +481,7 @@ namespace VALVATOR.FlightDirector.UI
                 }
                 
                 Cue.CreateAndExecute("Character.SetMotionState",
-                    new VariableArgsOf<CharacterMotionStateEnum>(CharacterMotionStateEnum.Departing),
+                    new NpcMotionState.SetStateCue { state = CharacterMotionStateEnum.Departing.ToString() },
                     selectedObject.Id);
             }
         }
@@ -500,7 +499,7 @@ namespace VALVATOR.FlightDirector.UI
         {
             clearStageConfirmationPopup.Hide();
 
-            Cue.CreateAndExecute("Stage.ClearStage", new VariableArgsOf(), assignedShip.Id);
+            Cue.CreateAndExecute("Stage.ClearStage", new EmptyCue(), assignedShip.Id);
         }
         
         void OnDeleteButton()
@@ -515,7 +514,7 @@ namespace VALVATOR.FlightDirector.UI
                     continue;
                 }
                 
-                Cue.CreateAndExecute("Stage.DeleteCharacter", new VariableArgsOf(), selectedObject.Id);
+                Cue.CreateAndExecute("Stage.DeleteCharacter", new EmptyCue(), selectedObject.Id);
             }
         }
     }

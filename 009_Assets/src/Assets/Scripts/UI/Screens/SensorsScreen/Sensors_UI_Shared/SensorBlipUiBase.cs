@@ -7,12 +7,10 @@ using VALVATOR.CoreTypes.Messaging;
 using VALVATOR.NPCs.Spawning;
 using VALVATOR.Ship;
 using EditorAttributes;
-using TobiasWehrum;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.UI.Extensions;
-using Utility.Pooling;
 
 namespace VALVATOR.UI.Shared
 {

@@ -5,7 +5,6 @@ using VALVATOR.CoreTypes.Messaging;
 using VALVATOR.NPCs.Spawning;
 using VALVATOR.Ship.Shared;
 using EditorAttributes;
-using TobiasWehrum;
 using UnityEngine;
 using ZLinq;
 

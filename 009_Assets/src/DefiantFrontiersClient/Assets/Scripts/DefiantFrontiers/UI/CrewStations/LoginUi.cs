@@ -56,7 +56,7 @@ namespace VALVATOR.UI.CrewStations
 
         private void OnLoginButtonClicked()
         {
-            Cue.CreateAndExecute("CrewStations.SetLoggedIn", (object)(_stationName, true), assignedShip.Id);
+            Cue.CreateAndExecute("CrewStations.SetLoggedIn", new { station = _stationName, value = true }, assignedShip.Id);
         }
 
         private void OnLoginImageReceived(int targetObjectId, Sprite newSprite)

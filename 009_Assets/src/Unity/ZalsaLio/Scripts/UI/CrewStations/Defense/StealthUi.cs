@@ -1,6 +1,6 @@
 using VALVATOR.Config.CrewStations;
 using VALVATOR.CoreTypes.Inventory;
-using VALVATOR.Ship.Inventory.InventoryState;
+using static VALVATOR.Ship.Inventory.InventoryState;
 using VALVATOR.UI.Shared;
 using EditorAttributes;
 using deVoid.Utils;

@@ -65,7 +65,7 @@ namespace VALVATOR.UI.CrewStations.Hyperdrive
 
         private void Start()
         {
-            starMapShowAndHideEffect.Hide(instant: true);
+            starMapShowAndHideEffect.Hide(true);
         }
 
         private void Update()

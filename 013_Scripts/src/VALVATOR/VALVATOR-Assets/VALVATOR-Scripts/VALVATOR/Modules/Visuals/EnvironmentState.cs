@@ -11,7 +11,7 @@ using Random = UnityEngine.Random;
 
 namespace VALVATOR.Visuals
 {
-  public class EnvironmentState : NetworkBehaviour
+  public partial class EnvironmentState : NetworkBehaviour
   {
     [SerializeField]
     private IdentifiableObject spawnedObject;

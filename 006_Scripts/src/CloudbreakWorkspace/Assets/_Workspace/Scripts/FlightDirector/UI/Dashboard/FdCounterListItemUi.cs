@@ -2,7 +2,6 @@ using System.Globalization;
 using VALVATOR.Config;
 using VALVATOR.Scripting;
 using TMPro;
-using Logger = VALVATOR.Utilities.Logger;
 using UnityEngine;
 using UnityEngine.UI;
 

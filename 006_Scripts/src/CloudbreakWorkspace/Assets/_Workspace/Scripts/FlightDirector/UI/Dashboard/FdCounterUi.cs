@@ -1,8 +1,6 @@
 using System.Collections.Generic;
-using VALVATOR.CoreTypes.Interfaces;
 using VALVATOR.CoreTypes.Messaging;
 using VALVATOR.Scripting;
-using VALVATOR.Ship.Counters;
 using deVoid.Utils;
 using EditorAttributes;
 using UnityEngine;

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using VALVATOR.UI;
-using VALVATOR.UI.Localization;
 using VALVATOR.Utilities;
 using EditorAttributes;
 using TMPro;

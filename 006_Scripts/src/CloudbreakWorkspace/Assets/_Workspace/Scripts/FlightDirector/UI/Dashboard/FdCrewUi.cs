@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using AYellowpaper.SerializedCollections;
 using VALVATOR.CoreTypes;
-using VALVATOR.CoreTypes.Interfaces;
 using VALVATOR.CoreTypes.Messaging;
 using VALVATOR.Scripting;
 using VALVATOR.UI;
-using VALVATOR.UI.Localization;
 using VALVATOR.UI.Shared;
 using VALVATOR.Utilities;
 using deVoid.Utils;
@@ -15,7 +13,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.UI.Extensions;
-using Logger = VALVATOR.Utilities.Logger;
 
 namespace VALVATOR.FlightDirector.UI.Dashboard
 {
@@ -226,12 +223,12 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 
     private void OnLoginToggle(string crewName, bool value)
     {
-      Cue.CreateAndExecute("CrewStations.SetLoggedIn", new { crewName, value }, assignedShip.Id);
+      Cue.CreateAndExecute("CrewStations.SetLoggedIn", new { station = crewName, value }, assignedShip.Id);
     }
 
     private void OnHealthSliderChanged(string crewName, float value)
     {
-      Cue.CreateAndExecute("CrewStations.SetHealth", new { crewName, value }, assignedShip.Id);
+      Cue.CreateAndExecute("CrewStations.SetHealth", new { station = crewName, value }, assignedShip.Id);
     }
 
     private void OnCrewStationConnectedChanged(int targetObjectId, string crewName, bool value)
@@ -419,7 +416,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
         Cue.CreateAndExecute("CrewStations.SetAllOverlays", new { value = item }, assignedShip.Id);
         return;
       }
-      Cue.CreateAndExecute("CrewStations.SetOverlay", new { crewName = _selectedCrewName, overlay = item }, assignedShip.Id);
+      Cue.CreateAndExecute("CrewStations.SetOverlay", new { station = _selectedCrewName, overlay = item }, assignedShip.Id);
     }
 
     private void OnEndEdit(string value)

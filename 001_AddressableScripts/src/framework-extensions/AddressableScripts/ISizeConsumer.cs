@@ -1,0 +1,7 @@
+namespace VALVATOR.AddressableScripts
+{
+	public interface ISizeConsumer
+	{
+		void SetSize(float size);
+	}
+}

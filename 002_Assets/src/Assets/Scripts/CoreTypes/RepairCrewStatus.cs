@@ -1,0 +1,9 @@
+namespace VALVATOR.CoreTypes
+{
+	public enum RepairCrewStatus
+	{
+		Idle,
+		InTransit,
+		Repairing
+	}
+}

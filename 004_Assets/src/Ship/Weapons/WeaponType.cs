@@ -1,0 +1,9 @@
+namespace VALVATOR.Weapons
+{
+    public enum WeaponType
+    {
+        Projectile,
+        Beam,
+        Blaster
+    }
+}

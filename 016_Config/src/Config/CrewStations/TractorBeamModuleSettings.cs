@@ -1,0 +1,9 @@
+using System;
+
+namespace VALVATOR.Config.CrewStations
+{
+    [Serializable]
+    public class TractorBeamModuleSettings
+    {
+    }
+}

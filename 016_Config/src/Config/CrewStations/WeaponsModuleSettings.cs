@@ -1,0 +1,10 @@
+using System;
+
+namespace VALVATOR.Config.CrewStations
+{
+    [Serializable]
+    public class WeaponsModuleSettings
+    {
+        public string launcherId = "";
+    }
+}
