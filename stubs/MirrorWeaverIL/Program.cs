@@ -62,6 +62,7 @@ namespace MirrorWeaverIL
                 }
 
                 int replaced = Rewrite(module);
+                int commands = FillCommandSenders(module);
 
                 module.Types.Add(new TypeDefinition(MarkerNamespace, MarkerName,
                     TypeAttributes.NotPublic | TypeAttributes.Abstract | TypeAttributes.Sealed | TypeAttributes.BeforeFieldInit,
@@ -86,7 +87,7 @@ namespace MirrorWeaverIL
                 {
                     module.Write(assemblyPath, writer);
                 }
-                Console.WriteLine("MirrorWeaverIL: " + Path.GetFileName(assemblyPath) + ": " + replaced + " SyncVar write(s) now call Network<field> setters");
+                Console.WriteLine("MirrorWeaverIL: " + Path.GetFileName(assemblyPath) + ": " + replaced + " SyncVar write(s) now call Network<field> setters, " + commands + " [Command](s) get their sender");
             }
             resolver.Dispose();
             return 0;
@@ -145,6 +146,34 @@ namespace MirrorWeaverIL
                 }
             }
             return replaced;
+        }
+
+        // As Mirror fills a [Command]'s `NetworkConnectionToClient sender = null` with the calling connection: on the
+        // host, a command called with no sender gets the host client's connection (NetworkServer.localConnection).
+        private static int FillCommandSenders(ModuleDefinition module)
+        {
+            int filled = 0;
+            foreach (TypeDefinition type in module.GetTypes())
+            {
+                foreach (MethodDefinition method in type.Methods)
+                {
+                    ParameterDefinition sender = method.Parameters.FirstOrDefault(p => p.ParameterType.FullName == "Mirror.NetworkConnectionToClient");
+                    if (!method.HasBody || sender == null || !method.CustomAttributes.Any(a => a.AttributeType.FullName == "Mirror.CommandAttribute"))
+                    {
+                        continue;
+                    }
+                    TypeReference server = new TypeReference("Mirror", "NetworkServer", module, sender.ParameterType.Scope);
+                    MethodReference localConnection = new MethodReference("get_localConnection", sender.ParameterType, server) { HasThis = false };
+                    ILProcessor il = method.Body.GetILProcessor();
+                    Instruction first = method.Body.Instructions[0];
+                    il.InsertBefore(first, il.Create(OpCodes.Ldarg, sender));
+                    il.InsertBefore(first, il.Create(OpCodes.Brtrue, first));
+                    il.InsertBefore(first, il.Create(OpCodes.Call, module.ImportReference(localConnection)));
+                    il.InsertBefore(first, il.Create(OpCodes.Starg, sender));
+                    filled++;
+                }
+            }
+            return filled;
         }
 
         private static bool IsGeneratedAccessor(MethodDefinition method)

@@ -31,6 +31,7 @@ namespace Valvator.Player
         {
             EngineLoop.Install();
             Table.Install();
+            Table.ProvideContentPack();
             EngineLoop.RunInitializeOnLoadMethods(Table.GameAssembly, afterSceneLoad: false);
             SceneManager.LoadScene(0);
             EngineLoop.RunInitializeOnLoadMethods(Table.GameAssembly, afterSceneLoad: true);
