@@ -133,8 +133,9 @@ namespace UnityEngine
             return cached;
         }
 
-        // Gives each null serialized reference (declared in project code) a new object, as the scene would hold.
-        private static void FillReferences(Component c)
+        // Gives each null serialized reference (declared in project code) a new object, as the scene would hold (the Player
+        // calls it itself for components it added with AutoFillReferences off and then linked to each other).
+        public static void FillReferences(Component c)
         {
             if (s_FillDepth >= MaxFillDepth)
             {
@@ -149,7 +150,8 @@ namespace UnityEngine
                     {
                         continue;
                     }
-                    if (f.GetValue(c) is not null)
+                    // A [ReadOnly] field is shown, not set, in the inspector: the game fills it at run time, the scene holds none.
+                    if (f.IsDefined(typeof(EditorAttributes.ReadOnlyAttribute), true) || f.GetValue(c) is not null)
                     {
                         continue;
                     }
@@ -177,6 +179,12 @@ namespace UnityEngine
             foreach (var f in SerializedFields(target.GetType()))
             {
                 var type = f.FieldType;
+                // Unity's serializer never leaves a serialized string null: it reads back as "".
+                if (type == typeof(string) && f.GetValue(target) is null)
+                {
+                    f.SetValue(target, string.Empty);
+                    continue;
+                }
                 if (typeof(Object).IsAssignableFrom(type) || type == typeof(string) || type.IsValueType || type.IsAbstract || type.IsInterface
                     || typeof(Delegate).IsAssignableFrom(type))
                 {

@@ -1,4 +1,6 @@
-// Stand-in for UnityEngine.Physics (Unity physics): steps rigidbodies; queries find nothing (no collision geometry here).
+// Stand-in for UnityEngine.Physics (Unity physics): steps rigidbodies and reports overlapping colliders (as spheres) to OnCollision*/OnTrigger*; queries find nothing.
+using System.Collections.Generic;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 
 namespace UnityEngine
@@ -44,6 +46,7 @@ namespace UnityEngine
             EngineLoop.AfterReset += () =>
             {
                 s_SimulatedTo = 0;
+                s_Contacts.Clear();
                 lock (Rigidbody.All)
                 {
                     Rigidbody.All.Clear();
@@ -65,6 +68,99 @@ namespace UnityEngine
                 if (body != null && body.gameObject.activeInHierarchy)
                 {
                     body.Step(step);
+                }
+            }
+            ReportContacts();
+        }
+
+        private static readonly HashSet<(Collider, Collider)> s_Contacts = new HashSet<(Collider, Collider)>();
+
+        // Colliders of the bodies (each taken as the sphere around its shape) that overlap get Enter, then Stay each step, and
+        // Exit when apart; a pair with a trigger gets the OnTrigger* messages (with the other collider), else OnCollision*.
+        private static void ReportContacts()
+        {
+            var colliders = new List<Collider>();
+            foreach (Collider collider in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
+            {
+                if (collider.enabled && collider.attachedRigidbody != null)
+                {
+                    colliders.Add(collider);
+                }
+            }
+            var now = new HashSet<(Collider, Collider)>();
+            for (int i = 0; i < colliders.Count; i++)
+            {
+                for (int j = i + 1; j < colliders.Count; j++)
+                {
+                    Collider a = colliders[i], b = colliders[j];
+                    if (a.attachedRigidbody != b.attachedRigidbody && Vector3.Distance(Center(a), Center(b)) < Radius(a) + Radius(b))
+                    {
+                        now.Add((a, b));
+                    }
+                }
+            }
+            foreach (var pair in now)
+            {
+                Send(pair, s_Contacts.Contains(pair) ? "Stay" : "Enter");
+            }
+            foreach (var pair in s_Contacts)
+            {
+                if (!now.Contains(pair) && pair.Item1 != null && pair.Item2 != null)
+                {
+                    Send(pair, "Exit");
+                }
+            }
+            s_Contacts.Clear();
+            s_Contacts.UnionWith(now);
+        }
+
+        private static Vector3 Center(Collider c) => c switch
+        {
+            SphereCollider s => c.transform.TransformPoint(s.center),
+            BoxCollider b => c.transform.TransformPoint(b.center),
+            _ => c.transform.position,
+        };
+
+        private static float Radius(Collider c)
+        {
+            Vector3 scale = c.transform.lossyScale;
+            float largest = Mathf.Max(Mathf.Abs(scale.x), Mathf.Max(Mathf.Abs(scale.y), Mathf.Abs(scale.z)));
+            return c switch
+            {
+                SphereCollider s => s.radius * largest,
+                BoxCollider b => Vector3.Scale(b.size, scale).magnitude * 0.5f,
+                _ => 0f,
+            };
+        }
+
+        private static void Send((Collider a, Collider b) pair, string phase)
+        {
+            bool trigger = pair.a.isTrigger || pair.b.isTrigger;
+            Message(pair.a, pair.b, phase, trigger);
+            Message(pair.b, pair.a, phase, trigger);
+        }
+
+        private static void Message(Collider self, Collider other, string phase, bool trigger)
+        {
+            object argument = trigger ? other : new Collision { collider = other, rigidbody = other.attachedRigidbody };
+            foreach (MonoBehaviour behaviour in self.GetComponents<MonoBehaviour>())
+            {
+                for (System.Type t = behaviour.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                {
+                    MethodInfo m = t.GetMethod((trigger ? "OnTrigger" : "OnCollision") + phase, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
+                        null, new[] { argument.GetType() }, null);
+                    if (m != null)
+                    {
+                        try
+                        {
+                            m.Invoke(behaviour, new[] { argument });
+                        }
+                        catch (TargetInvocationException e)
+                        {
+                            Debug.LogException(e.InnerException ?? e, behaviour);
+                        }
+                        break;
+                    }
                 }
             }
         }

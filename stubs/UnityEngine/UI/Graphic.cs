@@ -7,7 +7,7 @@ namespace UnityEngine.UI
     {
         [SerializeField] private Color m_Color = new Color(1f, 1f, 1f, 1f);
         [SerializeField] private bool m_RaycastTarget = true;
-        private Material m_Material;
+        [SerializeField] private Material m_Material;
 
         public virtual Color color
         {

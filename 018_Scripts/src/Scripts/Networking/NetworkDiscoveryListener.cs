@@ -44,6 +44,7 @@ namespace VALVATOR.Networking
 
 		private void StartDiscovery()
 		{
+			ServerResponses.Clear();
 			networkDiscovery.StartDiscovery();
 		}
 

@@ -244,7 +244,7 @@ namespace VALVATOR.Networking
 			localIpAddress = GetLocalIpAddress();
 			Signals.Get<OnServerStartedSignal>().Dispatch();
 
-			NetworkServer.Spawn(Instantiate(serverRelay));
+			NetworkServer.Spawn(Instantiate(serverRelay, transform));
 		}
 
 

@@ -31,6 +31,8 @@ namespace VALVATOR.CoreTypes
 
 			OnIdSet?.Invoke(newId);
 			Signals.Get<ShipAssignedSignal>().Dispatch(newId);
+			// The ship's states repeat their current values (RefreshHooks) for the object that just joined the ship.
+			Signals.Get<RefreshHookSignal>().Dispatch(newId);
 		}
 	}
 }

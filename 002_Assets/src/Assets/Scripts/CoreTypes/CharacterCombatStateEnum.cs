@@ -5,13 +5,13 @@ namespace VALVATOR.CoreTypes
 		HoldFire,
 		Auto,
 		Attack,
-		Engage,
-		Attacking,
-		Wander,
-		NotInCombat,
-		None,
-		Idle,
-		Combat,
-		Aggro
+		Engage = Auto,
+		Attacking = Attack,
+		Wander = Auto,
+		NotInCombat = Auto,
+		None = Auto,
+		Idle = HoldFire,
+		Combat = Attack,
+		Aggro = Attack
 	}
 }

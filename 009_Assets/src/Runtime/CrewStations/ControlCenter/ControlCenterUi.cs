@@ -417,14 +417,14 @@ namespace VALVATOR.UI.CrewStations.ControlCenter
         private void OnFlipSwitchGizmoAChanged(bool value)
         {
             SendGizmoStateUpdate(
-                GizmoType.SwitchA,
+                GizmoType.FlipSwitchA,
                 switchValue: value);
         }
 
         private void OnFlipSwitchGizmoBChanged(bool value)
         {
             SendGizmoStateUpdate(
-                GizmoType.SwitchB,
+                GizmoType.FlipSwitchB,
                 switchValue: value);
         }
 

@@ -51,6 +51,12 @@ namespace VALVATOR.Config
             Instance = this;
         }
 
+        // The configuration loads from disk at start (a headless server has no menu that asks for it).
+        private void Start()
+        {
+            GetConfigsStatusAsync().Forget();
+        }
+
         private void OnDestroy()
         {
             if (Instance == this)

@@ -137,14 +137,14 @@ namespace VALVATOR.Networking
         }
 
         [Command(requiresAuthority = false)]
-        private void CmdRequestMissingChunks(Guid transferId, int[] missingChunks)
+        private void CmdRequestMissingChunks(Guid transferId, int[] missingChunks, NetworkConnectionToClient sender = null)
         {
             if (missingChunks == null || missingChunks.Length == 0) { return; }
 
             CleanupServerCache();
             if (!_serverTransferCache.TryGetValue(transferId, out ServerTransferCache cache)) { return; }
 
-            NetworkConnectionToClient conn = connectionToClient;
+            NetworkConnectionToClient conn = sender;
             if (conn == null) { return; }
 
             for (int i = 0; i < missingChunks.Length; i++)

@@ -1,0 +1,575 @@
+using System.Collections.Generic;
+using System.Linq;
+using deVoid.Utils;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Valvator.Player;
+using VALVATOR.Config;
+using VALVATOR.NPCs.Spawning;
+using VALVATOR.CoreTypes;
+using VALVATOR.CoreTypes.Messaging;
+using VALVATOR.Scripting;
+using VALVATOR.Ship;
+using VALVATOR.UI;
+using VALVATOR.UI.CrewStations;
+using VALVATOR.UI.Shared;
+using Xunit;
+
+namespace Valvator.Tests
+{
+    // Crew stations (issue 8): the host's own client plays a station, from its own UI to the ship's state and back.
+    public class CrewStationTests : GameTest
+    {
+        private ShipController _ship;
+
+        // As StationSelectionUi does: the ship and station chosen, the CrewStationBase scene added, the station marked connected,
+        // then CrewStationInitSignal; runs until the station's module canvases are up.
+        private CrewStationUi OpenStation(string station, bool login = true)
+        {
+            Host();
+            _ship = Object.FindFirstObjectByType<ShipController>();
+            SessionPrefs.SetInt("Assigned Ship ID", _ship.Id);
+            SessionPrefs.SetString("Assigned Crew Station", station);
+            SceneManager.LoadScene("CrewStationBase", LoadSceneMode.Additive);
+            Frames(2);
+            Cue.CreateAndExecute("CrewStations.SetConnected", new { station, value = true }, _ship.Id);
+            Signals.Get<CrewStationInitSignal>().Dispatch(station);
+            var ui = Object.FindFirstObjectByType<CrewStationUi>();
+            Assert.True(EngineLoop.RunUntil(() => Modules().Any(), 120), "module canvases not loaded");
+            if (login)
+            {
+                Table.Get<UnityEngine.UI.Button>(Table.Get<LoginUi>(ui, "loginUi"), "loginButton").onClick.Invoke();
+                Frames(2);
+            }
+            return ui;
+        }
+
+        // Adds a crew station to the shipped example ship (in the content pack under the data root, before the start).
+        private static void WithStation(string name, string modulesJson)
+        {
+            Table.ProvideContentPack();
+            string path = System.IO.Path.Combine(Application.persistentDataPath, "ContentPack", "Ships", "Example_Ship.json");
+            var ship = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(path));
+            ((Newtonsoft.Json.Linq.JArray)ship["crewStations"]).Add(Newtonsoft.Json.Linq.JObject.Parse(
+                "{ \"name\": \"" + name + "\", \"noStationControls\": false, \"defaultHealth\": 100, \"defaultOverlay\": \"\", \"modules\": " + modulesJson + " }"));
+            System.IO.File.WriteAllText(path, ship.ToString());
+        }
+
+        private static List<StationModuleCanvasUi> Modules() =>
+            Object.FindObjectsByType<StationModuleCanvasUi>(FindObjectsSortMode.None).Where(m => m.ModuleIndex >= 0).OrderBy(m => m.ModuleIndex).ToList();
+
+        // The panel a UI shows and hides (its ShowAndHideEffect's target).
+        private static GameObject Panel(Component ui) =>
+            Table.Get<GameObject>(Table.Get<Template.Scripts.UI.ShowAndHideEffect>(ui, "showAndHideEffect"), "targetGameObject");
+
+        private static T InModule<T>(int index = 0) where T : Component => Modules()[index].GetComponentInChildren<T>(true);
+
+        [Fact]
+        public void StationStartsWithItsModulesAndLoginShowsThem()
+        {
+            CrewStationUi ui = OpenStation("Helm", login: false);
+            HeaderUi header = Table.Get<HeaderUi>(ui, "headerUi");
+            ModuleUi modules = Table.Get<ModuleUi>(ui, "moduleUi");
+
+            Assert.Equal("HELM", Table.Get<TMPro.TextMeshProUGUI>(header, "stationNameText").text);
+            Assert.Single(Modules());
+            Assert.True(Panel(Table.Get<LoginUi>(ui, "loginUi")).activeSelf);
+            Assert.False(Panel(modules).activeSelf);
+            Assert.False(_ship.CrewStationState.GetStationDetailsByName("Helm").loggedIn);
+
+            Table.Get<UnityEngine.UI.Button>(Table.Get<LoginUi>(ui, "loginUi"), "loginButton").onClick.Invoke();
+            Frames(2);
+
+            Assert.True(_ship.CrewStationState.GetStationDetailsByName("Helm").loggedIn);
+            Assert.False(Panel(Table.Get<LoginUi>(ui, "loginUi")).activeSelf);
+            Assert.True(Panel(modules).activeSelf);
+        }
+    
+        // A character spawned by the stage cue (cue axes: x, y across, z up), as the flight director spawns one.
+        private static SpawnedObject Spawn(string id, Vector3 position)
+        {
+            int before = SpawnedObject.AllSpawnedObjects.Count;
+            Cue.CreateAndExecute("Stage.SpawnCharacter", new { ids = new[] { id }, position = new { position.x, position.y, position.z } }, -1);
+            Assert.True(EngineLoop.RunUntil(() => SpawnedObject.AllSpawnedObjects.Count > before, 60), "no NPC spawned");
+            Frames(3);
+            return SpawnedObject.AllSpawnedObjects.Last();
+        }
+
+        // Clicks the contact's blip on a module's sensor screen.
+        private static void ClickBlip(int module, SpawnedObject target)
+        {
+            SensorBlipUiBase blip = Modules()[module].GetComponentsInChildren<SensorBlipUiBase>(true)
+                .Single(b => b.gameObject.activeSelf && Table.Get<SpawnedObject>(b, "TargetSpawnedObject") == target);
+            Table.Get<UnityEngine.UI.Button>(blip, "button").onClick.Invoke();
+            Frames(2);
+        }
+
+        [Fact]
+        public void ModuleTabsSwitchTheShownModule()
+        {
+            CrewStationUi ui = OpenStation("Tactical");
+            HeaderUi header = Table.Get<HeaderUi>(ui, "headerUi");
+            Assert.Equal(2, Modules().Count);
+            Assert.True(Table.Get<Canvas>(Modules()[0], "canvas").enabled);
+
+            header.ModuleButtons[1].Button.onClick.Invoke();
+            Frames(2);
+
+            Assert.False(Table.Get<Canvas>(Modules()[0], "canvas").enabled);
+            Assert.True(Table.Get<Canvas>(Modules()[1], "canvas").enabled);
+            Assert.Equal("SENSORS", Table.Get<TMPro.TextMeshProUGUI>(header, "selectedModuleText").text);
+        }
+    
+        [Fact]
+        public void SensorScreenShowsContactsAndRangeRingAndSelectsABlip()
+        {
+            CrewStationUi ui = OpenStation("Tactical");
+            SpawnedObject drone = Spawn("Example_Drone", new Vector3(0f, 500f, 0f));
+            var sensors = InModule<VALVATOR.Ship.CrewStations.Navigation.OperationsSensors>(1);
+            var ring = Table.Get<UnityEngine.UI.Image>(InModule<VALVATOR.UI.CrewStations.Navigation.OutOfRangeIndicatorUi>(1), "sensorRangeIndicator");
+            Frames(30);
+
+            // Sensors run on 50 % power: half the range is reached.
+            Assert.Equal(0.5f, ring.material.GetFloat("_InnerRadius"), 2);
+            ClickBlip(1, drone);
+
+            Assert.Same(drone, sensors.SelectedObject);
+            var details = InModule<VALVATOR.UI.CrewStations.Sensors.SensorsTargetDetailsUi>(1);
+            Assert.True(Table.Get<GameObject>(details, "unidentifiedContainer").activeSelf);
+        }
+
+        [Fact]
+        public void OperationsIdentifiesAndDeepScansTheSelectedContact()
+        {
+            OpenStation("Tactical");
+            SpawnedObject drone = Spawn("Example_Drone", new Vector3(0f, 500f, 0f));
+            Frames(5);
+            ClickBlip(1, drone);
+            var details = InModule<VALVATOR.UI.CrewStations.Sensors.SensorsTargetDetailsUi>(1);
+
+            Table.Get<HexButton>(details, "identifyButton").onClick.Invoke();
+            Frames(5);
+            Assert.Contains(_ship.Id, drone.CharacterState.IdentifiedBy);
+            Assert.True(Table.Get<GameObject>(details, "identifiedContainer").activeSelf);
+
+            Table.Get<HexButton>(details, "deepScanButton").onClick.Invoke();
+            Frames(5);
+            Assert.Contains(_ship.Id, drone.CharacterState.DeepScannedBy);
+            Assert.True(Table.Get<GameObject>(details, "deepScannedContainer").activeSelf);
+        }
+
+        [Fact]
+        public void WeaponsFireAtTheSelectedContactUsesAmmoAndDamagesIt()
+        {
+            OpenStation("Tactical");
+            SpawnedObject drone = Spawn("Example_Drone", new Vector3(0f, 300f, 0f));
+            Frames(5);
+            ClickBlip(0, drone);
+            var fire = InModule<VALVATOR.UI.CrewStations.Weapons.FireButtonUi>(0);
+            var button = Table.Get<HexHoldButton>(fire, "fireButton");
+            float health = ((VALVATOR.NPCs.NpcHealthState)drone.CharacterHealthState).Health;
+
+            var ammo = InModule<VALVATOR.UI.CrewStations.Weapons.WeaponsAmmoUi>(0);
+            Assert.True(EngineLoop.RunUntil(() => Table.Get<int>(ammo, "currentAmmo") == 10, 600), "the launcher was not loaded");
+            button.Button.onPointerDown.Invoke();
+            Frames(90);
+            button.Button.onPointerUp.Invoke();
+
+            Assert.Equal(9, Table.Get<int>(ammo, "currentAmmo"));
+            Assert.True(EngineLoop.RunUntil(() => drone == null || ((VALVATOR.NPCs.NpcHealthState)drone.CharacterHealthState).Health < health, 600), "the drone was not hit");
+        }
+    
+        private VALVATOR.Motion.HelmState Helm => _ship.GetComponent<VALVATOR.Motion.HelmState>();
+
+        // Presses a hex button as a click on its polygon does.
+        private static void Press(Component ui, string button)
+        {
+            Table.Get<PolygonButton>(Table.Get<HexButton>(ui, button), "polygonButton").onClick.Invoke();
+            Frames(3);
+        }
+
+        [Fact]
+        public void HelmThrottleIsClampedToEnginePowerAndMovesTheShip()
+        {
+            OpenStation("Helm");
+            var throttle = InModule<VALVATOR.UI.CrewStations.Navigation.NavigationThrottleUi>();
+            var slider = Table.Get<CycleProtectedSlider>(throttle, "throttleSlider").Slider;
+            Vector3 start = _ship.transform.position;
+            Frames(30);
+
+            slider.value = 0.8f;
+            Frames(60);
+
+            // Engines run on 50 % power: the throttle stops at half.
+            Assert.Equal(0.5f, Table.Get<float>(Helm, "helmThrottle"), 2);
+            Assert.Equal(0.5f, slider.value, 2);
+            Assert.True(Vector3.Distance(start, _ship.transform.position) > 1f, "the ship did not move");
+        }
+
+        [Fact]
+        public void OnscreenJoystickSteersTheShip()
+        {
+            OpenStation("Helm");
+            var joystick = InModule<Template.UI.OnscreenJoystick>();
+            var background = Table.Get<RectTransform>(joystick, "background");
+
+            joystick.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(null) { position = (Vector2)background.position + new Vector2(50f, 0f) });
+            Frames(30);
+
+            Assert.True(Table.Get<float>(Helm, "helmHorizontal") > 0.9f);
+        }
+
+        [Fact]
+        public void HelmButtonsBoostAndReorient()
+        {
+            OpenStation("Helm");
+            var buttons = InModule<VALVATOR.UI.CrewStations.Navigation.NavigationButtonsUi>();
+            var throttle = InModule<VALVATOR.UI.CrewStations.Navigation.NavigationThrottleUi>();
+
+            Press(buttons, "boostButton");
+            Assert.True(Table.Get<bool>(Helm, "boosting"));
+            Assert.True(Table.Get<UnityEngine.UI.Image>(throttle, "boostingThrottleBackground").enabled);
+
+            Press(buttons, "reorientButton");
+            Assert.True(Helm.Reorienting);
+        }
+    
+        [Fact]
+        public void HardwareHelmOnTheHostSteersWithKeysAndAxes()
+        {
+            PlayerPrefs.SetInt("Server Module Hardware Helm", 1);
+            Host();
+            Assert.True(SceneManager.GetSceneByName("Helm").isLoaded);
+            var helm = Object.FindFirstObjectByType<ShipController>().GetComponent<VALVATOR.Motion.HelmState>();
+
+            Input.SimulateAxis("Horizontal", 1f);
+            Input.SimulateKey(KeyCode.Equals, true);
+            Frames(20);
+
+            Assert.Equal(1f, Table.Get<float>(helm, "helmHorizontal"));
+            Assert.True(Table.Get<float>(helm, "helmThrottle") > 0.2f);
+        }
+    
+        [Fact]
+        public void MissionModuleShowsBriefingAndObjectives()
+        {
+            WithStation("Captain", "[ { \"id\": \"Mission\", \"label\": \"Mission\" } ]");
+            OpenStation("Captain");
+            var mission = InModule<VALVATOR.UI.CrewStations.Missions.MissionUi>();
+
+            Cue.CreateAndExecute("Mission.SetMissionBriefing", new { value = "Escort the convoy" }, _ship.Id);
+            Cue.CreateAndExecute("Mission.AddObjective", new { id = "Meet the convoy" }, _ship.Id);
+            Frames(5);
+
+            Assert.Equal("ESCORT THE CONVOY", Table.Get<TMPro.TextMeshProUGUI>(mission, "missionBriefing").text);
+            var rows = Table.Get<List<VALVATOR.UI.CrewStations.Mission.MissionObjectiveListItemUi>>(mission, "objectiveListItemUis");
+            Assert.Contains(rows.Where(r => r.gameObject.activeSelf), r => Table.Get<TMPro.TextMeshProUGUI>(r, "pendingText").text == "MEET THE CONVOY");
+        }
+
+        [Fact]
+        public void WebViewModuleLoadsItsConfiguredPage()
+        {
+            WithStation("Science", "[ { \"id\": \"WebView\", \"label\": \"Web\", \"settings\": { \"url\": \"http://127.0.0.1:9/status\", \"helpText\": \"Ship status\" } } ]");
+            OpenStation("Science");
+            var web = InModule<VALVATOR.UI.CrewStations.WebView.WebViewUi>();
+            Frames(10);
+
+            var view = Table.Get<Vuplex.WebView.CanvasWebViewPrefab>(web, "canvasWebViewPrefab");
+            Assert.Equal("http://127.0.0.1:9/status", view.WebView.Url);
+            Assert.Equal("SHIP STATUS", Table.Get<TMPro.TextMeshProUGUI>(web, "helpText").text);
+        }
+    
+        // Flips a switch as a click on its button does.
+        private static void Flip(Component ui, string flipSwitch)
+        {
+            Table.Get<UnityEngine.UI.Button>(Table.Get<FlipSwitch>(ui, flipSwitch), "button").onClick.Invoke();
+            Frames(3);
+        }
+
+        [Fact]
+        public void DefenseRaisesShieldsAndEngagesStealth()
+        {
+            WithStation("Defense", "[ { \"id\": \"Defense\", \"label\": \"Defense\" } ]");
+            OpenStation("Defense");
+            var defense = _ship.GetComponent<VALVATOR.Ship.Defense.DefenseState>();
+            var shields = InModule<VALVATOR.UI.CrewStations.Defense.ShieldsUi>();
+            var stealth = InModule<VALVATOR.UI.CrewStations.Defense.StealthUi>();
+
+            Flip(shields, "shieldSwitch");
+            Assert.True(Table.Get<bool>(defense, "shieldsUp"));
+            Assert.True(Table.Get<HexButton>(shields, "equalizeButton").gameObject.activeSelf);
+
+            Cue.CreateAndExecute("Inventory.AddSlot", new { id = "StealthCharge", quantity = 2, capacity = 5 }, _ship.Id);
+            Frames(3);
+            Flip(stealth, "stealthSwitch");
+            Assert.True(Table.Get<bool>(defense, "stealthOn"));
+        }
+
+        [Fact]
+        public void TractorBeamLocksOnTheSelectedContact()
+        {
+            WithStation("Tractor", "[ { \"id\": \"TractorBeam\", \"label\": \"Tractor Beam\" } ]");
+            OpenStation("Tractor");
+            Cue.CreateAndExecute("Inventory.AddSlot", new { id = "TractorBeamCharge", quantity = 2, capacity = 5 }, _ship.Id);
+            SpawnedObject drone = Spawn("Example_Drone", new Vector3(0f, 200f, 0f));
+            Frames(5);
+            ClickBlip(0, drone);
+            var fire = Table.Get<HexHoldButton>(InModule<VALVATOR.UI.CrewStations.TractorBeam.TractorBeamFireButtonUi>(), "fireButton");
+            var tractor = _ship.GetComponent<VALVATOR.Ship.TractorBeam.TractorBeamState>();
+
+            fire.Button.onPointerDown.Invoke();
+            Frames(150);
+
+            Assert.Equal(drone.Id, Table.Get<int>(tractor, "currentTargetId"));
+        }
+    
+        [Fact]
+        public void ReactorSliderAllocatesPowerToASystem()
+        {
+            WithStation("Power", "[ { \"id\": \"Reactor\", \"label\": \"Reactor\" } ]");
+            OpenStation("Power");
+            var reactor = InModule<VALVATOR.UI.CrewStations.Reactor.ReactorUi>();
+            var power = Object.FindFirstObjectByType<VALVATOR.Ship.Systems.PowerController>();
+            var systems = Table.Get<System.Collections.IDictionary>(reactor, "poweredSystems");
+            var sensorsSlider = Table.Get<LabeledPercentSlider>(systems["Sensors"], "labeledSlider").Slider;
+
+            sensorsSlider.value = 0.8f;
+            Frames(40);
+
+            Assert.Equal(0.8f, power.GetPowerPercentForSystem("Sensors"), 2);
+            Assert.False(Table.Get<GameObject>(systems["Sensors"], "offlineIndicator").activeSelf);
+        }
+    
+        [Fact]
+        public void CallsTuneToAContactAndHailIt()
+        {
+            WithStation("Comms", "[ { \"id\": \"Communications\", \"label\": \"Communications\" } ]");
+            OpenStation("Comms");
+            SpawnedObject fighter = Spawn("Example_Fighter", new Vector3(0f, 400f, 0f));
+            var calls = InModule<VALVATOR.UI.CrewStations.Communications.CallsUi>();
+            Assert.True(EngineLoop.RunUntil(() => Table.Get<System.Collections.IDictionary>(calls, "spectrumPositions").Contains(fighter.Id), 120), "no comm signal");
+            Cue.CreateAndExecute("Character.SetIdentifiedBy", new { id = _ship.Id, value = true }, fighter.Id);
+            float target = Table.Get<float>(Table.Get<System.Collections.IDictionary>(calls, "spectrumPositions")[fighter.Id], "position");
+
+            // Drag the spectrum until the contact's spike is centred (a fifth of the spectrum spans the 100-pixel strip).
+            var spectrum = Table.Get<VALVATOR.UI.CrewStations.Communications.SignalSpectrumController>(calls, "signalSpectrumController");
+            var drag = new UnityEngine.EventSystems.PointerEventData(null) { delta = new Vector2((target - spectrum.GetCenterPosition()) * 500f, 0f) };
+            spectrum.OnBeginDrag(drag);
+            spectrum.OnDrag(drag);
+            spectrum.OnEndDrag(drag);
+            Press(calls, "callButton");
+            Frames(30);
+
+            var comms = _ship.GetComponent<VALVATOR.Ship.Communications.CommunicationsState>();
+            Assert.Equal((int)VALVATOR.CoreTypes.CallStatus.Outgoing, Table.Get<int>(comms, "callStatus"));
+            Assert.True(Table.Get<GameObject>(calls, "outgoingCallContainer").activeSelf);
+        }
+    
+        // Opens the comms station, the flight director sends an encrypted mail, the crew tunes the decryption waves
+        // (the target waveform the screen shows, shifted by the given offset) and presses done.
+        private VALVATOR.UI.CrewStations.CryptologyUi DecryptMail(int offset)
+        {
+            WithStation("Comms", "[ { \"id\": \"Communications\", \"label\": \"Communications\" } ]");
+            OpenStation("Comms");
+            Cue.CreateAndExecute("Communications.SendMailToShip", new { sender = "Starbase", subject = "Orders", body = "Proceed to the outpost", encrypted = true }, _ship.Id);
+            Frames(5);
+            var cryptology = InModule<VALVATOR.UI.CrewStations.CryptologyUi>();
+            Assert.True(Table.Get<GameObject>(cryptology, "encryptedContainer").activeSelf);
+
+            Press(cryptology, "decryptButton");
+            Table.Get<UnityEngine.UI.Slider>(cryptology, "wavelengthSlider").value = (Table.Get<int>(cryptology, "targetWavelength") + offset) % 11;
+            Table.Get<UnityEngine.UI.Slider>(cryptology, "amplitudeSlider").value = Table.Get<int>(cryptology, "targetAmplitude");
+            Press(cryptology, "doneButton");
+            Frames(5);
+            return cryptology;
+        }
+
+        [Fact]
+        public void CryptologyDecryptsAnEncryptedMail()
+        {
+            var cryptology = DecryptMail(0);
+
+            Assert.True(Table.Get<GameObject>(cryptology, "decryptedContainer").activeSelf);
+            Assert.Equal("PROCEED TO THE OUTPOST", Table.Get<TMPro.TextMeshProUGUI>(cryptology, "decryptedText").text);
+            Assert.False(Table.Get<MailMessage>(cryptology, "_selectedMessage").Encrypted);
+        }
+
+        [Fact]
+        public void CryptologyWithAMismatchedWaveKeepsTheMailEncrypted()
+        {
+            var cryptology = DecryptMail(3);
+
+            Assert.True(Table.Get<GameObject>(cryptology, "encryptedContainer").activeSelf);
+            Assert.True(Table.Get<MailMessage>(cryptology, "_selectedMessage").Encrypted);
+        }
+    
+        // Does a special-procedure task on the control center's gizmos, as the crew member reads it off the task list.
+        private static void DoTask(VALVATOR.UI.CrewStations.ControlCenter.ControlCenterUi ui, ControlCenterProcedureTask task)
+        {
+            switch (task.gizmoType)
+            {
+                case GizmoType.SliderA:
+                case GizmoType.SliderB:
+                case GizmoType.SliderC:
+                    var gizmo = Table.Get<SliderGizmo>(ui, "sliderGizmo" + task.gizmoType.ToString().Substring(6));
+                    gizmo.Slider.value = task.sliderValue;
+                    Table.Get<SliderSnapToNearestInt>(gizmo, "snapToNearestInt").OnPointerUp(null);
+                    break;
+                case GizmoType.FlipSwitchA:
+                case GizmoType.FlipSwitchB:
+                    var flip = Table.Get<FlipSwitchGizmo>(ui, "flipSwitchGizmo" + task.gizmoType.ToString().Substring(10));
+                    if (flip.CurrentState != task.switchValue)
+                    {
+                        Table.Get<UnityEngine.UI.Button>(Table.Get<FlipSwitch>(flip, "flipSwitch"), "button").onClick.Invoke();
+                    }
+                    break;
+                case GizmoType.ButtonA:
+                case GizmoType.ButtonB:
+                    Table.Get<HexButtonGizmo>(ui, "hexButtonGizmo" + task.gizmoType.ToString().Substring(6)).Button.onClick.Invoke();
+                    break;
+                default:
+                    foreach (object mapping in Table.Get<System.Collections.IList>(ui, "_keyMappings"))
+                    {
+                        if (Table.Get<string>(mapping, "PressId") == task.keyPressId)
+                        {
+                            Input.SimulateKey(Table.Get<KeyCode>(mapping, "Key"), true);
+                            Frames(1);
+                            Input.SimulateKey(Table.Get<KeyCode>(mapping, "Key"), false);
+                            break;
+                        }
+                    }
+                    break;
+            }
+            Frames(3);
+        }
+
+        [Fact]
+        public void ControlCenterTasksAreDoneWithTheGizmos()
+        {
+            OpenStation("Engineering");
+            var ui = InModule<VALVATOR.UI.CrewStations.ControlCenter.ControlCenterUi>();
+            var state = _ship.GetComponent<VALVATOR.Ship.Alerts.ControlCenterState>();
+            Cue.CreateAndExecute("ControlCenter.StartSpecialProcedure", new { title = "Reroute Power", tasksPerCrew = 3, cueCardId = "" }, _ship.Id);
+            Frames(5);
+            var tasks = Table.Get<List<ControlCenterProcedureTask>>(state, "_plannedTasks");
+            Assert.Equal(3, tasks.Count);
+            Assert.Equal("REROUTE POWER", Table.Get<string>(ui, "specialProcedure").ToUpperInvariant());
+
+            foreach (ControlCenterProcedureTask task in tasks.ToList())
+            {
+                DoTask(ui, task);
+            }
+
+            Assert.Equal(1f, Table.Get<float>(ui, "progress"), 2);
+        }
+    
+        [Fact]
+        public void HyperjumpPreparesTheCrewAndJumpsToTheChosenLocation()
+        {
+            WithStation("Jump", "[ { \"id\": \"Hyperdrive\", \"label\": \"Hyperdrive\" }, { \"id\": \"ControlCenter\", \"label\": \"Control Center\" } ]");
+            OpenStation("Jump");
+            var hyperdrive = _ship.GetComponent<VALVATOR.Ship.Hyperdrive.HyperdriveState>();
+            var hyperjump = InModule<VALVATOR.UI.CrewStations.Hyperdrive.HyperjumpUi>(0);
+            Cue.CreateAndExecute("Hyperdrive.SetStarMap", new { id = "Frontier" }, _ship.Id);
+            Cue.CreateAndExecute("Hyperdrive.SetHyperdriveCharge", new { value = 1f }, _ship.Id);
+            Frames(5);
+
+            var outpost = InModule<VALVATOR.UI.CrewStations.Hyperdrive.StarMapUi>(0).GetComponentsInChildren<VALVATOR.UI.CrewStations.Hyperdrive.StarMapLocationUi>()
+                .Single(l => Table.Get<VALVATOR.CoreTypes.Universe.Location>(l, "_location")?.id == "Outpost");
+            Table.Get<UnityEngine.UI.Toggle>(outpost, "toggle").isOn = true;
+            Press(hyperjump, "prepareButton");
+            var controlCenter = InModule<VALVATOR.UI.CrewStations.ControlCenter.ControlCenterUi>(1);
+            foreach (ControlCenterProcedureTask task in Table.Get<List<ControlCenterProcedureTask>>(_ship.GetComponent<VALVATOR.Ship.Alerts.ControlCenterState>(), "_plannedTasks").ToList())
+            {
+                DoTask(controlCenter, task);
+            }
+            Frames(10);
+
+            var jump = Table.Get<HexHoldButton>(hyperjump, "jumpButton");
+            jump.Button.onPointerDown.Invoke();
+            Frames(150);
+
+            Assert.Equal("Outpost", Table.Get<string>(hyperdrive, "jumpingTo"));
+        }
+    
+        // The synthesis lab with 5 dilithium aboard: the stealth-charge blueprint chosen, the given number of dilithium
+        // dragged onto the work area, synthesis started.
+        private VALVATOR.Ship.Inventory.InventoryState Synthesize(int dilithiumDropped)
+        {
+            WithStation("Lab", "[ { \"id\": \"SynthesisLab\", \"label\": \"Synthesis Lab\" } ]");
+            OpenStation("Lab");
+            Cue.CreateAndExecute("Inventory.AddSlot", new { id = "Dilithium", quantity = 5, capacity = 10 }, _ship.Id);
+            Cue.CreateAndExecute("Inventory.AddSlot", new { id = "StealthCharge", quantity = 0, capacity = 5 }, _ship.Id);
+            Frames(5);
+            var lab = InModule<VALVATOR.UI.CrewStations.SynthesisLab.SynthesisLabUi>();
+
+            var blueprint = Table.Get<List<VALVATOR.UI.CrewStations.SynthesisLab.BuildableItemListUi>>(lab, "buildableItemListItems")
+                .Single(b => b.gameObject.activeSelf && Table.Get<VALVATOR.CoreTypes.Inventory.InventorySlotAndItem>(b, "_item")?.id == "StealthCharge");
+            Table.Get<UnityEngine.UI.Toggle>(blueprint, "toggle").isOn = true;
+            Press(lab, "createButton");
+            var dilithium = Table.Get<List<VALVATOR.UI.CrewStations.SynthesisLab.InventoryListItemUi>>(lab, "rawMaterialListItems")
+                .Single(r => r.gameObject.activeSelf && Table.Get<VALVATOR.CoreTypes.Inventory.InventorySlotAndItem>(r, "_item")?.id == "Dilithium");
+            var drop = new UnityEngine.EventSystems.PointerEventData(null) { position = Table.Get<RectTransform>(lab, "dropRegion").position };
+            for (int i = 0; i < dilithiumDropped; i++)
+            {
+                dilithium.OnPointerDown(drop);
+                dilithium.OnPointerUp(drop);
+            }
+            Press(lab, "startButton");
+            Frames(10);
+            return _ship.GetComponent<VALVATOR.Ship.Inventory.InventoryState>();
+        }
+
+        [Fact]
+        public void SynthesisLabBuildsAnItemFromItsBlueprint()
+        {
+            var inventory = Synthesize(3);
+
+            Assert.Equal(1, inventory.GetQuantityForItemId("StealthCharge"));
+            Assert.Equal(2, inventory.GetQuantityForItemId("Dilithium"));
+        }
+
+        [Fact]
+        public void SynthesisLabWithTheWrongIngredientsLosesThem()
+        {
+            var inventory = Synthesize(2);
+
+            Assert.Equal(0, inventory.GetQuantityForItemId("StealthCharge"));
+            Assert.Equal(3, inventory.GetQuantityForItemId("Dilithium"));
+        }
+    
+        // LoginUi has no code to check: the login button logs in its own station. Another station's login leaves this one
+        // at its login panel with its modules hidden.
+        [Fact]
+        public void AnotherStationsLoginLeavesThisStationLoggedOut()
+        {
+            CrewStationUi ui = OpenStation("Helm", login: false);
+
+            // Another console takes the Tactical station and logs in there.
+            Cue.CreateAndExecute("CrewStations.SetConnected", new { station = "Tactical", value = true }, _ship.Id);
+            Cue.CreateAndExecute("CrewStations.SetLoggedIn", new { station = "Tactical", value = true }, _ship.Id);
+            Frames(3);
+
+            Assert.True(_ship.CrewStationState.GetStationDetailsByName("Tactical").loggedIn);
+            Assert.False(_ship.CrewStationState.GetStationDetailsByName("Helm").loggedIn);
+            Assert.True(Panel(Table.Get<LoginUi>(ui, "loginUi")).activeSelf);
+            Assert.False(Panel(Table.Get<ModuleUi>(ui, "moduleUi")).activeSelf);
+        }
+
+        [Theory]
+        [InlineData("A")]
+        [InlineData("B")]
+        public void ControlCenterFlipSwitchReachesTheStationsStatus(string gizmo)
+        {
+            OpenStation("Engineering");
+            var ui = InModule<VALVATOR.UI.CrewStations.ControlCenter.ControlCenterUi>();
+            var flip = Table.Get<FlipSwitchGizmo>(ui, "flipSwitchGizmo" + gizmo);
+
+            Table.Get<UnityEngine.UI.Button>(Table.Get<FlipSwitch>(flip, "flipSwitch"), "button").onClick.Invoke();
+            Frames(3);
+
+            var statuses = Table.Get<System.Collections.IDictionary>(_ship.GetComponent<VALVATOR.Ship.Alerts.ControlCenterState>(), "stationStatuses");
+            Assert.True(Table.Get<bool>(statuses["Engineering"], "flipSwitch" + gizmo + "Value"));
+        }
+    }
+}

@@ -1,0 +1,394 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Cysharp.Threading.Tasks;
+using deVoid.Utils;
+using Mirror;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Valvator.Player;
+using VALVATOR.Config;
+using VALVATOR.CoreTypes;
+using VALVATOR.CoreTypes.Messaging;
+using VALVATOR.FlightDirector;
+using VALVATOR.FlightDirector.UI;
+using VALVATOR.FlightDirector.UI.Dashboard;
+using VALVATOR.Motion;
+using VALVATOR.Scripting;
+using VALVATOR.Setup;
+using VALVATOR.UI;
+using Xunit;
+
+namespace Valvator.Tests
+{
+    // The flight director console (FlightDirector scene, loaded on the host by ServerModuleLoader) driven through its own UI.
+    public class FlightDirectorTests : GameTest
+    {
+        private AssignedShip _ship;
+
+        // The host as the main menu starts it with the flight director module on (configs checked first, as StartServerUi
+        // does); contentPack may add files to the content pack before it is read.
+        private AssignedShip HostWithFlightDirector(Action<string> contentPack = null)
+        {
+            PlayerPrefs.SetInt("Server Module Flight Director", 1);
+            StartToMainMenu();
+            contentPack?.Invoke(ConfigManager.ContentPackPath);
+            var configs = ConfigManager.Instance.GetConfigsStatusAsync(true);
+            Assert.True(EngineLoop.RunUntil(() => configs.Status != UniTaskStatus.Pending, 600), "configs did not load");
+            SceneManager.LoadScene("Server", LoadSceneMode.Additive);
+            Assert.True(EngineLoop.RunUntil(() => NetworkServer.active && SceneManager.GetSceneByName("FlightDirector").isLoaded, 600), "no FlightDirector scene");
+            _ship = UnityEngine.Object.FindObjectsByType<AssignedShip>().First(a => a.name == "Assigned Ship");
+            Assert.True(EngineLoop.RunUntil(() => _ship.Id != -1, 300), "the console was not assigned to the ship");
+            Frames(5);
+            return _ship;
+        }
+
+        private static T Ui<T>() where T : Component => UnityEngine.Object.FindObjectsByType<T>().First();
+
+        private static T Field<T>(object ui, string field) => Table.Get<T>(ui, field);
+
+        private static void WriteCueCard(string contentPack, string id, string cuesJson) =>
+            File.WriteAllText(Path.Combine(contentPack, "Scripting", "CueCards", id + ".json"),
+                "{ \"id\": \"" + id + "\", \"label\": \"" + id + "\", \"cues\": " + cuesJson + " }");
+
+        // Records the last value a ship signal carried for the console's ship.
+        private static Func<T> Last<TSignal, T>() where TSignal : ASignal<int, T>, new()
+        {
+            T last = default;
+            Signals.Get<TSignal>().AddListener((id, value) => last = value);
+            return () => last;
+        }
+
+        // J50: a script's note shows on the console's note panel; the clear button empties it.
+        [Fact]
+        public void NotesFromScriptShowAndClearButtonClears()
+        {
+            AssignedShip ship = HostWithFlightDirector();
+            FdNoteUi notes = Ui<FdNoteUi>();
+
+            Cue.CreateAndExecute("Scripts.FlightDirectorNote", new MultipurposeStringValueCue { value = "Wait for the crew" }, ship.Id);
+            Frames(3);
+            Assert.Equal("Wait for the crew", Field<TextMeshProUGUI>(notes, "noteText").text);
+
+            Field<Button>(notes, "clearButton").onClick.Invoke();
+            Frames(3);
+            Assert.Equal("", Field<TextMeshProUGUI>(notes, "noteText").text);
+        }
+
+        // J50: the play/pause toggles stop and restart the simulation's time.
+        [Fact]
+        public void PauseAndResumeTime()
+        {
+            HostWithFlightDirector();
+            Toggle play = Field<Toggle>(Ui<FdTimeUi>(), "playToggle");
+            play.isOn = true;
+            Frames(2);
+
+            play.isOn = false;
+            Frames(2);
+            Assert.False(TimeState.TimeRunning);
+
+            play.isOn = true;
+            Frames(2);
+            Assert.True(TimeState.TimeRunning);
+        }
+
+        // J17: the helm override, throttle slider, boost and reorient controls reach the ship's helm.
+        [Fact]
+        public void HelmOverrideThrottleBoostAndReorient()
+        {
+            AssignedShip ship = HostWithFlightDirector();
+            var overridden = Last<FdThrottleOverrideChangedSignal, bool>();
+            var throttle = Last<FdThrottleChangedSignal, float>();
+            var boosting = Last<BoostingChangedSignal, bool>();
+            var steering = Last<FdSteeringOverrideChangedSignal, bool>();
+            FdThrottleInput throttleInput = Ui<FdThrottleInput>();
+
+            Field<Toggle>(throttleInput, "overrideThrottleToggle").isOn = true;
+            Field<Slider>(throttleInput, "throttleSlider").value = 0.75f;
+            Field<Toggle>(Ui<FdSteeringInput>(), "overrideSteeringToggle").isOn = true;
+            Field<Toggle>(Ui<FdHelmBoostUi>(), "boostToggle").isOn = true;
+            Frames(10);
+
+            Assert.True(overridden());
+            Assert.Equal(0.75f, throttle(), 2);
+            Assert.True(steering());
+            Assert.True(boosting());
+
+            Button reorient = Field<Button>(Ui<FdReorientUi>(), "reorientButton");
+            reorient.onClick.Invoke();
+            Frames(2);
+            Assert.False(reorient.interactable);
+            Assert.True(UnityEngine.Object.FindObjectsByType<VALVATOR.Motion.HelmState>().Single().Reorienting);
+        }
+
+        // J48: a cue typed into the manual entry field runs on the ship.
+        [Fact]
+        public void HandTypedCueRuns()
+        {
+            AssignedShip ship = HostWithFlightDirector();
+            var status = Last<StatusTextChangedSignal, string>();
+            FdCueManualEntryUi entry = Ui<FdCueManualEntryUi>();
+
+            Field<TMP_InputField>(entry, "inputField").text = "{ \"type\": \"Alerts.SetStatusText\", \"Data\": { \"value\": \"Docking\" } }";
+            Field<Button>(entry, "executeButton").onClick.Invoke();
+            Frames(5);
+
+            Assert.Equal("Docking", status());
+        }
+
+        // J48: a hotkey from FlightDirector.json and a trigger button run their cue cards.
+        [Fact]
+        public void HotkeyAndTriggerButtonRunTheirCueCards()
+        {
+            HostWithFlightDirector(pack =>
+            {
+                WriteCueCard(pack, "Hotkey_Status", "[ { \"type\": \"Alerts.SetStatusText\", \"Data\": { \"value\": \"Hotkey\" } } ]");
+                WriteCueCard(pack, "Button_Status", "[ { \"type\": \"Alerts.SetStatusText\", \"Data\": { \"value\": \"Button\" } } ]");
+                File.WriteAllText(Path.Combine(pack, "FlightDirector", "FlightDirector.json"),
+                    "{ \"keyboardHotkeys\": [ { \"key\": \"F5\", \"cueCardId\": \"Hotkey_Status\" } ] }");
+            });
+            var status = Last<StatusTextChangedSignal, string>();
+            FdConfigLoader config = Ui<FdConfigLoader>();
+            Assert.True(EngineLoop.RunUntil(() => config.FlightDirectorConfig?.keyboardHotkeys?.Count == 1, 300), "FlightDirector.json not loaded");
+
+            Input.SimulateKey(KeyCode.F5, true);
+            Frames(2);
+            Input.SimulateKey(KeyCode.F5, false);
+            Frames(3);
+            Assert.Equal("Hotkey", status());
+
+            FdTriggerCueCardButton trigger = Ui<FdTriggerCueCardButton>();
+            Table.Set(trigger, "cueCardId", "Button_Status");
+            Field<Button>(trigger, "button").onClick.Invoke();
+            Frames(3);
+            Assert.Equal("Button", status());
+        }
+
+        // J32: the status text typed on the console becomes the ship's status.
+        [Fact]
+        public void StatusTextEntry()
+        {
+            HostWithFlightDirector();
+            var status = Last<StatusTextChangedSignal, string>();
+
+            Field<TMP_InputField>(Ui<FdStatusUi>(), "inputField").onEndEdit.Invoke("Condition two");
+            Frames(3);
+
+            Assert.Equal("Condition two", status());
+        }
+
+        // J32: the alert toggles run the alert cue cards, which set the ship's alert level.
+        [Fact]
+        public void AlertToggleRunsAlertCueCard()
+        {
+            HostWithFlightDirector(pack =>
+                WriteCueCard(pack, "RedAlert", "[ { \"type\": \"Alerts.SetAlertLevel\", \"Data\": { \"value\": \"Red\" } } ]"));
+            var level = Last<AlertLevelChangedSignal, string>();
+
+            Field<Toggle>(Ui<FdAlertsUi>(), "redAlertToggle").isOn = true;
+            Frames(5);
+
+            Assert.Equal("Red", level(), ignoreCase: true);
+        }
+
+        // J33: an event typed on the console is registered in the ship's event log; the sensor-map toggle hides the HUD there.
+        [Fact]
+        public void EventSubmittedToTheLog()
+        {
+            AssignedShip ship = HostWithFlightDirector();
+            string logged = null;
+            Signals.Get<OnEventRegisteredSignal>().AddListener((id, type, value) => logged = value);
+            var onSensors = Last<ShowEventHudOnFdSensorsChangedSignal, bool>();
+            FdEventHudUi hud = Ui<FdEventHudUi>();
+
+            Field<TMP_InputField>(hud, "eventInputField").text = "Contact bearing 040";
+            Field<Button>(hud, "submitButton").onClick.Invoke();
+            Toggle onFdSensors = Field<Toggle>(hud, "displayOnFdSensorsToggle");
+            onFdSensors.isOn = true;
+            Frames(3);
+            onFdSensors.isOn = false;
+            Frames(3);
+
+            Assert.Equal("Contact bearing 040", logged);
+            Assert.False(onSensors());
+        }
+
+        // J36: a slot added on the console appears in its list; its quantity slider sets the count; remove takes it away.
+        [Fact]
+        public void InventoryAddSetQuantityAndRemove()
+        {
+            HostWithFlightDirector();
+            var removed = Last<InventorySlotRemovedSignal, string>();
+            FdInventoryUi inventory = Ui<FdInventoryUi>();
+            File.Copy(Path.Combine(ConfigManager.ContentPackPath, "Inventory", "Missile.json"), Path.Combine(ConfigManager.ContentPackPath, "Inventory", "Probe.json"));
+            File.WriteAllText(Path.Combine(ConfigManager.ContentPackPath, "Inventory", "Probe.json"),
+                File.ReadAllText(Path.Combine(ConfigManager.ContentPackPath, "Inventory", "Probe.json")).Replace("\"Missile\"", "\"Probe\""));
+
+            Field<TMP_InputField>(inventory, "addIdInputField").text = "Missile";
+            Field<TMP_InputField>(inventory, "addQuantityInputField").text = "3";
+            Field<TMP_InputField>(inventory, "addCapacityInputField").text = "5";
+            Field<TMP_InputField>(inventory, "autoCreateThresholdInputField").text = "0";
+            Field<Button>(inventory, "addButton").onClick.Invoke();
+            Frames(5);
+
+            FdInventoryListItemUi row = Field<List<FdInventoryListItemUi>>(inventory, "listItems").Single(r => r.gameObject.activeSelf);
+            SliderEntryWidget widget = Field<SliderEntryWidget>(row, "sliderEntryWidget");
+            Assert.Equal(3f, widget.Value);
+
+            Field<TMP_InputField>(widget, "inputField").onEndEdit.Invoke("4");
+            Frames(30);
+            Assert.Equal(4f, widget.Value);
+            Assert.Equal(4, UnityEngine.Object.FindObjectsByType<VALVATOR.Ship.Inventory.InventoryState>().Single().GetQuantityForItemId("Missile"));
+
+            var combo = Field<UnityEngine.UI.Extensions.AutoCompleteComboBoxModified>(inventory, "removeSlotComboBox");
+            combo.SetValueWithoutNotify("Missile");
+            Field<Button>(inventory, "removeButton").onClick.Invoke();
+            Frames(5);
+            Assert.Equal("Missile", removed());
+            Assert.False(row.gameObject.activeSelf);
+        }
+
+        // J37: the console logs all connected stations in and out, lowers their health and puts an overlay on them.
+        [Fact]
+        public void CrewStationsLoginHealthAndOverlay()
+        {
+            AssignedShip ship = HostWithFlightDirector();
+            // The Helm station connects, as its console does on joining.
+            Cue.CreateAndExecute("CrewStations.SetConnected", new { station = "Helm", value = true }, ship.Id);
+            var logins = new Dictionary<string, bool>();
+            var health = new Dictionary<string, float>();
+            var overlays = new Dictionary<string, string>();
+            Signals.Get<CrewStationLoginChangedSignal>().AddListener((id, station, value) => logins[station] = value);
+            Signals.Get<CrewStationHealthChangedSignal>().AddListener((id, station, value) => health[station] = value);
+            Signals.Get<CrewStationOverlayChangedSignal>().AddListener((id, station, value) => overlays[station] = value);
+            FdCrewUi crew = Ui<FdCrewUi>();
+
+            Toggle login = Field<Toggle>(crew, "loginToggle");
+            login.isOn = true;
+            Frames(2);
+            Assert.True(logins["Helm"]);
+            Field<Button>(crew, "decreaseHealthButton").onClick.Invoke();
+            Field<Button>(crew, "moreOptionsButton").onClick.Invoke();
+            Field<TMP_InputField>(crew, "inputField").onEndEdit.Invoke("Static");
+            login.isOn = false;
+            Frames(5);
+
+            Assert.Equal(95f, health["Helm"]);
+            Assert.Equal("Static", overlays["Helm"]);
+            Assert.False(logins["Helm"]);
+        }
+
+        // J38: the systems panel sets a system's health and power, reinforces and exposes it, the repair speed and
+        // damage absorption.
+        [Fact]
+        public void SystemsPanelDamagePowerReinforceExposeRepairSpeedAbsorption()
+        {
+            HostWithFlightDirector();
+            var health = new Dictionary<string, float>();
+            var power = new Dictionary<string, float>();
+            Signals.Get<SystemHealthPercentChangedSignal>().AddListener((id, system, value) => health[system] = value);
+            Signals.Get<SystemPowerPercentChangedSignal>().AddListener((id, system, value) => power[system] = value);
+            var reinforced = Last<ReinforcedSystemListChangedSignal, string>();
+            var exposed = Last<ExposedSystemListChangedSignal, string>();
+            var absorption = Last<CharacterDamageAbsorptionEnabledChangedSignal, bool>();
+            FdSystemsUi systems = Ui<FdSystemsUi>();
+            var rows = Field<AYellowpaper.SerializedCollections.SerializedDictionary<string, FdSystemsUi.RepairListItem>>(systems, "repairListItems");
+            var powerRows = Field<AYellowpaper.SerializedCollections.SerializedDictionary<string, SliderEntryWidget>>(systems, "powerSliders");
+
+            Field<TMP_InputField>(rows["Sensors"].sliderWidget, "inputField").onEndEdit.Invoke("40");
+            Field<TMP_InputField>(powerRows["Weapons"], "inputField").onEndEdit.Invoke("80");
+            rows["Shields"].reinforceToggle.isOn = true;
+            rows["Engines"].exposeToggle.isOn = true;
+            Field<TMP_InputField>(Field<SliderEntryWidget>(systems, "repairSpeedSlider"), "inputField").onEndEdit.Invoke("0.5");
+            Toggle damageAbsorption = Field<Toggle>(systems, "damageAbsorptionToggle");
+            damageAbsorption.isOn = !damageAbsorption.isOn;
+            Frames(40);
+
+            Assert.InRange(health["Sensors"], 0.4f, 0.45f);
+            Assert.Equal(0.8f, power["Weapons"], 2);
+            Assert.Contains("Shields", reinforced());
+            Assert.Contains("Engines", exposed());
+            var repairs = UnityEngine.Object.FindObjectsByType<VALVATOR.Ship.CrewStations.Repairs.RepairControllerBase>().Single();
+            Assert.Equal(0.5f, Field<RepairsConfig>(repairs, "settings").repairAmountPerSecond, 2);
+            Assert.Equal(damageAbsorption.isOn, absorption());
+        }
+
+        // J51: a snapshot saved from the console is written to the content pack and loading it restores the ship.
+        [Fact]
+        public void SaveSnapshotAndLoadItBack()
+        {
+            AssignedShip ship = HostWithFlightDirector();
+            var status = Last<StatusTextChangedSignal, string>();
+            FdSaveLoadUi saveLoad = Ui<FdSaveLoadUi>();
+            Cue.CreateAndExecute("Alerts.SetStatusText", new MultipurposeStringValueCue { value = "Before" }, ship.Id);
+            Frames(2);
+
+            Field<Button>(saveLoad, "saveSnapshotButton").onClick.Invoke();
+            Field<TMP_InputField>(saveLoad, "saveInputField").text = "fd_snapshot";
+            Field<Button>(saveLoad, "confirmSaveButton").onClick.Invoke();
+            string file = Path.Combine(ConfigManager.ContentPackPath, "Snapshots", "fd_snapshot.json");
+            Assert.True(EngineLoop.RunUntil(() => File.Exists(file), 300), "no snapshot file");
+
+            Cue.CreateAndExecute("Alerts.SetStatusText", new MultipurposeStringValueCue { value = "After" }, ship.Id);
+            Frames(2);
+            Field<Button>(saveLoad, "loadSnapshotButton").onClick.Invoke();
+            Field<TMP_InputField>(saveLoad, "loadInputField").text = "fd_snapshot";
+            foreach (string option in new[] { "playerShipToggle", "miscToggle" })
+            {
+                Field<Toggle>(saveLoad, option).isOn = true;
+            }
+            Field<Button>(saveLoad, "confirmLoadButton").onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => status() == "Before", 300), "status not restored: " + status());
+        }
+
+        // Drags the first spawn-tray character onto the sensor map and confirms it under a name; returns its blip's object.
+        private static VALVATOR.NPCs.Spawning.SpawnedObject SpawnFromTray(string name)
+        {
+            FdSpawnTrayItemUi item = Field<List<FdSpawnTrayItemUi>>(Ui<FdSpawnTrayUi>(), "spawnTrayItems").First(i => i.gameObject.activeSelf);
+            FdSensorScreenSpawnUi spawn = Ui<FdSensorScreenSpawnUi>();
+            Input.SimulateMousePosition(Vector3.zero);
+            item.OnEndDrag(null);
+            Field<TMP_InputField>(spawn, "nameInputField").text = name;
+            Field<Button>(spawn, "confirmSpawnButton").onClick.Invoke();
+            VALVATOR.NPCs.Spawning.SpawnedObject spawned = null;
+            EngineLoop.RunUntil(() => (spawned = Blips().Keys.FirstOrDefault(o => o != null && o.CharacterState?.CharacterName == name)) != null, 300);
+            return spawned;
+        }
+
+        private static Dictionary<VALVATOR.NPCs.Spawning.SpawnedObject, VALVATOR.UI.Shared.SensorBlipUiBase> Blips() =>
+            Field<AYellowpaper.SerializedCollections.SerializedDictionary<VALVATOR.NPCs.Spawning.SpawnedObject, VALVATOR.UI.Shared.SensorBlipUiBase>>(Ui<FdSensorScreenUi>(), "activeBlips");
+
+        // J39: a character dragged from the spawn tray onto the sensor map and confirmed is spawned and shows as a blip.
+        [Fact]
+        public void SpawnFromTrayOntoSensorMap()
+        {
+            HostWithFlightDirector();
+            Assert.Equal("Example_Drone", Field<List<FdSpawnTrayItemUi>>(Ui<FdSpawnTrayUi>(), "spawnTrayItems").First(i => i.gameObject.activeSelf).Id);
+
+            Assert.NotNull(SpawnFromTray("Scout"));
+        }
+
+        // J40: a selected NPC is deleted from the context menu; clearing the stage (after confirming) removes the rest.
+        [Fact]
+        public void DeleteSelectedAndClearStage()
+        {
+            HostWithFlightDirector();
+            FdSensorsContextMenuUi menu = Ui<FdSensorsContextMenuUi>();
+            var scout = SpawnFromTray("Scout");
+            SpawnFromTray("Raider");
+
+            Field<Button>(Blips()[scout], "button").onClick.Invoke();
+            Frames(2);
+            Field<Button>(menu, "deleteButton").onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => !Blips().Keys.Any(o => o != null && o.CharacterState?.CharacterName == "Scout"), 300), "Scout not deleted");
+
+            Field<Button>(menu, "clearStageButton").onClick.Invoke();
+            Field<Button>(menu, "clearStageConfirmationButton").onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => !Blips().Keys.Any(o => o != null && !o.IsPlayerShip), 300), "stage not cleared");
+        }
+    }
+}
