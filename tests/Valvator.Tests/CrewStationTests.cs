@@ -556,6 +556,40 @@ namespace Valvator.Tests
             Assert.False(Panel(Table.Get<ModuleUi>(ui, "moduleUi")).activeSelf);
         }
 
+        // J26: the repairs screen gets the ship schematic and walkability mask over the network; a crew sent from it to a
+        // damaged system walks there on the schematic, repairs it and goes back to awaiting orders.
+        [Fact]
+        public void RepairCrewSentFromTheRepairsScreenWalksToTheDamagedSystemAndRepairsIt()
+        {
+            WithStation("Repairs", "[ { \"id\": \"Repairs\", \"label\": \"Repairs\", \"settings\": { " +
+                "\"repairCrewPoints\": [ { \"id\": \"Crew1\", \"x\": 0.2, \"y\": 0.5 } ], \"repairSystemPoints\": [ { \"id\": \"Sensors\", \"x\": 0.8, \"y\": 0.5 } ] } } ]");
+            OpenStation("Repairs");
+            var repairs = InModule<VALVATOR.UI.CrewStations.Repairs.RepairsUi>();
+            Assert.True(EngineLoop.RunUntil(() => Table.Get<Sprite>(repairs, "walkabilityMask") != null, 120), "no walkability mask received");
+            Assert.Equal(64, Table.Get<UnityEngine.UI.Image>(repairs, "shipImage").sprite.texture.width);
+            Cue.CreateAndExecute("Systems.SetSystemHealth", new { system = "Sensors", value = 50f }, _ship.Id);
+            Cue.CreateAndExecute("Repairs.SetRepairSpeed", new { value = 25f }, _ship.Id);
+            Frames(3);
+            var sensors = Table.Get<System.Collections.IDictionary>(repairs, "systems")["Sensors"];
+            var crew = Table.Get<System.Array>(repairs, "repairCrews").GetValue(0);
+            TMPro.TextMeshProUGUI verb = Table.Get<TMPro.TextMeshProUGUI>(crew, "verb");
+            Assert.Equal(0.5f, Table.Get<float>(sensors, "percent"), 2);
+
+            Table.Get<UnityEngine.UI.Button>(Table.Get<VALVATOR.UI.CrewStations.Repairs.SystemRepairButtonUi>(sensors, "buttonUi"), "button").onClick.Invoke();
+            Table.Get<HexButton>(crew, "assignButton").Button.onClick.Invoke();
+            Frames(10);
+            Assert.Equal("HEADING TO", verb.text);
+            Assert.Equal("SENSORS", Table.Get<TMPro.TextMeshProUGUI>(crew, "location").text);
+            Vector2 walking = Table.Get<Template.UI.ImageRelativePositioner>(crew, "mapIndicator").normalizedLayout;
+            Assert.InRange(walking.x, 0.21f, 0.79f);
+
+            // The crew reaches the system on the screen well before the server's 20 s arrival fail-safe.
+            Assert.True(EngineLoop.RunUntil(() => verb.text == "REPAIRING", 300), "the crew did not arrive");
+            Assert.True(EngineLoop.RunUntil(() => Table.Get<float>(sensors, "percent") >= 1f, 400), "the system was not repaired");
+            Assert.True(EngineLoop.RunUntil(() => Table.Get<GameObject>(crew, "awaitingOrders").activeSelf, 120), "the crew did not stand down");
+            Assert.Equal(1f, _ship.GetComponent<VALVATOR.Ship.Systems.SystemHealthController>().GetHealthPercentForSystem("Sensors"));
+        }
+
         [Theory]
         [InlineData("A")]
         [InlineData("B")]

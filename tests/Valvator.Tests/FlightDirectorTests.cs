@@ -125,6 +125,29 @@ namespace Valvator.Tests
             Assert.True(UnityEngine.Object.FindObjectsByType<VALVATOR.Motion.HelmState>().Single().Reorienting);
         }
 
+        // J17: the ship's blip dragged on the sensor map, its coordinates typed in the confirmation and confirmed, teleports
+        // the ship there.
+        [Fact]
+        public void ShipBlipDraggedTeleportsTheShip()
+        {
+            HostWithFlightDirector();
+            var playerShip = Blips().Keys.Single(o => o != null && o.IsPlayerShip);
+            FdSensorScreenMoveUi move = Ui<FdSensorScreenMoveUi>();
+
+            Input.SimulateMousePosition(Vector3.zero);
+            var blip = (FdSensorBlipUi)Blips()[playerShip];
+            blip.OnBeginDrag(null);
+            blip.OnEndDrag(null);
+            Assert.True(Field<RectTransform>(move, "popupContainer").gameObject.activeSelf, "no move confirmation");
+            Field<TMP_InputField>(move, "xInputField").text = "120";
+            Field<TMP_InputField>(move, "yInputField").text = "-40";
+            Field<TMP_InputField>(move, "zInputField").text = "15";
+            Field<Button>(move, "confirmMoveButton").onClick.Invoke();
+            Frames(30);
+
+            Assert.Equal(new Vector3(120f, 15f, -40f), playerShip.transform.position);
+        }
+
         // J48: a cue typed into the manual entry field runs on the ship.
         [Fact]
         public void HandTypedCueRuns()
@@ -166,6 +189,71 @@ namespace Valvator.Tests
             Field<Button>(trigger, "button").onClick.Invoke();
             Frames(3);
             Assert.Equal("Button", status());
+        }
+
+        // Opens the first cue of a script's cue card in the cue editor, as the director double-clicks them; returns the
+        // editor's property rows.
+        private static List<CuePropertyUiBase> OpenCue(string script, string cueCardLabel)
+        {
+            FdScriptUi scriptUi = Ui<FdScriptUi>();
+            var scripts = Field<UnityEngine.UI.Extensions.AutoCompleteComboBoxModified>(scriptUi, "scriptComboBox");
+            scripts.SelectItemIndex(scripts.AvailableOptions.IndexOf(script));
+            ScriptCueCardListItemUi card = Field<List<ScriptCueCardListItemUi>>(scriptUi, "cueCardListItems")
+                .Single(c => Field<TextMeshProUGUI>(c, "label").text == cueCardLabel);
+            Field<ButtonDoubleClickListener>(card, "openCueCardButton").onDoubleClick.Invoke();
+            CueCardCueListItemUi cue = Field<List<CueCardCueListItemUi>>(Ui<FdCueCardUi>(), "cueListItems").First();
+            Field<ButtonDoubleClickListener>(cue, "openCueButton").onDoubleClick.Invoke();
+            Frames(2);
+            return Field<Transform>(Ui<FdCueDataElementUiHandler>(), "container").GetComponentsInChildren<CuePropertyUiBase>().ToList();
+        }
+
+        private static T Row<T>(List<CuePropertyUiBase> rows, string key) where T : CuePropertyUiBase =>
+            rows.OfType<T>().Single(r => Field<TextMeshProUGUI>(r, "keyLabel").text.StartsWith(key));
+
+        // J48: a cue of the shipped script opened in the cue editor, its text changed there, runs with the new text.
+        [Fact]
+        public void EditedCueParameterRuns()
+        {
+            HostWithFlightDirector();
+            string logged = null;
+            Signals.Get<OnEventRegisteredSignal>().AddListener((id, type, value) => logged = value);
+
+            var rows = OpenCue("Demo", "Welcome");
+            Assert.Equal("Alerts.RegisterEvent", Field<TextMeshProUGUI>(Ui<FdCueUi>(), "typeLabel").text);
+            Assert.Empty(rows.OfType<CuePropertyErrorUi>());
+            Field<TMP_InputField>(Row<CuePropertyUiStringEntry>(rows, "Value"), "inputField").onEndEdit.Invoke("Docking bay clear");
+            Field<Button>(Ui<FdCueUi>(), "executeButton").onClick.Invoke();
+            Frames(3);
+
+            Assert.Equal("Docking bay clear", logged);
+        }
+
+        // J48: each kind of property editor writes its entry back into the cue; the cue card's list shows the edited cue.
+        [Theory]
+        [InlineData("Hyperdrive.SetHyperdriveCharge", "{ \"Value\": 0.2 }", "0.65", "Set Hyperdrive Charge: 0.65")]
+        [InlineData("Hyperdrive.SetHyperdriveCharge", "{ \"Value\": 0.2 }", "7", "Set Hyperdrive Charge: 1")]
+        [InlineData("Scripts.SetCounter", "{ \"Id\": \"Jumps\", \"Value\": 1 }", "3", "Set Jumps Counter to 3")]
+        [InlineData("Systems.SetReactorTemperature", "{ \"Value\": 50 }", "80", "Reactor Temperature: 80")]
+        [InlineData("Stage.SetTimeRunning", "{ \"Value\": true }", "False", "Pause Time")]
+        public void PropertyEditorsWriteIntoTheCue(string type, string data, string input, string shown)
+        {
+            HostWithFlightDirector(pack => File.WriteAllText(Path.Combine(pack, "Scripting", "Scripts", "Edit.json"),
+                "{ \"id\": \"Edit\", \"label\": \"Edit\", \"cueCards\": [ { \"id\": \"Card\", \"label\": \"Card\", \"cues\": [ { \"type\": \"" + type + "\", \"Data\": " + data + " } ] } ] }"));
+
+            var row = OpenCue("Edit", "Card").Single(r => Field<TextMeshProUGUI>(r, "keyLabel").text.StartsWith("Value"));
+            if (row is CuePropertyUiBoolToggle)
+            {
+                Field<Toggle>(row, "toggle").isOn = bool.Parse(input);
+            }
+            else
+            {
+                Field<TMP_InputField>(row, "inputField").onEndEdit.Invoke(input);
+            }
+            Field<Button>(Ui<FdCueUi>(), "closeButton").onClick.Invoke();
+            Frames(2);
+
+            CueCardCueListItemUi cue = Field<List<CueCardCueListItemUi>>(Ui<FdCueCardUi>(), "cueListItems").Single(c => c != null);
+            Assert.Equal(shown, Field<TextMeshProUGUI>(cue, "label").text);
         }
 
         // J32: the status text typed on the console becomes the ship's status.
@@ -345,10 +433,67 @@ namespace Valvator.Tests
             Assert.True(EngineLoop.RunUntil(() => status() == "Before", 300), "status not restored: " + status());
         }
 
-        // Drags the first spawn-tray character onto the sensor map and confirms it under a name; returns its blip's object.
-        private static VALVATOR.NPCs.Spawning.SpawnedObject SpawnFromTray(string name)
+        // Sets the hyperdrive panel up as the director does: the Frontier star map, at Home, a destination typed, the charge,
+        // the prepared and bypass-checks toggles; returns the panel.
+        private static FdStarMapHyperdriveUi SetUpJump(float charge, bool prepared, string destination, bool bypass)
         {
-            FdSpawnTrayItemUi item = Field<List<FdSpawnTrayItemUi>>(Ui<FdSpawnTrayUi>(), "spawnTrayItems").First(i => i.gameObject.activeSelf);
+            FdStarMapHyperdriveUi hyperdrive = Ui<FdStarMapHyperdriveUi>();
+            Field<TMP_InputField>(Field<SliderEntryWidget>(hyperdrive, "chargeWidget"), "inputField").onEndEdit.Invoke(charge.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            foreach ((string combo, string option) in new[] { ("starMapComboBox", "Frontier"), ("currentLocationComboBox", "Home") })
+            {
+                var comboBox = Field<UnityEngine.UI.Extensions.AutoCompleteComboBoxModified>(hyperdrive, combo);
+                comboBox.SelectItemIndex(comboBox.AvailableOptions.IndexOf(option));
+                Frames(20);
+            }
+            Field<TMP_InputField>(hyperdrive, "destinationEntry").onEndEdit.Invoke(destination);
+            Field<Toggle>(hyperdrive, "preparedToggle").isOn = prepared;
+            Field<Toggle>(hyperdrive, "bypassChecksToggle").isOn = bypass;
+            Frames(30);
+            return hyperdrive;
+        }
+
+        // J30: from the star map panel the director picks map, location and destination, charges and prepares the drive,
+        // jumps, and exiting hyperspace arrives at the destination.
+        [Fact]
+        public void StarMapHyperdriveJumpAndExit()
+        {
+            HostWithFlightDirector();
+            var location = Last<StarMapCurrentLocationChangedSignal, string>();
+            FdStarMapHyperdriveUi hyperdrive = SetUpJump(1f, true, "Outpost", false);
+
+            Field<Button>(hyperdrive, "jumpButton").onClick.Invoke();
+            Frames(3);
+            Assert.Equal("Jumping to Outpost", Field<TextMeshProUGUI>(hyperdrive, "jumpingToLabel").text);
+            Field<Button>(hyperdrive, "exitHyperspaceButton").onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => location() == "Outpost", 300), "not arrived: " + location());
+            Assert.Equal("Outpost", Field<TextMeshProUGUI>(hyperdrive, "currentLocationLabel").text);
+        }
+
+        // J30: the jump button shows only when the drive is charged and prepared and the destination is a neighbour, or when
+        // the checks are bypassed and the destination is on the map.
+        [Theory]
+        [InlineData(1f, true, "Outpost", false, true)]
+        [InlineData(0f, true, "Outpost", false, false)]
+        [InlineData(1f, false, "Outpost", false, false)]
+        [InlineData(1f, true, "Home", false, false)]
+        [InlineData(0f, false, "Home", true, true)]
+        [InlineData(1f, true, "Nowhere", true, false)]
+        public void JumpButtonFollowsTheChecks(float charge, bool prepared, string destination, bool bypass, bool shown)
+        {
+            HostWithFlightDirector();
+
+            Assert.Equal(shown, Field<Button>(SetUpJump(charge, prepared, destination, bypass), "jumpButton").gameObject.activeSelf);
+        }
+
+        // Drags a spawn-tray character onto the sensor map and confirms it under a name; returns its blip's object. The
+        // favourites tray's first character, or with an id, that character from the "Example" tray picked in the tray's menu.
+        private static VALVATOR.NPCs.Spawning.SpawnedObject SpawnFromTray(string name, string id = null)
+        {
+            if (id != null)
+            {
+                Field<List<SpawnTrayMenuItemUi>>(Ui<FdSpawnTrayUi>(), "spawnTrayMenuItems")[0].Button.onClick.Invoke();
+            }
+            FdSpawnTrayItemUi item = Field<List<FdSpawnTrayItemUi>>(Ui<FdSpawnTrayUi>(), "spawnTrayItems").First(i => i.gameObject.activeSelf && (id == null || i.Id == id));
             FdSensorScreenSpawnUi spawn = Ui<FdSensorScreenSpawnUi>();
             Input.SimulateMousePosition(Vector3.zero);
             item.OnEndDrag(null);
@@ -370,6 +515,93 @@ namespace Valvator.Tests
             Assert.Equal("Example_Drone", Field<List<FdSpawnTrayItemUi>>(Ui<FdSpawnTrayUi>(), "spawnTrayItems").First(i => i.gameObject.activeSelf).Id);
 
             Assert.NotNull(SpawnFromTray("Scout"));
+        }
+
+        // Clicks a blip on the sensor map, as the director selects a character.
+        private static void Select(VALVATOR.NPCs.Spawning.SpawnedObject spawned)
+        {
+            Field<Button>(Blips()[spawned], "button").onClick.Invoke();
+            Frames(2);
+        }
+
+        // J41: the motion panel orders a selected NPC to meander, hold position, follow the ship and sets its speed.
+        [Fact]
+        public void NpcMotionOrders()
+        {
+            HostWithFlightDirector();
+            var scout = SpawnFromTray("Scout", "Example_Fighter");
+            Select(scout);
+            FdTargetMotionUi motion = Ui<FdTargetMotionUi>();
+            Assert.True(Field<GameObject>(motion, "motionContainer").activeSelf);
+
+            Field<Toggle>(motion, "meanderToggle").isOn = true;
+            Frames(2);
+            Assert.Equal(CharacterMotionStateEnum.Meander, scout.NpcMotionState.CurrentMotionState);
+            Field<Toggle>(motion, "holdPositionToggle").isOn = true;
+            Frames(2);
+            Assert.Equal(CharacterMotionStateEnum.HoldPosition, scout.NpcMotionState.CurrentMotionState);
+            Field<Slider>(motion, "normalizedSpeedSlider").value = 0.3f;
+            Field<Toggle>(motion, "followToggle").isOn = true;
+            Field<Button>(motion, "followShipButton").onClick.Invoke();
+            Frames(2);
+            Assert.Equal(CharacterMotionStateEnum.FollowShip, scout.NpcMotionState.CurrentMotionState);
+            Assert.Equal(0.3f, scout.NpcMotionState.NormalizedSpeed, 2);
+        }
+
+        // J42: the combat panel sets a selected NPC's stance, sends it at the ship and makes it hostile or benign.
+        [Fact]
+        public void NpcCombatStanceAndAffiliation()
+        {
+            HostWithFlightDirector();
+            var scout = SpawnFromTray("Scout", "Example_Fighter");
+            Select(scout);
+            FdTargetCombatUi combat = Ui<FdTargetCombatUi>();
+
+            Field<Toggle>(combat, "holdFireToggle").isOn = true;
+            Frames(2);
+            Assert.Equal(CharacterCombatStateEnum.HoldFire, scout.NpcCombatState.CurrentCombatState);
+            Field<Toggle>(combat, "attackToggle").isOn = true;
+            Field<Button>(combat, "attackShipButton").onClick.Invoke();
+            Frames(2);
+            Assert.Equal(CharacterCombatStateEnum.Attack, scout.NpcCombatState.CurrentCombatState);
+
+            Field<Button>(combat, "becomeHostileButton").onClick.Invoke();
+            Frames(2);
+            Assert.True(scout.NpcAffiliationState.IsHostileTowardPlayerShip());
+            Field<Button>(combat, "becomeBenignButton").onClick.Invoke();
+            Frames(2);
+            Assert.False(scout.NpcAffiliationState.IsHostileTowardPlayerShip());
+        }
+
+        // J43: the details, health/shields and appearance panels edit a selected NPC.
+        [Fact]
+        public void NpcDetailsHealthAndAppearance()
+        {
+            HostWithFlightDirector();
+            var scout = SpawnFromTray("Scout", "Example_Fighter");
+            Select(scout);
+            FdTargetEditDetailsUi details = Ui<FdTargetEditDetailsUi>();
+            FdTargetHealthUi health = Ui<FdTargetHealthUi>();
+
+            Field<TMP_InputField>(details, "nameEntry").onEndEdit.Invoke("Marauder");
+            Field<TMP_InputField>(details, "classificationEntry").onEndEdit.Invoke("Pirate");
+            Field<TMP_InputField>(details, "labelsEntry").onEndEdit.Invoke("Pirate; Raider");
+            Field<TMP_InputField>(details, "colorEntry").onEndEdit.Invoke("00FF00");
+            Field<Toggle>(details, "canAttackToggle").isOn = false;
+            Field<CycleProtectedSlider>(health, "healthSlider").Slider.value = 0.5f;
+            Field<CycleProtectedSlider>(health, "shieldsSlider").Slider.value = 0.25f;
+            Field<Toggle>(health, "damageAbsorptionToggle").isOn = true;
+            Frames(10);
+
+            Assert.Equal("Marauder", scout.CharacterState.CharacterName);
+            Assert.Equal("Pirate", scout.CharacterState.Classification);
+            Assert.Equal(new[] { "Pirate", "Raider" }, scout.NpcAffiliationState.Labels);
+            Assert.Equal("#00FF00", scout.NpcAppearanceState.SensorSpriteColor);
+            Assert.False(scout.NpcCombatState.CanAttack);
+            Assert.Equal(25f, scout.NpcHealthState.Health, 1);
+            Assert.Equal(5f, scout.NpcHealthState.Shields, 1);
+            Assert.True(scout.NpcHealthState.DamageAbsorptionEnabled);
+            Assert.Equal("Marauder Details", Field<TextMeshProUGUI>(details, "header").text);
         }
 
         // J40: a selected NPC is deleted from the context menu; clearing the stage (after confirming) removes the rest.

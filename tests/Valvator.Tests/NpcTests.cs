@@ -92,6 +92,8 @@ namespace Valvator.Tests
             {
                 Assert.Contains(npc.Id, despawned);
             }
+            Frames(60);
+            Assert.Contains(SpawnedObject.AllSpawnedObjects, o => o.IsPlayerShip);
         }
 
         // J41: each movement order steers the NPC toward its goal over frames.

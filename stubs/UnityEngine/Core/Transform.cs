@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine.Transform (Unity engine): the hierarchy and positions composed through parents.
 using System.Collections;
 using System.Collections.Generic;
-using M = UnityEngine.TransformMath;
 
 namespace UnityEngine
 {
@@ -22,7 +21,7 @@ namespace UnityEngine
         public Quaternion localRotation
         {
             get => m_LocalRotation;
-            set => m_LocalRotation = M.Normalize(value);
+            set => m_LocalRotation = Quaternion.Normalize(value);
         }
 
         public Vector3 localScale
@@ -39,32 +38,32 @@ namespace UnityEngine
 
         public Quaternion rotation
         {
-            get => m_Parent is null ? m_LocalRotation : M.Mul(m_Parent.rotation, m_LocalRotation);
-            set => localRotation = m_Parent is null ? value : M.Mul(M.Inverse(m_Parent.rotation), value);
+            get => m_Parent is null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
+            set => localRotation = m_Parent is null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
 
         public Vector3 eulerAngles
         {
-            get => M.ToEuler(rotation);
-            set => rotation = M.Euler(value);
+            get => rotation.eulerAngles;
+            set => rotation = Quaternion.Euler(value);
         }
 
         public Vector3 localEulerAngles
         {
-            get => M.ToEuler(m_LocalRotation);
-            set => localRotation = M.Euler(value);
+            get => m_LocalRotation.eulerAngles;
+            set => localRotation = Quaternion.Euler(value);
         }
 
-        public Vector3 lossyScale => m_Parent is null ? m_LocalScale : M.Mul(m_Parent.lossyScale, m_LocalScale);
+        public Vector3 lossyScale => m_Parent is null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
 
         public Vector3 forward
         {
-            get => M.Rotate(rotation, new Vector3(0f, 0f, 1f));
-            set => rotation = M.LookRotation(value, new Vector3(0f, 1f, 0f));
+            get => rotation * Vector3.forward;
+            set => rotation = Quaternion.LookRotation(value, Vector3.up);
         }
 
-        public Vector3 right => M.Rotate(rotation, new Vector3(1f, 0f, 0f));
-        public Vector3 up => M.Rotate(rotation, new Vector3(0f, 1f, 0f));
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
 
         public Transform parent
         {
@@ -112,7 +111,7 @@ namespace UnityEngine
             {
                 position = worldPos;
                 rotation = worldRot;
-                m_LocalScale = parent is null ? worldScale : M.Div(worldScale, parent.lossyScale);
+                m_LocalScale = parent is null ? worldScale : Divide(worldScale, parent.lossyScale);
             }
             bool nowActive = go.activeInHierarchy;
             if (wasActive != nowActive)
@@ -187,28 +186,31 @@ namespace UnityEngine
         }
 
         public void LookAt(Transform target) => LookAt(target.position);
-        public void LookAt(Vector3 worldPosition) => rotation = M.LookRotation(M.Sub(worldPosition, position), new Vector3(0f, 1f, 0f));
-        public void Rotate(Vector3 eulers) => localRotation = M.Mul(m_LocalRotation, M.Euler(eulers));
+        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position, Vector3.up);
+        public void Rotate(Vector3 eulers) => localRotation = m_LocalRotation * Quaternion.Euler(eulers);
         public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle));
-        public void Translate(Vector3 translation) => position = M.Add(position, TransformDirection(translation));
+        public void Translate(Vector3 translation) => position = position + TransformDirection(translation);
         public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
 
         public Vector3 TransformPoint(Vector3 position)
         {
-            var v = M.Add(M.Rotate(m_LocalRotation, M.Mul(m_LocalScale, position)), m_LocalPosition);
+            var v = m_LocalRotation * Vector3.Scale(m_LocalScale, position) + m_LocalPosition;
             return m_Parent is null ? v : m_Parent.TransformPoint(v);
         }
 
         public Vector3 InverseTransformPoint(Vector3 position)
         {
             var v = m_Parent is null ? position : m_Parent.InverseTransformPoint(position);
-            return M.Div(M.Rotate(M.Inverse(m_LocalRotation), M.Sub(v, m_LocalPosition)), m_LocalScale);
+            return Divide(Quaternion.Inverse(m_LocalRotation) * (v - m_LocalPosition), m_LocalScale);
         }
 
-        public Vector3 TransformDirection(Vector3 direction) => M.Rotate(rotation, direction);
-        public Vector3 InverseTransformDirection(Vector3 direction) => M.Rotate(M.Inverse(rotation), direction);
-        public Vector3 TransformVector(Vector3 vector) => M.Sub(TransformPoint(vector), TransformPoint(new Vector3(0f, 0f, 0f)));
-        public Vector3 InverseTransformVector(Vector3 vector) => M.Sub(InverseTransformPoint(vector), InverseTransformPoint(new Vector3(0f, 0f, 0f)));
+        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
+        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
+        public Vector3 TransformVector(Vector3 vector) => TransformPoint(vector) - TransformPoint(Vector3.zero);
+        public Vector3 InverseTransformVector(Vector3 vector) => InverseTransformPoint(vector) - InverseTransformPoint(Vector3.zero);
+
+        // Component-wise a / b, 0 where b is 0 (a parent scaled to nothing).
+        private static Vector3 Divide(Vector3 a, Vector3 b) => new Vector3(b.x == 0f ? 0f : a.x / b.x, b.y == 0f ? 0f : a.y / b.y, b.z == 0f ? 0f : a.z / b.z);
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {

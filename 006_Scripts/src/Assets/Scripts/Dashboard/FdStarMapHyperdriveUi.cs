@@ -480,10 +480,10 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             _hyperjumpPreparation = value;
             
             // only show the begin prep button when it hasn't begun preparation yet
-            beginPrepButton.gameObject.SetActive(value.PreparationState == HyperjumpPreparationState.NotPrepared);
-            preparationInProgress.SetActive(value.PreparationState == HyperjumpPreparationState.LimitedPreparationOccurring);
-            waiting.SetActive(value.PreparationState == HyperjumpPreparationState.WaitingForLimitedPreparationCrew);
-            if (value.PreparationState == HyperjumpPreparationState.LimitedPreparationComplete)
+            beginPrepButton.gameObject.SetActive(value.PreparationState == HyperjumpPreparationState.Unprepared);
+            preparationInProgress.SetActive(value.PreparationState == HyperjumpPreparationState.ProcedureActive);
+            waiting.SetActive(value.PreparationState == HyperjumpPreparationState.Preparing);
+            if (value.PreparationState == HyperjumpPreparationState.Prepared)
             {
                 int seconds = value.PreparedSecondsRemaining % 60;
                 int minutes = value.PreparedSecondsRemaining / 60;
@@ -498,7 +498,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             }
 
             _pauseUiNotificationCueExecution = true;
-            preparedToggle.isOn = value.PreparationState == HyperjumpPreparationState.LimitedPreparationComplete;
+            preparedToggle.isOn = value.PreparationState == HyperjumpPreparationState.Prepared;
             _pauseUiNotificationCueExecution = false;
             UpdateJumpUi();
         }
@@ -520,7 +520,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             }
             else
             {
-                var preparedForHyperjump = _hyperjumpPreparation.PreparationState == HyperjumpPreparationState.LimitedPreparationComplete;
+                var preparedForHyperjump = _hyperjumpPreparation.PreparationState == HyperjumpPreparationState.Prepared;
                 var chargeSufficient = _hyperdriveCharge >= _hyperdriveChargeThreshold;
                 var isNeighbor = false;
                 if (!string.IsNullOrEmpty(destinationId) && !string.IsNullOrEmpty(currentLocationId))

@@ -339,7 +339,7 @@ namespace VALVATOR.NPCs.Spawning
             var idsFromStage = new List<int>();
             foreach (var kvp in spawnedObjects)
             {
-                if (kvp.Value == null || kvp.Value.scene == stageSceneInfo)
+                if (kvp.Value == null || kvp.Value.scene == stageSceneInfo && kvp.Value.GetComponent<SpawnedObject>()?.IsPlayerShip != true)
                 {
                     idsFromStage.Add(kvp.Key);
                 }
@@ -352,7 +352,7 @@ namespace VALVATOR.NPCs.Spawning
 
             foreach (var rootObj in stageSceneInfo.GetRootGameObjects())
             {
-                if (rootObj == null)
+                if (rootObj == null || rootObj.GetComponent<SpawnedObject>()?.IsPlayerShip == true)
                 {
                     continue;
                 }
