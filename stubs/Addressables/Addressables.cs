@@ -27,8 +27,6 @@ namespace UnityEngine.AddressableAssets
         private static readonly List<IResourceLocator> Locators = new List<IResourceLocator>();
         private static readonly Dictionary<string, Object> Prefabs = new Dictionary<string, Object>();
 
-        public static IEnumerable<IResourceLocator> ResourceLocators => Locators.ToArray();
-
         // Reads a catalog JSON (Unity's m_InternalIds / m_KeyDataString): its keys become loadable.
         public static AsyncOperationHandle<IResourceLocator> LoadContentCatalogAsync(string catalogPath, string providerSuffix = null) =>
             LoadContentCatalogAsync(catalogPath, false, providerSuffix);
@@ -76,20 +74,6 @@ namespace UnityEngine.AddressableAssets
             }));
         }
 
-        public static AsyncOperationHandle<GameObject> InstantiateAsync(object key, Transform parent = null, bool instantiateInWorldSpace = false)
-        {
-            AsyncOperationHandle<GameObject> load = LoadAssetAsync<GameObject>(key);
-            return new AsyncOperationHandle<GameObject>(new ResourceOperation<GameObject>(() =>
-            {
-                GameObject prefab = load.WaitForCompletion();
-                if (prefab == null)
-                {
-                    throw new InvalidKeyException(key, typeof(GameObject));
-                }
-                return parent != null ? Object.Instantiate(prefab, parent, instantiateInWorldSpace) : Object.Instantiate(prefab);
-            }));
-        }
-
         public static void Release<TObject>(AsyncOperationHandle<TObject> handle)
         {
             if (!handle.IsValid())
@@ -97,24 +81,6 @@ namespace UnityEngine.AddressableAssets
                 throw new Exception("Addressables.Release was called on an invalid operation handle.");
             }
             handle.Operation.Released = true;
-        }
-
-        public static bool ReleaseInstance(GameObject instance)
-        {
-            if (instance == null)
-            {
-                return false;
-            }
-            Object.Destroy(instance);
-            return true;
-        }
-
-        public static void ClearResourceLocators()
-        {
-            lock (Locators)
-            {
-                Locators.Clear();
-            }
         }
 
         private static bool TryLocate(object key, out IResourceLocation location)

@@ -35,22 +35,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         internal bool Released { get; set; }
         internal Task<T> Task => _task.Task;
 
-        internal event Action<AsyncOperationHandle<T>> Completed
-        {
-            add
-            {
-                if (Status != AsyncOperationStatus.None)
-                {
-                    value?.Invoke(new AsyncOperationHandle<T>(this));
-                }
-                else
-                {
-                    _completed += value;
-                }
-            }
-            remove => _completed -= value;
-        }
-
         internal void Run()
         {
             if (Status != AsyncOperationStatus.None)
@@ -87,24 +71,9 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         internal ResourceOperation<TObject> Operation => _op;
 
         public bool IsValid() => _op != null && !_op.Released;
-        public bool IsDone => Valid.Status != AsyncOperationStatus.None;
         public AsyncOperationStatus Status => Valid.Status;
         public TObject Result => Valid.Result;
-        public Exception OperationException => Valid.Exception;
-        public float PercentComplete => IsDone ? 1f : 0f;
         public Task<TObject> Task => Valid.Task;
-
-        public event Action<AsyncOperationHandle<TObject>> Completed
-        {
-            add => Valid.Completed += value;
-            remove => Valid.Completed -= value;
-        }
-
-        public TObject WaitForCompletion()
-        {
-            Valid.Run();
-            return _op.Result;
-        }
 
         private ResourceOperation<TObject> Valid =>
             IsValid() ? _op : throw new Exception("Attempting to use an invalid operation handle");

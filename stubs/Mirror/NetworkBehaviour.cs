@@ -23,14 +23,8 @@ namespace Mirror
             }
             internal set => _netIdentity = value;
         }
-
-        public uint netId => netIdentity != null ? netIdentity.netId : 0;
         public bool isServer => netIdentity != null && netIdentity.isServer;
         public bool isClient => netIdentity != null && netIdentity.isClient;
-        public bool isLocalPlayer => netIdentity != null && netIdentity.isLocalPlayer;
-        public bool isOwned => netIdentity != null && netIdentity.isOwned;
-        public NetworkConnectionToClient connectionToClient => netIdentity != null ? netIdentity.connectionToClient : null;
-        public NetworkConnection connectionToServer => netIdentity != null ? netIdentity.connectionToServer : null;
 
         public virtual void OnStartServer()
         {

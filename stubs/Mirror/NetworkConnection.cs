@@ -33,8 +33,6 @@ namespace Mirror
             _address = clientAddress;
         }
 
-        public virtual string address => _address;
-
         // Kicks the client: the server forgets the connection and the in-process client is disconnected.
         public override void Disconnect() => NetworkServer.DisconnectConnection(this);
     }

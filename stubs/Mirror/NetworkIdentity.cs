@@ -13,7 +13,6 @@ namespace Mirror
         public bool isLocalPlayer { get; internal set; }
         public bool isOwned { get; internal set; }
         public NetworkConnectionToClient connectionToClient { get; internal set; }
-        public NetworkConnection connectionToServer => isClient ? NetworkClient.connection : null;
 
         // Spawned by NetworkServer.SpawnObjects (kept and deactivated when the server stops) rather than by Spawn.
         internal bool isSceneObject;

@@ -16,7 +16,6 @@ namespace Mirror
 
         // The host's own client (connectionId 0), or null.
         public static NetworkConnectionToClient localConnection { get; private set; }
-        public static bool localClientActive => localConnection != null;
 
         public static readonly Dictionary<int, NetworkConnectionToClient> connections = new Dictionary<int, NetworkConnectionToClient>();
         public static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
@@ -122,15 +121,6 @@ namespace Mirror
             }
             identity.destroyCalled = true;
             DestroyObject(identity, true);
-        }
-
-        public static void UnSpawn(GameObject obj)
-        {
-            if (obj != null && obj.TryGetComponent(out NetworkIdentity identity) && identity.isServer)
-            {
-                DestroyObject(identity, false);
-                identity.ResetState();
-            }
         }
 
         public static void SetClientReady(NetworkConnectionToClient conn)

@@ -7,8 +7,6 @@ namespace PrimeTween
 {
     public partial struct Sequence
     {
-        public bool isAlive => false;
-
         public static Sequence Create() => default;
 
         public static Sequence Create(Tween firstTween) => default;

@@ -7,8 +7,6 @@ namespace PrimeTween
 {
     public partial struct Tween
     {
-        public bool isAlive => false;
-
         public void Stop()
         {
         }

@@ -9,40 +9,6 @@ namespace TMPro
 {
     public partial class TMP_InputField : Selectable, IPointerClickHandler
     {
-        public enum ContentType
-        {
-            Standard,
-            Autocorrected,
-            IntegerNumber,
-            DecimalNumber,
-            Alphanumeric,
-            Name,
-            EmailAddress,
-            Password,
-            Pin,
-            Custom
-        }
-
-        public enum CharacterValidation
-        {
-            None,
-            Digit,
-            Integer,
-            Decimal,
-            Alphanumeric,
-            Name,
-            Regex,
-            EmailAddress,
-            CustomValidator
-        }
-
-        public enum LineType
-        {
-            SingleLine,
-            MultiLineSubmit,
-            MultiLineNewline
-        }
-
         public delegate char OnValidateInput(string text, int charIndex, char addedChar);
 
         [Serializable]
@@ -71,52 +37,31 @@ namespace TMPro
         public SubmitEvent onEndEdit
         {
             get => m_OnEndEdit;
-            set => m_OnEndEdit = value;
         }
 
         public SubmitEvent onSubmit
         {
             get => m_OnSubmit;
-            set => m_OnSubmit = value;
         }
 
         public OnChangeEvent onValueChanged
         {
             get => m_OnValueChanged;
-            set => m_OnValueChanged = value;
         }
 
         public SelectionEvent onSelect
         {
             get => m_OnSelect;
-            set => m_OnSelect = value;
-        }
-
-        public SelectionEvent onDeselect
-        {
-            get => m_OnDeselect;
-            set => m_OnDeselect = value;
         }
 
         public OnValidateInput onValidateInput { get; set; }
-        public TMP_InputValidator inputValidator { get; set; }
-        [field: SerializeField] public ContentType contentType { get; set; }
-        [field: SerializeField] public CharacterValidation characterValidation { get; set; }
-        [field: SerializeField] public LineType lineType { get; set; }
-        [field: SerializeField] public int characterLimit { get; set; }
-        [field: SerializeField] public bool readOnly { get; set; }
+        [field: SerializeField] public int characterLimit { get; }
         public bool isFocused { get; private set; }
 
         public string text
         {
             get => m_Text;
             set => SetText(value, true);
-        }
-
-        public int caretPosition
-        {
-            get => m_CaretPosition;
-            set => m_CaretPosition = Math.Max(0, Math.Min(value, m_Text.Length));
         }
 
         public void SetTextWithoutNotify(string input) => SetText(input, false);
@@ -193,97 +138,6 @@ namespace TMPro
         {
             isFocused = false;
             base.OnDisable();
-        }
-
-        // The stand-in's keyboard: types the characters at the caret as a user would, each one going through
-        // onValidateInput, the custom inputValidator or the built-in character validation. Enter ('\n') on a
-        // single-line field submits (onSubmit, then onEndEdit).
-        public void SimulateTyping(string input)
-        {
-            ActivateInputField();
-            if (!isFocused || readOnly)
-            {
-                return;
-            }
-
-            foreach (char typed in input ?? string.Empty)
-            {
-                if (typed == '\n' && lineType != LineType.MultiLineNewline)
-                {
-                    m_OnSubmit.Invoke(m_Text);
-                    DeactivateInputField();
-                    return;
-                }
-
-                TypeCharacter(typed);
-            }
-        }
-
-        private void TypeCharacter(char ch)
-        {
-            if (characterLimit > 0 && m_Text.Length >= characterLimit)
-            {
-                return;
-            }
-
-            if (onValidateInput == null && characterValidation == CharacterValidation.CustomValidator)
-            {
-                // A custom validator inserts the accepted character into the text itself.
-                if (inputValidator == null)
-                {
-                    return;
-                }
-
-                string edited = m_Text;
-                int pos = m_CaretPosition;
-                if (inputValidator.Validate(ref edited, ref pos, ch) == 0)
-                {
-                    return;
-                }
-
-                SetText(edited, true);
-                caretPosition = pos;
-                return;
-            }
-
-            char accepted = onValidateInput != null
-                ? onValidateInput(m_Text, m_CaretPosition, ch)
-                : ValidateBuiltIn(m_Text, m_CaretPosition, ch);
-            if (accepted == 0)
-            {
-                return;
-            }
-
-            int at = m_CaretPosition;
-            SetText(m_Text.Insert(at, accepted.ToString()), true);
-            caretPosition = at + 1;
-        }
-
-        private char ValidateBuiltIn(string current, int pos, char ch)
-        {
-            switch (characterValidation)
-            {
-                case CharacterValidation.Digit:
-                    return char.IsDigit(ch) ? ch : (char)0;
-                case CharacterValidation.Integer:
-                    if (ch == '-')
-                    {
-                        return pos == 0 && !current.StartsWith("-") ? ch : (char)0;
-                    }
-
-                    return char.IsDigit(ch) && !(pos == 0 && current.StartsWith("-")) ? ch : (char)0;
-                case CharacterValidation.Decimal:
-                    if (ch == '.' || ch == ',')
-                    {
-                        return current.IndexOf('.') < 0 && current.IndexOf(',') < 0 ? ch : (char)0;
-                    }
-
-                    goto case CharacterValidation.Integer;
-                case CharacterValidation.Alphanumeric:
-                    return char.IsLetterOrDigit(ch) ? ch : (char)0;
-                default:
-                    return ch;
-            }
         }
     }
 }

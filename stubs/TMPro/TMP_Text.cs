@@ -20,12 +20,6 @@ namespace TMPro
             }
         }
 
-        public float fontSize
-        {
-            get => m_fontSize;
-            set => m_fontSize = value;
-        }
-
         [field: SerializeField] public HorizontalAlignmentOptions horizontalAlignment { get; set; } = HorizontalAlignmentOptions.Left;
         [field: SerializeField] public VerticalAlignmentOptions verticalAlignment { get; set; } = VerticalAlignmentOptions.Top;
 
@@ -47,8 +41,5 @@ namespace TMPro
 
             return new Vector2(longest * m_fontSize * 0.5f, lines.Length * m_fontSize * 1.2f);
         }
-
-        public float preferredWidth => GetPreferredValues(m_text).x;
-        public float preferredHeight => GetPreferredValues(m_text).y;
     }
 }

@@ -22,10 +22,6 @@ namespace Cysharp.Threading.Tasks
             CancellationToken cancellationToken = default)
             => DelaySeconds(millisecondsDelay / 1000.0, delayType == DelayType.UnscaledDeltaTime, cancellationToken);
 
-        public static UniTask Delay(TimeSpan delayTimeSpan, DelayType delayType, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update,
-            CancellationToken cancellationToken = default)
-            => DelaySeconds(delayTimeSpan.TotalSeconds, delayType == DelayType.UnscaledDeltaTime, cancellationToken);
-
         // Completes at the first frame at which Time.time (or Time.unscaledTime) has advanced by the delay.
         private static UniTask DelaySeconds(double seconds, bool unscaled, CancellationToken cancellationToken)
         {
@@ -99,9 +95,6 @@ namespace Cysharp.Threading.Tasks
         // Runs the work on a pool thread; with configureAwait the caller comes back on the loop at the next frame.
         public static UniTask RunOnThreadPool(Action action, bool configureAwait = true, CancellationToken cancellationToken = default)
             => new UniTask(RunCore(() => { action(); return Task.FromResult(true); }, configureAwait, cancellationToken));
-
-        public static UniTask RunOnThreadPool(Func<UniTask> action, bool configureAwait = true, CancellationToken cancellationToken = default)
-            => new UniTask(RunCore(async () => { await action(); return true; }, configureAwait, cancellationToken));
 
         public static UniTask<T> RunOnThreadPool<T>(Func<T> func, bool configureAwait = true, CancellationToken cancellationToken = default)
             => new UniTask<T>(RunCore(() => Task.FromResult(func()), configureAwait, cancellationToken));

@@ -16,8 +16,6 @@ namespace Cysharp.Threading.Tasks
             this.task = task;
         }
 
-        public UniTaskStatus Status => UniTaskHelpers.ToStatus(task);
-
         public static UniTask CompletedTask => default;
 
         public static UniTask<T> FromResult<T>(T value) => new UniTask<T>(value);

@@ -8,8 +8,6 @@ namespace Cysharp.Threading.Tasks
         private readonly TaskCompletionSource<bool> source = new TaskCompletionSource<bool>();
 
         public UniTask Task => new UniTask(source.Task);
-
-        public bool TrySetResult() => source.TrySetResult(true);
     }
 
     public partial class UniTaskCompletionSource<T>

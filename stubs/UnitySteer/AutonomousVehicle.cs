@@ -16,8 +16,6 @@ namespace UnitySteer.Behaviors
             set => turnTime = Mathf.Max(0f, value);
         }
 
-        public Rigidbody Rigidbody => _rigidbody;
-
         // The vehicle moves the given transform (the character's root) instead of its own.
         public void Initialize(Transform movedTransform, Rigidbody body)
         {

@@ -32,12 +32,6 @@ namespace UnitySteer.Behaviors
             set => acceptableDistance = Mathf.Max(0f, value);
         }
 
-        public float MaxPredictionTime
-        {
-            get => maxPredictionTime;
-            set => maxPredictionTime = Mathf.Max(0f, value);
-        }
-
         protected override bool TryGetDesiredVelocity(float deltaTime, out Vector3 desiredVelocity)
         {
             desiredVelocity = Vector3.zero;

@@ -15,7 +15,6 @@ namespace UnitySteer.Behaviors
         public float Weight
         {
             get => weight;
-            set => weight = value;
         }
 
         public Vehicle Vehicle

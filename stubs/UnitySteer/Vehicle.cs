@@ -30,7 +30,6 @@ namespace UnitySteer.Behaviors
         public float ArrivalRadius
         {
             get => arrivalRadius;
-            set => arrivalRadius = Mathf.Max(0f, value);
         }
 
         public bool CanMove

@@ -14,7 +14,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Valvator.Player;
 using VALVATOR.Config;
-using VALVATOR.NPCs.Spawning;
 using VALVATOR.CoreTypes.Messaging;
 using VALVATOR.Scripting;
 using VALVATOR.UI.MainMenu;
@@ -118,35 +117,7 @@ namespace Valvator.Tests
         // The file's text once written in full (the game writes it asynchronously).
         private static string Written(string path) => File.Exists(path) ? File.ReadAllText(path).TrimEnd() : "";
 
-        [Fact]
-        public void SnapshotIsWrittenToTheSnapshotsFolderAndLoadedBackIntoTheStates()
-        {
-            Host();
-            int ship = UnityEngine.Object.FindFirstObjectByType<VALVATOR.Ship.ShipController>().GetComponent<SpawnedObject>().Id;
-            string alert = null;
-            Signals.Get<AlertLevelChangedSignal>().AddListener((id, level) => alert = id == ship ? level : alert);
-            Cue.CreateAndExecute("Scripts.SetCounter", new { id = "Kills", value = 7 });
-            Cue.CreateAndExecute("Alerts.SetAlertLevel", new { value = "Red" }, ship);
-            Frames(2);
-
-            Cue.CreateAndExecute("Stage.SaveSnapshot", new { name = "Before Battle" });
-            string file = Path.Combine(ContentPack, "Snapshots", "Before Battle.json");
-            Assert.True(EngineLoop.RunUntil(() => Written(file).EndsWith("}"), 60), "no snapshot file");
-            Assert.Contains("\"Kills\": 7", Written(file));
-            Assert.Contains("\"alertLevel\": \"Red\"", Written(file));
-
-            Cue.CreateAndExecute("Scripts.SetCounter", new { id = "Kills", value = 1 });
-            Cue.CreateAndExecute("Scripts.SetCounter", new { id = "Losses", value = 3 });
-            Cue.CreateAndExecute("Alerts.SetAlertLevel", new { value = "Yellow" }, ship);
-            Frames(2);
-            Assert.Equal("Yellow", alert);
-            Cue.CreateAndExecute("Stage.LoadSnapshot", new { name = "Before Battle" });
-
-            Assert.True(EngineLoop.RunUntil(() => Counter("Kills") == 7, 300), "counter not restored");
-            Assert.Equal(int.MinValue, Counter("Losses"));
-            Assert.Equal("Red", alert);
-        }
-
+        // J51's own test (the whole ship saved and loaded) is ShipSystemsTests.J51_ASnapshotRestoresTheWholeShip; here its rules.
         [Theory]
         [InlineData("../../Escape", "Escape.json", "Escape")]
         [InlineData("Missions/../Act 1", "Missions/Act 1.json", "Act 1")]

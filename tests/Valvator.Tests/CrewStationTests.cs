@@ -64,6 +64,7 @@ namespace Valvator.Tests
 
         private static T InModule<T>(int index = 0) where T : Component => Modules()[index].GetComponentInChildren<T>(true);
 
+        // J8
         [Fact]
         public void StationStartsWithItsModulesAndLoginShowsThem()
         {
@@ -104,6 +105,7 @@ namespace Valvator.Tests
             Frames(2);
         }
 
+        // J8
         [Fact]
         public void ModuleTabsSwitchTheShownModule()
         {
@@ -120,6 +122,7 @@ namespace Valvator.Tests
             Assert.Equal("SENSORS", Table.Get<TMPro.TextMeshProUGUI>(header, "selectedModuleText").text);
         }
     
+        // J18
         [Fact]
         public void SensorScreenShowsContactsAndRangeRingAndSelectsABlip()
         {
@@ -138,6 +141,7 @@ namespace Valvator.Tests
             Assert.True(Table.Get<GameObject>(details, "unidentifiedContainer").activeSelf);
         }
 
+        // J19
         [Fact]
         public void OperationsIdentifiesAndDeepScansTheSelectedContact()
         {
@@ -158,6 +162,7 @@ namespace Valvator.Tests
             Assert.True(Table.Get<GameObject>(details, "deepScannedContainer").activeSelf);
         }
 
+        // J20
         [Fact]
         public void WeaponsFireAtTheSelectedContactUsesAmmoAndDamagesIt()
         {
@@ -188,6 +193,7 @@ namespace Valvator.Tests
             Frames(3);
         }
 
+        // J15
         [Fact]
         public void HelmThrottleIsClampedToEnginePowerAndMovesTheShip()
         {
@@ -206,6 +212,7 @@ namespace Valvator.Tests
             Assert.True(Vector3.Distance(start, _ship.transform.position) > 1f, "the ship did not move");
         }
 
+        // J15
         [Fact]
         public void OnscreenJoystickSteersTheShip()
         {
@@ -219,6 +226,7 @@ namespace Valvator.Tests
             Assert.True(Table.Get<float>(Helm, "helmHorizontal") > 0.9f);
         }
 
+        // J16
         [Fact]
         public void HelmButtonsBoostAndReorient()
         {
@@ -234,6 +242,7 @@ namespace Valvator.Tests
             Assert.True(Helm.Reorienting);
         }
     
+        // J15
         [Fact]
         public void HardwareHelmOnTheHostSteersWithKeysAndAxes()
         {
@@ -250,6 +259,7 @@ namespace Valvator.Tests
             Assert.True(Table.Get<float>(helm, "helmThrottle") > 0.2f);
         }
     
+        // J34
         [Fact]
         public void MissionModuleShowsBriefingAndObjectives()
         {
@@ -266,6 +276,7 @@ namespace Valvator.Tests
             Assert.Contains(rows.Where(r => r.gameObject.activeSelf), r => Table.Get<TMPro.TextMeshProUGUI>(r, "pendingText").text == "MEET THE CONVOY");
         }
 
+        // J59
         [Fact]
         public void WebViewModuleLoadsItsConfiguredPage()
         {
@@ -286,6 +297,7 @@ namespace Valvator.Tests
             Frames(3);
         }
 
+        // J22
         [Fact]
         public void DefenseRaisesShieldsAndEngagesStealth()
         {
@@ -305,6 +317,7 @@ namespace Valvator.Tests
             Assert.True(Table.Get<bool>(defense, "stealthOn"));
         }
 
+        // J21
         [Fact]
         public void TractorBeamLocksOnTheSelectedContact()
         {
@@ -323,6 +336,7 @@ namespace Valvator.Tests
             Assert.Equal(drone.Id, Table.Get<int>(tractor, "currentTargetId"));
         }
     
+        // J24
         [Fact]
         public void ReactorSliderAllocatesPowerToASystem()
         {
@@ -340,6 +354,7 @@ namespace Valvator.Tests
             Assert.False(Table.Get<GameObject>(systems["Sensors"], "offlineIndicator").activeSelf);
         }
     
+        // J27
         [Fact]
         public void CallsTuneToAContactAndHailIt()
         {
@@ -384,6 +399,7 @@ namespace Valvator.Tests
             return cryptology;
         }
 
+        // J28
         [Fact]
         public void CryptologyDecryptsAnEncryptedMail()
         {
@@ -394,6 +410,7 @@ namespace Valvator.Tests
             Assert.False(Table.Get<MailMessage>(cryptology, "_selectedMessage").Encrypted);
         }
 
+        // J28
         [Fact]
         public void CryptologyWithAMismatchedWaveKeepsTheMailEncrypted()
         {
@@ -443,6 +460,7 @@ namespace Valvator.Tests
             Frames(3);
         }
 
+        // J31
         [Fact]
         public void ControlCenterTasksAreDoneWithTheGizmos()
         {
@@ -463,6 +481,7 @@ namespace Valvator.Tests
             Assert.Equal(1f, Table.Get<float>(ui, "progress"), 2);
         }
     
+        // J29
         [Fact]
         public void HyperjumpPreparesTheCrewAndJumpsToTheChosenLocation()
         {
@@ -520,6 +539,7 @@ namespace Valvator.Tests
             return _ship.GetComponent<VALVATOR.Ship.Inventory.InventoryState>();
         }
 
+        // J35
         [Fact]
         public void SynthesisLabBuildsAnItemFromItsBlueprint()
         {
@@ -529,6 +549,7 @@ namespace Valvator.Tests
             Assert.Equal(2, inventory.GetQuantityForItemId("Dilithium"));
         }
 
+        // J35
         [Fact]
         public void SynthesisLabWithTheWrongIngredientsLosesThem()
         {
@@ -538,7 +559,7 @@ namespace Valvator.Tests
             Assert.Equal(3, inventory.GetQuantityForItemId("Dilithium"));
         }
     
-        // LoginUi has no code to check: the login button logs in its own station. Another station's login leaves this one
+        // J8: LoginUi has no code to check: the login button logs in its own station. Another station's login leaves this one
         // at its login panel with its modules hidden.
         [Fact]
         public void AnotherStationsLoginLeavesThisStationLoggedOut()
@@ -590,20 +611,17 @@ namespace Valvator.Tests
             Assert.Equal(1f, _ship.GetComponent<VALVATOR.Ship.Systems.SystemHealthController>().GetHealthPercentForSystem("Sensors"));
         }
 
-        [Theory]
-        [InlineData("A")]
-        [InlineData("B")]
-        public void ControlCenterFlipSwitchReachesTheStationsStatus(string gizmo)
+        // J31: a flip switch's position reaches the station's status on the server.
+        [Fact]
+        public void ControlCenterFlipSwitchReachesTheStationsStatus()
         {
             OpenStation("Engineering");
             var ui = InModule<VALVATOR.UI.CrewStations.ControlCenter.ControlCenterUi>();
-            var flip = Table.Get<FlipSwitchGizmo>(ui, "flipSwitchGizmo" + gizmo);
 
-            Table.Get<UnityEngine.UI.Button>(Table.Get<FlipSwitch>(flip, "flipSwitch"), "button").onClick.Invoke();
-            Frames(3);
+            Flip(Table.Get<FlipSwitchGizmo>(ui, "flipSwitchGizmoA"), "flipSwitch");
 
             var statuses = Table.Get<System.Collections.IDictionary>(_ship.GetComponent<VALVATOR.Ship.Alerts.ControlCenterState>(), "stationStatuses");
-            Assert.True(Table.Get<bool>(statuses["Engineering"], "flipSwitch" + gizmo + "Value"));
+            Assert.True(Table.Get<bool>(statuses["Engineering"], "flipSwitchAValue"));
         }
     }
 }

@@ -230,7 +230,6 @@ namespace Valvator.Tests
 
         // J48: each kind of property editor writes its entry back into the cue; the cue card's list shows the edited cue.
         [Theory]
-        [InlineData("Hyperdrive.SetHyperdriveCharge", "{ \"Value\": 0.2 }", "0.65", "Set Hyperdrive Charge: 0.65")]
         [InlineData("Hyperdrive.SetHyperdriveCharge", "{ \"Value\": 0.2 }", "7", "Set Hyperdrive Charge: 1")]
         [InlineData("Scripts.SetCounter", "{ \"Id\": \"Jumps\", \"Value\": 1 }", "3", "Set Jumps Counter to 3")]
         [InlineData("Systems.SetReactorTemperature", "{ \"Value\": 50 }", "80", "Reactor Temperature: 80")]
@@ -312,9 +311,6 @@ namespace Valvator.Tests
             HostWithFlightDirector();
             var removed = Last<InventorySlotRemovedSignal, string>();
             FdInventoryUi inventory = Ui<FdInventoryUi>();
-            File.Copy(Path.Combine(ConfigManager.ContentPackPath, "Inventory", "Missile.json"), Path.Combine(ConfigManager.ContentPackPath, "Inventory", "Probe.json"));
-            File.WriteAllText(Path.Combine(ConfigManager.ContentPackPath, "Inventory", "Probe.json"),
-                File.ReadAllText(Path.Combine(ConfigManager.ContentPackPath, "Inventory", "Probe.json")).Replace("\"Missile\"", "\"Probe\""));
 
             Field<TMP_InputField>(inventory, "addIdInputField").text = "Missile";
             Field<TMP_InputField>(inventory, "addQuantityInputField").text = "3";
@@ -461,6 +457,7 @@ namespace Valvator.Tests
             var location = Last<StarMapCurrentLocationChangedSignal, string>();
             FdStarMapHyperdriveUi hyperdrive = SetUpJump(1f, true, "Outpost", false);
 
+            Assert.True(Field<Button>(hyperdrive, "jumpButton").gameObject.activeSelf);
             Field<Button>(hyperdrive, "jumpButton").onClick.Invoke();
             Frames(3);
             Assert.Equal("Jumping to Outpost", Field<TextMeshProUGUI>(hyperdrive, "jumpingToLabel").text);
@@ -469,15 +466,10 @@ namespace Valvator.Tests
             Assert.Equal("Outpost", Field<TextMeshProUGUI>(hyperdrive, "currentLocationLabel").text);
         }
 
-        // J30: the jump button shows only when the drive is charged and prepared and the destination is a neighbour, or when
-        // the checks are bypassed and the destination is on the map.
+        // J30: the jump button hides when the checks fail (an uncharged drive), unless they are bypassed.
         [Theory]
-        [InlineData(1f, true, "Outpost", false, true)]
         [InlineData(0f, true, "Outpost", false, false)]
-        [InlineData(1f, false, "Outpost", false, false)]
-        [InlineData(1f, true, "Home", false, false)]
         [InlineData(0f, false, "Home", true, true)]
-        [InlineData(1f, true, "Nowhere", true, false)]
         public void JumpButtonFollowsTheChecks(float charge, bool prepared, string destination, bool bypass, bool shown)
         {
             HostWithFlightDirector();

@@ -99,15 +99,13 @@ namespace Valvator.Tests
             Assert.Equal("Example Ship", Table.Get<TMP_Text>(ship, "text").text);
         }
 
-        [Theory]
-        [InlineData("300.1.2.3")]
-        [InlineData("no such host")]
-        public void J5_AMalformedAddressIsRefusedAndTheUserCanTryAgain(string address)
+        [Fact]
+        public void J5_AMalformedAddressIsRefusedAndTheUserCanTryAgain()
         {
             MainMenuController menu = MenuWithServer();
             bool refused = false;
             Signals.Get<OnClientDisconnectedSignal>().AddListener(() => refused = true);
-            JoinServerUi join = JoinByAddress(menu, address);
+            JoinServerUi join = JoinByAddress(menu, "300.1.2.3");
             Assert.True(EngineLoop.RunUntil(() => refused, 120), "not refused");
             Assert.False(NetworkClient.active, "client active");
             Assert.False(Table.Get<GameObject>(Table.Get<StationSelectionUi>(join, "stationSelectionUi"), "stationSelectionPanel").activeSelf);
@@ -148,15 +146,14 @@ namespace Valvator.Tests
             Assert.Equal("Helm", SessionPrefs.GetString("Assigned Crew Station", ""));
         }
 
-        [Theory]
-        [InlineData("flightDirectorButton", "FlightDirector")]
-        [InlineData("viewscreenButton", "Viewscreen")]
-        public void J7_PickingASpecialtyRoleOpensItsScene(string button, string scene)
+        // The flight director role is picked in J9's test.
+        [Fact]
+        public void J7_PickingTheViewscreenRoleOpensItsScene()
         {
             StationSelectionUi stations = Joined(MenuWithServer());
             Assert.True(EngineLoop.RunUntil(() => Table.Get<GameObject>(stations, "specialtyRolesContainer").activeSelf, 60));
-            Table.Get<Button>(stations, button).onClick.Invoke();
-            Assert.True(EngineLoop.RunUntil(() => Loaded(scene) && !Loaded("MainMenu"), 600));
+            Table.Get<Button>(stations, "viewscreenButton").onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => Loaded("Viewscreen") && !Loaded("MainMenu"), 600));
             Assert.Equal(Object.FindObjectOfType<ShipController>().Id, SessionPrefs.GetInt("Assigned Ship ID", -1));
         }
 

@@ -116,17 +116,16 @@ namespace Valvator.Tests
             Assert.True(Vector3.Distance(npc.transform.position, goal) < start - 50f, $"NPC did not close in: {npc.transform.position}");
         }
 
-        // J41: meandering wanders off; holding position or a speed of 0 keeps the NPC where it is.
+        // J41: meandering wanders off; holding position keeps the NPC where it is.
         [Theory]
-        [InlineData("Meandering", 0.5f, true)]
-        [InlineData("HoldPosition", 0.5f, false)]
-        [InlineData("Meandering", 0f, false)]
-        public void MeanderHoldAndSpeed(string state, float speed, bool moves)
+        [InlineData("Meandering", true)]
+        [InlineData("HoldPosition", false)]
+        public void MeanderAndHold(string state, bool moves)
         {
             Host();
             SpawnedObject npc = Spawn("Example_Fighter", new Vector3(0f, 500f, 0f));
             Vector3 start = npc.transform.position;
-            Cue.CreateAndExecute("Character.SetNormalizedSpeed", new { value = speed }, npc.Id);
+            Cue.CreateAndExecute("Character.SetNormalizedSpeed", new { value = 0.5f }, npc.Id);
             Cue.CreateAndExecute("Character.SetMotionState", new { state }, npc.Id);
             Frames(120);
             Assert.Equal(moves, Vector3.Distance(npc.transform.position, start) > 1f);

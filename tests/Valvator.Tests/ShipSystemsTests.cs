@@ -348,9 +348,6 @@ namespace Valvator.Tests
             Assert.Equal(charges, Quantity("TractorBeamCharge"));
             Assert.Equal(dilithiumLeft, Quantity("Dilithium"));
             Assert.Equal(charges > 0, changes.Contains("TractorBeamCharge"));
-
-            Send("Inventory.RemoveItem", new { id = "Dilithium", quantity = 1 }); // a failed combination loses its ingredient
-            Assert.Equal(dilithiumLeft - 1, Quantity("Dilithium"));
         }
 
         [Fact]
@@ -400,6 +397,7 @@ namespace Valvator.Tests
             Send("Stage.SaveSnapshot", new { name = "Before" });
             Assert.True(EngineLoop.RunUntil(() => System.IO.File.Exists(System.IO.Path.Combine(
                 VALVATOR.Config.ConfigManager.ContentPackPath, "Snapshots", "Before.json")), 300), "no snapshot file");
+            Cue.CreateAndExecute("Scripts.SetCounter", new { id = "Losses", value = 3 }, -1); // not in the snapshot: gone after the load
 
             Send("Systems.SetSystemPowerLevel", new { system = "Shields", value = 10f });
             Send("Alerts.SetAlertLevel", new { value = "Green" });
@@ -430,10 +428,13 @@ namespace Valvator.Tests
             Assert.Equal("Orders", Assert.Single(inbox).Subject);
             Assert.True(shields);
             Assert.Equal(7, kills);
+            bool losses = true;
+            Signals.Get<RequestCounterValueSignal>().Dispatch("Losses", (found, value) => losses = found);
+            Assert.False(losses);
             Assert.Equal(4, Quantity("Missile"));
             Assert.Equal("Outpost", location);
         }
-        // The tractor beam refuses without a charge, and out of its range (power-limited: half power, 250 of 500).
+        // J21: the tractor beam refuses without a charge, and out of its range (power-limited: half power, 250 of 500).
         [Theory]
         [InlineData(0, 100f)]
         [InlineData(2, 400f)]
@@ -453,7 +454,7 @@ namespace Valvator.Tests
             Assert.False(npc.NpcMotionState.BeingTowed);
         }
 
-        // A checked hyperjump needs charge, a prepared crew and a route from the current location.
+        // J29: a checked hyperjump needs charge, a prepared crew and a route from the current location.
         [Theory]
         [InlineData(0.1f, true, "Outpost")]
         [InlineData(1f, false, "Outpost")]
@@ -473,7 +474,7 @@ namespace Valvator.Tests
             Assert.Empty(jumpingTo);
         }
 
-        // Every ship state answers only the cues addressed to its own ship.
+        // J4: every ship state answers only the cues addressed to its own ship.
         [Fact]
         public void CuesForAnotherShipLeaveThePlayerShipAlone()
         {

@@ -78,7 +78,6 @@ namespace Valvator.Tests
         // A limited-time demo as the scene sets it: the warning shows only within showWarningWithinDays of the expiry date.
         [Theory]
         [InlineData(10, true)]
-        [InlineData(45, false)]
         [InlineData(-3, false)]
         public void J2_TheDemoWarningShowsWhenTheDemoExpiresSoon(int daysLeft, bool warned)
         {

@@ -4,7 +4,6 @@ using System;
 namespace UnityEngine
 {
     public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24 }
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
 
     public sealed partial class AudioClip : Object
     {
@@ -14,8 +13,6 @@ namespace UnityEngine
         [field: SerializeField] public int channels { get; private set; }
         [field: SerializeField] public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-        [field: SerializeField] public AudioDataLoadState loadState { get; internal set; } = AudioDataLoadState.Loaded;
-        public bool preloadAudioData => true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -33,22 +30,6 @@ namespace UnityEngine
             };
         }
 
-        // data holds interleaved samples; offsetSamples counts sample frames.
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || channels == 0)
-            {
-                return false;
-            }
-            int start = offsetSamples * channels;
-            for (int i = 0; i < data.Length; i++)
-            {
-                int at = start + i;
-                data[i] = _data.Length > 0 ? _data[at % _data.Length] : 0f;
-            }
-            return true;
-        }
-
         public bool SetData(float[] data, int offsetSamples)
         {
             if (data == null || channels == 0 || _data.Length == 0)
@@ -62,9 +43,6 @@ namespace UnityEngine
             }
             return true;
         }
-
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
 
         // A clip read from a file whose format is not decoded here: it has its name and no samples.
         internal static AudioClip Empty(string name) => new AudioClip { name = name };

@@ -14,8 +14,6 @@ namespace UnityEngine.Audio
             _groups.Add(new AudioMixerGroup { name = "Master", audioMixer = this });
         }
 
-        [field: SerializeField] public AudioMixerGroup outputAudioMixerGroup { get; set; }
-
         // Unity answers only for exposed parameters; here a parameter is exposed once it has been set.
         public bool SetFloat(string name, float value)
         {
@@ -35,22 +33,6 @@ namespace UnityEngine.Audio
             }
             value = 0f;
             return false;
-        }
-
-        public bool ClearFloat(string name) => name != null && _parameters.Remove(name);
-
-        // Groups whose path ("Master/Music/...") contains subPath; null or empty gives all.
-        public AudioMixerGroup[] FindMatchingGroups(string subPath)
-        {
-            List<AudioMixerGroup> result = new List<AudioMixerGroup>();
-            foreach (AudioMixerGroup group in _groups)
-            {
-                if (string.IsNullOrEmpty(subPath) || group.name.IndexOf(subPath, StringComparison.OrdinalIgnoreCase) >= 0)
-                {
-                    result.Add(group);
-                }
-            }
-            return result.ToArray();
         }
     }
 

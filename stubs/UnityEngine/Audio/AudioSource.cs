@@ -13,11 +13,6 @@ namespace UnityEngine
         [field: SerializeField] public float volume { get; set; } = 1f;
         [field: SerializeField] public float pitch { get; set; } = 1f;
         [field: SerializeField] public bool loop { get; set; }
-        [field: SerializeField] public bool mute { get; set; }
-        [field: SerializeField] public bool playOnAwake { get; set; } = true;
-        [field: SerializeField] public float spatialBlend { get; set; }
-        [field: SerializeField] public int priority { get; set; } = 128;
-        [field: SerializeField] public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         public AudioClip clip
         {
@@ -62,31 +57,6 @@ namespace UnityEngine
             }
         }
 
-        // Playback position in seconds.
-        public float time
-        {
-            get
-            {
-                if (!_playing || _clip == null || _clip.length <= 0f || Elapsed < 0)
-                {
-                    return 0f;
-                }
-                double t = Elapsed;
-                return (float)(loop ? t % _clip.length : System.Math.Min(t, _clip.length));
-            }
-            set
-            {
-                double speed = System.Math.Max(System.Math.Abs(pitch), 1e-6);
-                _startTime = (_paused ? _pausedAt : Now) - value / speed;
-            }
-        }
-
-        public int timeSamples
-        {
-            get => _clip != null ? (int)(time * _clip.frequency) : 0;
-            set => time = _clip != null && _clip.frequency > 0 ? (float)value / _clip.frequency : 0f;
-        }
-
         public void Play()
         {
             if (_clip == null)
@@ -96,12 +66,6 @@ namespace UnityEngine
             _playing = true;
             _paused = false;
             _startTime = Now;
-        }
-
-        public void PlayDelayed(float delay)
-        {
-            Play();
-            _startTime = Now + delay;
         }
 
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
@@ -125,29 +89,9 @@ namespace UnityEngine
             _paused = false;
             _oneShotEnd = double.NegativeInfinity;
         }
-
-        public void Pause()
-        {
-            if (_playing && !_paused)
-            {
-                _paused = true;
-                _pausedAt = Now;
-            }
-        }
-
-        public void UnPause()
-        {
-            if (_paused)
-            {
-                _startTime += Now - _pausedAt;
-                _paused = false;
-            }
-        }
     }
 
     public partial class AudioListener : Behaviour
     {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
     }
 }

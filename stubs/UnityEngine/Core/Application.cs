@@ -28,8 +28,6 @@ namespace UnityEngine
 
         public static string persistentDataPath => Folder("persistent");
         public static string dataPath => Folder("data");
-        public static string streamingAssetsPath => Folder("data", "StreamingAssets");
-        public static string temporaryCachePath => Folder("cache");
 
         public static RuntimePlatform platform =>
             RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer
@@ -38,13 +36,7 @@ namespace UnityEngine
 
         public static bool isEditor => false;
         public static bool isPlaying => true;
-        public static bool isMobilePlatform => false;
-        public static bool isFocused => true;
-        public static string version { get; set; } = "1.0.0";
-        public static string productName { get; set; } = "VALVATOR";
-        public static string companyName { get; set; } = "VALVATOR";
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; } = true;
+        public static string version { get; } = "1.0.0";
 
         public static event Action quitting;
 

@@ -162,10 +162,6 @@ namespace UnityEngine
     {
     }
 
-    public sealed partial class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
     public abstract partial class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -180,12 +176,7 @@ namespace UnityEngine
     {
         private float m_WaitUntil = -1f;
 
-        public WaitForSecondsRealtime(float time)
-        {
-            waitTime = time;
-        }
-
-        public float waitTime { get; set; }
+        public float waitTime { get; }
 
         public override bool keepWaiting
         {
@@ -203,29 +194,5 @@ namespace UnityEngine
                 return wait;
             }
         }
-    }
-
-    public sealed partial class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-
-        public WaitUntil(Func<bool> predicate)
-        {
-            m_Predicate = predicate;
-        }
-
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed partial class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-
-        public WaitWhile(Func<bool> predicate)
-        {
-            m_Predicate = predicate;
-        }
-
-        public override bool keepWaiting => m_Predicate();
     }
 }

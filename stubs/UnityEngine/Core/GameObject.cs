@@ -31,14 +31,6 @@ namespace UnityEngine
             }
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var type in components)
-            {
-                AddComponent(type);
-            }
-        }
-
         public Transform transform => m_Transform;
         public GameObject gameObject => this;
         public bool activeSelf => m_ActiveSelf;
@@ -60,7 +52,6 @@ namespace UnityEngine
 
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
-        public bool isStatic { get; set; }
 
         public SceneManagement.Scene scene => new SceneManagement.Scene(m_Transform.root.m_GameObject.m_SceneHandle);
 
@@ -107,28 +98,10 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (var c in m_Components)
-            {
-                if (c.GetType().Name == type)
-                {
-                    return c;
-                }
-            }
-            return null;
-        }
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
             return component != null;
-        }
-
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component is not null;
         }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -139,17 +112,6 @@ namespace UnityEngine
             CollectInChildren(list, includeInactive, true);
             return list.Count > 0 ? list[0] : default;
         }
-
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            var list = new List<Component>();
-            CollectInChildren(list, includeInactive, false);
-            return list.Find(type.IsInstanceOfType);
-        }
-
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
         public T GetComponentInParent<T>(bool includeInactive)
         {
@@ -188,8 +150,6 @@ namespace UnityEngine
             }
         }
 
-        public Component[] GetComponents(Type type) => m_Components.FindAll(type.IsInstanceOfType).ToArray();
-
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -203,27 +163,6 @@ namespace UnityEngine
         {
             results.Clear();
             CollectInChildren(results, includeInactive, false);
-        }
-
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var list = new List<T>();
-            for (var t = m_Transform; t is not null; t = t.m_Parent)
-            {
-                if (includeInactive || t.m_GameObject.activeInHierarchy)
-                {
-                    foreach (var c in t.m_GameObject.m_Components)
-                    {
-                        if (c is T x)
-                        {
-                            list.Add(x);
-                        }
-                    }
-                }
-            }
-            return list.ToArray();
         }
 
         // Depth-first over this object and its children (inactive ones skipped unless asked for).
@@ -266,7 +205,6 @@ namespace UnityEngine
 
         public bool CompareTag(string tag) => this.tag == tag;
 
-
         public static GameObject Find(string name)
         {
             foreach (var go in EngineLoop.s_GameObjects.ToArray())
@@ -298,19 +236,6 @@ namespace UnityEngine
                 }
             }
             return null;
-        }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            var all = FindGameObjectsWithTag(tag);
-            return all.Length > 0 ? all[0] : null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            return EngineLoop.s_GameObjects.FindAll(g => !g.m_Destroyed && g.activeInHierarchy && g.tag == tag).ToArray();
         }
     }
 }

@@ -38,14 +38,6 @@ namespace UnityEngine
             return JsonConvert.DeserializeObject(json, type, s_Settings);
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (!string.IsNullOrEmpty(json))
-            {
-                JsonConvert.PopulateObject(json, objectToOverwrite, s_Settings);
-            }
-        }
-
         private sealed class UnityFieldsResolver : DefaultContractResolver
         {
             protected override List<MemberInfo> GetSerializableMembers(Type objectType)

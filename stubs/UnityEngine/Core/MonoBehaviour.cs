@@ -21,24 +21,9 @@ namespace UnityEngine
             return Coroutine.Start(this, routine);
         }
 
-        public Coroutine StartCoroutine(string methodName)
-        {
-            var m = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            return m == null ? null : StartCoroutine((IEnumerator)m.Invoke(this, null));
-        }
-
         public void StopCoroutine(Coroutine routine) => routine?.Stop();
-        public void StopCoroutine(IEnumerator routine) => Coroutine.StopWhere(c => c.m_Owner == this && c.m_Root == routine);
-        public void StopAllCoroutines() => Coroutine.StopWhere(c => c.m_Owner == this);
 
         public void Invoke(string methodName, float time) => EngineLoop.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.AddInvoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => EngineLoop.s_Invokes.RemoveAll(i => ReferenceEquals(i.Owner, this));
-        public void CancelInvoke(string methodName) => EngineLoop.s_Invokes.RemoveAll(i => ReferenceEquals(i.Owner, this) && i.Method == methodName);
-        public bool IsInvoking() => EngineLoop.s_Invokes.Exists(i => ReferenceEquals(i.Owner, this));
-        public bool IsInvoking(string methodName) => EngineLoop.s_Invokes.Exists(i => ReferenceEquals(i.Owner, this) && i.Method == methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public partial class ScriptableObject : Object

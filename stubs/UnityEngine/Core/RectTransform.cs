@@ -25,12 +25,6 @@ namespace UnityEngine
             set => localPosition = new Vector3(value.x, value.y, localPosition.z);
         }
 
-        public Vector3 anchoredPosition3D
-        {
-            get => localPosition;
-            set => localPosition = value;
-        }
-
         private Vector2 ParentSize
         {
             get
@@ -62,19 +56,6 @@ namespace UnityEngine
             }
         }
 
-        public Vector2 offsetMin
-        {
-            get => new Vector2(anchoredPosition.x - m_SizeDelta.x * pivot.x, anchoredPosition.y - m_SizeDelta.y * pivot.y);
-            set
-            {
-                var cur = offsetMin;
-                float dx = value.x - cur.x, dy = value.y - cur.y;
-                m_SizeDelta = new Vector2(m_SizeDelta.x - dx, m_SizeDelta.y - dy);
-                var a = anchoredPosition;
-                anchoredPosition = new Vector2(a.x + dx * (1f - pivot.x), a.y + dy * (1f - pivot.y));
-            }
-        }
-
         public Vector2 offsetMax
         {
             get => new Vector2(anchoredPosition.x + m_SizeDelta.x * (1f - pivot.x), anchoredPosition.y + m_SizeDelta.y * (1f - pivot.y));
@@ -98,24 +79,6 @@ namespace UnityEngine
             else
             {
                 m_SizeDelta = new Vector2(m_SizeDelta.x, size - (anchorMax.y - anchorMin.y) * ps.y);
-            }
-        }
-
-        public void GetLocalCorners(Vector3[] fourCornersArray)
-        {
-            var r = rect;
-            fourCornersArray[0] = new Vector3(r.x, r.y, 0f);
-            fourCornersArray[1] = new Vector3(r.x, r.y + r.height, 0f);
-            fourCornersArray[2] = new Vector3(r.x + r.width, r.y + r.height, 0f);
-            fourCornersArray[3] = new Vector3(r.x + r.width, r.y, 0f);
-        }
-
-        public void GetWorldCorners(Vector3[] fourCornersArray)
-        {
-            GetLocalCorners(fourCornersArray);
-            for (int i = 0; i < 4; i++)
-            {
-                fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
             }
         }
     }

@@ -11,7 +11,6 @@ namespace UnityEngine
         public static void Register(string path, Object obj) => s_Registered[path] = obj;
 
         public static Object Load(string path) => s_Registered.TryGetValue(path, out var obj) && !Object.IsNull(obj) ? obj : null;
-        public static T Load<T>(string path) where T : Object => Load(path) as T;
         public static Object Load(string path, Type systemTypeInstance) => systemTypeInstance.IsInstanceOfType(Load(path)) ? Load(path) : null;
 
         public static ResourceRequest LoadAsync<T>(string path) where T : Object => LoadAsync(path, typeof(T));
@@ -21,13 +20,6 @@ namespace UnityEngine
             var request = new ResourceRequest { asset = Load(path, type) };
             request.Complete();
             return request;
-        }
-
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            var op = new AsyncOperation();
-            op.Complete();
-            return op;
         }
     }
 }

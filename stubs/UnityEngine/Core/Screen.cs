@@ -3,9 +3,8 @@ namespace UnityEngine
 {
     public static partial class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static float dpi => 96f;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
         // As the player does, the full-screen mode is kept in PlayerPrefs, so it holds across a restart.
         private const string FullscreenModeKey = "Screenmanager Fullscreen mode";
         public static bool fullScreen
@@ -19,26 +18,6 @@ namespace UnityEngine
             set => PlayerPrefs.SetInt(FullscreenModeKey, (int)value);
         }
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-        public static Resolution[] resolutions => new[] { currentResolution };
-
-        public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
-
-        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
-        {
-            Screen.width = width;
-            Screen.height = height;
-            fullScreenMode = fullscreenMode;
-            fullScreen = fullscreenMode != FullScreenMode.Windowed;
-        }
-    }
-
-    public partial struct Resolution
-    {
-        public int width { get; set; }
-        public int height { get; set; }
-        public int refreshRate { get; set; }
-        public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz";
     }
 
     public enum FullScreenMode
@@ -58,13 +37,5 @@ namespace UnityEngine
     public static partial class Cursor
     {
         public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
-    }
-
-    public enum CursorLockMode
-    {
-        None,
-        Locked,
-        Confined
     }
 }

@@ -12,16 +12,6 @@ namespace UnityEngine.EventSystems
         public static EventSystem current
         {
             get => Systems.Count > 0 ? Systems[0] : null;
-            set
-            {
-                if (value == null)
-                {
-                    return;
-                }
-
-                Systems.Remove(value);
-                Systems.Insert(0, value);
-            }
         }
 
         public GameObject currentSelectedGameObject => _selected;

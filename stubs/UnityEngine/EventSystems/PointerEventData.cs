@@ -21,14 +21,12 @@ namespace UnityEngine.EventSystems
         {
         }
 
-        public InputButton button { get; set; }
+        public InputButton button { get; }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public Vector2 scrollDelta { get; set; }
-        public int clickCount { get; set; }
-        public int pointerId { get; set; }
-        public Camera pressEventCamera { get; set; }
-        public Camera enterEventCamera { get; set; }
+        public Vector2 scrollDelta { get; }
+        public int clickCount { get; }
+        public Camera pressEventCamera { get; }
+        public Camera enterEventCamera { get; }
     }
 }

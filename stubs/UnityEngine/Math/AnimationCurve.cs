@@ -11,16 +11,6 @@ namespace UnityEngine
         public float value;
         public float inTangent;
         public float outTangent;
-
-        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = 0f; outTangent = 0f; }
-
-        public Keyframe(float time, float value, float inTangent, float outTangent)
-        {
-            this.time = time;
-            this.value = value;
-            this.inTangent = inTangent;
-            this.outTangent = outTangent;
-        }
     }
 
     [Serializable]
@@ -29,35 +19,6 @@ namespace UnityEngine
         [SerializeField, JsonProperty("keys")] private Keyframe[] _keys;
 
         public AnimationCurve() { _keys = new Keyframe[0]; }
-
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-
-        [JsonIgnore]
-        public Keyframe[] keys
-        {
-            get => _keys == null ? new Keyframe[0] : (Keyframe[])_keys.Clone();
-            set
-            {
-                _keys = value == null ? new Keyframe[0] : (Keyframe[])value.Clone();
-                Array.Sort(_keys, (a, b) => a.time.CompareTo(b.time));
-            }
-        }
-
-        [JsonIgnore] public int length => _keys == null ? 0 : _keys.Length;
-
-        public Keyframe this[int index] => _keys[index];
-
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-
-        public int AddKey(Keyframe key)
-        {
-            Keyframe[] old = keys;
-            Keyframe[] k = new Keyframe[old.Length + 1];
-            Array.Copy(old, k, old.Length);
-            k[old.Length] = key;
-            keys = k;
-            return Array.IndexOf(_keys, key);
-        }
 
         public float Evaluate(float time)
         {
@@ -99,26 +60,5 @@ namespace UnityEngine
             float h11 = t3 - t2;
             return h00 * k0.value + h10 * dt * k0.outTangent + h01 * k1.value + h11 * dt * k1.inTangent;
         }
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            if (timeStart == timeEnd)
-            {
-                return new AnimationCurve(new Keyframe(timeStart, valueStart));
-            }
-            float tangent = (valueEnd - valueStart) / (timeEnd - timeStart);
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, tangent), new Keyframe(timeEnd, valueEnd, tangent, 0f));
-        }
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            if (timeStart == timeEnd)
-            {
-                return new AnimationCurve(new Keyframe(timeStart, valueStart));
-            }
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
-        }
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
     }
 }

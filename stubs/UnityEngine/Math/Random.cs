@@ -7,8 +7,6 @@ namespace UnityEngine
     {
         private static System.Random _rng = new System.Random();
 
-        public static void InitState(int seed) => _rng = new System.Random(seed);
-
         // Inclusive of both ends.
         public static float value => (float)(_rng.Next(0, 16777217) / 16777216.0);
 
@@ -48,16 +46,5 @@ namespace UnityEngine
         }
 
         public static Vector2 insideUnitCircle => onUnitCircle * MathF.Sqrt(value);
-
-        public static Quaternion rotation
-        {
-            get
-            {
-                // Uniform random unit quaternion (Shoemake).
-                float u1 = value, u2 = Range(0f, Mathf.PI * 2f), u3 = Range(0f, Mathf.PI * 2f);
-                float a = MathF.Sqrt(1f - u1), b = MathF.Sqrt(u1);
-                return new Quaternion(a * MathF.Sin(u2), a * MathF.Cos(u2), b * MathF.Sin(u3), b * MathF.Cos(u3));
-            }
-        }
     }
 }

@@ -14,23 +14,11 @@ namespace UnityEngine
         [SerializeField, JsonProperty("height")] private float m_Height;
 
         public Rect(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
-        public Rect(Vector2 position, Vector2 size) { m_XMin = position.x; m_YMin = position.y; m_Width = size.x; m_Height = size.y; }
 
         [JsonIgnore] public float x { get => m_XMin; set => m_XMin = value; }
         [JsonIgnore] public float y { get => m_YMin; set => m_YMin = value; }
         [JsonIgnore] public float width { get => m_Width; set => m_Width = value; }
         [JsonIgnore] public float height { get => m_Height; set => m_Height = value; }
-
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-
-        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
-
-        [JsonIgnore]
-        public Vector2 position
-        {
-            get => new Vector2(x, y);
-            set { x = value.x; y = value.y; }
-        }
 
         [JsonIgnore]
         public Vector2 size
@@ -51,13 +39,6 @@ namespace UnityEngine
         {
             get => new Vector2(xMin, yMin);
             set { xMin = value.x; yMin = value.y; }
-        }
-
-        [JsonIgnore]
-        public Vector2 max
-        {
-            get => new Vector2(xMax, yMax);
-            set { xMax = value.x; yMax = value.y; }
         }
 
         [JsonIgnore]
@@ -88,25 +69,9 @@ namespace UnityEngine
             set => height = value - y;
         }
 
-        public void Set(float newX, float newY, float newWidth, float newHeight) { x = newX; y = newY; width = newWidth; height = newHeight; }
-
         public bool Contains(Vector2 point)
         {
             return point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-        }
-
-        public bool Contains(Vector3 point) => Contains(new Vector2(point.x, point.y));
-
-        public bool Overlaps(Rect other)
-        {
-            return other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
-        }
-
-        public static Vector2 NormalizedToPoint(Rect rectangle, Vector2 normalizedRectCoordinates)
-        {
-            return new Vector2(
-                Mathf.Lerp(rectangle.x, rectangle.xMax, normalizedRectCoordinates.x),
-                Mathf.Lerp(rectangle.y, rectangle.yMax, normalizedRectCoordinates.y));
         }
 
         public static Vector2 PointToNormalized(Rect rectangle, Vector2 point)

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Networking download/upload handlers (Unity web module): buffer, file, texture and audio clip.
+// Stand-in for UnityEngine.Networking download/upload handlers (Unity web module): buffer, file and audio clip.
 using System;
 using System.IO;
 using System.Text;
@@ -19,7 +19,6 @@ namespace UnityEngine.Networking
         }
 
         public bool isDone { get; private set; }
-        public string error { get; protected set; }
         public virtual byte[] data => _buffer == null ? null : Bytes();
         public virtual string text => _buffer == null ? null : Encoding.UTF8.GetString(Bytes());
 
@@ -67,8 +66,6 @@ namespace UnityEngine.Networking
         public DownloadHandlerBuffer() : base(true)
         {
         }
-
-        public static string GetContent(UnityWebRequest www) => www?.downloadHandler?.text;
     }
 
     public sealed partial class DownloadHandlerFile : DownloadHandler
@@ -131,42 +128,6 @@ namespace UnityEngine.Networking
         public override void Dispose() => CloseFile();
     }
 
-    public sealed partial class DownloadHandlerTexture : DownloadHandler
-    {
-        private Texture2D _texture;
-
-        public DownloadHandlerTexture() : this(true)
-        {
-        }
-
-        public DownloadHandlerTexture(bool readable) : base(true)
-        {
-        }
-
-        public Texture2D texture
-        {
-            get
-            {
-                if (_texture == null && isDone)
-                {
-                    Texture2D decoded = new Texture2D(2, 2);
-                    byte[] bytes = data;
-                    if (bytes != null && decoded.LoadImage(bytes))
-                    {
-                        _texture = decoded;
-                    }
-                    else
-                    {
-                        error = "Failed to decode the texture.";
-                    }
-                }
-                return _texture;
-            }
-        }
-
-        public static Texture2D GetContent(UnityWebRequest www) => (www?.downloadHandler as DownloadHandlerTexture)?.texture;
-    }
-
     public sealed partial class DownloadHandlerAudioClip : DownloadHandler
     {
         private readonly string _url;
@@ -178,13 +139,6 @@ namespace UnityEngine.Networking
             _url = url;
             _type = audioType;
         }
-
-        public DownloadHandlerAudioClip(Uri uri, AudioType audioType) : this(uri?.AbsoluteUri, audioType)
-        {
-        }
-
-        public bool streamAudio { get; set; }
-        public bool compressed { get; set; }
 
         // WAV data is read into samples; other formats give a clip with the name and no samples.
         public AudioClip audioClip
@@ -218,7 +172,6 @@ namespace UnityEngine.Networking
     {
         public virtual byte[] data { get; protected set; }
         public string contentType { get; set; }
-        public float progress => 0f;
 
         public virtual void Dispose()
         {

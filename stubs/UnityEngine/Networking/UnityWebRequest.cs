@@ -15,8 +15,6 @@ namespace UnityEngine.Networking
         public const string kHttpVerbGET = "GET";
         public const string kHttpVerbHEAD = "HEAD";
         public const string kHttpVerbPOST = "POST";
-        public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbDELETE = "DELETE";
 
         private static readonly HttpClient Http = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = true }) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
         private readonly Dictionary<string, string> _requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -29,10 +27,6 @@ namespace UnityEngine.Networking
         private bool _disposed;
 
         public UnityWebRequest() : this(null, kHttpVerbGET)
-        {
-        }
-
-        public UnityWebRequest(string url) : this(url, kHttpVerbGET)
         {
         }
 
@@ -49,21 +43,18 @@ namespace UnityEngine.Networking
         }
 
         public string url { get; set; }
-        public Uri uri { get => url == null ? null : new Uri(url); set => url = value?.AbsoluteUri; }
         public string method { get; set; }
-        public int timeout { get; set; }
-        public int redirectLimit { get; set; } = 32;
+        public int timeout { get; }
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
+        public bool disposeDownloadHandlerOnDispose { get; } = true;
+        public bool disposeUploadHandlerOnDispose { get; } = true;
         public Result result { get; private set; } = Result.InProgress;
         public long responseCode { get; private set; }
         public string error { get; private set; }
         public bool isDone { get; private set; }
         public ulong downloadedBytes => (ulong)Math.Max(0L, Interlocked.Read(ref _downloadedBytes));
         public ulong uploadedBytes { get; private set; }
-        public bool isModifiable => _operation == null;
 
         // 0..1; -1 before the request starts, as in Unity.
         public float downloadProgress
@@ -83,8 +74,6 @@ namespace UnityEngine.Networking
             }
         }
 
-        public float uploadProgress => isDone ? 1f : _operation == null ? -1f : 0f;
-
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
         public static UnityWebRequest Post(string uri, WWWForm formData)
         {
@@ -92,34 +81,11 @@ namespace UnityEngine.Networking
             return new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), upload);
         }
 
-        public static UnityWebRequest Post(string uri, string postData, string contentType)
-        {
-            UploadHandlerRaw upload = new UploadHandlerRaw(postData == null ? null : System.Text.Encoding.UTF8.GetBytes(postData)) { contentType = contentType };
-            return new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), upload);
-        }
-
-        public static string EscapeURL(string s) => s == null ? null : Uri.EscapeDataString(s);
-        public static string UnEscapeURL(string s) => s == null ? null : Uri.UnescapeDataString(s);
-
-        public void SetRequestHeader(string name, string value)
-        {
-            if (_operation != null)
-            {
-                throw new InvalidOperationException("UnityWebRequest has already been sent; its headers cannot be changed.");
-            }
-            _requestHeaders[name] = value;
-        }
-
-        public string GetRequestHeader(string name) => _requestHeaders.TryGetValue(name, out string v) ? v : null;
-
         public string GetResponseHeader(string name)
         {
             Dictionary<string, string> headers = _responseHeaders;
             return headers != null && name != null && headers.TryGetValue(name, out string v) ? v : null;
         }
-
-        public Dictionary<string, string> GetResponseHeaders() =>
-            _responseHeaders == null ? null : new Dictionary<string, string>(_responseHeaders, StringComparer.OrdinalIgnoreCase);
 
         // Starts the request on a worker; the operation completes on the frame loop's thread (between frames).
         public UnityWebRequestAsyncOperation SendWebRequest()

@@ -25,20 +25,7 @@ namespace UnityEngine
             _fields.Add(new FormField { Name = fieldName, Data = Encoding.UTF8.GetBytes(value ?? string.Empty), MimeType = "text/plain; charset=\"utf-8\"" });
         }
 
-        public void AddField(string fieldName, int i) => AddField(fieldName, i.ToString(System.Globalization.CultureInfo.InvariantCulture));
-
-        public void AddBinaryData(string fieldName, byte[] contents) => AddBinaryData(fieldName, contents, "file.dat", null);
-        public void AddBinaryData(string fieldName, byte[] contents, string fileName) => AddBinaryData(fieldName, contents, fileName, null);
-
-        public void AddBinaryData(string fieldName, byte[] contents, string fileName, string mimeType)
-        {
-            _multipart = true;
-            _fields.Add(new FormField { Name = fieldName, Data = contents ?? new byte[0], FileName = fileName ?? "file.dat", MimeType = mimeType ?? "application/octet-stream" });
-        }
-
         internal string ContentType => _multipart ? "multipart/form-data; boundary=\"" + _boundary + "\"" : "application/x-www-form-urlencoded";
-
-        public Dictionary<string, string> headers => new Dictionary<string, string> { ["Content-Type"] = ContentType };
 
         public byte[] data
         {

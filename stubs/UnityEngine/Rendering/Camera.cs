@@ -36,28 +36,11 @@ namespace UnityEngine
             }
         }
 
-        public static Camera[] allCameras
-        {
-            get
-            {
-                lock (All)
-                {
-                    All.RemoveAll(c => c == null);
-                    return All.FindAll(c => c.isActiveAndEnabled).ToArray();
-                }
-            }
-        }
-
         [field: SerializeField] public float fieldOfView { get; set; } = 60f;
-        [field: SerializeField] public float nearClipPlane { get; set; } = 0.3f;
-        [field: SerializeField] public float farClipPlane { get; set; } = 1000f;
-        [field: SerializeField] public bool orthographic { get; set; }
-        [field: SerializeField] public float orthographicSize { get; set; } = 5f;
-        [field: SerializeField] public float depth { get; set; }
-        [field: SerializeField] public int cullingMask { get; set; } = -1;
-        [field: SerializeField] public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
-        [field: SerializeField] public RenderTexture targetTexture { get; set; }
-        [field: SerializeField] public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+        [field: SerializeField] public bool orthographic { get; }
+        [field: SerializeField] public float orthographicSize { get; } = 5f;
+        [field: SerializeField] public RenderTexture targetTexture { get; }
+        [field: SerializeField] public Rect rect { get; } = new Rect(0f, 0f, 1f, 1f);
 
         public int pixelWidth => targetTexture != null ? targetTexture.width : (int)(Screen.width * rect.width);
         public int pixelHeight => targetTexture != null ? targetTexture.height : (int)(Screen.height * rect.height);
@@ -65,10 +48,7 @@ namespace UnityEngine
         public float aspect
         {
             get => _aspect ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 16f / 9f);
-            set => _aspect = value;
         }
-
-        public void ResetAspect() => _aspect = null;
 
         // Viewport: (0,0) bottom-left to (1,1) top-right; z = distance in front of the camera.
         public Vector3 WorldToViewportPoint(Vector3 position)
@@ -91,12 +71,6 @@ namespace UnityEngine
             return transform.position + transform.rotation * local;
         }
 
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 v = WorldToViewportPoint(position);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
-        }
-
         public Vector3 ScreenToWorldPoint(Vector3 position)
         {
             float w = pixelWidth > 0 ? pixelWidth : 1f;
@@ -109,13 +83,6 @@ namespace UnityEngine
             Vector3 far = ScreenToWorldPoint(new Vector3(position.x, position.y, 1f));
             Vector3 origin = orthographic ? ScreenToWorldPoint(new Vector3(position.x, position.y, 0f)) : transform.position;
             return new Ray(origin, (far - origin).normalized);
-        }
-
-        public Vector3 ScreenToViewportPoint(Vector3 position)
-        {
-            float w = pixelWidth > 0 ? pixelWidth : 1f;
-            float h = pixelHeight > 0 ? pixelHeight : 1f;
-            return new Vector3(position.x / w, position.y / h, position.z);
         }
     }
 }

@@ -5,11 +5,9 @@ namespace UnityEngine
 
     public partial class Light : Behaviour
     {
-        [field: SerializeField] public LightType type { get; set; } = LightType.Point;
+        [field: SerializeField] public LightType type { get; } = LightType.Point;
         [field: SerializeField] public float intensity { get; set; } = 1f;
         [field: SerializeField] public Color color { get; set; } = Color.white;
-        [field: SerializeField] public float range { get; set; } = 10f;
-        [field: SerializeField] public float spotAngle { get; set; } = 30f;
     }
 
     public static partial class RenderSettings

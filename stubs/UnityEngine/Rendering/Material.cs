@@ -45,7 +45,6 @@ namespace UnityEngine
         }
 
         public bool HasProperty(int nameID) => _values.ContainsKey(nameID);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
 
         public void SetFloat(int nameID, float value) => _values[nameID] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
@@ -53,29 +52,15 @@ namespace UnityEngine
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
 
         public void SetInt(int nameID, int value) => _values[nameID] = (float)value;
-        public void SetInt(string name, int value) => SetInt(Shader.PropertyToID(name), value);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
-        public int GetInt(string name) => GetInt(Shader.PropertyToID(name));
 
         public void SetColor(int nameID, Color value) => _values[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => _values.TryGetValue(nameID, out object v) && v is Color c ? c : Color.white;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-
-        public void SetVector(int nameID, Vector4 value) => _values[nameID] = value;
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public Vector4 GetVector(int nameID) => _values.TryGetValue(nameID, out object v) && v is Vector4 c ? c : default(Vector4);
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
 
         public void SetTexture(int nameID, Texture value) => _values[nameID] = value;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => _values.TryGetValue(nameID, out object v) ? v as Texture : null;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
 
         public void SetFloatArray(int nameID, float[] values) => _values[nameID] = values == null ? null : (float[])values.Clone();
-        public void SetFloatArray(string name, float[] values) => SetFloatArray(Shader.PropertyToID(name), values);
-        public float[] GetFloatArray(int nameID) => _values.TryGetValue(nameID, out object v) ? v as float[] : null;
-        public float[] GetFloatArray(string name) => GetFloatArray(Shader.PropertyToID(name));
     }
 
     public sealed partial class MaterialPropertyBlock
@@ -93,14 +78,6 @@ namespace UnityEngine
                 }
             }
         }
-
-        public bool isEmpty => _values.Count == 0;
-        public void Clear() => _values.Clear();
         public void SetVector(int nameID, Vector4 value) => _values[nameID] = value;
-        public Vector4 GetVector(int nameID) => _values.TryGetValue(nameID, out object v) && v is Vector4 c ? c : default(Vector4);
-        public void SetFloat(int nameID, float value) => _values[nameID] = value;
-        public float GetFloat(int nameID) => _values.TryGetValue(nameID, out object v) && v is float f ? f : 0f;
-        public void SetColor(int nameID, Color value) => _values[nameID] = value;
-        public Color GetColor(int nameID) => _values.TryGetValue(nameID, out object v) && v is Color c ? c : Color.white;
     }
 }

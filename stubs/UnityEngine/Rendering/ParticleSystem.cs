@@ -20,12 +20,6 @@ namespace UnityEngine
         [SerializeField] private MinMaxCurve _rateOverTime = 10f;
         private bool _playing;
         private bool _paused;
-
-        public bool isPlaying => _playing && !_paused;
-        public bool isPaused => _paused;
-        public bool isStopped => !_playing && !_paused;
-        public bool isEmitting => isPlaying && _emissionEnabled;
-        public int particleCount => 0;
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
 
@@ -46,27 +40,6 @@ namespace UnityEngine
             _playing = false;
             _paused = false;
             ForChildren(withChildren, ps => ps.Stop(false, stopBehavior));
-        }
-
-        public void Pause() => Pause(true);
-
-        public void Pause(bool withChildren)
-        {
-            if (_playing)
-            {
-                _paused = true;
-            }
-            ForChildren(withChildren, ps => ps.Pause(false));
-        }
-
-        public void Clear() => Clear(true);
-
-        public void Clear(bool withChildren)
-        {
-        }
-
-        public void Emit(int count)
-        {
         }
 
         private void ForChildren(bool withChildren, System.Action<ParticleSystem> action)
@@ -100,8 +73,6 @@ namespace UnityEngine
             public MinMaxGradient startColor { get => _ps._startColor; set => _ps._startColor = value; }
             public float simulationSpeed { get => _ps._simulationSpeed; set => _ps._simulationSpeed = value; }
             public ParticleSystemScalingMode scalingMode { get => _ps._scalingMode; set => _ps._scalingMode = value; }
-            public bool loop { get => _ps._loop; set => _ps._loop = value; }
-            public float duration { get => _ps._duration; set => _ps._duration = value; }
         }
 
         public partial struct EmissionModule
@@ -120,7 +91,6 @@ namespace UnityEngine
         public partial struct MinMaxCurve
         {
             public ParticleSystemCurveMode mode { get; set; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
             public float curveMultiplier { get; set; }
@@ -133,21 +103,12 @@ namespace UnityEngine
                 curveMultiplier = 1f;
             }
 
-            public MinMaxCurve(float min, float max)
-            {
-                mode = ParticleSystemCurveMode.TwoConstants;
-                constantMin = min;
-                constantMax = max;
-                curveMultiplier = 1f;
-            }
-
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
         public partial struct MinMaxGradient
         {
             public ParticleSystemGradientMode mode { get; set; }
-            public Color color { get => colorMax; set => colorMax = value; }
             public Color colorMin { get; set; }
             public Color colorMax { get; set; }
 

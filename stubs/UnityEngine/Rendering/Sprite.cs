@@ -7,12 +7,8 @@ namespace UnityEngine
     {
         [field: SerializeField] public Texture2D texture { get; private set; }
         [field: SerializeField] public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         [field: SerializeField] public Vector2 pivot { get; private set; }
         [field: SerializeField] public float pixelsPerUnit { get; private set; } = 100f;
-        public Bounds bounds => new Bounds(
-            new Vector3((rect.width * 0.5f - pivot.x) / pixelsPerUnit, (rect.height * 0.5f - pivot.y) / pixelsPerUnit, 0f),
-            new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
 
@@ -44,8 +40,6 @@ namespace UnityEngine
         }
 
         public string text => Encoding.UTF8.GetString(_bytes);
-        public byte[] bytes => (byte[])_bytes.Clone();
-        public long dataSize => _bytes.Length;
         public override string ToString() => text;
     }
 }

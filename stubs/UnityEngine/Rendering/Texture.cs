@@ -40,7 +40,6 @@ namespace UnityEngine
         [field: SerializeField] public TextureFormat format { get; private set; }
         public override int width { get => _width; set => throw new NotSupportedException("Texture2D width is read-only."); }
         public override int height { get => _height; set => throw new NotSupportedException("Texture2D height is read-only."); }
-        public bool isReadable => true;
 
         // The encoded file last given to LoadImage (EncodeToPNG re-encodes the pixels).
         internal byte[] LoadedBytes { get; set; }
@@ -64,8 +63,6 @@ namespace UnityEngine
             return _pixels[y * _width + x];
         }
 
-        public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * _width), (int)(v * _height));
-
         public void SetPixel(int x, int y, Color color)
         {
             LoadedBytes = null;
@@ -77,25 +74,7 @@ namespace UnityEngine
 
         public Color[] GetPixels() => (Color[])_pixels.Clone();
 
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null || colors.Length != _pixels.Length)
-            {
-                throw new ArgumentException("SetPixels: the array must hold width * height colors.");
-            }
-            Array.Copy(colors, _pixels, _pixels.Length);
-            LoadedBytes = null;
-        }
-
         public void Apply()
-        {
-        }
-
-        public void Apply(bool updateMipmaps)
-        {
-        }
-
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
         }
 
@@ -140,7 +119,6 @@ namespace UnityEngine
         public void Release() => Content = null;
 
         public static RenderTexture GetTemporary(int width, int height) => new RenderTexture(width, height, 0);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => new RenderTexture(width, height, depthBuffer);
 
         public static void ReleaseTemporary(RenderTexture temp)
         {

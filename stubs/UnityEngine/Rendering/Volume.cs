@@ -25,14 +25,6 @@ namespace UnityEngine.Rendering
             get => _value;
             set => _value = value;
         }
-
-        public void Override(T x)
-        {
-            overrideState = true;
-            value = x;
-        }
-
-        public static implicit operator T(VolumeParameter<T> prop) => prop.value;
     }
 
     public partial class FloatParameter : VolumeParameter<float>
@@ -73,13 +65,6 @@ namespace UnityEngine.Rendering
         {
             get => base.value;
             set => base.value = Mathf.Max(value, min);
-        }
-    }
-
-    public partial class BoolParameter : VolumeParameter<bool>
-    {
-        public BoolParameter(bool value, bool overrideState = false) : base(value, overrideState)
-        {
         }
     }
 
@@ -132,8 +117,6 @@ namespace UnityEngine.Rendering
             components.Add(component);
             return component;
         }
-
-        public void Remove<T>() where T : VolumeComponent => components.RemoveAll(c => c is T);
     }
 
     public partial class Volume : MonoBehaviour
@@ -142,23 +125,5 @@ namespace UnityEngine.Rendering
         public float weight = 1f;
         public float priority;
         public VolumeProfile sharedProfile;
-        private VolumeProfile _profile;
-
-        public VolumeProfile profile
-        {
-            get
-            {
-                if (_profile == null)
-                {
-                    _profile = ScriptableObject.CreateInstance<VolumeProfile>();
-                    if (sharedProfile != null)
-                    {
-                        _profile.components.AddRange(sharedProfile.components);
-                    }
-                }
-                return _profile;
-            }
-            set => _profile = value;
-        }
     }
 }

@@ -13,13 +13,9 @@ namespace UnityEngine.SceneManagement
         }
 
         private SceneManager.SceneData Data => SceneManager.Find(m_Handle);
-
-        public int handle => m_Handle;
         public string name => Data?.Name;
-        public string path => Data == null ? null : "Assets/Scenes/" + Data.Name + ".unity";
         public int buildIndex => Data?.BuildIndex ?? -1;
         public bool isLoaded => Data?.IsLoaded ?? false;
-        public int rootCount => GetRootGameObjects().Length;
         public bool IsValid() => Data != null && !Data.Unloaded;
 
         public GameObject[] GetRootGameObjects()

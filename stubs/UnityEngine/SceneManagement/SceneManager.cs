@@ -43,10 +43,6 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount => s_Loaded.Count;
-        public static int loadedSceneCount => s_Loaded.FindAll(s => s.IsLoaded).Count;
-        public static int sceneCountInBuildSettings => BuildScenes.Count;
-
         internal static SceneData Find(int handle)
         {
             return s_All.TryGetValue(handle, out var data) ? data : null;
@@ -118,14 +114,6 @@ namespace UnityEngine.SceneManagement
             return new Scene(data?.Handle ?? 0);
         }
 
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-        {
-            var data = s_Loaded.Find(s => s.BuildIndex == buildIndex);
-            return new Scene(data?.Handle ?? 0);
-        }
-
-        public static Scene GetSceneAt(int index) => new Scene(s_Loaded[index].Handle);
-
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
 
         public static void LoadScene(string sceneName, LoadSceneMode mode)
@@ -142,11 +130,8 @@ namespace UnityEngine.SceneManagement
 
         public static AsyncOperation LoadSceneAsync(string sceneName) => Queue(sceneName, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Queue(sceneName, mode);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => Queue(NameOf(sceneBuildIndex), LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => Queue(NameOf(sceneBuildIndex), mode);
 
         public static AsyncOperation UnloadSceneAsync(string sceneName) => QueueUnload(s_Loaded.Find(s => s.Name == sceneName));
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => QueueUnload(s_Loaded.Find(s => s.BuildIndex == sceneBuildIndex));
         public static AsyncOperation UnloadSceneAsync(Scene scene) => QueueUnload(s_Loaded.Find(s => s.Handle == scene.m_Handle));
 
         private static string NameOf(int buildIndex) => buildIndex >= 0 && buildIndex < BuildScenes.Count ? BuildScenes[buildIndex] : null;

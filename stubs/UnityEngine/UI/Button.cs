@@ -17,7 +17,6 @@ namespace UnityEngine.UI
         public ButtonClickedEvent onClick
         {
             get => m_OnClick;
-            set => m_OnClick = value;
         }
 
         public virtual void OnPointerClick(PointerEventData eventData)

@@ -10,7 +10,7 @@ namespace UnityEngine
 
     public sealed partial class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
-        public Camera worldCamera { get; set; }
+        public RenderMode renderMode { get; } = RenderMode.ScreenSpaceOverlay;
+        public Camera worldCamera { get; }
     }
 }

@@ -4,13 +4,6 @@ namespace UnityEngine
     public sealed partial class CanvasRenderer : Component
     {
         private float _alpha = 1f;
-        private Color _color = new Color(1f, 1f, 1f, 1f);
-
-        public bool cull { get; set; }
-
-        public float GetAlpha() => _alpha;
         public void SetAlpha(float alpha) => _alpha = alpha;
-        public Color GetColor() => _color;
-        public void SetColor(Color color) => _color = color;
     }
 }

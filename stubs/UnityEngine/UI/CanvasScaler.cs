@@ -5,6 +5,6 @@ namespace UnityEngine.UI
 {
     public partial class CanvasScaler : UIBehaviour
     {
-        [field: SerializeField] public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
+        [field: SerializeField] public Vector2 referenceResolution { get; } = new Vector2(800f, 600f);
     }
 }

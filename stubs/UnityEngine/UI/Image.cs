@@ -11,17 +11,7 @@ namespace UnityEngine.UI
             Filled = 3
         }
 
-        public enum FillMethod
-        {
-            Horizontal = 0,
-            Vertical = 1,
-            Radial90 = 2,
-            Radial180 = 3,
-            Radial360 = 4
-        }
-
         private Sprite m_Sprite;
-        private Sprite m_OverrideSprite;
         [SerializeField] private float m_FillAmount = 1f;
 
         public Sprite sprite
@@ -34,21 +24,10 @@ namespace UnityEngine.UI
             }
         }
 
-        public Sprite overrideSprite
-        {
-            get => m_OverrideSprite != null ? m_OverrideSprite : m_Sprite;
-            set => m_OverrideSprite = value;
-        }
-
         public float fillAmount
         {
             get => m_FillAmount;
             set => m_FillAmount = value < 0f ? 0f : value > 1f ? 1f : value;
         }
-
-        [field: SerializeField] public Type type { get; set; }
-        [field: SerializeField] public FillMethod fillMethod { get; set; }
-        [field: SerializeField] public bool fillClockwise { get; set; } = true;
-        [field: SerializeField] public bool preserveAspect { get; set; }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI.RawImage (Unity UI): keeps its texture and UV rectangle.
+// Stand-in for UnityEngine.UI.RawImage (Unity UI): keeps its texture.
 namespace UnityEngine.UI
 {
     public partial class RawImage : MaskableGraphic
@@ -14,7 +14,5 @@ namespace UnityEngine.UI
                 SetAllDirty();
             }
         }
-
-        [field: SerializeField] public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 }

@@ -16,33 +16,10 @@ namespace UnityEngine.UI
         [SerializeField] private float m_VerticalNormalizedPosition = 1f;
         [SerializeField] private ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
 
-        public RectTransform content { get; set; }
-        public RectTransform viewport { get; set; }
-        [field: SerializeField] public bool horizontal { get; set; } = true;
-        [field: SerializeField] public bool vertical { get; set; } = true;
-
-        public ScrollRectEvent onValueChanged
-        {
-            get => m_OnValueChanged;
-            set => m_OnValueChanged = value;
-        }
-
-        public float horizontalNormalizedPosition
-        {
-            get => m_HorizontalNormalizedPosition;
-            set => SetNormalizedPosition(value, m_VerticalNormalizedPosition);
-        }
-
         public float verticalNormalizedPosition
         {
             get => m_VerticalNormalizedPosition;
             set => SetNormalizedPosition(m_HorizontalNormalizedPosition, value);
-        }
-
-        public Vector2 normalizedPosition
-        {
-            get => new Vector2(m_HorizontalNormalizedPosition, m_VerticalNormalizedPosition);
-            set => SetNormalizedPosition(value.x, value.y);
         }
 
         private void SetNormalizedPosition(float x, float y)

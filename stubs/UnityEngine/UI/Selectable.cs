@@ -11,7 +11,6 @@ namespace UnityEngine.UI
         [SerializeField] private bool m_Interactable = true;
         [SerializeField] private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
         [SerializeField] private Navigation m_Navigation = Navigation.defaultNavigation;
-        private Graphic m_TargetGraphic;
 
         protected bool isPointerInside { get; set; }
         protected bool isPointerDown { get; set; }
@@ -27,24 +26,6 @@ namespace UnityEngine.UI
         {
             get => m_Colors;
             set => m_Colors = value;
-        }
-
-        public Navigation navigation
-        {
-            get => m_Navigation;
-            set => m_Navigation = value;
-        }
-
-        public Graphic targetGraphic
-        {
-            get => m_TargetGraphic;
-            set => m_TargetGraphic = value;
-        }
-
-        public Image image
-        {
-            get => m_TargetGraphic as Image;
-            set => m_TargetGraphic = value;
         }
 
         protected override void OnEnable()
@@ -100,8 +81,6 @@ namespace UnityEngine.UI
 
         public virtual Selectable FindSelectableOnUp() => FindNeighbour(m_Navigation.selectOnUp, 0f, 1f, Navigation.Mode.Vertical);
         public virtual Selectable FindSelectableOnDown() => FindNeighbour(m_Navigation.selectOnDown, 0f, -1f, Navigation.Mode.Vertical);
-        public virtual Selectable FindSelectableOnLeft() => FindNeighbour(m_Navigation.selectOnLeft, -1f, 0f, Navigation.Mode.Horizontal);
-        public virtual Selectable FindSelectableOnRight() => FindNeighbour(m_Navigation.selectOnRight, 1f, 0f, Navigation.Mode.Horizontal);
 
         // Explicit mode returns the set neighbour; automatic mode picks the nearest active, interactable
         // Selectable in that direction (the one most in line with the direction and closest).

@@ -20,7 +20,6 @@ namespace UnityEngine.UI
         public SliderEvent onValueChanged
         {
             get => m_OnValueChanged;
-            set => m_OnValueChanged = value;
         }
 
         public float minValue
@@ -68,12 +67,6 @@ namespace UnityEngine.UI
             set => Set(value, true);
         }
 
-        public float normalizedValue
-        {
-            get => m_MaxValue == m_MinValue ? 0f : Clamp01((value - m_MinValue) / (m_MaxValue - m_MinValue));
-            set => this.value = m_MinValue + (m_MaxValue - m_MinValue) * Clamp01(value);
-        }
-
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
         protected virtual void Set(float input, bool sendCallback)
@@ -98,7 +91,5 @@ namespace UnityEngine.UI
             float clamped = input < low ? low : input > high ? high : input;
             return m_WholeNumbers ? (float)Math.Round(clamped, MidpointRounding.ToEven) : clamped;
         }
-
-        private static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
     }
 }

@@ -24,12 +24,6 @@ namespace UnityEngine.UI
             set => Set(value, true);
         }
 
-        public ToggleGroup group
-        {
-            get => m_Group;
-            set => SetToggleGroup(value, true);
-        }
-
         public void SetIsOnWithoutNotify(bool value) => Set(value, false);
 
         protected override void OnEnable()

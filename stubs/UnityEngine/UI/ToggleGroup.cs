@@ -88,24 +88,5 @@ namespace UnityEngine.UI
         public IEnumerable<Toggle> ActiveToggles() => m_Toggles.Where(t => t.isOn);
 
         public Toggle GetFirstActiveToggle() => ActiveToggles().FirstOrDefault();
-
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            bool oldAllowSwitchOff = m_AllowSwitchOff;
-            m_AllowSwitchOff = true;
-            foreach (Toggle toggle in m_Toggles.ToArray())
-            {
-                if (sendCallback)
-                {
-                    toggle.isOn = false;
-                }
-                else
-                {
-                    toggle.SetIsOnWithoutNotify(false);
-                }
-            }
-
-            m_AllowSwitchOff = oldAllowSwitchOff;
-        }
     }
 }

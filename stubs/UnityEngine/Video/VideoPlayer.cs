@@ -8,17 +8,13 @@ namespace UnityEngine.Video
 {
     public enum VideoSource { VideoClip = 0, Url = 1 }
     public enum VideoRenderMode { CameraFarPlane = 0, CameraNearPlane = 1, RenderTexture = 2, MaterialOverride = 3, APIOnly = 4 }
-    public enum VideoAudioOutputMode { None = 0, AudioSource = 1, Direct = 2, APIOnly = 3 }
-    public enum VideoAspectRatio { NoScaling = 0, FitVertically = 1, FitHorizontally = 2, FitInside = 3, FitOutside = 4, Stretch = 5 }
 
     public partial class VideoClip : Object
     {
-        [field: SerializeField] public string originalPath { get; internal set; }
-        [field: SerializeField] public double length { get; internal set; }
-        [field: SerializeField] public uint width { get; internal set; }
-        [field: SerializeField] public uint height { get; internal set; }
-        [field: SerializeField] public double frameRate { get; internal set; } = 30.0;
-        public ulong frameCount => (ulong)(length * frameRate);
+        [field: SerializeField] public double length { get; }
+        [field: SerializeField] public uint width { get; }
+        [field: SerializeField] public uint height { get; }
+        [field: SerializeField] public double frameRate { get; } = 30.0;
     }
 
     public sealed partial class VideoPlayer : Behaviour
@@ -43,24 +39,13 @@ namespace UnityEngine.Video
 
         [field: SerializeField] public VideoSource source { get; set; } = VideoSource.VideoClip;
         [field: SerializeField] public bool isLooping { get; set; }
-        [field: SerializeField] public bool playOnAwake { get; set; } = true;
-        [field: SerializeField] public bool waitForFirstFrame { get; set; } = true;
-        [field: SerializeField] public float playbackSpeed { get; set; } = 1f;
+        [field: SerializeField] public float playbackSpeed { get; } = 1f;
         public bool isPrepared { get; private set; }
         public bool isPlaying { get; private set; }
         public bool isPaused { get; private set; }
         public double time { get; set; }
-        public double length => _length;
-        public long frame => (long)(time * _frameRate);
-        public ulong frameCount => (ulong)(_length * _frameRate);
-        public float frameRate => (float)_frameRate;
-        public uint width => _texture != null ? (uint)_texture.width : 0u;
-        public uint height => _texture != null ? (uint)_texture.height : 0u;
-        [field: SerializeField] public VideoRenderMode renderMode { get; set; } = VideoRenderMode.MaterialOverride;
-        [field: SerializeField] public VideoAudioOutputMode audioOutputMode { get; set; } = VideoAudioOutputMode.AudioSource;
-        [field: SerializeField] public VideoAspectRatio aspectRatio { get; set; } = VideoAspectRatio.FitVertically;
-        [field: SerializeField] public RenderTexture targetTexture { get; set; }
-        [field: SerializeField] public Camera targetCamera { get; set; }
+        [field: SerializeField] public VideoRenderMode renderMode { get; } = VideoRenderMode.MaterialOverride;
+        [field: SerializeField] public RenderTexture targetTexture { get; }
         public Texture texture => targetTexture != null && renderMode == VideoRenderMode.RenderTexture ? targetTexture : _texture;
 
         public string url
@@ -114,29 +99,12 @@ namespace UnityEngine.Video
             }
         }
 
-        public void Pause()
-        {
-            if (isPlaying)
-            {
-                isPlaying = false;
-                isPaused = true;
-            }
-        }
-
         public void Stop()
         {
             isPlaying = false;
             isPaused = false;
             time = 0;
             Unprepare();
-        }
-
-        public void SetDirectAudioVolume(ushort trackIndex, float volume)
-        {
-        }
-
-        public void SetDirectAudioMute(ushort trackIndex, bool mute)
-        {
         }
 
         private void Unprepare()

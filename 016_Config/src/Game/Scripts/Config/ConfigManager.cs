@@ -17,7 +17,6 @@ namespace VALVATOR.Config
         private const string AddressablesFolderName = "Addressables";
         private const string SelectedShipConfigIdKey = "Selected Ship Config Id";
 
-        private static string _contentPackPath;
 
         public static ConfigManager Instance { get; private set; }
 
@@ -28,15 +27,9 @@ namespace VALVATOR.Config
         public static event Func<string, UniTask<ConfigLoadStatus>> OnRequestScriptConfigLoad;
 
         /// <summary>
-        /// The root folder of the content pack: Application.persistentDataPath/ContentPack unless set to another folder.
+        /// The root folder of the content pack.
         /// </summary>
-        public static string ContentPackPath
-        {
-            get => string.IsNullOrWhiteSpace(_contentPackPath)
-                ? Path.Combine(Application.persistentDataPath, ContentPackFolderName)
-                : _contentPackPath;
-            set => _contentPackPath = value;
-        }
+        public static string ContentPackPath => Path.Combine(Application.persistentDataPath, ContentPackFolderName);
 
         public static string SelectedDefaultScriptId =>
             PlayerPrefs.GetString(PlayerPrefsConstants.DefaultScriptIdKey, PlayerPrefsConstants.DefaultScriptFallbackValue);
