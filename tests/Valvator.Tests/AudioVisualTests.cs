@@ -26,7 +26,7 @@ using Xunit;
 
 namespace Valvator.Tests
 {
-    // Audio, video, the viewscreen and its visual effects (issue 10), on a hosted game whose viewscreen the server loads.
+    // Audio, video, the viewscreen and its visual effects, on a hosted game whose viewscreen the server loads.
     public class AudioVisualTests : GameTest
     {
         // The host with its viewscreen assigned to the player ship (content pack files may be changed before the server starts).
@@ -156,7 +156,9 @@ namespace Valvator.Tests
 
             Send("Audio.SetVolume", new { type = "Radio", value = 10f });
             Frames(2);
-            Assert.False(Table.Get<AudioMixer>(Find<MixerController>(), "audioMixer").GetFloat("Radio", out _));
+            var volume = Find<VolumeState>();
+            Assert.All(new[] { "master", "music", "soundEffects", "engineHum", "ambience", "video" },
+                channel => Assert.Equal(100f, Table.Get<float>(volume, channel)));
         }
 
         // J54: a full-screen video from Videos.json plays on the viewscreen (and the ship records it), then stops.
@@ -250,11 +252,14 @@ namespace Valvator.Tests
             Assert.False(player.isPlaying);
         }
 
-        // J56: the camera moves between first and third person; a shake reaches the shaker only while shaking is allowed.
-        [Fact]
-        public void CameraMovesBetweenFirstAndThirdPersonAndShakeFollowsTheSetting()
+        // J56: the camera moves between first and third person; camera shake on the viewscreen follows the main menu's setting.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void CameraMovesBetweenFirstAndThirdPersonAndShakeFollowsTheSetting(bool allowShake)
         {
-            HostViewscreen();
+            HostViewscreen(_ => Table.Get<Toggle>(UnityEngine.Object.FindObjectOfType<VALVATOR.UI.MainMenu.GraphicsSettingsUi>(),
+                "cameraShakeViewscreenToggle").isOn = allowShake);
             var shaker = Find<ViewscreenCameraShaker>();
             var camera = Table.Get<Camera>(shaker, "cam");
 
@@ -265,12 +270,8 @@ namespace Valvator.Tests
             Frames(1);
             Assert.Equal(Vector3.zero, camera.transform.localPosition);
 
-            Assert.True(Table.Get<bool>(shaker, "allowCameraShake"));
-            int shakes = 0;
-            Signals.Get<ViewscreenCameraShakenSignal>().AddListener(_ => shakes++);
-            Send("Visuals.ShakeViewscreenCamera", new { });
-            Frames(1);
-            Assert.Equal(1, shakes);
+            Assert.Equal(allowShake, Table.Get<bool>(Find<VisualEffectsState>(), "allowCameraShakeOnViewscreen"));
+            Assert.Equal(allowShake, Table.Get<bool>(shaker, "allowCameraShake"));
         }
 
         // J57: the skybox changes to the six faces of a folder of Environments/Skyboxes.

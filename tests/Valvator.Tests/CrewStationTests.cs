@@ -17,7 +17,7 @@ using Xunit;
 
 namespace Valvator.Tests
 {
-    // Crew stations (issue 8): the host's own client plays a station, from its own UI to the ship's state and back.
+    // Crew stations: the host's own client plays a station, from its own UI to the ship's state and back.
     public class CrewStationTests : GameTest
     {
         private ShipController _ship;

@@ -220,7 +220,7 @@ namespace Valvator.Tests
 
             var rows = OpenCue("Demo", "Welcome");
             Assert.Equal("Alerts.RegisterEvent", Field<TextMeshProUGUI>(Ui<FdCueUi>(), "typeLabel").text);
-            Assert.Empty(rows.OfType<CuePropertyErrorUi>());
+            Assert.Empty(Field<Transform>(Ui<FdCueDataElementUiHandler>(), "container").GetComponentsInChildren<CuePropertyErrorUi>());
             Field<TMP_InputField>(Row<CuePropertyUiStringEntry>(rows, "Value"), "inputField").onEndEdit.Invoke("Docking bay clear");
             Field<Button>(Ui<FdCueUi>(), "executeButton").onClick.Invoke();
             Frames(3);

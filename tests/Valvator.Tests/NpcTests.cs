@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Valvator.Tests
 {
-    // NPCs and helm motion (issue 6): NPCs spawn from the stage cues, obey motion and combat orders, take hits, run their
+    // NPCs and helm motion: NPCs spawn from the stage cues, obey motion and combat orders, take hits, run their
     // triggers; the helm moves the player ship. Positions in cues use the FD's axes (x, y across, z up).
     public class NpcTests : GameTest
     {

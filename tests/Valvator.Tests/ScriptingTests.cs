@@ -18,7 +18,7 @@ using Xunit;
 
 namespace Valvator.Tests
 {
-    // Issue 4 (011_Scripts): scripts, cue cards, cues and conditions from the content pack (J45-J47).
+    // Scripts, cue cards, cues and conditions from the content pack (J45-J47).
     public class ScriptingTests : GameTest
     {
         private readonly List<string> _counters = new List<string>();

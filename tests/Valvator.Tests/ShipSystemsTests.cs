@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Valvator.Tests
 {
-    // Ship systems, server side (issue 5): the cue a station's UI sends reaches the player ship's state, and the change comes
+    // Ship systems, server side: the cue a station's UI sends reaches the player ship's state, and the change comes
     // back as the signal the UIs listen to.
     public class ShipSystemsTests : GameTest
     {

@@ -75,7 +75,8 @@ namespace Valvator.Tests
             Assert.Single(Object.FindObjectsByType<VALVATOR.Networking.ValvatorNetworkManager>());
         }
 
-        // A limited-time demo as the scene sets it: the warning shows only within showWarningWithinDays of the expiry date.
+        // A limited-time demo as the scene sets it: the warning shows only within showWarningWithinDays of the expiry date,
+        // and an expired demo stays expired whatever key is entered.
         [Theory]
         [InlineData(10, true)]
         [InlineData(-3, false)]
@@ -86,20 +87,12 @@ namespace Valvator.Tests
             LicenseManagerUi ui = Table.Add<LicenseManagerUi>("License Manager Ui", ("licenseManager", license));
             Frames(1);
             Assert.Equal(warned, Table.Get<GameObject>(ui, "warningContainer").activeSelf);
-            Assert.Equal(daysLeft < 0, license.IsLicenseExpired());
-        }
-
-        [Fact]
-        public void J2_NoKeyPassesAnExpiredDemo()
-        {
-            LicenseManager license = Table.Add<LicenseManager>("License Manager", ("limitedTimeDemo", true), ("demoExpirationDate", 20200101));
-            LicenseManagerUi ui = Table.Add<LicenseManagerUi>("License Manager Ui", ("licenseManager", license));
-            Frames(1);
+            // No key passes the expiry.
             Table.Get<TMP_InputField>(ui, "usernameEntry").text = "admin";
             Table.Get<TMP_InputField>(ui, "licenseKeyEntry").text = "FULL-VERSION-KEY";
             Table.Get<Button>(ui, "submitButton").onClick.Invoke();
             Frames(1);
-            Assert.True(license.IsLicenseExpired());
+            Assert.Equal(daysLeft < 0, license.IsLicenseExpired());
         }
 
         [Fact]
