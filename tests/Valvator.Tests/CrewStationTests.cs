@@ -160,6 +160,10 @@ namespace Valvator.Tests
             Frames(5);
             Assert.Contains(_ship.Id, drone.CharacterState.DeepScannedBy);
             Assert.True(Table.Get<GameObject>(details, "deepScannedContainer").activeSelf);
+
+            // The highlight switch shows the contact's name on the viewscreen.
+            Flip(InModule<VALVATOR.UI.CrewStations.Sensors.SensorsViewscreenHudUi>(1), "targetOnViewscreenSwitch");
+            Assert.Equal(drone.CharacterState.CharacterName.ToUpper(), Table.Get<TMPro.TextMeshProUGUI>(Object.FindFirstObjectByType<ViewscreenSensorHud>(), "targetName").text);
         }
 
         // J20
@@ -259,10 +263,11 @@ namespace Valvator.Tests
             Assert.True(Table.Get<float>(helm, "helmThrottle") > 0.2f);
         }
     
-        // J34
+        // J34: the briefing and a new objective show as pending; the objective the FD marks complete shows as completed.
         [Fact]
         public void MissionModuleShowsBriefingAndObjectives()
         {
+            PlayerPrefs.SetInt("Server Module Flight Director", 1);
             WithStation("Captain", "[ { \"id\": \"Mission\", \"label\": \"Mission\" } ]");
             OpenStation("Captain");
             var mission = InModule<VALVATOR.UI.CrewStations.Missions.MissionUi>();
@@ -273,7 +278,27 @@ namespace Valvator.Tests
 
             Assert.Equal("ESCORT THE CONVOY", Table.Get<TMPro.TextMeshProUGUI>(mission, "missionBriefing").text);
             var rows = Table.Get<List<VALVATOR.UI.CrewStations.Mission.MissionObjectiveListItemUi>>(mission, "objectiveListItemUis");
-            Assert.Contains(rows.Where(r => r.gameObject.activeSelf), r => Table.Get<TMPro.TextMeshProUGUI>(r, "pendingText").text == "MEET THE CONVOY");
+            var row = rows.Single(r => r.gameObject.activeSelf && Table.Get<TMPro.TextMeshProUGUI>(r, "pendingText").text == "MEET THE CONVOY");
+            Assert.True(Table.Get<TMPro.TextMeshProUGUI>(row, "pendingText").gameObject.activeSelf);
+
+            var fdRow = Object.FindObjectsByType<VALVATOR.FlightDirector.UI.Dashboard.FdMissionObjectiveListItemUi>(FindObjectsSortMode.None)
+                .Single(r => r.gameObject.activeSelf && Table.Get<TMPro.TextMeshProUGUI>(r, "label").text == "Meet the convoy");
+            Table.Get<UnityEngine.UI.Toggle>(fdRow, "completedToggle").isOn = true;
+            Frames(5);
+            Assert.True(Table.Get<TMPro.TextMeshProUGUI>(row, "completedText").gameObject.activeSelf);
+        }
+
+        // J8: a station that joins shows what the ship held before it: the mission briefing and where the ship is on the star map.
+        [Fact]
+        public void AJoiningStationShowsTheBriefingAndTheShipsLocation()
+        {
+            WithStation("Captain", "[ { \"id\": \"Mission\", \"label\": \"Mission\" }, { \"id\": \"Hyperdrive\", \"label\": \"Hyperdrive\" } ]");
+            OpenStation("Captain");
+
+            Assert.Equal("STAND BY FOR MISSION BRIEFING", Table.Get<TMPro.TextMeshProUGUI>(InModule<VALVATOR.UI.CrewStations.Missions.MissionUi>(0), "missionBriefing").text);
+            var home = InModule<VALVATOR.UI.CrewStations.Hyperdrive.StarMapUi>(1).GetComponentsInChildren<VALVATOR.UI.CrewStations.Hyperdrive.StarMapLocationUi>()
+                .Single(l => Table.Get<VALVATOR.CoreTypes.Universe.Location>(l, "_location")?.id == "Home");
+            Assert.True(Table.Get<GameObject>(home, "youAreHereIndicator").activeSelf);
         }
 
         // J59
@@ -310,6 +335,15 @@ namespace Valvator.Tests
             Flip(shields, "shieldSwitch");
             Assert.True(Table.Get<bool>(defense, "shieldsUp"));
             Assert.True(Table.Get<HexButton>(shields, "equalizeButton").gameObject.activeSelf);
+
+            // A tap on the lower part of the shield picture reinforces the rear quadrant.
+            Assert.True(EngineLoop.RunUntil(() => Table.Get<int>(defense, "backShields") > 0, 120), "the shields were not shared out");
+            int rear = Table.Get<int>(defense, "backShields");
+            var shieldButton = Table.Get<VALVATOR.UI.CrewStations.Defense.ShieldButtonPointerRelay>(shields, "shieldButton");
+            Vector3 tap = shieldButton.transform.TransformPoint(new Vector3(0f, -25f, 0f));
+            shieldButton.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null) { position = new Vector2(tap.x, tap.y) });
+            Frames(30);
+            Assert.True(Table.Get<int>(defense, "backShields") > rear);
 
             Cue.CreateAndExecute("Inventory.AddSlot", new { id = "StealthCharge", quantity = 2, capacity = 5 }, _ship.Id);
             Frames(3);
@@ -358,6 +392,7 @@ namespace Valvator.Tests
         [Fact]
         public void CallsTuneToAContactAndHailIt()
         {
+            PlayerPrefs.SetInt("Server Module Flight Director", 1);
             WithStation("Comms", "[ { \"id\": \"Communications\", \"label\": \"Communications\" } ]");
             OpenStation("Comms");
             SpawnedObject fighter = Spawn("Example_Fighter", new Vector3(0f, 400f, 0f));
@@ -378,6 +413,13 @@ namespace Valvator.Tests
             var comms = _ship.GetComponent<VALVATOR.Ship.Communications.CommunicationsState>();
             Assert.Equal((int)VALVATOR.CoreTypes.CallStatus.Outgoing, Table.Get<int>(comms, "callStatus"));
             Assert.True(Table.Get<GameObject>(calls, "outgoingCallContainer").activeSelf);
+
+            // The flight director, playing the contact, sees the call and answers it.
+            var fdCalls = Object.FindFirstObjectByType<VALVATOR.FlightDirector.UI.Dashboard.FdCallsUi>();
+            Assert.True(Table.Get<GameObject>(fdCalls, "outgoingCallContainer").activeSelf);
+            Table.Get<UnityEngine.UI.Button>(fdCalls, "outgoingAcceptButton").onClick.Invoke();
+            Frames(30);
+            Assert.True(Table.Get<GameObject>(calls, "callInProgressContainer").activeSelf);
         }
     
         // Opens the comms station, the flight director sends an encrypted mail, the crew tunes the decryption waves
@@ -472,13 +514,16 @@ namespace Valvator.Tests
             var tasks = Table.Get<List<ControlCenterProcedureTask>>(state, "_plannedTasks");
             Assert.Equal(3, tasks.Count);
             Assert.Equal("REROUTE POWER", Table.Get<string>(ui, "specialProcedure").ToUpperInvariant());
+            // The bar fills as the tasks are done (the finished procedure then clears).
+            float shown = 0f;
+            Table.Get<UnityEngine.UI.Slider>(ui, "procedureProgressSlider").onValueChanged.AddListener(value => shown = Mathf.Max(shown, value));
 
             foreach (ControlCenterProcedureTask task in tasks.ToList())
             {
                 DoTask(ui, task);
             }
 
-            Assert.Equal(1f, Table.Get<float>(ui, "progress"), 2);
+            Assert.Equal(1f, shown, 2);
         }
     
         // J29
@@ -504,6 +549,8 @@ namespace Valvator.Tests
             }
             Frames(10);
 
+            // Prepared, charged and with a destination, the crew sees the jump button.
+            Assert.True(Table.Get<GameObject>(hyperjump, "jumpContainer").activeInHierarchy);
             var jump = Table.Get<HexHoldButton>(hyperjump, "jumpButton");
             jump.Button.onPointerDown.Invoke();
             Frames(150);

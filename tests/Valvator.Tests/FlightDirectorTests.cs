@@ -516,7 +516,17 @@ namespace Valvator.Tests
             Frames(2);
         }
 
-        // J41: the motion panel orders a selected NPC to meander, hold position, follow the ship and sets its speed.
+        // Right-clicks another character's blip and picks an order for the selected one from the context menu.
+        private static void OrderFromContextMenu(VALVATOR.NPCs.Spawning.SpawnedObject target, string button)
+        {
+            Field<Template.Scripts.UI.MultiClickableButton>(Blips()[target], "multiClickableButton")
+                .OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Right });
+            Field<Button>(Ui<FdSensorsContextMenuUi>(), button).onClick.Invoke();
+            Frames(2);
+        }
+
+        // J41: the motion panel orders a selected NPC to meander, hold position, follow the ship and sets its speed; the
+        // context menu on another NPC's blip sends it to ram that one.
         [Fact]
         public void NpcMotionOrders()
         {
@@ -538,9 +548,15 @@ namespace Valvator.Tests
             Frames(2);
             Assert.Equal(CharacterMotionStateEnum.FollowShip, scout.NpcMotionState.CurrentMotionState);
             Assert.Equal(0.3f, scout.NpcMotionState.NormalizedSpeed, 2);
+
+            var raider = SpawnFromTray("Raider");
+            OrderFromContextMenu(raider, "ramButton");
+            Assert.Equal(CharacterMotionStateEnum.Ram, scout.NpcMotionState.CurrentMotionState);
+            Assert.Equal(raider.Id, scout.NpcMotionState.TargetId);
         }
 
-        // J42: the combat panel sets a selected NPC's stance, sends it at the ship and makes it hostile or benign.
+        // J42: the combat panel sets a selected NPC's stance, sends it at the ship and makes it hostile or benign; the
+        // context menu on another NPC's blip sets it to attack that one.
         [Fact]
         public void NpcCombatStanceAndAffiliation()
         {
@@ -563,6 +579,10 @@ namespace Valvator.Tests
             Field<Button>(combat, "becomeBenignButton").onClick.Invoke();
             Frames(2);
             Assert.False(scout.NpcAffiliationState.IsHostileTowardPlayerShip());
+
+            var raider = SpawnFromTray("Raider");
+            OrderFromContextMenu(raider, "attackButton");
+            Assert.Equal(raider.Id, scout.NpcCombatState.TargetId);
         }
 
         // J43: the details, health/shields and appearance panels edit a selected NPC.

@@ -21,7 +21,7 @@ namespace UnityEngine.EventSystems
         {
         }
 
-        public InputButton button { get; }
+        public InputButton button { get; set; }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public Vector2 scrollDelta { get; }

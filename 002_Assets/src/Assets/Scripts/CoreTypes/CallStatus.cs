@@ -6,12 +6,12 @@ namespace VALVATOR.CoreTypes
 		OutgoingCall,
 		IncomingCall,
 		CallInProgress,
-		Outgoing,
-		Incoming,
-		InProgress,
-		none,
-		incoming,
-		inProgress,
-		outgoing
+		Outgoing = OutgoingCall,
+		Incoming = IncomingCall,
+		InProgress = CallInProgress,
+		none = None,
+		incoming = Incoming,
+		inProgress = InProgress,
+		outgoing = Outgoing
 	}
 }

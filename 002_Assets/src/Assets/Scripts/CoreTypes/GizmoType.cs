@@ -10,8 +10,6 @@ namespace VALVATOR.CoreTypes
 		ButtonA,
 		ButtonB,
 		KeyPress,
-		Button,
-		SwitchA,
-		SwitchB
+		Button
 	}
 }

@@ -6,14 +6,11 @@ namespace VALVATOR.CoreTypes
 		AwaitingAnotherSpecialProcedure,
 		Preparing,
 		Ready,
-		Unprepared,
-		Prepared,
-		ProcedureActive,
-		LimitedPreparationComplete,
-		ReadyToJump,
-		NotPrepared,
-		WaitingForLimitedPreparationCrew,
-		WaitingForControlCenter,
-		LimitedPreparationOccurring
+		Unprepared = NotReady,
+		Prepared = Ready,
+		ProcedureActive = Preparing,
+		ReadyToJump = Prepared,
+		NotPrepared = Unprepared,
+		WaitingForControlCenter = AwaitingAnotherSpecialProcedure
 	}
 }

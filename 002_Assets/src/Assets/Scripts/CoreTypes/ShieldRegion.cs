@@ -6,6 +6,6 @@ namespace VALVATOR.CoreTypes
 		Back,
 		Left,
 		Right,
-		Rear
+		Rear = Back
 	}
 }

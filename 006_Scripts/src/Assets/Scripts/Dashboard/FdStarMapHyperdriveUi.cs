@@ -482,7 +482,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             // only show the begin prep button when it hasn't begun preparation yet
             beginPrepButton.gameObject.SetActive(value.PreparationState == HyperjumpPreparationState.Unprepared);
             preparationInProgress.SetActive(value.PreparationState == HyperjumpPreparationState.ProcedureActive);
-            waiting.SetActive(value.PreparationState == HyperjumpPreparationState.Preparing);
+            waiting.SetActive(value.PreparationState == HyperjumpPreparationState.AwaitingAnotherSpecialProcedure);
             if (value.PreparationState == HyperjumpPreparationState.Prepared)
             {
                 int seconds = value.PreparedSecondsRemaining % 60;

@@ -5,6 +5,6 @@ namespace VALVATOR.CoreTypes.Messaging
 		FlightDirector,
 		NavigationAndSensors,
 		WeaponsAndTractorBeam,
-		Unknown
+		Unknown = FlightDirector
 	}
 }

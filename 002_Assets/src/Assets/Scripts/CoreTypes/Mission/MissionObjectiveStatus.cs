@@ -5,7 +5,7 @@ namespace VALVATOR.CoreTypes.Mission
 		Pending,
 		Completed,
 		Failed,
-		InProgress,
-		Complete
+		InProgress = Pending,
+		Complete = Completed
 	}
 }

@@ -536,7 +536,7 @@ namespace VALVATOR.Ship.Hyperdrive
                 }
             }
             // If in Preparing state and the special procedure ID matches the preparation special procedure title, switch to ProcedureActive state
-            if (newPreparationState == HyperjumpPreparationState.Preparing)
+            if (newPreparationState == HyperjumpPreparationState.AwaitingAnotherSpecialProcedure)
             {
                 if (string.IsNullOrEmpty(currentSpecialProcedureId))
                 {
@@ -560,7 +560,7 @@ namespace VALVATOR.Ship.Hyperdrive
                     }
                     else
                     {
-                        newPreparationState = HyperjumpPreparationState.Preparing;
+                        newPreparationState = HyperjumpPreparationState.AwaitingAnotherSpecialProcedure;
                     }
                 }
             }
@@ -575,7 +575,7 @@ namespace VALVATOR.Ship.Hyperdrive
                 }
                 else
                 {
-                    newPreparationState = HyperjumpPreparationState.Preparing;
+                    newPreparationState = HyperjumpPreparationState.AwaitingAnotherSpecialProcedure;
                 }
             }
 

@@ -80,12 +80,12 @@ namespace VALVATOR.NPCs.Spawning
 
         protected override void OnIdChanged(int oldValue, int newValue)
         {
-            base.OnIdChanged(oldValue, newValue);
-            
             if (newValue != -1 && !AllSpawnedObjects.Contains(this))
             {
                 AllSpawnedObjects.Add(this);
             }
+            
+            base.OnIdChanged(oldValue, newValue);
         }
 
         [Server]

@@ -226,7 +226,7 @@ namespace VALVATOR.UI.CrewStations
 
         private void UpdateTicker()
         {
-            statusTicker.SetText(string.IsNullOrEmpty(_specialProcedure) ? _status : _specialProcedure);
+            statusTicker.SetText(string.IsNullOrEmpty(_specialProcedure) ? _status ?? string.Empty : _specialProcedure);
         }
 
         private void OnAlertLevelChanged(int targetObjectId, string alertLevel)
