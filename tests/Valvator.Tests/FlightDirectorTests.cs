@@ -268,18 +268,16 @@ namespace Valvator.Tests
             Assert.Equal("Condition two", status());
         }
 
-        // J32: the alert toggles run the alert cue cards, which set the ship's alert level.
+        // J32: the red alert toggle runs the shipped RedAlert cue card, which turns the ship's alert red.
         [Fact]
         public void AlertToggleRunsAlertCueCard()
         {
-            HostWithFlightDirector(pack =>
-                WriteCueCard(pack, "RedAlert", "[ { \"type\": \"Alerts.SetAlertLevel\", \"Data\": { \"value\": \"Red\" } } ]"));
-            var level = Last<AlertLevelChangedSignal, string>();
+            HostWithFlightDirector();
 
             Field<Toggle>(Ui<FdAlertsUi>(), "redAlertToggle").isOn = true;
             Frames(5);
 
-            Assert.Equal("Red", level(), ignoreCase: true);
+            Assert.Equal("Red", Field<string>(Ui<VALVATOR.Ship.Alerts.AlertsState>(), "alertLevel"));
         }
 
         // J33: an event typed on the console is registered in the ship's event log; the sensor-map toggle hides the HUD there.
@@ -367,7 +365,7 @@ namespace Valvator.Tests
         }
 
         // J38: the systems panel sets a system's health and power, reinforces and exposes it, the repair speed and
-        // damage absorption.
+        // damage absorption; its damage-all button lowers every system's health.
         [Fact]
         public void SystemsPanelDamagePowerReinforceExposeRepairSpeedAbsorption()
         {
@@ -399,6 +397,11 @@ namespace Valvator.Tests
             var repairs = UnityEngine.Object.FindObjectsByType<VALVATOR.Ship.CrewStations.Repairs.RepairControllerBase>().Single();
             Assert.Equal(0.5f, Field<RepairsConfig>(repairs, "settings").repairAmountPerSecond, 2);
             Assert.Equal(damageAbsorption.isOn, absorption());
+
+            var before = rows.ToDictionary(row => row.Key, row => row.Value.sliderWidget.Value);
+            Field<Button>(systems, "damageAllSystemsButton").onClick.Invoke();
+            Frames(5);
+            Assert.All(before, system => Assert.True(rows[system.Key].sliderWidget.Value < system.Value, system.Key));
         }
 
         // J51: a snapshot saved from the console is written to the content pack and loading it restores the ship.
@@ -449,21 +452,24 @@ namespace Valvator.Tests
         }
 
         // J30: from the star map panel the director picks map, location and destination, charges and prepares the drive,
-        // jumps, and exiting hyperspace arrives at the destination.
+        // jumps, and exiting hyperspace runs its cue card and arrives at the destination.
         [Fact]
         public void StarMapHyperdriveJumpAndExit()
         {
             HostWithFlightDirector();
             var location = Last<StarMapCurrentLocationChangedSignal, string>();
+            var video = Last<PlayingVideoIdChangedSignal, string>();
             FdStarMapHyperdriveUi hyperdrive = SetUpJump(1f, true, "Outpost", false);
 
             Assert.True(Field<Button>(hyperdrive, "jumpButton").gameObject.activeSelf);
             Field<Button>(hyperdrive, "jumpButton").onClick.Invoke();
             Frames(3);
             Assert.Equal("Jumping to Outpost", Field<TextMeshProUGUI>(hyperdrive, "jumpingToLabel").text);
+            Assert.True(EngineLoop.RunUntil(() => video() == "Hyperspace", 300), "no hyperspace video");
             Field<Button>(hyperdrive, "exitHyperspaceButton").onClick.Invoke();
             Assert.True(EngineLoop.RunUntil(() => location() == "Outpost", 300), "not arrived: " + location());
             Assert.Equal("Outpost", Field<TextMeshProUGUI>(hyperdrive, "currentLocationLabel").text);
+            Assert.Equal(string.Empty, video()); // the ExitHyperspace cue card stops the hyperspace video
         }
 
         // J30: the jump button hides when the checks fail (an uncharged drive), unless they are bypassed.

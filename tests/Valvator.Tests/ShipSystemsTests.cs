@@ -254,6 +254,10 @@ namespace Valvator.Tests
             Send("Defense.SetDamageMultiplier", new { value = 2f });
             Send("Defense.SetShieldsUp", new { value = shieldsUp });
             Frames(60);
+            var sounds = Object.FindFirstObjectByType<VALVATOR.Audio.SoundEffectController>(); // the viewscreen's speakers
+            VALVATOR.Audio.SoundEffect damageSound = null;
+            Assert.True(EngineLoop.RunUntil(() => (damageSound = Table.Get<VALVATOR.Audio.SoundEffectLoader>(sounds, "soundEffectLoader")
+                .GetSoundEffectForIdIfLoaded("ShipDamage")) != null, 300), "no damage sound loaded");
             Weapon missile = null;
             Signals.Get<RequestWeaponSignal>().Dispatch("Missile", weapon => missile = weapon);
             var impacts = new List<Vector3>();
@@ -267,6 +271,8 @@ namespace Valvator.Tests
             Assert.Equal(expectedDamage, before - systems.Sum(Health), 3);
             Frames(2);
             Assert.Single(impacts);
+            Assert.True(EngineLoop.RunUntil(() => Table.Get<AudioSource[]>(sounds, "audioSources").Any(s => s.isPlaying && s.clip == damageSound.clip), 30),
+                "the hit played no damage sound");
         }
 
         [Fact]
