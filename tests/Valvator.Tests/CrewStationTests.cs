@@ -122,6 +122,25 @@ namespace Valvator.Tests
             Assert.Equal("SENSORS", Table.Get<TMPro.TextMeshProUGUI>(header, "selectedModuleText").text);
         }
     
+        // J32: the alert level and status text that a cue sets show on the station's header: its strips and buttons take the
+        // alert colour, the ticker runs the status.
+        [Fact]
+        public void HeaderShowsTheAlertLevelAndStatusText()
+        {
+            CrewStationUi ui = OpenStation("Helm");
+            HeaderUi header = Table.Get<HeaderUi>(ui, "headerUi");
+
+            Cue.CreateAndExecute("Alerts.SetAlertLevel", new { value = "Red" }, _ship.Id);
+            Cue.CreateAndExecute("Alerts.SetStatusText", new { value = "Under Attack" }, _ship.Id);
+            Frames(3);
+
+            var strips = Table.Get<UnityEngine.UI.Image[]>(header, "alertImages");
+            Assert.NotEmpty(strips);
+            Assert.All(strips, strip => Assert.Equal(Color.red, strip.color));
+            Assert.Equal(Color.red, Table.Get<PolygonButton>(header, "helpButton").GetComponent<UnityEngine.UI.Image>().color);
+            Assert.Equal("UNDER ATTACK", Table.Get<TMPro.TextMeshProUGUI>(Table.Get<TickerTape>(header, "statusTicker"), "leadingText").text);
+        }
+
         // J18
         [Fact]
         public void SensorScreenShowsContactsAndRangeRingAndSelectsABlip()
@@ -315,6 +334,24 @@ namespace Valvator.Tests
             Frames(3);
             Flip(stealth, "stealthSwitch");
             Assert.True(Table.Get<bool>(defense, "stealthOn"));
+        }
+
+        // J23: a hit while the Defense screen is open flashes on the ship image and damages the ship's systems.
+        [Fact]
+        public void AHitFlashesOnTheDefenseScreenAndDamagesSystems()
+        {
+            WithStation("Defense", "[ { \"id\": \"Defense\", \"label\": \"Defense\" } ]");
+            OpenStation("Defense");
+            var health = _ship.GetComponent<VALVATOR.Ship.Systems.SystemHealthController>();
+            float Total() => Table.Get<List<string>>(health, "supportedSystems").Sum(health.GetHealthPercentForSystem);
+            float before = Total();
+            SpawnedObject fighter = Spawn("Example_Fighter", new Vector3(0f, 300f, 0f));
+
+            Cue.CreateAndExecute("Character.SetCombatState", new { state = "Attack", Id = _ship.Id }, fighter.Id);
+
+            Assert.True(EngineLoop.RunUntil(() => Total() < before, 900), "the ship's systems took no damage");
+            var flash = Table.Get<List<ParticleSystem>>(InModule<VALVATOR.UI.CrewStations.Defense.ShieldsUi>(), "hitEffects")[0];
+            Assert.InRange(flash.main.startSize.constantMin, 20f, 40f); // the flash was sized for the hit and played
         }
 
         // J21

@@ -135,8 +135,15 @@ namespace Valvator.Tests
         public void J7_PickingACrewStationOpensItAndMarksItTaken()
         {
             StationSelectionUi stations = Joined(MenuWithServer());
-            CrewStationButtonUi helm = Table.Get<CrewStationButtonUi[]>(stations, "crewStationButtons")[0];
+            CrewStationButtonUi[] buttons = Table.Get<CrewStationButtonUi[]>(stations, "crewStationButtons");
+            CrewStationButtonUi helm = buttons[0];
             Assert.True(helm.gameObject.activeSelf);
+            // Another console takes Tactical: its button no longer looks like a free one.
+            Image Hexagon(CrewStationButtonUi button) => Table.Get<PolygonButton>(button, "button").GetComponent<Image>();
+            Assert.Equal(Hexagon(helm).color, Hexagon(buttons[1]).color);
+            VALVATOR.Scripting.Cue.CreateAndExecute("CrewStations.SetConnected", new { station = "Tactical", value = true }, Object.FindObjectOfType<ShipController>().Id);
+            Frames(3);
+            Assert.NotEqual(Hexagon(helm).color, Hexagon(buttons[1]).color);
             helm.OnClick.Invoke();
 
             Assert.True(EngineLoop.RunUntil(() => Loaded("CrewStationBase") && !Loaded("MainMenu"), 600));

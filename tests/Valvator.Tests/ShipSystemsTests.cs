@@ -180,21 +180,6 @@ namespace Valvator.Tests
             Assert.Empty(inbox);
         }
 
-        [Fact]
-        public void J32_AlertLevelAndStatusTextReachTheConsoles()
-        {
-            Host();
-            string alert = null, status = null;
-            Signals.Get<AlertLevelChangedSignal>().AddListener((id, value) => alert = value);
-            Signals.Get<StatusTextChangedSignal>().AddListener((id, value) => status = value);
-
-            Send("Alerts.SetAlertLevel", new { value = "Red" });
-            Send("Alerts.SetStatusText", new { value = "Under Attack" });
-
-            Assert.Equal("Red", alert);
-            Assert.Equal("Under Attack", status);
-        }
-
         [Theory]
         [InlineData("Damage", "Hull breach", "Damage")]
         [InlineData("", "Something happened", "Info")]
