@@ -247,7 +247,7 @@ namespace Valvator.Tests
 
         // J16
         [Fact]
-        public void HelmButtonsBoostAndReorient()
+        public void HelmButtonsBoostReorientAndShowGuidance()
         {
             OpenStation("Helm");
             var buttons = InModule<VALVATOR.UI.CrewStations.Navigation.NavigationButtonsUi>();
@@ -259,6 +259,14 @@ namespace Valvator.Tests
 
             Press(buttons, "reorientButton");
             Assert.True(Helm.Reorienting);
+
+            // Guidance to the selected contact: the viewscreen shows a marker flying from the ship to it.
+            SpawnedObject drone = Spawn("Example_Drone", new Vector3(0f, 500f, 0f));
+            ClickBlip(0, drone);
+            Press(buttons, "guidanceButton");
+            var marker = Object.FindFirstObjectByType<VALVATOR.NPCs.Combat.LocalProjectileController>();
+            Assert.NotNull(marker);
+            Assert.Equal("Guidance to " + drone.CharacterState.CharacterName, marker.name);
         }
     
         // J15
@@ -371,6 +379,11 @@ namespace Valvator.Tests
             Frames(150);
 
             Assert.Equal(drone.Id, Table.Get<int>(tractor, "currentTargetId"));
+            // The viewscreen shows the beam, reaching from the ship to the contact.
+            var beam = Table.Get<Transform>(_ship.GetComponentInChildren<VALVATOR.Ship.TractorBeam.TractorBeamVisualController>(), "visuals");
+            Assert.True(beam.gameObject.activeSelf);
+            float distance = Vector3.Distance(beam.position, drone.transform.position);
+            Assert.InRange(beam.localScale.z, distance - 10f, distance + 10f); // the beam's front follows the towed contact closely
         }
     
         // J24

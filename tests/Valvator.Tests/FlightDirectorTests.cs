@@ -401,12 +401,14 @@ namespace Valvator.Tests
             Assert.Equal(damageAbsorption.isOn, absorption());
         }
 
-        // J51: a snapshot saved from the console is written to the content pack and loading it restores the ship.
+        // J51: a snapshot saved from the console is written to the content pack and loading it restores the ship and the NPCs.
         [Fact]
         public void SaveSnapshotAndLoadItBack()
         {
             AssignedShip ship = HostWithFlightDirector();
             var status = Last<StatusTextChangedSignal, string>();
+            VALVATOR.NPCs.Spawning.SpawnedObject scout = SpawnFromTray("Scout");
+            Guid guid = scout.Guid;
             FdSaveLoadUi saveLoad = Ui<FdSaveLoadUi>();
             Cue.CreateAndExecute("Alerts.SetStatusText", new MultipurposeStringValueCue { value = "Before" }, ship.Id);
             Frames(2);
@@ -421,12 +423,15 @@ namespace Valvator.Tests
             Frames(2);
             Field<Button>(saveLoad, "loadSnapshotButton").onClick.Invoke();
             Field<TMP_InputField>(saveLoad, "loadInputField").text = "fd_snapshot";
-            foreach (string option in new[] { "playerShipToggle", "miscToggle" })
+            foreach (string option in new[] { "playerShipToggle", "charactersToggle", "miscToggle" })
             {
                 Field<Toggle>(saveLoad, option).isOn = true;
             }
             Field<Button>(saveLoad, "confirmLoadButton").onClick.Invoke();
             Assert.True(EngineLoop.RunUntil(() => status() == "Before", 300), "status not restored: " + status());
+            // The stage is cleared and the snapshot's NPCs are spawned again.
+            Assert.True(EngineLoop.RunUntil(() => VALVATOR.NPCs.Spawning.SpawnedObject.GetSpawnedObjectByGuid(guid) is { CharacterState.CharacterName: "Scout" } back
+                && !ReferenceEquals(back, scout), 300), "the NPC was not brought back");
         }
 
         // Sets the hyperdrive panel up as the director does: the Frontier star map, at Home, a destination typed, the charge,
