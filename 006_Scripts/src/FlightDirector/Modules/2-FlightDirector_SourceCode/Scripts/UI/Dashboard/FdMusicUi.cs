@@ -12,6 +12,6 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 		protected override string ClassName => nameof(FdMusicUi);
 		protected override string TargetCueType => "Audio.SetMusicAlbum";
 		protected override deVoid.Utils.ASignal<int, string> TargetSignal => deVoid.Utils.Signals.Get<MusicAlbumChangedSignal>();
-		protected override object DataObject => new { File = SelectedItem };
+		protected override object DataObject => new { Album = SelectedItem };
 	}
 }
