@@ -45,6 +45,21 @@ namespace Valvator.Tests
                 "sound effects not loaded");
         }
 
+        // The host with the flight director console too (its server module on, as the main menu sets it), once the console is
+        // assigned to the ship; returns the console's panel T.
+        private static T HostWithConsole<T>(Action<string> changeContentPack = null) where T : Component
+        {
+            PlayerPrefs.SetInt("Server Module Flight Director", 1);
+            HostViewscreen(changeContentPack);
+            T panel = Find<T>();
+            var ship = Table.Get<AssignedShip>(panel, "assignedShip");
+            Assert.True(EngineLoop.RunUntil(() => ship.Id == 0, 300), "console not assigned to the ship");
+            Frames(5);
+            return panel;
+        }
+
+        private static void Enter(Component widget, string text) => Table.Get<TMP_InputField>(widget, "inputField").onEndEdit.Invoke(text);
+
         private static T Find<T>() where T : Component
         {
             T found = UnityEngine.Object.FindObjectOfType<T>(true);
@@ -63,22 +78,34 @@ namespace Valvator.Tests
 
         private static int PlayingSoundEffects() => SoundEffectSources().Count(s => s.isPlaying);
 
-        // J52: a sound effect of the content pack plays on the viewscreen's speakers, and "stop all" stops it; the ambience loops.
+        // J52: a sound effect picked on the console's soundboard, or on its quick-access buttons (FlightDirector.json), plays
+        // on the viewscreen's speakers, and "stop all" stops it; the ambience loops.
         [Fact]
-        public void SoundEffectCuePlaysItsClipAndStopAllStopsIt()
+        public void SoundEffectPickedOnTheConsolePlaysAndStopAllStopsIt()
         {
-            HostViewscreen();
+            var soundboard = HostWithConsole<VALVATOR.FlightDirector.UI.Dashboard.FdSoundEffectUi>(pack => File.WriteAllText(
+                Path.Combine(pack, "FlightDirector", "FlightDirector.json"), "{ \"quickAccessSoundEffects\": [ { \"id\": \"Alarm\", \"color\": \"#FF0000\" } ] }"));
             Assert.Equal(1, Ambience().clip.channels);
             Assert.True(Ambience().loop);
 
-            Send("Audio.PlaySoundEffect", new { id = "ShieldsUp" });
+            TextToggleUi system = null;
+            Assert.True(EngineLoop.RunUntil(() => (system = Table.Get<System.Collections.Generic.List<TextToggleUi>>(soundboard, "collectionToggles")
+                .FirstOrDefault(c => c.gameObject.activeSelf && Table.Get<TextMeshProUGUI>(c, "text").text == "System")) != null, 120), "no System collection");
+            system.Toggle.isOn = true;
+            Table.Get<System.Collections.Generic.List<TextMultiClickableButtonUi>>(soundboard, "soundEffectButtons")
+                .Single(b => b.gameObject.activeSelf && b.Text.text == "Shields Up").Button.onLeftClick.Invoke();
             Assert.True(EngineLoop.RunUntil(() => PlayingSoundEffects() == 1, 30));
             AudioSource playing = SoundEffectSources().Single(s => s.isPlaying);
             Assert.Equal(8000, playing.clip.samples);
 
-            Send("Audio.StopAllSoundEffects", new { });
+            Table.Get<Button>(soundboard, "stopAllButton").onClick.Invoke();
             Assert.True(EngineLoop.RunUntil(() => PlayingSoundEffects() == 0, 30));
             Assert.Null(playing.clip);
+
+            var quickAccess = Find<VALVATOR.FlightDirector.UI.Dashboard.FdQuickAccessSoundEffectUi>();
+            Table.Get<System.Collections.Generic.List<VALVATOR.FlightDirector.UI.Dashboard.FdQuickAccessSoundEffectUi.SoundEffectButton>>(quickAccess, "soundEffectButtons")[0]
+                .button.onLeftClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => PlayingSoundEffects() == 1, 30));
         }
 
         // J52 rules: an unknown id plays nothing; the same effect twice within its cooldown plays once; a random pick plays one.
@@ -111,18 +138,20 @@ namespace Valvator.Tests
             Assert.Equal(0, PlayingSoundEffects());
         }
 
-        // J53: an album plays from Audio/Music; a volume cue reaches the mixer and is kept in a saved snapshot.
+        // J53: an album picked on the console plays from Audio/Music; the console's music volume reaches the mixer and is kept
+        // in a saved snapshot.
         [Fact]
         public void MusicAlbumPlaysAndVolumeMixChangesAndIsSaved()
         {
-            HostViewscreen();
+            var albums = Table.Get<UnityEngine.UI.Extensions.AutoCompleteComboBoxModified>(HostWithConsole<VALVATOR.FlightDirector.UI.Dashboard.FdMusicUi>(), "comboBox");
             var music = Find<MusicController>();
-            Send("Audio.SetMusicAlbum", new { Album = "Ambient" });
+            Assert.True(EngineLoop.RunUntil(() => albums.AvailableOptions.Contains("Ambient"), 120), "no albums listed");
+            albums.SelectItemIndex(albums.AvailableOptions.IndexOf("Ambient"));
             Assert.True(EngineLoop.RunUntil(() => Table.Get<AudioSource>(music, "audioSourceA").isPlaying, 120));
             Assert.Equal(2f, Table.Get<AudioSource>(music, "audioSourceA").clip.length, 3);
 
-            Send("Audio.SetVolume", new { type = "Music", value = 50f });
-            Frames(2);
+            Enter(Table.Get<SliderEntryWidget>(Find<VALVATOR.FlightDirector.FdVolumeController>(), "music"), "50");
+            Frames(20);
             var mixer = Table.Get<AudioMixer>(Find<MixerController>(), "audioMixer");
             Assert.True(mixer.GetFloat("Music", out float decibels));
             Assert.Equal(20f * Mathf.Log10(0.5f), decibels, 3);
@@ -159,25 +188,29 @@ namespace Valvator.Tests
             Assert.False(Table.Get<AudioMixer>(Find<MixerController>(), "audioMixer").GetFloat("Radio", out _));
         }
 
-        // J54: a full-screen video from Videos.json plays on the viewscreen (and the ship records it), then stops.
+        // J54: a full-screen video from Videos.json picked on the console plays on the viewscreen (and the ship records it),
+        // then the console's stop button stops it.
         [Fact]
         public void VideoPlaysFullscreenAndStops()
         {
-            HostViewscreen();
+            var console = HostWithConsole<VALVATOR.FlightDirector.UI.Dashboard.FdVideoUi>();
+            var videos = Table.Get<UnityEngine.UI.Extensions.AutoCompleteComboBoxModified>(console, "videoComboBox");
             var fullscreen = Find<VideoSubcontrollerFullscreen>();
             var player = Table.Get<VideoPlayer>(fullscreen, "videoPlayer");
             var panel = Table.Get<GameObject>(fullscreen, "fullscreenContainer");
             string playing = null;
             Signals.Get<PlayingVideoIdChangedSignal>().AddListener((id, video) => playing = video);
 
-            Send("Visuals.PlayVideo", new { Id = "Hyperspace" });
+            Assert.True(EngineLoop.RunUntil(() => videos.AvailableOptions.Contains("Hyperspace"), 120), "no videos listed");
+            videos.SelectItemIndex(videos.AvailableOptions.IndexOf("Hyperspace"));
+            Table.Get<Button>(console, "playButton").onClick.Invoke();
             Assert.True(EngineLoop.RunUntil(() => player.isPlaying, 30));
             Assert.True(panel.activeSelf);
             Assert.EndsWith("Videos/Hyperspace.mp4", player.url);
             Assert.Equal(64, Table.Get<RawImage>(fullscreen, "image").texture.width);
             Assert.Equal("Hyperspace", playing);
 
-            Send("Visuals.StopVideo", new { });
+            Table.Get<Button>(console, "stopButton").onClick.Invoke();
             Frames(2);
             Assert.False(player.isPlaying);
             Assert.False(panel.activeSelf);
@@ -208,27 +241,35 @@ namespace Valvator.Tests
             Assert.False(container.activeSelf);
         }
 
-        // J55: the overlay shows its text in its colour over a colour, an image (Images/Viewscreen) or a video background, and hides.
+        // J55: the overlay set on the console shows its text in its colour and place over a colour, an image
+        // (Images/Viewscreen) or a video background (the one picked last), and the console's stop button hides it.
         [Theory]
         [InlineData("Color")]
         [InlineData("Image")]
         [InlineData("Video")]
         public void OverlayShowsTextOverItsBackground(string background)
         {
-            HostViewscreen();
+            var console = HostWithConsole<VALVATOR.FlightDirector.UI.Dashboard.FdViewscreenOverlayUi>();
             var overlay = Find<ViewscreenOverlayController>();
             var text = Table.Get<TextMeshProUGUI>(overlay, "text");
             var image = Table.Get<Image>(overlay, "backgroundImage");
             var player = Table.Get<VideoPlayer>(Find<VideoSubcontrollerFullscreen>(), "videoPlayer");
 
-            Send("Visuals.SetViewscreenOverlay", new
+            foreach ((string field, string value) in new[] { ("textInputField", "INCOMING TRANSMISSION"), ("textColorInputField", "#00FF00"),
+                         ("backgroundColorInputField", "#FF0000"), ("imageInputField", "Logo.png"), ("videoInputField", "Hyperspace") })
             {
-                text = new[] { "INCOMING TRANSMISSION" }, foregroundType = "Text", textColor = "#00FF00",
-                backgroundType = background, backgroundColor = "#FF0000", backgroundOpacity = 0.5f,
-                imagePath = "Logo.png", videoId = "Hyperspace",
-            });
+                Table.Get<TMP_InputField>(console, field).text = value;
+            }
+            Enter(Table.Get<SliderEntryWidget>(console, "opacityEntryWidget"), "0.5");
+            foreach (string toggle in new[] { "textToggle", background == "Video" ? "imageToggle" : "videoToggle", background.ToLowerInvariant() + "Toggle",
+                         "leftToggle", "rightToggle", "topToggle", "bottomToggle" })
+            {
+                Table.Get<Toggle>(console, toggle).isOn = true;
+            }
+            Table.Get<Button>(console, "playButton").onClick.Invoke();
             Assert.True(EngineLoop.RunUntil(() => text.text == "INCOMING TRANSMISSION", 120));
             Assert.Equal(Color.green, text.color);
+            Assert.Equal((HorizontalAlignmentOptions.Right, VerticalAlignmentOptions.Bottom), (text.horizontalAlignment, text.verticalAlignment));
             Assert.True(Table.Get<Template.Scripts.UI.ShowAndHideEffect>(overlay, "showAndHideEffect").gameObject.activeInHierarchy);
             switch (background)
             {
@@ -244,7 +285,7 @@ namespace Valvator.Tests
                     break;
             }
 
-            Send("Visuals.StopViewscreenOverlay", new { });
+            Table.Get<Button>(console, "stopButton").onClick.Invoke();
             Frames(2);
             Assert.Equal(string.Empty, text.text);
             Assert.False(player.isPlaying);
@@ -254,14 +295,14 @@ namespace Valvator.Tests
         [Fact]
         public void CameraMovesBetweenFirstAndThirdPersonAndShakeFollowsTheSetting()
         {
-            HostViewscreen();
+            var console = HostWithConsole<VALVATOR.FlightDirector.UI.Dashboard.FdViewscreenCameraUi>();
             var shaker = Find<ViewscreenCameraShaker>();
             var camera = Table.Get<Camera>(shaker, "cam");
 
-            Send("Visuals.SetViewscreenCameraPosition", new { value = "ThirdPerson" });
+            Table.Get<Toggle>(console, "thirdPersonToggle").isOn = true;
             Frames(1);
             Assert.Equal(new Vector3(0f, 3f, -15f), camera.transform.localPosition);
-            Send("Visuals.SetViewscreenCameraPosition", new { value = "FirstPerson" });
+            Table.Get<Toggle>(console, "firstPersonToggle").isOn = true;
             Frames(1);
             Assert.Equal(Vector3.zero, camera.transform.localPosition);
 
@@ -273,21 +314,27 @@ namespace Valvator.Tests
             Assert.Equal(1, shakes);
         }
 
-        // J57: the skybox changes to the six faces of a folder of Environments/Skyboxes.
+        // J57: a skybox picked on the console changes to the six faces of a folder of Environments/Skyboxes; the console's
+        // exposure and rotation sliders set the skybox's.
         [Fact]
         public void SkyboxChangesToOneFromTheContentPack()
         {
-            HostViewscreen();
-            var skybox = Find<SkyboxController>();
-            var material = Table.Get<Material>(skybox, "skyboxMaterial");
+            var console = HostWithConsole<VALVATOR.FlightDirector.UI.Dashboard.FdSkyboxUi>();
+            var skyboxes = Table.Get<UnityEngine.UI.Extensions.AutoCompleteComboBoxModified>(console, "comboBox");
+            var material = Table.Get<Material>(Find<SkyboxController>(), "skyboxMaterial");
 
-            Send("Visuals.SetSkybox", new { skybox = "Nebula", Exposure = 2f });
+            Assert.True(EngineLoop.RunUntil(() => skyboxes.AvailableOptions.Contains("Nebula"), 120), "no skyboxes listed");
+            skyboxes.SelectItemIndex(skyboxes.AvailableOptions.IndexOf("Nebula"));
             Assert.True(EngineLoop.RunUntil(() => material.GetTexture("_FrontTex") != null, 120));
             var front = (Texture2D)material.GetTexture("_FrontTex");
             Assert.Equal(4, front.width);
             Assert.Equal(new Color32(40, 20, 80, 255), (Color32)front.GetPixel(0, 0));
             Assert.NotNull(material.GetTexture("_DownTexB"));
-            Assert.Equal(2f, material.GetFloat("_Exposure"));
+
+            Enter(Table.Get<SliderEntryWidget>(console, "exposureWidget"), "2");
+            Enter(Table.Get<SliderEntryWidget>(console, "rotationWidget"), "90");
+            Frames(20);
+            Assert.Equal((2f, 90f), (material.GetFloat("_Exposure"), material.GetFloat("_Rotation")));
         }
 
         // J57 rules: a skybox folder missing a face, or no folder, leaves the skybox as it was.

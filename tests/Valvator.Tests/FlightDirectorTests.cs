@@ -62,7 +62,8 @@ namespace Valvator.Tests
             return () => last;
         }
 
-        // J50: a script's note shows on the console's note panel; the clear button empties it.
+        // J50: a script's notes show on the console's note panel, the previous and next buttons page through them; the clear
+        // button empties it.
         [Fact]
         public void NotesFromScriptShowAndClearButtonClears()
         {
@@ -70,33 +71,39 @@ namespace Valvator.Tests
             FdNoteUi notes = Ui<FdNoteUi>();
 
             Cue.CreateAndExecute("Scripts.FlightDirectorNote", new MultipurposeStringValueCue { value = "Wait for the crew" }, ship.Id);
+            Cue.CreateAndExecute("Scripts.FlightDirectorNote", new MultipurposeStringValueCue { value = "Start the briefing" }, ship.Id);
             Frames(3);
+            Assert.Equal("Start the briefing", Field<TextMeshProUGUI>(notes, "noteText").text);
+            Button previous = Field<Button[]>(notes, "previousButtons").Single();
+            Assert.True(previous.gameObject.activeSelf);
+            previous.onClick.Invoke();
             Assert.Equal("Wait for the crew", Field<TextMeshProUGUI>(notes, "noteText").text);
+            Field<Button[]>(notes, "nextButtons").Single().onClick.Invoke();
+            Assert.Equal("Start the briefing", Field<TextMeshProUGUI>(notes, "noteText").text);
 
             Field<Button>(notes, "clearButton").onClick.Invoke();
             Frames(3);
             Assert.Equal("", Field<TextMeshProUGUI>(notes, "noteText").text);
         }
 
-        // J50: the play/pause toggles stop and restart the simulation's time.
+        // J50: the pause and play toggles stop and restart the simulation's time.
         [Fact]
         public void PauseAndResumeTime()
         {
             HostWithFlightDirector();
-            Toggle play = Field<Toggle>(Ui<FdTimeUi>(), "playToggle");
-            play.isOn = true;
-            Frames(2);
+            FdTimeUi time = Ui<FdTimeUi>();
 
-            play.isOn = false;
+            Field<Toggle>(time, "pauseToggle").isOn = true;
             Frames(2);
             Assert.False(TimeState.TimeRunning);
 
-            play.isOn = true;
+            Field<Toggle>(time, "playToggle").isOn = true;
             Frames(2);
             Assert.True(TimeState.TimeRunning);
         }
 
-        // J17: the helm override, throttle slider, boost and reorient controls reach the ship's helm.
+        // J17: the helm override, throttle slider, boost (for the seconds its slider sets) and reorient controls reach the
+        // ship's helm.
         [Fact]
         public void HelmOverrideThrottleBoostAndReorient()
         {
@@ -110,8 +117,9 @@ namespace Valvator.Tests
             Field<Toggle>(throttleInput, "overrideThrottleToggle").isOn = true;
             Field<Slider>(throttleInput, "throttleSlider").value = 0.75f;
             Field<Toggle>(Ui<FdSteeringInput>(), "overrideSteeringToggle").isOn = true;
+            Field<Slider>(Ui<FdHelmBoostUi>(), "durationSlider").value = 5f;
             Field<Toggle>(Ui<FdHelmBoostUi>(), "boostToggle").isOn = true;
-            Frames(10);
+            Frames(90);
 
             Assert.True(overridden());
             Assert.Equal(0.75f, throttle(), 2);
@@ -163,14 +171,14 @@ namespace Valvator.Tests
             Assert.Equal("Docking", status());
         }
 
-        // J48: a hotkey from FlightDirector.json and a trigger button run their cue cards.
+        // J48: a hotkey from FlightDirector.json and the camera-shake trigger button run their cue cards.
         [Fact]
         public void HotkeyAndTriggerButtonRunTheirCueCards()
         {
             HostWithFlightDirector(pack =>
             {
                 WriteCueCard(pack, "Hotkey_Status", "[ { \"type\": \"Alerts.SetStatusText\", \"Data\": { \"value\": \"Hotkey\" } } ]");
-                WriteCueCard(pack, "Button_Status", "[ { \"type\": \"Alerts.SetStatusText\", \"Data\": { \"value\": \"Button\" } } ]");
+                WriteCueCard(pack, "CameraShake", "[ { \"type\": \"Visuals.ShakeViewscreenCamera\", \"Data\": { } } ]");
                 File.WriteAllText(Path.Combine(pack, "FlightDirector", "FlightDirector.json"),
                     "{ \"keyboardHotkeys\": [ { \"key\": \"F5\", \"cueCardId\": \"Hotkey_Status\" } ] }");
             });
@@ -184,11 +192,11 @@ namespace Valvator.Tests
             Frames(3);
             Assert.Equal("Hotkey", status());
 
-            FdTriggerCueCardButton trigger = Ui<FdTriggerCueCardButton>();
-            Table.Set(trigger, "cueCardId", "Button_Status");
-            Field<Button>(trigger, "button").onClick.Invoke();
+            int shakes = 0;
+            Signals.Get<ViewscreenCameraShakenSignal>().AddListener(_ => shakes++);
+            Field<Button>(Ui<FdTriggerCueCardButton>(), "button").onClick.Invoke();
             Frames(3);
-            Assert.Equal("Button", status());
+            Assert.Equal(1, shakes);
         }
 
         // Opens the first cue of a script's cue card in the cue editor, as the director double-clicks them; returns the
@@ -282,25 +290,31 @@ namespace Valvator.Tests
             Assert.Equal("Red", level(), ignoreCase: true);
         }
 
-        // J33: an event typed on the console is registered in the ship's event log; the sensor-map toggle hides the HUD there.
+        // J33: an event typed on the console, of the type picked there, is registered in the ship's event log and shows on the
+        // sensor map's HUD; the sensor-map toggle hides the HUD there.
         [Fact]
         public void EventSubmittedToTheLog()
         {
             AssignedShip ship = HostWithFlightDirector();
-            string logged = null;
-            Signals.Get<OnEventRegisteredSignal>().AddListener((id, type, value) => logged = value);
+            string logged = null, loggedType = null;
+            Signals.Get<OnEventRegisteredSignal>().AddListener((id, type, value) => (loggedType, logged) = (type, value));
             var onSensors = Last<ShowEventHudOnFdSensorsChangedSignal, bool>();
             FdEventHudUi hud = Ui<FdEventHudUi>();
-
-            Field<TMP_InputField>(hud, "eventInputField").text = "Contact bearing 040";
-            Field<Button>(hud, "submitButton").onClick.Invoke();
+            var mapHud = UnityEngine.Object.FindObjectsByType<ViewscreenEventHudManager>().Single(m => Field<bool>(m, "flightDirector"));
             Toggle onFdSensors = Field<Toggle>(hud, "displayOnFdSensorsToggle");
             onFdSensors.isOn = true;
             Frames(3);
+
+            var types = Field<UnityEngine.UI.Extensions.AutoCompleteComboBoxModified>(hud, "typeComboBox");
+            types.SelectItemIndex(types.AvailableOptions.IndexOf("Warning"));
+            Field<TMP_InputField>(hud, "eventInputField").text = "Contact bearing 040";
+            Field<Button>(hud, "submitButton").onClick.Invoke();
+            Frames(3);
+            Assert.Equal(("Warning", "Contact bearing 040"), (loggedType, logged));
+            Assert.Contains(Field<List<ViewscreenEventHudUi>>(mapHud, "activeEventUis"), ui => Field<TextMeshProUGUI>(ui, "text").text == "CONTACT BEARING 040");
+
             onFdSensors.isOn = false;
             Frames(3);
-
-            Assert.Equal("Contact bearing 040", logged);
             Assert.False(onSensors());
         }
 
@@ -336,7 +350,8 @@ namespace Valvator.Tests
             Assert.False(row.gameObject.activeSelf);
         }
 
-        // J37: the console logs all connected stations in and out, lowers their health and puts an overlay on them.
+        // J37: the console logs all connected stations in and out, sets a station's health on its row, lowers all their health
+        // and puts an overlay on them.
         [Fact]
         public void CrewStationsLoginHealthAndOverlay()
         {
@@ -355,19 +370,24 @@ namespace Valvator.Tests
             login.isOn = true;
             Frames(2);
             Assert.True(logins["Helm"]);
+            // The station's own row: its health slider takes a percent.
+            FdCrewListItemUi helm = Field<List<FdCrewListItemUi>>(crew, "crewUis").Single(row => Field<TextMeshProUGUI>(row, "crewName").text == "Helm:");
+            Field<TMP_InputField>(Field<SliderEntryWidget>(helm, "healthSlider"), "inputField").onEndEdit.Invoke("60");
+            Frames(30);
+            Assert.Equal(60f, health["Helm"]);
             Field<Button>(crew, "decreaseHealthButton").onClick.Invoke();
             Field<Button>(crew, "moreOptionsButton").onClick.Invoke();
             Field<TMP_InputField>(crew, "inputField").onEndEdit.Invoke("Static");
             login.isOn = false;
             Frames(5);
 
-            Assert.Equal(95f, health["Helm"]);
+            Assert.Equal(55f, health["Helm"]);
             Assert.Equal("Static", overlays["Helm"]);
             Assert.False(logins["Helm"]);
         }
 
-        // J38: the systems panel sets a system's health and power, reinforces and exposes it, the repair speed and
-        // damage absorption.
+        // J38: the systems panel sets a system's health and power, reinforces and exposes it, the repair speed, the reactor's
+        // temperature (J25) and damage absorption.
         [Fact]
         public void SystemsPanelDamagePowerReinforceExposeRepairSpeedAbsorption()
         {
@@ -377,6 +397,7 @@ namespace Valvator.Tests
             Signals.Get<SystemHealthPercentChangedSignal>().AddListener((id, system, value) => health[system] = value);
             Signals.Get<SystemPowerPercentChangedSignal>().AddListener((id, system, value) => power[system] = value);
             var reinforced = Last<ReinforcedSystemListChangedSignal, string>();
+            var temperature = Last<ReactorTemperatureChangedSignal, float>();
             var exposed = Last<ExposedSystemListChangedSignal, string>();
             var absorption = Last<CharacterDamageAbsorptionEnabledChangedSignal, bool>();
             FdSystemsUi systems = Ui<FdSystemsUi>();
@@ -388,6 +409,7 @@ namespace Valvator.Tests
             rows["Shields"].reinforceToggle.isOn = true;
             rows["Engines"].exposeToggle.isOn = true;
             Field<TMP_InputField>(Field<SliderEntryWidget>(systems, "repairSpeedSlider"), "inputField").onEndEdit.Invoke("0.5");
+            Field<TMP_InputField>(Field<SliderEntryWidget>(systems, "reactorTemperatureSlider"), "inputField").onEndEdit.Invoke("60");
             Toggle damageAbsorption = Field<Toggle>(systems, "damageAbsorptionToggle");
             damageAbsorption.isOn = !damageAbsorption.isOn;
             Frames(40);
@@ -396,6 +418,7 @@ namespace Valvator.Tests
             Assert.Equal(0.8f, power["Weapons"], 2);
             Assert.Contains("Shields", reinforced());
             Assert.Contains("Engines", exposed());
+            Assert.InRange(temperature(), 50f, 70f);
             var repairs = UnityEngine.Object.FindObjectsByType<VALVATOR.Ship.CrewStations.Repairs.RepairControllerBase>().Single();
             Assert.Equal(0.5f, Field<RepairsConfig>(repairs, "settings").repairAmountPerSecond, 2);
             Assert.Equal(damageAbsorption.isOn, absorption());
@@ -449,13 +472,20 @@ namespace Valvator.Tests
         }
 
         // J30: from the star map panel the director picks map, location and destination, charges and prepares the drive,
-        // jumps, and exiting hyperspace arrives at the destination.
+        // sets the jump's seconds and the preparation's tasks per crew, jumps, and exiting hyperspace arrives at the destination.
         [Fact]
         public void StarMapHyperdriveJumpAndExit()
         {
             HostWithFlightDirector();
             var location = Last<StarMapCurrentLocationChangedSignal, string>();
+            var duration = Last<HyperjumpDurationChangedSignal, float>();
+            var tasksPerCrew = Last<HyperjumpPreparationTasksPerCrewChangedSignal, int>();
             FdStarMapHyperdriveUi hyperdrive = SetUpJump(1f, true, "Outpost", false);
+            Field<TMP_InputField>(Field<SliderEntryWidget>(hyperdrive, "durationWidget"), "inputField").onEndEdit.Invoke("30");
+            Field<TMP_InputField>(Field<SliderEntryWidget>(hyperdrive, "tasksPerCrewWidget"), "inputField").onEndEdit.Invoke("3");
+            Frames(20);
+            Assert.Equal(30f, duration());
+            Assert.Equal(3, tasksPerCrew());
 
             Assert.True(Field<Button>(hyperdrive, "jumpButton").gameObject.activeSelf);
             Field<Button>(hyperdrive, "jumpButton").onClick.Invoke();
@@ -479,6 +509,33 @@ namespace Valvator.Tests
 
         // Drags a spawn-tray character onto the sensor map and confirms it under a name; returns its blip's object. The
         // favourites tray's first character, or with an id, that character from the "Example" tray picked in the tray's menu.
+        // J31: the special procedures panel starts the procedure picked, with the tasks per crew its slider sets, on the
+        // logged-in stations; its complete button ends it.
+        [Fact]
+        public void SpecialProcedureStartsWithTheTasksPerCrewSet()
+        {
+            AssignedShip ship = HostWithFlightDirector();
+            Cue.CreateAndExecute("CrewStations.SetConnected", new { station = "Engineering", value = true }, ship.Id);
+            Frames(2);
+            Field<Toggle>(Ui<FdCrewUi>(), "loginToggle").isOn = true;
+            var procedure = Last<ControlCenterSpecialProcedureChangedSignal, string>();
+            var tasks = Last<ControlCenterTasksChangedSignal, string>();
+            FdSpecialProceduresUi procedures = Ui<FdSpecialProceduresUi>();
+            Frames(2);
+
+            Field<UnityEngine.UI.Extensions.AutoCompleteComboBoxModified>(procedures, "comboBox").SelectItemIndex(0);
+            Field<Slider>(procedures, "tasksPerCrewSlider").value = 3;
+            Button start = Field<Button>(procedures, "startButton");
+            Assert.True(start.gameObject.activeSelf);
+            start.onClick.Invoke();
+            Frames(3);
+            Assert.Equal("Emergency Power Reroute", procedure());
+            Assert.Equal(3, Newtonsoft.Json.Linq.JArray.Parse(tasks()).Count(task => (string)task["station"] == "Engineering"));
+
+            Field<Button>(procedures, "completeButton").onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => string.IsNullOrEmpty(procedure()), 300), "not completed: " + procedure());
+        }
+
         private static VALVATOR.NPCs.Spawning.SpawnedObject SpawnFromTray(string name, string id = null)
         {
             if (id != null)
