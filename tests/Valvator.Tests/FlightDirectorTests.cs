@@ -102,6 +102,30 @@ namespace Valvator.Tests
             Assert.True(TimeState.TimeRunning);
         }
 
+        // J49: a timer created on the console shows in its row, running; the row's pause and play toggles stop and restart it.
+        [Fact]
+        public void TimerRowPausesAndResumesItsTimer()
+        {
+            HostWithFlightDirector();
+            var timer = Last<TimerChangedSignal, (string id, int secondsRemaining, bool running)>();
+            FdTimerUi timers = Ui<FdTimerUi>();
+
+            Field<TMP_InputField>(timers, "idEntryField").text = "Countdown";
+            Field<TMP_InputField>(timers, "minutesEntryField").text = "1";
+            Field<TMP_InputField>(timers, "cueCardIdEntryField").text = "Demo_Welcome";
+            Field<Button>(timers, "createTimerButton").onClick.Invoke();
+            Frames(3);
+            FdTimerListItemUi row = Field<List<FdTimerListItemUi>>(timers, "listItems").Single(r => r.gameObject.activeSelf);
+            Assert.Equal(("Countdown", true), (timer().id, timer().running));
+
+            Field<Toggle>(row, "pauseToggle").isOn = true;
+            Frames(3);
+            Assert.False(timer().running);
+            Field<Toggle>(row, "playToggle").isOn = true;
+            Frames(3);
+            Assert.True(timer().running);
+        }
+
         // J17: the helm override, throttle slider, boost (for the seconds its slider sets) and reorient controls reach the
         // ship's helm.
         [Fact]

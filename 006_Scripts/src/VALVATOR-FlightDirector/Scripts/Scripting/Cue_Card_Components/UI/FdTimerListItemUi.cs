@@ -81,6 +81,10 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             {
                 return;
             }
+            if (!value)
+            {
+                return;
+            }
             Cue.CreateAndExecute("Scripts.SetTimerRunning", new { id = _id, value = false }, _assignedShipId);
         }
         
