@@ -1,5 +1,5 @@
-// Stand-in for Vuplex.WebView.CanvasWebViewPrefab (Vuplex 3D WebView): creates its web view one frame after it starts and
-// loads InitialUrl; no page is rendered.
+// Stand-in for Vuplex.WebView.CanvasWebViewPrefab (Vuplex 3D WebView): its web view is ready when the prefab wakes, and from
+// its first frame it loads InitialUrl, as a real one loads the page once its browser has started; no page is rendered.
 using System;
 using UnityEngine;
 
@@ -8,27 +8,22 @@ namespace Vuplex.WebView
     public partial class CanvasWebViewPrefab : MonoBehaviour
     {
         private StandInWebView _webView;
-        private bool _started;
+        private bool _loaded;
 
         public string InitialUrl { get; set; }
 
         public IWebView WebView => _webView;
 
-        private void Start()
+        private void Awake()
         {
-            _started = true;
+            _webView = new StandInWebView();
         }
 
         private void Update()
         {
-            if (!_started)
+            if (!_loaded)
             {
-                return;
-            }
-
-            if (_webView == null)
-            {
-                _webView = new StandInWebView();
+                _loaded = true;
                 if (!string.IsNullOrEmpty(InitialUrl))
                 {
                     _webView.LoadUrl(InitialUrl);

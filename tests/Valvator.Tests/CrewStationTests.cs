@@ -162,17 +162,18 @@ namespace Valvator.Tests
             Assert.True(Table.Get<GameObject>(details, "deepScannedContainer").activeSelf);
         }
 
-        // J20
+        // J20: the missile tails the contact flying away and hits it.
         [Fact]
         public void WeaponsFireAtTheSelectedContactUsesAmmoAndDamagesIt()
         {
             OpenStation("Tactical");
-            SpawnedObject drone = Spawn("Example_Drone", new Vector3(0f, 300f, 0f));
+            SpawnedObject fighter = Spawn("Example_Fighter", new Vector3(0f, 300f, 0f));
+            Cue.CreateAndExecute("Character.SetMotionState", new { state = "PointGoalNavigation", Point = new { x = 0f, y = 0f, z = 5000f } }, fighter.Id);
             Frames(5);
-            ClickBlip(0, drone);
+            ClickBlip(0, fighter);
             var fire = InModule<VALVATOR.UI.CrewStations.Weapons.FireButtonUi>(0);
             var button = Table.Get<HexHoldButton>(fire, "fireButton");
-            float health = ((VALVATOR.NPCs.NpcHealthState)drone.CharacterHealthState).Health;
+            float health = ((VALVATOR.NPCs.NpcHealthState)fighter.CharacterHealthState).Health;
 
             var ammo = InModule<VALVATOR.UI.CrewStations.Weapons.WeaponsAmmoUi>(0);
             Assert.True(EngineLoop.RunUntil(() => Table.Get<int>(ammo, "currentAmmo") == 10, 600), "the launcher was not loaded");
@@ -181,7 +182,7 @@ namespace Valvator.Tests
             button.Button.onPointerUp.Invoke();
 
             Assert.Equal(9, Table.Get<int>(ammo, "currentAmmo"));
-            Assert.True(EngineLoop.RunUntil(() => drone == null || ((VALVATOR.NPCs.NpcHealthState)drone.CharacterHealthState).Health < health, 600), "the drone was not hit");
+            Assert.True(EngineLoop.RunUntil(() => fighter == null || ((VALVATOR.NPCs.NpcHealthState)fighter.CharacterHealthState).Health < health, 600), "the fighter was not hit");
         }
     
         private VALVATOR.Motion.HelmState Helm => _ship.GetComponent<VALVATOR.Motion.HelmState>();
@@ -280,13 +281,17 @@ namespace Valvator.Tests
         [Fact]
         public void WebViewModuleLoadsItsConfiguredPage()
         {
-            WithStation("Science", "[ { \"id\": \"WebView\", \"label\": \"Web\", \"settings\": { \"url\": \"http://127.0.0.1:9/status\", \"helpText\": \"Ship status\" } } ]");
+            string page = System.IO.Path.Combine(DataRoot, "status.html"), url = new System.Uri(page).AbsoluteUri;
+            WithStation("Science", "[ { \"id\": \"WebView\", \"label\": \"Web\", \"settings\": { \"url\": \"" + url + "\", \"helpText\": \"Ship status\" } } ]");
+            System.IO.File.WriteAllText(page, "<html><body>Ship status</body></html>");
             OpenStation("Science");
             var web = InModule<VALVATOR.UI.CrewStations.WebView.WebViewUi>();
             Frames(10);
 
             var view = Table.Get<Vuplex.WebView.CanvasWebViewPrefab>(web, "canvasWebViewPrefab");
-            Assert.Equal("http://127.0.0.1:9/status", view.WebView.Url);
+            Assert.Equal(url, view.WebView.Url);
+            Assert.True(Panel(web).activeSelf, "the page is not shown");
+            Assert.False(Table.Get<GameObject>(web, "loadingIndicator").activeSelf);
             Assert.Equal("SHIP STATUS", Table.Get<TMPro.TextMeshProUGUI>(web, "helpText").text);
         }
     

@@ -125,30 +125,43 @@ namespace Valvator.Tests
             Assert.True(UnityEngine.Object.FindObjectsByType<VALVATOR.Motion.HelmState>().Single().Reorienting);
         }
 
-        // J17: the ship's blip dragged on the sensor map, its coordinates typed in the confirmation and confirmed, teleports
-        // the ship there.
-        [Fact]
-        public void ShipBlipDraggedTeleportsTheShip()
+        // The ship's blip dragged on the sensor map, the coordinates typed in the confirmation and confirmed; returns the ship.
+        private static VALVATOR.NPCs.Spawning.SpawnedObject DragShipBlip(string x, string y, string z)
         {
-            HostWithFlightDirector();
             var playerShip = Blips().Keys.Single(o => o != null && o.IsPlayerShip);
             FdSensorScreenMoveUi move = Ui<FdSensorScreenMoveUi>();
-
             Input.SimulateMousePosition(Vector3.zero);
             var blip = (FdSensorBlipUi)Blips()[playerShip];
             blip.OnBeginDrag(null);
             blip.OnEndDrag(null);
             Assert.True(Field<RectTransform>(move, "popupContainer").gameObject.activeSelf, "no move confirmation");
-            Field<TMP_InputField>(move, "xInputField").text = "120";
-            Field<TMP_InputField>(move, "yInputField").text = "-40";
-            Field<TMP_InputField>(move, "zInputField").text = "15";
+            Field<TMP_InputField>(move, "xInputField").text = x;
+            Field<TMP_InputField>(move, "yInputField").text = y;
+            Field<TMP_InputField>(move, "zInputField").text = z;
             Field<Button>(move, "confirmMoveButton").onClick.Invoke();
             Frames(30);
-
-            Assert.Equal(new Vector3(120f, 15f, -40f), playerShip.transform.position);
+            return playerShip;
         }
 
-        // J48: a cue typed into the manual entry field runs on the ship.
+        // J17: the ship's blip dragged on the sensor map teleports the ship there; so does the set-ship-position cue (as the
+        // director types it), which also turns it.
+        [Fact]
+        public void ShipBlipDraggedTeleportsTheShip()
+        {
+            HostWithFlightDirector();
+            var playerShip = DragShipBlip("120", "-40", "15");
+            Assert.Equal(new Vector3(120f, 15f, -40f), playerShip.transform.position);
+
+            FdCueManualEntryUi entry = Ui<FdCueManualEntryUi>();
+            Field<TMP_InputField>(entry, "inputField").text =
+                "{ \"type\": \"Helm.SetShipPosition\", \"Data\": { \"position\": { \"x\": 30, \"y\": 60, \"z\": 5 }, \"yaw\": 90, \"pitch\": 0 } }";
+            Field<Button>(entry, "executeButton").onClick.Invoke();
+            Frames(30);
+            Assert.Equal(new Vector3(30f, 5f, 60f), playerShip.transform.position);
+            Assert.Equal(90f, playerShip.transform.eulerAngles.y, 1);
+        }
+
+        // J48: a cue typed into the manual entry field runs on the ship; so does one pasted into the cue field.
         [Fact]
         public void HandTypedCueRuns()
         {
@@ -161,6 +174,17 @@ namespace Valvator.Tests
             Frames(5);
 
             Assert.Equal("Docking", status());
+
+            // One copied from elsewhere, pasted into the cue field (Ctrl+V) and submitted, runs too.
+            GUIUtility.systemCopyBuffer = "{ \"type\": \"Alerts.SetStatusText\", \"Data\": { \"value\": \"Undocking\" } }";
+            Input.SimulateKey(KeyCode.LeftControl, true);
+            Input.SimulateKey(KeyCode.V, true);
+            Frames(2);
+            Input.SimulateKey(KeyCode.V, false);
+            Input.SimulateKey(KeyCode.LeftControl, false);
+            Field<Button>(Ui<CueController>(), "submitButton").onClick.Invoke();
+            Frames(5);
+            Assert.Equal("Undocking", status());
         }
 
         // J48: a hotkey from FlightDirector.json and a trigger button run their cue cards.
@@ -401,7 +425,7 @@ namespace Valvator.Tests
             Assert.Equal(damageAbsorption.isOn, absorption());
         }
 
-        // J51: a snapshot saved from the console is written to the content pack and loading it restores the ship.
+        // J51: a snapshot saved from the console is written to the content pack and loading it restores the ship (its position too).
         [Fact]
         public void SaveSnapshotAndLoadItBack()
         {
@@ -409,7 +433,7 @@ namespace Valvator.Tests
             var status = Last<StatusTextChangedSignal, string>();
             FdSaveLoadUi saveLoad = Ui<FdSaveLoadUi>();
             Cue.CreateAndExecute("Alerts.SetStatusText", new MultipurposeStringValueCue { value = "Before" }, ship.Id);
-            Frames(2);
+            var playerShip = DragShipBlip("120", "-40", "15");
 
             Field<Button>(saveLoad, "saveSnapshotButton").onClick.Invoke();
             Field<TMP_InputField>(saveLoad, "saveInputField").text = "fd_snapshot";
@@ -418,7 +442,7 @@ namespace Valvator.Tests
             Assert.True(EngineLoop.RunUntil(() => File.Exists(file), 300), "no snapshot file");
 
             Cue.CreateAndExecute("Alerts.SetStatusText", new MultipurposeStringValueCue { value = "After" }, ship.Id);
-            Frames(2);
+            DragShipBlip("300", "200", "-50");
             Field<Button>(saveLoad, "loadSnapshotButton").onClick.Invoke();
             Field<TMP_InputField>(saveLoad, "loadInputField").text = "fd_snapshot";
             foreach (string option in new[] { "playerShipToggle", "miscToggle" })
@@ -427,6 +451,8 @@ namespace Valvator.Tests
             }
             Field<Button>(saveLoad, "confirmLoadButton").onClick.Invoke();
             Assert.True(EngineLoop.RunUntil(() => status() == "Before", 300), "status not restored: " + status());
+            Frames(5);
+            Assert.Equal(new Vector3(120f, 15f, -40f), playerShip.transform.position);
         }
 
         // Sets the hyperdrive panel up as the director does: the Frontier star map, at Home, a destination typed, the charge,

@@ -3,7 +3,7 @@ namespace UnityEngine
 {
     public partial class GUIUtility
     {
-        public static string systemCopyBuffer { get; } = "";
+        public static string systemCopyBuffer { get; set; } = "";
     }
 
     public static partial class Caching

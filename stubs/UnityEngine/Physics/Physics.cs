@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Physics (Unity physics): steps rigidbodies and reports overlapping colliders (as spheres) to OnCollision*/OnTrigger*; queries find nothing.
+// Stand-in for UnityEngine.Physics (Unity physics): steps rigidbodies and reports overlapping colliders (as spheres) to OnCollision*/OnTrigger*;
+// rays and sphere casts meet the same spheres.
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -7,10 +8,10 @@ namespace UnityEngine
 {
     public partial struct RaycastHit
     {
-        public Vector3 point { get; }
-        public Vector3 normal { get; }
-        public float distance { get; }
-        public Collider collider { get; }
+        public Vector3 point { get; internal set; }
+        public Vector3 normal { get; internal set; }
+        public float distance { get; internal set; }
+        public Collider collider { get; internal set; }
         public Transform transform => collider != null ? collider.transform : null;
     }
 
@@ -164,18 +165,57 @@ namespace UnityEngine
             }
         }
 
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => 0;
-
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers)
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
         {
-            hitInfo = default(RaycastHit);
-            return false;
+            List<RaycastHit> hits = Cast(origin, 0f, direction, maxDistance, layerMask, true);
+            int count = Mathf.Min(hits.Count, results.Length);
+            hits.CopyTo(0, results, 0, count);
+            return count;
         }
 
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers) =>
+            First(Cast(start, 0f, end - start, Vector3.Distance(start, end), layerMask, true), out hitInfo);
+
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            First(Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction != QueryTriggerInteraction.Ignore), out hitInfo);
+
+        private static bool First(List<RaycastHit> hits, out RaycastHit hitInfo)
         {
-            hitInfo = default(RaycastHit);
-            return false;
+            hitInfo = hits.Count > 0 ? hits[0] : default(RaycastHit);
+            return hits.Count > 0;
+        }
+
+        // The enabled colliders on the mask's layers that a sphere of that radius (0: a ray) meets moving from origin along
+        // direction up to maxDistance, nearest first; each collider is the sphere around its shape, and one the cast starts
+        // in is not met (as in Unity).
+        private static List<RaycastHit> Cast(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, bool triggers)
+        {
+            var hits = new List<RaycastHit>();
+            Vector3 dir = direction.normalized;
+            foreach (Collider collider in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
+            {
+                if (!collider.enabled || (collider.isTrigger && !triggers) || (layerMask & (1 << collider.gameObject.layer)) == 0)
+                {
+                    continue;
+                }
+                Vector3 center = Center(collider);
+                float reach = Radius(collider) + radius;
+                Vector3 toCenter = center - origin;
+                float along = Vector3.Dot(toCenter, dir);
+                float aside = toCenter.sqrMagnitude - along * along;
+                if (toCenter.sqrMagnitude <= reach * reach || along <= 0f || aside > reach * reach)
+                {
+                    continue;
+                }
+                float distance = along - Mathf.Sqrt(reach * reach - aside);
+                if (distance <= maxDistance)
+                {
+                    Vector3 normal = (origin + dir * distance - center).normalized;
+                    hits.Add(new RaycastHit { point = origin + dir * distance - normal * radius, normal = normal, distance = distance, collider = collider });
+                }
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits;
         }
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in for UnityEngine.Rigidbody (Unity physics): a simple integrator; Physics.Simulate moves the transform by the velocity.
+// MovePosition/MoveRotation move a body that is not kinematic at once (as setting its position does); a kinematic one at the next step.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -37,10 +38,27 @@ namespace UnityEngine
             get => transform.rotation;
         }
 
-        public void MovePosition(Vector3 position) => _movePosition = position;
-        public void MoveRotation(Quaternion rot) => _moveRotation = rot;
+        public void MovePosition(Vector3 position)
+        {
+            if (isKinematic)
+            {
+                _movePosition = position;
+                return;
+            }
+            transform.position = position;
+        }
 
-        // One physics step: forces -> velocity, damping, velocity -> transform; MovePosition/MoveRotation land here.
+        public void MoveRotation(Quaternion rot)
+        {
+            if (isKinematic)
+            {
+                _moveRotation = rot;
+                return;
+            }
+            transform.rotation = rot;
+        }
+
+        // One physics step: forces -> velocity, damping, velocity -> transform; a kinematic body's MovePosition/MoveRotation land here.
         internal void Step(float dt)
         {
             if (_movePosition.HasValue)
