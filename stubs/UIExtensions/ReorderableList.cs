@@ -10,9 +10,7 @@ namespace UnityEngine.UI.Extensions
         [Serializable]
         public partial struct ReorderableListEventStruct
         {
-            public GameObject DroppedObject;
             public int FromIndex;
-            public ReorderableList FromList;
             public int ToIndex;
             public ReorderableList ToList;
         }

@@ -1,4 +1,5 @@
-// Reads RIFF/WAVE PCM (8/16/24/32-bit integer, 32-bit float) into an AudioClip, for DownloadHandlerAudioClip.
+// Stand-in for the WAV decoding of UnityEngine.Networking.DownloadHandlerAudioClip (Unity web module): reads RIFF/WAVE PCM
+// (8/16/24/32-bit integer, 32-bit float) into an AudioClip.
 using System;
 using System.Text;
 

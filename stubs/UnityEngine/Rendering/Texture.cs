@@ -115,7 +115,6 @@ namespace UnityEngine
         // What was last blitted into this render texture (Graphics.Blit), read back by Texture2D.ReadPixels.
         internal Texture2D Content { get; set; }
 
-        public bool Create() => true;
         public void Release() => Content = null;
 
         public static RenderTexture GetTemporary(int width, int height) => new RenderTexture(width, height, 0);

@@ -7,7 +7,6 @@ namespace UnityEngine.Rendering.Universal
     {
         public MinFloatParameter threshold = new MinFloatParameter(0.9f, 0f);
         public MinFloatParameter intensity = new MinFloatParameter(0f, 0f);
-        public ClampedFloatParameter scatter = new ClampedFloatParameter(0.7f, 0f, 1f);
         public ColorParameter tint = new ColorParameter(Color.white);
     }
 
@@ -16,7 +15,6 @@ namespace UnityEngine.Rendering.Universal
         public ColorParameter color = new ColorParameter(Color.black);
         public Vector2Parameter center = new Vector2Parameter(new Vector2(0.5f, 0.5f));
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
-        public ClampedFloatParameter smoothness = new ClampedFloatParameter(0.2f, 0.01f, 1f);
     }
 
     public sealed partial class ChromaticAberration : VolumeComponent
@@ -27,8 +25,6 @@ namespace UnityEngine.Rendering.Universal
     public sealed partial class LensDistortion : VolumeComponent
     {
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, -1f, 1f);
-        public ClampedFloatParameter xMultiplier = new ClampedFloatParameter(1f, 0f, 1f);
-        public ClampedFloatParameter yMultiplier = new ClampedFloatParameter(1f, 0f, 1f);
         public ClampedFloatParameter scale = new ClampedFloatParameter(1f, 0.01f, 5f);
     }
 

@@ -121,9 +121,7 @@ namespace UnityEngine.Rendering
 
     public partial class Volume : MonoBehaviour
     {
-        public bool isGlobal = true;
         public float weight = 1f;
-        public float priority;
         public VolumeProfile sharedProfile;
     }
 }

@@ -6,7 +6,6 @@ using VALVATOR.CoreTypes.Messaging;
 using VALVATOR.Scripting;
 using VALVATOR.Ship;
 using VALVATOR.Ship.CrewStations.Repairs;
-using deVoid.UIFramework;
 using deVoid.Utils;
 using TMPro;
 using Mirror;

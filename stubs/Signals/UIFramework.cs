@@ -1,7 +1,0 @@
-// Stand-in for the deVoid.UIFramework namespace (deVoid UI Framework): imported by one file that uses none of its types.
-namespace deVoid.UIFramework
-{
-    internal static partial class UIFrameworkNamespace
-    {
-    }
-}
