@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using AYellowpaper.SerializedCollections;
-using Cysharp.Threading.Tasks;
 using deVoid.Utils;
 using VALVATOR.Config;
 using Template.Scripts.Utilities;
@@ -41,7 +40,7 @@ namespace VALVATOR.Weapons
         
         private void Start()
         {
-            LoadWeapons().Forget();
+            LoadWeapons();
         }
         
         private void OnWeaponRequested(string weaponId, Action<Weapon> callback)
@@ -82,13 +81,15 @@ namespace VALVATOR.Weapons
             callback?.Invoke(new Weapon(config, style));
         }
         
-        private async UniTaskVoid LoadWeapons()
+        // Read at once, on the main thread: the ship's weapon system asks for its launchers' weapons as it starts and reads
+        // the answer straight away.
+        private void LoadWeapons()
         {
             var baseFolder = Path.Combine(ConfigManager.ContentPackPath, ResourcesSubdirectory);
             
             try
             {
-                var filePaths = await UniTask.RunOnThreadPool(() => Directory.GetFiles(baseFolder, "*.json", SearchOption.AllDirectories));
+                var filePaths = Directory.GetFiles(baseFolder, "*.json", SearchOption.AllDirectories);
                 
                 foreach (var path in filePaths)
                 {
