@@ -304,6 +304,25 @@ namespace Valvator.Tests
             Assert.False(onSensors());
         }
 
+        // J49: a counter of the script shows in the console's counter list; a value typed into its row sets the counter.
+        [Fact]
+        public void CounterRowSetsTheCounter()
+        {
+            HostWithFlightDirector();
+            Cue.CreateAndExecute("Scripts.SetCounter", new { id = "Kills", value = 2 }, -1);
+            Frames(3);
+            FdCounterListItemUi row = Field<List<FdCounterListItemUi>>(Ui<FdCounterUi>(), "listItems").Single(r => r.gameObject.activeSelf);
+
+            TMP_InputField entry = Field<TMP_InputField>(row, "valueEntry");
+            entry.text = "10";
+            entry.onEndEdit.Invoke(entry.text);
+            Frames(3);
+
+            int kills = -1;
+            Signals.Get<RequestCounterValueSignal>().Dispatch("Kills", (found, value) => kills = value);
+            Assert.Equal(10, kills);
+        }
+
         // J36: a slot added on the console appears in its list; its quantity slider sets the count; remove takes it away.
         [Fact]
         public void InventoryAddSetQuantityAndRemove()

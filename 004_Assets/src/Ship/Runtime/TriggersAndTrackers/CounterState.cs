@@ -22,7 +22,7 @@ namespace VALVATOR.TriggersAndTrackers
         public class SetCounterCue
         {
             public string id;
-            public int value;
+            public float value;
         }
         
         [Serializable]
@@ -93,7 +93,7 @@ namespace VALVATOR.TriggersAndTrackers
                 return;
             }
             
-            SetCounter(cue.id, cue.value);
+            SetCounter(cue.id, (int)cue.value);
         }
         
         [Command(requiresAuthority = false)]
