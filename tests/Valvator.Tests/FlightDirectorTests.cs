@@ -385,8 +385,8 @@ namespace Valvator.Tests
             Assert.False(logins["Helm"]);
         }
 
-        // J38: the systems panel sets a system's health and power, reinforces and exposes it, the repair speed and
-        // damage absorption.
+        // J38: the systems panel sets a system's health and power, reinforces and exposes it, the repair speed (shown as the
+        // ship has it) and damage absorption.
         [Fact]
         public void SystemsPanelDamagePowerReinforceExposeRepairSpeedAbsorption()
         {
@@ -406,7 +406,9 @@ namespace Valvator.Tests
             Field<TMP_InputField>(powerRows["Weapons"], "inputField").onEndEdit.Invoke("80");
             rows["Shields"].reinforceToggle.isOn = true;
             rows["Engines"].exposeToggle.isOn = true;
-            Field<TMP_InputField>(Field<SliderEntryWidget>(systems, "repairSpeedSlider"), "inputField").onEndEdit.Invoke("0.5");
+            SliderEntryWidget repairSpeed = Field<SliderEntryWidget>(systems, "repairSpeedSlider");
+            Assert.Equal(0.25f, repairSpeed.Value, 2);
+            Field<TMP_InputField>(repairSpeed, "inputField").onEndEdit.Invoke("0.5");
             Toggle damageAbsorption = Field<Toggle>(systems, "damageAbsorptionToggle");
             damageAbsorption.isOn = !damageAbsorption.isOn;
             Frames(40);

@@ -34,6 +34,11 @@ namespace VALVATOR.Ship.Systems
         [SerializeField]
         private string crewName;
 
+        [SyncVar(hook = nameof(RepairSpeedChangedHook))]
+        [ReadOnly]
+        [SerializeField]
+        private float repairSpeed;
+
         #region Repair Crew Sprite Management
 
         [Header("Repair Crew Sprite")]
@@ -167,6 +172,7 @@ namespace VALVATOR.Ship.Systems
             repairCrewStatusDict.RefreshAllItems();
             repairCrewHelpRequestedDict.RefreshAllItems();
             CrewNameChangedHook(crewName, crewName);
+            RepairSpeedChangedHook(repairSpeed, repairSpeed);
         }
 
         #region Crew Name
@@ -175,6 +181,7 @@ namespace VALVATOR.Ship.Systems
         {
             _settings = repairsConfig;
             SetCrewName(_settings.repairCrewName);
+            NetworkrepairSpeed = _settings.repairAmountPerSecond;
 
             foreach (var crew in repairCrewController.RepairCrews)
             {
@@ -609,11 +616,17 @@ namespace VALVATOR.Ship.Systems
             if (JsonHelper.TryDeserializeObject<MultipurposeFloatValueCue>(data, out var cue))
             {
                 repairCrewController.SetRepairSpeed(cue.value);
+                NetworkrepairSpeed = cue.value;
             }
             else
             {
                 Debug.LogError("[RepairCrewState] Failed to parse Set Repair Speed cue: " + data);
             }
+        }
+
+        private void RepairSpeedChangedHook(float oldValue, float newValue)
+        {
+            Signals.Get<RepairSpeedChangedSignal>().Dispatch(spawnedObject.Id, newValue);
         }
 
         #endregion Repair Speed Management
