@@ -240,6 +240,23 @@ namespace Valvator.Tests
             Assert.True(EngineLoop.RunUntil(() => collisions > 0, 600), "collision trigger did not run");
         }
 
+        // J44: a character file that gives no sensor colour spawns a whole NPC (health, labels), shown white on the sensors.
+        [Fact]
+        public void CharacterWithoutSensorColour_SpawnsWhole()
+        {
+            // The characters are read once per run of the program (kept in the loader's statics): this run reads them afresh.
+            typeof(CharacterLoader).GetField("_sharedIsLoaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+            Table.ProvideContentPack();
+            System.IO.File.WriteAllText(System.IO.Path.Combine(Application.persistentDataPath, "ContentPack", "Characters", "Example_Buoy.json"),
+                "{ \"id\": \"Example_Buoy\", \"name\": \"Buoy\", \"labels\": [ \"Beacon\" ], \"health\": { \"Value\": 30, \"MaxValue\": 30 } }");
+            Host();
+            SpawnedObject npc = Spawn("Example_Buoy", Vector3.zero);
+            Frames(2);
+            Assert.Equal(30f, npc.NpcHealthState.Health);
+            Assert.Contains("Beacon", npc.NpcAffiliationState.Labels);
+            Assert.Equal("#FFFFFF", npc.NpcAppearanceState.SensorSpriteColor);
+        }
+
         // J15: with the helm station logged in, the throttle cue sets the ship going and steering turns it, frame by frame.
         [Fact]
         public void HelmThrottleAndSteering_MoveTheShip()

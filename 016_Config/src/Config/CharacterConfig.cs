@@ -53,6 +53,7 @@ namespace VALVATOR.Config
             enemies ??= new List<string>();
 
             appearance ??= new AppearanceConfig();
+            appearance.sensorSpriteColor ??= "#FFFFFF";
             appearance.initialDeathSounds ??= new List<string>();
             appearance.finalDeathSounds ??= new List<string>();
 
