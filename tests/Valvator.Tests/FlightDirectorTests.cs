@@ -323,7 +323,8 @@ namespace Valvator.Tests
             Assert.Equal(10, kills);
         }
 
-        // J36: a slot added on the console appears in its list; its quantity slider sets the count; remove takes it away.
+        // J36: a slot added on the console appears in its list (an empty auto-create threshold is put at 0 in its own field);
+        // its quantity slider sets the count; remove takes it away.
         [Fact]
         public void InventoryAddSetQuantityAndRemove()
         {
@@ -334,8 +335,10 @@ namespace Valvator.Tests
             Field<TMP_InputField>(inventory, "addIdInputField").text = "Missile";
             Field<TMP_InputField>(inventory, "addQuantityInputField").text = "3";
             Field<TMP_InputField>(inventory, "addCapacityInputField").text = "5";
-            Field<TMP_InputField>(inventory, "autoCreateThresholdInputField").text = "0";
+            var thresholdShown = new List<string>();
+            Field<TMP_InputField>(inventory, "autoCreateThresholdInputField").onValueChanged.AddListener(thresholdShown.Add);
             Field<Button>(inventory, "addButton").onClick.Invoke();
+            Assert.Contains("0", thresholdShown);
             Frames(5);
 
             FdInventoryListItemUi row = Field<List<FdInventoryListItemUi>>(inventory, "listItems").Single(r => r.gameObject.activeSelf);

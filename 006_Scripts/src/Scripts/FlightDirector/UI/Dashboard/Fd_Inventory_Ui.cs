@@ -190,7 +190,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             if (!int.TryParse(autoCreateThresholdInputField.text, out int autoCreateThreshold))
             {
                 Debug.LogWarning($"[FdInventoryUi] Failed to parse auto-crate threshold input field text to int.  Using 0 instead.");
-                addCapacityInputField.text = "0";
+                autoCreateThresholdInputField.text = "0";
                 autoCreateThreshold = 0;
             }
 
