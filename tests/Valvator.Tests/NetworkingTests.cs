@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using deVoid.Utils;
 using Mirror;
-using Mirror.Discovery;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -29,8 +28,7 @@ namespace Valvator.Tests
 
         private static bool Loaded(string scene) => SceneManager.GetSceneByName(scene).isLoaded;
 
-        // The main menu, with a server on this machine (the headless start's Server scene) that advertises itself as a server
-        // of another machine would.
+        // The main menu, with a server on this machine as the headless start runs it (its Server scene, no client of its own).
         private static MainMenuController MenuWithServer()
         {
             StartToMainMenu();
@@ -38,7 +36,6 @@ namespace Valvator.Tests
             SceneManager.LoadScene("Server", LoadSceneMode.Additive);
             Assert.True(EngineLoop.RunUntil(() => NetworkServer.active, 60));
             Environment.SetEnvironmentVariable("VALVATOR_HEADLESS", null);
-            NetworkManager.singleton.GetComponent<NetworkDiscovery>().AdvertiseServer();
             return Menu();
         }
 

@@ -62,6 +62,9 @@ namespace Valvator.Tests
             Assert.Contains("Loaded scene Server", log);
             Assert.False(Loaded("MainMenu"));
             Assert.False(NetworkClient.active);
+            // The server sets up its stage by itself: the player ship of the selected ship config.
+            Assert.True(EngineLoop.RunUntil(() => Loaded("Stage") && Object.FindObjectOfType<VALVATOR.Ship.ShipController>() is { ShipConfigId: { Length: > 0 } }, 600),
+                "no stage set up");
         }
 
         [Fact]

@@ -45,7 +45,8 @@ namespace VALVATOR.Networking
 			// We need this second TCP connection initiated to:
 			// - advertise the server through ther Mirror discovery process (UDP)
 			// - give an echo of the server back to the clients(UDP) (needed for clients started in the host mode)
-			await UniTask.WaitUntil(CheckInitCondition);
+			if (!Utils.IsHeadless())
+				await UniTask.WaitUntil(CheckInitCondition);
 			
 			NetworkManager.singleton
 				.GetComponent<NetworkDiscovery>()

@@ -50,7 +50,7 @@ namespace VALVATOR.NPCs.Spawning
 
         private void OnEnable()
         {
-            Signals.Get<OnClientConnectedSignal>().AddListener(OnConnectedToServer);
+            Signals.Get<OnServerStartedSignal>().AddListener(OnConnectedToServer);
             Signals.Get<SpawnCharacterRequestedSignal>().AddListener(SpawnCharacter);
             Signals.Get<RequestSpawnedGameObjectSignal>().AddListener(GetSpawnedGameObject);
             Signals.Get<RequestClearStageSignal>().AddListener(ClearStage);
@@ -60,7 +60,7 @@ namespace VALVATOR.NPCs.Spawning
 
         private void OnDisable()
         {
-            Signals.Get<OnClientConnectedSignal>().RemoveListener(OnConnectedToServer);
+            Signals.Get<OnServerStartedSignal>().RemoveListener(OnConnectedToServer);
             Signals.Get<SpawnCharacterRequestedSignal>().RemoveListener(SpawnCharacter);
             Signals.Get<RequestSpawnedGameObjectSignal>().RemoveListener(GetSpawnedGameObject);
             Signals.Get<RequestClearStageSignal>().RemoveListener(ClearStage);
@@ -246,6 +246,11 @@ namespace VALVATOR.NPCs.Spawning
             SessionPrefs.SetInt("Assigned Ship ID", 0); // This is the ship that the player will control.
             var shipId = ConfigManager.GetSelectedShipConfigId();
             SessionPrefs.SetString("Assigned Ship Config ID", shipId);
+            // A headless start has no menu that waits for the ship configs to load.
+            if (ShipConfigManager.Instance.GetShipConfigById(shipId) == null)
+            {
+                await UniTask.WaitUntil(() => ShipConfigManager.Instance.GetShipConfigById(shipId) != null);
+            }
 
             var shipConfig = ShipConfigManager.Instance.GetShipConfigById(shipId);
             var characterConfig = new CharacterConfig
