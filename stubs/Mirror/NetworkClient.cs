@@ -28,8 +28,9 @@ namespace Mirror
         public static bool activeHost => s_Host && active;
         public static bool isConnected => s_State == ConnectState.Connected;
 
-        // The server's side of this client's connection (NetworkServer.localConnection for the host).
-        internal static NetworkConnectionToClient serverConnection { get; private set; }
+        // The server's side of this client's connection (NetworkServer.localConnection for the host); the sender of the
+        // [Command]s this client calls (filled in by the weaver).
+        public static NetworkConnectionToClient serverConnection { get; private set; }
 
         // Set by NetworkManager: the client-side events of the connection.
         internal static Action OnConnectedEvent;

@@ -148,8 +148,9 @@ namespace MirrorWeaverIL
             return replaced;
         }
 
-        // As Mirror fills a [Command]'s `NetworkConnectionToClient sender = null` with the calling connection: on the
-        // host, a command called with no sender gets the host client's connection (NetworkServer.localConnection).
+        // As Mirror fills a [Command]'s `NetworkConnectionToClient sender = null` with the calling connection: a command
+        // called with no sender gets the server's side of this process's client connection (NetworkClient.serverConnection:
+        // the host's own client, or a client joined to a server of this process).
         private static int FillCommandSenders(ModuleDefinition module)
         {
             int filled = 0;
@@ -162,13 +163,13 @@ namespace MirrorWeaverIL
                     {
                         continue;
                     }
-                    TypeReference server = new TypeReference("Mirror", "NetworkServer", module, sender.ParameterType.Scope);
-                    MethodReference localConnection = new MethodReference("get_localConnection", sender.ParameterType, server) { HasThis = false };
+                    TypeReference client = new TypeReference("Mirror", "NetworkClient", module, sender.ParameterType.Scope);
+                    MethodReference serverConnection = new MethodReference("get_serverConnection", sender.ParameterType, client) { HasThis = false };
                     ILProcessor il = method.Body.GetILProcessor();
                     Instruction first = method.Body.Instructions[0];
                     il.InsertBefore(first, il.Create(OpCodes.Ldarg, sender));
                     il.InsertBefore(first, il.Create(OpCodes.Brtrue, first));
-                    il.InsertBefore(first, il.Create(OpCodes.Call, module.ImportReference(localConnection)));
+                    il.InsertBefore(first, il.Create(OpCodes.Call, module.ImportReference(serverConnection)));
                     il.InsertBefore(first, il.Create(OpCodes.Starg, sender));
                     filled++;
                 }

@@ -129,7 +129,7 @@ namespace Valvator.Tests
         }
 
         [Fact]
-        public void J7_PickingACrewStationOpensItAndMarksItTaken()
+        public void J7_PickingACrewStationOpensItAndMarksItTakenLeavingFreesIt()
         {
             StationSelectionUi stations = Joined(MenuWithServer());
             CrewStationButtonUi helm = Table.Get<CrewStationButtonUi[]>(stations, "crewStationButtons")[0];
@@ -141,6 +141,11 @@ namespace Valvator.Tests
             VALVATOR.Config.CrewStations.CrewStationDetails details = Object.FindObjectOfType<ShipController>().CrewStationState.GetStationDetailsByName("Helm");
             Assert.True(details.connected);
             Assert.Equal("Helm", SessionPrefs.GetString("Assigned Crew Station", ""));
+
+            // J9: the console leaves the session; the server frees the station it held.
+            Table.Get<Button>(Object.FindObjectOfType<VALVATOR.UI.CrewStations.CrewStationUi>(), "exitButton").onClick.Invoke();
+            Frames(2);
+            Assert.False(details.connected);
         }
 
         // The flight director role is picked in J9's test.
