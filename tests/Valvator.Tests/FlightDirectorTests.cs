@@ -364,7 +364,27 @@ namespace Valvator.Tests
             Assert.False(onSensors());
         }
 
-        // J36: a slot added on the console appears in its list; its quantity slider sets the count; remove takes it away.
+        // J49: a counter of the script shows in the console's counter list; a value typed into its row sets the counter.
+        [Fact]
+        public void CounterRowSetsTheCounter()
+        {
+            HostWithFlightDirector();
+            Cue.CreateAndExecute("Scripts.SetCounter", new { id = "Kills", value = 2 }, -1);
+            Frames(3);
+            FdCounterListItemUi row = Field<List<FdCounterListItemUi>>(Ui<FdCounterUi>(), "listItems").Single(r => r.gameObject.activeSelf);
+
+            TMP_InputField entry = Field<TMP_InputField>(row, "valueEntry");
+            entry.text = "10";
+            entry.onEndEdit.Invoke(entry.text);
+            Frames(3);
+
+            int kills = -1;
+            Signals.Get<RequestCounterValueSignal>().Dispatch("Kills", (found, value) => kills = value);
+            Assert.Equal(10, kills);
+        }
+
+        // J36: a slot added on the console appears in its list (an empty auto-create threshold is put at 0 in its own field);
+        // its quantity slider sets the count; remove takes it away.
         [Fact]
         public void InventoryAddSetQuantityAndRemove()
         {
@@ -375,8 +395,10 @@ namespace Valvator.Tests
             Field<TMP_InputField>(inventory, "addIdInputField").text = "Missile";
             Field<TMP_InputField>(inventory, "addQuantityInputField").text = "3";
             Field<TMP_InputField>(inventory, "addCapacityInputField").text = "5";
-            Field<TMP_InputField>(inventory, "autoCreateThresholdInputField").text = "0";
+            var thresholdShown = new List<string>();
+            Field<TMP_InputField>(inventory, "autoCreateThresholdInputField").onValueChanged.AddListener(thresholdShown.Add);
             Field<Button>(inventory, "addButton").onClick.Invoke();
+            Assert.Contains("0", thresholdShown);
             Frames(5);
 
             FdInventoryListItemUi row = Field<List<FdInventoryListItemUi>>(inventory, "listItems").Single(r => r.gameObject.activeSelf);
@@ -432,8 +454,8 @@ namespace Valvator.Tests
             Assert.False(logins["Helm"]);
         }
 
-        // J38: the systems panel sets a system's health and power, reinforces and exposes it, the repair speed, the reactor's
-        // temperature (J25) and damage absorption; its damage-all button lowers every system's health.
+        // J38: the systems panel sets a system's health and power, reinforces and exposes it, the repair speed (shown as the
+        // ship has it), the reactor's temperature (J25) and damage absorption; its damage-all button lowers every system's health.
         [Fact]
         public void SystemsPanelDamagePowerReinforceExposeRepairSpeedAbsorption()
         {
@@ -454,7 +476,9 @@ namespace Valvator.Tests
             Field<TMP_InputField>(powerRows["Weapons"], "inputField").onEndEdit.Invoke("80");
             rows["Shields"].reinforceToggle.isOn = true;
             rows["Engines"].exposeToggle.isOn = true;
-            Field<TMP_InputField>(Field<SliderEntryWidget>(systems, "repairSpeedSlider"), "inputField").onEndEdit.Invoke("0.5");
+            SliderEntryWidget repairSpeed = Field<SliderEntryWidget>(systems, "repairSpeedSlider");
+            Assert.Equal(0.25f, repairSpeed.Value, 2);
+            Field<TMP_InputField>(repairSpeed, "inputField").onEndEdit.Invoke("0.5");
             Field<TMP_InputField>(Field<SliderEntryWidget>(systems, "reactorTemperatureSlider"), "inputField").onEndEdit.Invoke("60");
             Toggle damageAbsorption = Field<Toggle>(systems, "damageAbsorptionToggle");
             damageAbsorption.isOn = !damageAbsorption.isOn;
