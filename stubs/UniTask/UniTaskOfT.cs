@@ -32,6 +32,9 @@ namespace Cysharp.Threading.Tasks
 
         public void Forget() => UniTaskHelpers.Forget(task);
 
+        // A Task can be awaited any number of times.
+        public UniTask<T> Preserve() => this;
+
         public UniTask<(bool IsCanceled, T Result)> SuppressCancellationThrow() =>
             new UniTask<(bool IsCanceled, T Result)>(UniTaskHelpers.Suppress(AsTask()));
 

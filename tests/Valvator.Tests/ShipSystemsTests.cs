@@ -76,7 +76,10 @@ namespace Valvator.Tests
             Assert.Equal(1500f, Table.Get<float>(Ship.GetComponent<VALVATOR.Ship.Weapons.WeaponsSystemState>(), "maxWeaponsRange"));
             Assert.Equal("Stand by for mission briefing",
                 Table.Get<string>(Object.FindFirstObjectByType<VALVATOR.Ship.Mission.MissionState>(), "missionBriefing"));
-            Assert.Contains("PlayerShip", ship.NpcAffiliationState.Labels);
+            // The ship config's labels first, the player ship's own last, none of them empty.
+            Assert.Equal("Federation", ship.NpcAffiliationState.Labels[0]);
+            Assert.Equal("PlayerShip", ship.NpcAffiliationState.Labels[^1]);
+            Assert.DoesNotContain(ship.NpcAffiliationState.Labels, string.IsNullOrEmpty);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Threading.Tasks;
@@ -54,6 +55,12 @@ namespace Valvator.Tests
         public void J1_AHeadlessStartGoesToTheServerScene()
         {
             Environment.SetEnvironmentVariable("VALVATOR_HEADLESS", "1");
+            // The ship's first cues (its arrival position, then the default script) run from the scripts loaded at start.
+            bool arrivalCueLoaded = false;
+            Signals.Get<VALVATOR.NPCs.Spawning.SpawnManager.InitializeShipSignal>().AddListener((_, _, _) =>
+                arrivalCueLoaded = ScriptUtility.Instance.GetCueById("PlayerShipPosition_Origin") != null);
+            var events = new List<string>();
+            Signals.Get<OnEventRegisteredSignal>().AddListener((_, _, value) => events.Add(value));
             string log = Logged(() =>
             {
                 Program.Start();
@@ -65,6 +72,8 @@ namespace Valvator.Tests
             // The server sets up its stage by itself: the player ship of the selected ship config.
             Assert.True(EngineLoop.RunUntil(() => Loaded("Stage") && Object.FindObjectOfType<VALVATOR.Ship.ShipController>() is { ShipConfigId: { Length: > 0 } }, 600),
                 "no stage set up");
+            Assert.True(arrivalCueLoaded, "the ship was set up before its scripts loaded");
+            Assert.True(EngineLoop.RunUntil(() => events.Contains("Welcome aboard."), 600), "the default script did not run");
         }
 
         [Fact]

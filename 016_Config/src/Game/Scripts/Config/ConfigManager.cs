@@ -37,7 +37,8 @@ namespace VALVATOR.Config
         public static string CurrentPlatformAddressablesFolderPath =>
             Path.Combine(ContentPackPath, AddressablesFolderName, GetAddressablesPlatformFolderName());
 
-        private (ConfigLoadStatus contentPack, ConfigLoadStatus shipConfig, ConfigLoadStatus defaultScript)? _lastStatus;
+        // The last load, awaited by everyone who asks while it runs.
+        private UniTask<(ConfigLoadStatus contentPack, ConfigLoadStatus shipConfig, ConfigLoadStatus defaultScript)>? _lastStatus;
 
         private void Awake()
         {
@@ -106,12 +107,12 @@ namespace VALVATOR.Config
         /// Loads (once, or again when refresh is set) the content pack manifest, the ship configs and the scripts,
         /// and returns the status of the content pack, of the selected ship config and of the default script.
         /// </summary>
-        public async UniTask<(ConfigLoadStatus contentPack, ConfigLoadStatus shipConfig, ConfigLoadStatus defaultScript)>
+        public UniTask<(ConfigLoadStatus contentPack, ConfigLoadStatus shipConfig, ConfigLoadStatus defaultScript)>
             GetConfigsStatusAsync(bool refresh = false)
         {
             if (refresh || !_lastStatus.HasValue)
             {
-                _lastStatus = await LoadConfigsAsync();
+                _lastStatus = LoadConfigsAsync().Preserve();
             }
 
             return _lastStatus.Value;

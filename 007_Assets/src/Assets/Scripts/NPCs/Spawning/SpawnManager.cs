@@ -246,15 +246,13 @@ namespace VALVATOR.NPCs.Spawning
             SessionPrefs.SetInt("Assigned Ship ID", 0); // This is the ship that the player will control.
             var shipId = ConfigManager.GetSelectedShipConfigId();
             SessionPrefs.SetString("Assigned Ship Config ID", shipId);
-            // A headless start has no menu that waits for the ship configs to load.
-            if (ShipConfigManager.Instance.GetShipConfigById(shipId) == null)
-            {
-                await UniTask.WaitUntil(() => ShipConfigManager.Instance.GetShipConfigById(shipId) != null);
-            }
+            // A headless start has no menu that waits for the ship configs and the scripts to load.
+            await ConfigManager.Instance.GetConfigsStatusAsync();
 
             var shipConfig = ShipConfigManager.Instance.GetShipConfigById(shipId);
             var characterConfig = new CharacterConfig
             {
+                id = shipId,
                 name = shipConfig.name,
                 classification = shipConfig.classification,
                 description = shipConfig.description,
