@@ -79,7 +79,11 @@ namespace VALVATOR.Universe
                         continue;
                     }
 
-                    locations.Add(location.id, location);
+                    if (location.id == null || !locations.TryAdd(location.id, location))
+                    {
+                        Debug.LogError($"[UniverseLoader] Location from file '{filePath}' has a missing or duplicate ID.");
+                        continue;
+                    }
                 }
 
                 ValidateLocations();
@@ -134,7 +138,11 @@ namespace VALVATOR.Universe
                         continue;
                     }
 
-                    starMaps.Add(starMap.id, starMap);
+                    if (starMap.id == null || !starMaps.TryAdd(starMap.id, starMap))
+                    {
+                        Debug.LogError($"[UniverseLoader] Star map from file '{filePath}' has a missing or duplicate ID.");
+                        continue;
+                    }
                 }
 
                 InitializeStarMaps();
