@@ -56,11 +56,11 @@ namespace VALVATOR.Ship.FlightDirector
 			}
 
 			noteList.RefreshAllItems();
+			SpawnTrayChangedHook(spawnTrayIds, spawnTrayIds);
 			
 			if (NetworkServer.active)
 			{
 				NotesChangedHook(0);
-				SpawnTrayChangedHook(spawnTrayIds, spawnTrayIds);
 			}
 		}
 
@@ -147,7 +147,6 @@ namespace VALVATOR.Ship.FlightDirector
 			}
 		}
 		
-		[ClientRpc]
 		private void SpawnTrayChangedHook(string oldValue, string newValue)
 		{
 			List<string> spawnTrayList = new List<string>();
