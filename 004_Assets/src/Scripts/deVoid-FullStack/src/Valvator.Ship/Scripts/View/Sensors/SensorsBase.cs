@@ -192,7 +192,10 @@ namespace VALVATOR.Ship.Shared
             if (spawnedObject != null)
             {
                 if (!allowTargetOwnShip && spawnedObject.Id == assignedShip.Id)
+                {
+                    OnCharacterSelectedEvent?.Invoke(null);
                     return;
+                }
 
                 selectedSpawnedObjects.Add(spawnedObject);
             }
