@@ -116,6 +116,7 @@ namespace VALVATOR.Ship.Defense
             if (value.item == null) return;
             if (value.item.id != StealthChargeItemId) return;
             if (value.quantity > 0) return;
+            if (stealthTimer > 0) return;
             
             OnChargeTimerExpired();
         }
@@ -126,9 +127,9 @@ namespace VALVATOR.Ship.Defense
             
             if (stealthCharges > 0)
             {
-                inventoryState.RemoveItems(StealthChargeItemId, 1);
-
                 stealthTimer = _settings.stealthSecondsPerCharge;
+
+                inventoryState.RemoveItems(StealthChargeItemId, 1);
             }
             else
             {
