@@ -363,6 +363,12 @@ namespace VALVATOR.Ship.Inventory
                     return;
                 }
 
+                if (!capacityDictionary.TryGet(itemId, out var targetCapacity) || GetQuantityForItemId(itemId) >= targetCapacity)
+                {
+                    Debug.LogWarning($"[{nameof(InventoryState)}] Failed to create {itemId}: No inventory slot or inventory is full.");
+                    return;
+                }
+
                 AddItems(itemId);
                 foreach (var blueprintItem in itemDetails.blueprint)
                 {
