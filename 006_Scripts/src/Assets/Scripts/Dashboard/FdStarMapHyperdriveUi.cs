@@ -468,6 +468,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
                 return;
 
             _pauseUiNotificationCueExecution = true;
+            _hyperdriveVideoId = value;
             hyperjumpVideoIdEntry.text = value;
             _pauseUiNotificationCueExecution = false;
         }
