@@ -58,9 +58,9 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 		{
 			// Accept both CurrentCulture (system locale) and InvariantCulture (period separator)
 			// to handle users in locales that use a comma decimal separator (e.g. fr, de)
-			const NumberStyles styles = NumberStyles.Float | NumberStyles.AllowThousands;
+			const NumberStyles styles = NumberStyles.Float;
 			if (!float.TryParse(value, styles, CultureInfo.CurrentCulture, out var floatValue) &&
-			    !float.TryParse(value, styles, CultureInfo.InvariantCulture, out floatValue))
+			    !float.TryParse(value, styles | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out floatValue))
 			{
 				return;
 			}
