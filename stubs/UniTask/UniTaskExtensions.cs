@@ -1,4 +1,4 @@
-// Stand-in for UniTask's extensions: Timeout, awaiting a UnityEngine.AsyncOperation, Addressables handle ToUniTask.
+// Stand-in for UniTask's extensions: Timeout, awaiting a UnityEngine.AsyncOperation (a failed web request throws UnityWebRequestException), Addressables handle ToUniTask.
 using System;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -8,6 +8,13 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace Cysharp.Threading.Tasks
 {
+    public partial class UnityWebRequestException : Exception
+    {
+        public UnityWebRequestException(UnityEngine.Networking.UnityWebRequest unityWebRequest) : base(unityWebRequest.error)
+        {
+        }
+    }
+
     public static partial class UniTaskExtensions
     {
         // Throws TimeoutException when the task has not finished within the time (frame-based, as UniTask.Delay).
@@ -48,8 +55,16 @@ namespace Cysharp.Threading.Tasks
 
         public bool IsCompleted => operation.isDone;
 
+        // A web request that ended in an error throws, as UniTask's await of UnityWebRequestAsyncOperation does.
         public void GetResult()
         {
+            if (operation is UnityEngine.Networking.UnityWebRequestAsyncOperation { webRequest: var request }
+                && request.result is UnityEngine.Networking.UnityWebRequest.Result.ConnectionError
+                    or UnityEngine.Networking.UnityWebRequest.Result.ProtocolError
+                    or UnityEngine.Networking.UnityWebRequest.Result.DataProcessingError)
+            {
+                throw new UnityWebRequestException(request);
+            }
         }
 
         public void OnCompleted(Action continuation) => UnsafeOnCompleted(continuation);

@@ -323,7 +323,14 @@ namespace VALVATOR.Audio
             var absolutePath = new System.Uri(fullPath).AbsoluteUri;
             
             using var req = UnityWebRequestMultimedia.GetAudioClip(absolutePath, AudioType.UNKNOWN);
-            await req.SendWebRequest();
+            try
+            {
+                await req.SendWebRequest();
+            }
+            catch (UnityWebRequestException)
+            {
+                // Handled by the result check below.
+            }
             if (req.result != UnityWebRequest.Result.Success)
             {
                 Debug.LogError($"[SoundEffectLoader] Failed to load audio: {relativePath}");
