@@ -94,9 +94,11 @@ namespace VALVATOR.Audio
             _resourcesSubdirectory = _resourcesSubdirectory.NormalizePathSeparators();
             relativePath = relativePath.NormalizePathSeparators();
 
-            var pathCombine = Path.Combine(ConfigManager.ContentPackPath, _resourcesSubdirectory, relativePath);
+            string contentRoot = Path.GetFullPath(Path.Combine(ConfigManager.ContentPackPath, _resourcesSubdirectory));
+            var pathCombine = Path.GetFullPath(Path.Combine(contentRoot, relativePath));
 
-            if (Directory.Exists(pathCombine))
+            if (pathCombine.StartsWith(contentRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) &&
+                Directory.Exists(pathCombine))
             {
                 return (true, pathCombine);
             }
