@@ -39,7 +39,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
         private void OnBoostChangedFromSignal(int targetId, bool value)
         {
             if (assignedShip.Id != targetId) return;
-            boostToggle.isOn = value;
+            boostToggle.SetIsOnWithoutNotify(value);
         }
     }
 }
