@@ -61,6 +61,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
 
         protected override void OnStealthLabelChanged(int targetObjectId, string value)
         {
+            if (assignedShip.Id != targetObjectId) return;
             base.OnStealthLabelChanged(targetObjectId, value);
             _pauseUiNotificationCueExecution = true;
             stealthLabelEntry.text = value;
