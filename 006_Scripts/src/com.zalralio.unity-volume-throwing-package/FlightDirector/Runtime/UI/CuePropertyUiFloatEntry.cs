@@ -27,7 +27,7 @@ namespace VALVATOR.FlightDirector.UI
 
         private void OnEndEdit(string value)
         {
-            if (!float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var floatValue))
+            if (!float.TryParse(value, NumberStyles.Float, CultureInfo.CurrentCulture, out var floatValue))
             {
                 if (!float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out floatValue))
                 {
