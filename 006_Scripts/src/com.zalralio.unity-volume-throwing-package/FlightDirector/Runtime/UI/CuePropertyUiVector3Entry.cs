@@ -81,7 +81,7 @@ namespace VALVATOR.FlightDirector.UI
         {
             return float.TryParse(
                        text,
-                       NumberStyles.Float | NumberStyles.AllowThousands,
+                       NumberStyles.Float,
                        CultureInfo.CurrentCulture,
                        out result) ||
                    float.TryParse(
