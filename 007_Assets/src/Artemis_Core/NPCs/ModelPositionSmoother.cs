@@ -61,6 +61,14 @@ namespace VALVATOR.NPCs
             {
                 Destroy(modelContainer.gameObject);
             }
+
+            if (_following && otherObjects != null)
+            {
+                foreach (var other in otherObjects)
+                {
+                    if (other != null) Destroy(other.gameObject);
+                }
+            }
         }
     }
 }
