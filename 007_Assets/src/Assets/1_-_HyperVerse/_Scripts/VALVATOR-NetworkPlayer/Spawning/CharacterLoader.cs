@@ -171,7 +171,8 @@ namespace VALVATOR.NPCs.Spawning
                     SharedLoaded?.Invoke();
                 }
 
-                OnSharedLoadCompleted();
+                if (!_subscribedToSharedLoaded)
+                    OnSharedLoadCompleted();
             }
         }
 
@@ -255,7 +256,8 @@ namespace VALVATOR.NPCs.Spawning
             if (allPaths.TryGetValue(characterConfig.template, out var templatePath))
             {
                 var template = await LoadCharacterConfigWithTemplate(templatePath, allPaths, visitedTemplates);
-                characterConfig = MergeConfigs(template, characterConfig);
+                if (template != null)
+                    characterConfig = MergeConfigs(template, characterConfig);
             }
 
             visitedTemplates.Remove(characterConfig.template);
