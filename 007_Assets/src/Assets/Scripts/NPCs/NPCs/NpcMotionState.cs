@@ -123,10 +123,12 @@ namespace VALVATOR.NPCs
             Signals.Get<CharacterRotateToFaceCommandSignal>().AddListener(CmdRotateToFace);
             Signals.Get<RefreshHookSignal>().AddListener(RefreshHooks);
             spawnedObject.NpcHealthState.OnDiedServer += OnDied;
-            if (isServer)
-            {
-                npcHealthState.OnEnginesOnlineChanged += SetEnginesOnline;
-            }
+        }
+
+        public override void OnStartServer()
+        {
+            base.OnStartServer();
+            npcHealthState.OnEnginesOnlineChanged += SetEnginesOnline;
         }
 
         private void OnDestroy()
@@ -140,10 +142,7 @@ namespace VALVATOR.NPCs
             Signals.Get<CharacterRotateToFaceCommandSignal>().RemoveListener(CmdRotateToFace);
             Signals.Get<RefreshHookSignal>().RemoveListener(RefreshHooks);
             spawnedObject.NpcHealthState.OnDiedServer -= OnDied;
-            if (isServer)
-            {
-                npcHealthState.OnEnginesOnlineChanged -= SetEnginesOnline;
-            }
+            npcHealthState.OnEnginesOnlineChanged -= SetEnginesOnline;
         }
 
         private void RefreshHooks(int targetObjectId)
