@@ -279,6 +279,9 @@ namespace VALVATOR.NPCs
 				return;
 			}
 
+			if (_enemies.Contains(enemy))
+				return;
+
 			_enemies.Add(enemy);
 		}
 
