@@ -97,7 +97,8 @@ namespace VALVATOR.NPCs.Combat
         [Server]
         void HandleLossOfTarget() {
             // exit if still engaged
-            if (currentCombatState != CharacterCombatStateEnum.Attack || target != null) { return; }
+            if (currentCombatState != CharacterCombatStateEnum.Attack) { return; }
+            if (target != null && (target.CharacterHealthState == null || target.CharacterHealthState.Alive)) { return; }
 
             // check attack targets queue for inactive/expired targets and remove them from the list
             List<SpawnedObject> toRemove = new List<SpawnedObject>();
