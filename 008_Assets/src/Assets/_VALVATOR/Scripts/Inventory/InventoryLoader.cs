@@ -101,6 +101,12 @@ namespace VALVATOR.Inventory
                         continue;
                     }
                     
+                    if (item.id == null || items.ContainsKey(item.id))
+                    {
+                        Debug.LogError($"[InventoryLoader] Missing or duplicate inventory id '{item.id}' in file: {path}.");
+                        continue;
+                    }
+                    
                     items.Add(item.id, item);
                 }
                 
