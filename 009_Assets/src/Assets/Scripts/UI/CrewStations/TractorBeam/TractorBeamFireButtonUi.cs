@@ -82,6 +82,8 @@ namespace VALVATOR.UI.CrewStations.TractorBeam
 
         private void OnTractorBeamTargetChanged(int targetObjectId, int tractorBeamTarget)
         {
+            if (targetObjectId != assignedShip.Id) return;
+            
             currentTowingTargetId = tractorBeamTarget;
             UpdateFireButton();
         }
