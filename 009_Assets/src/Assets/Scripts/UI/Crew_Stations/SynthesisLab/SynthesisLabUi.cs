@@ -248,7 +248,6 @@ namespace VALVATOR.UI.CrewStations.SynthesisLab
                 && _selectedItem.item.blueprint.Exists(b => b.id == value.id))
             {
                 PopulateBlueprint(_selectedItem);
-                return;
             }
 
             var slot = FindFreeSlot(buildableItemListItems, _itemIdToBuildableListItemUi);
@@ -296,6 +295,12 @@ namespace VALVATOR.UI.CrewStations.SynthesisLab
             _itemIdToRawMaterialListItemUi[value.id] = slot;
             slot.gameObject.SetActive(true);
             slot.PopulateUi(value);
+
+            if (_selectedItem?.item != null
+                && _selectedItem.item.blueprint.Exists(b => b.id == value.id))
+            {
+                PopulateBlueprint(_selectedItem);
+            }
         }
 
         /// <summary>
