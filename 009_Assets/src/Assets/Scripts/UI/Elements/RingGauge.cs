@@ -224,7 +224,10 @@ namespace VALVATOR.UI
 
         private void SetThresholdPercentUi(float transitionThresholdPercent)
         {
-            thresholdIndicator.localEulerAngles = new Vector3(0f, -180f, Mathf.Lerp(0f, 360f, (transitionThresholdPercent / 100f) * backgroundRange));
+            if (thresholdIndicator != null)
+            {
+                thresholdIndicator.localEulerAngles = new Vector3(0f, -180f, Mathf.Lerp(0f, 360f, (transitionThresholdPercent / 100f) * backgroundRange));
+            }
             if (displayMode == DisplayMode.Threshold)
             {
                 if (percent < transitionThresholdPercent)
