@@ -132,7 +132,7 @@ namespace VALVATOR.UI
 
         private static bool TryParseValue(string text, out float result)
         {
-            if (!float.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out result))
+            if (!float.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out result))
             {
                 return float.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result);
             }
