@@ -230,10 +230,18 @@ namespace VALVATOR.UI.CrewStations.ControlCenter
         private void OnSpriteChanged(int targetObjectId, Guid requesterId, Sprite value)
         {
             if (assignedShip == null
-                || assignedShip.Id != targetObjectId
-                || value == null)
+                || assignedShip.Id != targetObjectId)
             {
-                systemImage.sprite = fallbackSprite;
+                return;
+            }
+
+            if (value == null)
+            {
+                if (_pendingSystemImageRequesterId != Guid.Empty && requesterId == _pendingSystemImageRequesterId)
+                {
+                    _pendingSystemImageRequesterId = Guid.Empty;
+                    systemImage.sprite = fallbackSprite;
+                }
                 return;
             }
 
@@ -500,7 +508,7 @@ namespace VALVATOR.UI.CrewStations.ControlCenter
                 // and isShiftHeld is true, skip this non-shift mapping to prevent both from firing!
                 if (!keyMapping.RequireShift && isShiftHeld)
                 {
-                    bool hasShiftVariant = _keyMappings.Exists(k => k.Key == keyMapping.Key && k.RequireShift && k.PressId == keyMapping.PressId);
+                    bool hasShiftVariant = _keyMappings.Exists(k => k.Key == keyMapping.Key && k.RequireShift);
                     if (hasShiftVariant)
                     {
                         continue;
