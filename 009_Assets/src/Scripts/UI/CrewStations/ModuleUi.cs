@@ -98,6 +98,7 @@ namespace VALVATOR.UI.CrewStations
                 {
                     Debug.LogError(
                         $"[ModuleUi] Failed to load module canvas prefab at Resources path: {resourcePath}");
+                    _moduleCanvases.Add(null);
                     continue;
                 }
 
@@ -109,6 +110,7 @@ namespace VALVATOR.UI.CrewStations
                     Debug.LogError(
                         $"[ModuleUi] Prefab at Resources path {resourcePath} does not have StationModuleCanvasUi component");
                     Destroy(moduleCanvasObject);
+                    _moduleCanvases.Add(null);
                     continue;
                 }
 
@@ -176,10 +178,11 @@ namespace VALVATOR.UI.CrewStations
             for (var i = 0; i < _crewStationDetails.modules.Count; i++)
             {
                 var index = i;
-                _moduleButtons[i].Button.onClick.AddListener(() => { SelectModule(index); });
+                if (i < _moduleButtons.Count)
+                    _moduleButtons[i].Button.onClick.AddListener(() => { SelectModule(index); });
 
                 // Move to direct position
-                _moduleCanvases[i].Transition(
+                _moduleCanvases[i]?.Transition(
                     onscreenCenter,
                     i == 0
                         ? onscreenCenter
@@ -216,14 +219,14 @@ namespace VALVATOR.UI.CrewStations
                 OnModuleSelectionChanged?.Invoke(ModuleTransitionDirection.Right);
 
                 var prevModule = _moduleCanvases[_selectedModuleIndex];
-                prevModule.Transition(
+                prevModule?.Transition(
                     onscreenCenter,
                     offscreenLeft,
                     false,
                     animate
                 );
                 var newModule = _moduleCanvases[index];
-                newModule.Transition(
+                newModule?.Transition(
                     offscreenRight,
                     onscreenCenter,
                     true,
@@ -235,14 +238,14 @@ namespace VALVATOR.UI.CrewStations
                 OnModuleSelectionChanged?.Invoke(ModuleTransitionDirection.Left);
 
                 var prevModule = _moduleCanvases[_selectedModuleIndex];
-                prevModule.Transition(
+                prevModule?.Transition(
                     onscreenCenter,
                     offscreenRight,
                     false,
                     animate
                 );
                 var newModule = _moduleCanvases[index];
-                newModule.Transition(
+                newModule?.Transition(
                     offscreenLeft,
                     onscreenCenter,
                     true,
