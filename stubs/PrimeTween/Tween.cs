@@ -11,6 +11,9 @@ namespace PrimeTween
         {
         }
 
+        // Every tween has finished as it began, so none is left to stop.
+        public static int StopAll(object onTarget = null) => 0;
+
         // The tween has already finished, so the callback runs now.
         public Tween OnComplete(Action onComplete, bool warnIfTargetDestroyed = true)
         {

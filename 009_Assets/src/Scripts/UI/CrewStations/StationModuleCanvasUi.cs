@@ -33,6 +33,8 @@ namespace VALVATOR.UI.CrewStations
             bool animate = true
         )
         {
+            Tween.StopAll(onTarget: canvasGroup);
+            Tween.StopAll(onTarget: canvas.transform);
             if (entering) canvas.enabled = true;
 
             if (animate)
