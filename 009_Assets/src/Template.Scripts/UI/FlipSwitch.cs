@@ -47,7 +47,9 @@ namespace VALVATOR.UI
             var endAngles = new Vector3(0f, 0f, state ? onAngle : offAngle);
             if (animate)
             {
-                Tween.LocalEulerAngles(lever, lever.localEulerAngles, endAngles, flipDuration);
+                var startAngles = lever.localEulerAngles;
+                startAngles.z = endAngles.z + Mathf.DeltaAngle(endAngles.z, startAngles.z);
+                Tween.LocalEulerAngles(lever, startAngles, endAngles, flipDuration);
             }
             else
             {
