@@ -232,7 +232,8 @@ namespace VALVATOR.UI
 
         private bool IsAssignedObjectIdentified()
         {
-            return assignedObject.CharacterState.IdentifiedBy.Contains(_manager.AssignedShip.Id);
+            return assignedObject.CharacterState != null
+                && assignedObject.CharacterState.IdentifiedBy.Contains(_manager.AssignedShip.Id);
         }
     }
 }
