@@ -157,98 +157,104 @@ namespace VALVATOR.SaveSystem
             }
 
             _loadingInProgress = true;
-
-            string path;
-            if (snapshotFileName.NormalizePathSeparators().Contains(Path.DirectorySeparatorChar))
+            try
             {
-                path = SanitizeSnapshotPath(snapshotFileName);
-                if (path == null)
+                string path;
+                if (snapshotFileName.NormalizePathSeparators().Contains(Path.DirectorySeparatorChar))
                 {
-                    Debug.LogError($"[SaveManager] LoadSnapshot: Invalid snapshot path '{snapshotFileName}'.");
-                    _loadingInProgress = false;
-                    return;
-                }
-                if (!File.Exists(path))
-                {
-                    Debug.LogError($"[SaveManager] LoadSnapshot: File not found: {path}");
-                    _loadingInProgress = false;
-                    return;
-                }
-            }
-            else
-            {
-                if (!snapshotFileName.EndsWith(".json"))
-                    snapshotFileName += ".json";
-
-                var directPath = Path.Combine(_snapshotsFolderPath, snapshotFileName);
-                if (File.Exists(directPath))
-                {
-                    path = directPath;
-                }
-                else
-                {
-                    var searchResults = Directory.GetFiles(_snapshotsFolderPath, snapshotFileName, SearchOption.AllDirectories);
-                    if (searchResults.Length == 0) 
+                    path = SanitizeSnapshotPath(snapshotFileName);
+                    if (path == null)
                     {
-                        Debug.LogError($"[SaveManager] LoadSnapshot: File not found: {snapshotFileName}");
+                        Debug.LogError($"[SaveManager] LoadSnapshot: Invalid snapshot path '{snapshotFileName}'.");
                         _loadingInProgress = false;
                         return;
                     }
-                    if (searchResults.Length > 1)
-                        Debug.LogWarning($"[SaveManager] LoadSnapshot: Multiple files found for '{snapshotFileName}', using first match.");
-
-                    path = searchResults[0];
+                    if (!File.Exists(path))
+                    {
+                        Debug.LogError($"[SaveManager] LoadSnapshot: File not found: {path}");
+                        _loadingInProgress = false;
+                        return;
+                    }
                 }
-            }
-
-            var snapshotParsed = false;
-            await FileUtilities.TryReadFromFileAsync(path, (content) =>
-            {
-                if (!JsonHelper.TryDeserializeObject<SnapshotSaveData>(content, out var data))
+                else
                 {
-                    Debug.LogError($"[SaveManager] Failed to parse snapshot data: {path}.");
+                    if (!snapshotFileName.EndsWith(".json"))
+                        snapshotFileName += ".json";
+
+                    var directPath = Path.Combine(_snapshotsFolderPath, snapshotFileName);
+                    if (File.Exists(directPath))
+                    {
+                        path = directPath;
+                    }
+                    else
+                    {
+                        var searchResults = Directory.GetFiles(_snapshotsFolderPath, snapshotFileName, SearchOption.AllDirectories);
+                        if (searchResults.Length == 0) 
+                        {
+                            Debug.LogError($"[SaveManager] LoadSnapshot: File not found: {snapshotFileName}");
+                            _loadingInProgress = false;
+                            return;
+                        }
+                        if (searchResults.Length > 1)
+                            Debug.LogWarning($"[SaveManager] LoadSnapshot: Multiple files found for '{snapshotFileName}', using first match.");
+
+                        path = searchResults[0];
+                    }
+                }
+
+                var snapshotParsed = false;
+                await FileUtilities.TryReadFromFileAsync(path, (content) =>
+                {
+                    if (!JsonHelper.TryDeserializeObject<SnapshotSaveData>(content, out var data))
+                    {
+                        Debug.LogError($"[SaveManager] Failed to parse snapshot data: {path}.");
+                        _loadingInProgress = false;
+                        return;
+                    }
+
+                    snapshotData = data;
+                    snapshotParsed = true;
+                });
+
+                if (!snapshotParsed)
+                {
                     _loadingInProgress = false;
                     return;
                 }
 
-                snapshotData = data;
-                snapshotParsed = true;
-            });
+                foreach (var ship in snapshotData.ships)
+                {
+                    Signals.Get<RequestLoadShipDataSignal>().Dispatch(ship, options);
+                }
 
-            if (!snapshotParsed)
-            {
-                _loadingInProgress = false;
-                return;
-            }
-
-            foreach (var ship in snapshotData.ships)
-            {
-                Signals.Get<RequestLoadShipDataSignal>().Dispatch(ship, options);
-            }
-
-            // Wait for 4 frames to ensure ships are loaded
-            await UniTask.DelayFrame(4);
-
-            if (options.characters)
-            {
-                var identifiableObjects = Object.FindObjectsByType<IdentifiableObject>();
-                // Clear current stage
-                Cue.CreateAndExecute("Stage.ClearStage", new {});
-                await UniTask.DelayFrame(identifiableObjects.Length);
-
-                // wait one extra second to make sure all objects are destroyed
-                await UniTask.Delay(1000);
-
-                await LoadCharacters();
-
-                // wait for 4 frame to ensure characters are loaded
+                // Wait for 4 frames to ensure ships are loaded
                 await UniTask.DelayFrame(4);
 
-                await LoadCharacterStates();
-            }
+                if (options.characters)
+                {
+                    var identifiableObjects = Object.FindObjectsByType<IdentifiableObject>();
+                    // Clear current stage
+                    Cue.CreateAndExecute("Stage.ClearStage", new {});
+                    await UniTask.DelayFrame(identifiableObjects.Length);
 
-            Signals.Get<RequestLoadServerDataSignal>().Dispatch(snapshotData.server, options);
-            _loadingInProgress = false;
+                    // wait one extra second to make sure all objects are destroyed
+                    await UniTask.Delay(1000);
+
+                    await LoadCharacters();
+
+                    // wait for 4 frame to ensure characters are loaded
+                    await UniTask.DelayFrame(4);
+
+                    await LoadCharacterStates();
+                }
+
+                Signals.Get<RequestLoadServerDataSignal>().Dispatch(snapshotData.server, options);
+                _loadingInProgress = false;
+            }
+            finally
+            {
+                _loadingInProgress = false;
+            }
         }
 
         private string SanitizeSnapshotPath(string snapshotFileName)
