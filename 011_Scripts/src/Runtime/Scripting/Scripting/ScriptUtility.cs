@@ -89,7 +89,7 @@ namespace VALVATOR.Scripting
             _isLoadingScripts = true;
             _ongoingLoadTask = InternalLoadScripts(
                 defaultScriptId ?? ConfigManager.SelectedDefaultScriptId
-            );
+            ).Preserve();
 
             try
             {
