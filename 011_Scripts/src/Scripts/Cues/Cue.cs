@@ -597,13 +597,19 @@ namespace VALVATOR.Scripting
 
                     Signals.Get<TempAwaitedSignal>().Dispatch(targetObjectId, $"{dataString}", (workStarted, completion));
                     
-                    var workStartedTask = workStarted.Task
-                        .Timeout(TimeSpan.FromSeconds(1.0)) 
-                        .SuppressCancellationThrow();
+                    var workStartedOk = false;
+                    try
+                    {
+                        workStartedOk = !await workStarted.Task
+                            .Timeout(TimeSpan.FromSeconds(1.0))
+                            .SuppressCancellationThrow();
+                    }
+                    catch (TimeoutException)
+                    {
+                        workStartedOk = false;
+                    }
                     
-                    await workStartedTask;
-                    
-                    if (workStartedTask.Status == UniTaskStatus.Succeeded)
+                    if (workStartedOk)
                     {
                         await completion.Task;
                     }
