@@ -57,6 +57,7 @@ namespace VALVATOR.Motion
             }
 
             _pauseUiNotificationCueExecution = true;
+            overrideThrottle = newValue;
             overrideThrottleToggle.isOn = newValue;
             throttleSliderContainer.SetActive(newValue);
             _pauseUiNotificationCueExecution = false;
