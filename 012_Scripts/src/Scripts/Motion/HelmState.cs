@@ -397,7 +397,7 @@ namespace VALVATOR.Motion
             // breaking out the return outside of the if statement for easier debugging.
             if (!(Mathf.Abs(newCurrentSpeed - _previousSpeed) > Mathf.Epsilon)) return;
 
-            _previousSpeed = currentSpeed;
+            _previousSpeed = newCurrentSpeed;
             currentSpeed = newCurrentSpeed;
         }
 
@@ -855,7 +855,7 @@ namespace VALVATOR.Motion
             float currentValue, float minClamp, float maxClamp)
         {
             lastSyncTime = Time.time;
-            startValue = currentValue;
+            startValue = rawValue;
             rawValue = Mathf.Clamp(newValue, minClamp, maxClamp);
         }
 
