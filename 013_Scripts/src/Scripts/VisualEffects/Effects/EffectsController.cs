@@ -32,6 +32,7 @@ namespace VALVATOR.Visuals.Effects
         private ScreenSpaceLensFlare _lensFlares;
         private ChromaticAberration _chromaticAberration;
         private LensDistortion _lensDistortion;
+        private Tween _boostTween;
 
         // Stage lights
         private float _mainLightStartIntensity;
@@ -228,12 +229,13 @@ namespace VALVATOR.Visuals.Effects
                 return;
             }
 
+            _boostTween.Stop();
             float startIntensity = _lensDistortion.intensity.value;
             
             if (value)
             {
                 _lensDistortion.active = true;
-                Tween.Custom(
+                _boostTween = Tween.Custom(
                     startIntensity, 
                     boostDistortionIntensity, 
                     boostTransitionDuration, 
@@ -249,7 +251,7 @@ namespace VALVATOR.Visuals.Effects
             }
             else
             {
-                Tween.Custom(
+                _boostTween = Tween.Custom(
                     startIntensity, 
                     0f, 
                     boostTransitionDuration, 
