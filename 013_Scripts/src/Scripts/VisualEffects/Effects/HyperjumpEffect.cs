@@ -168,6 +168,7 @@ namespace VALVATOR.Visuals.Effects
             if (effectInProgress)
             {
                 _currentSequence.Stop();
+                viewscreenCamera.fieldOfView = _originalFieldOfView;
             }
             
             _originalFieldOfView = viewscreenCamera.fieldOfView;
