@@ -22,10 +22,16 @@ namespace Template.Scripts.UI
         [Header("Advanced")]
         [SerializeField] private bool useCurrentStateAsStartValue;
 
+        private Tween hideDelayTween;
+
         [Button("Show")]
         public void Show(bool showImmediately = false)
         {
             onShowStarted?.Invoke();
+
+            hideDelayTween.Stop();
+            if (rectTransform != null) Tween.StopAll(rectTransform);
+            if (canvasGroup != null) Tween.StopAll(canvasGroup);
 
             if (targetGameObject != null)
             {
@@ -135,7 +141,7 @@ namespace Template.Scripts.UI
                 }
             }
 
-            Tween.Delay(hideSettings.duration, () =>
+            hideDelayTween = Tween.Delay(hideSettings.duration, () =>
             {
                 OnHide?.Invoke();
                 onHideFinished?.Invoke();
