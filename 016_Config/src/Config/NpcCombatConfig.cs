@@ -10,8 +10,8 @@ namespace VALVATOR.Config
         public const float DefaultWeaponsRange = 1500f;
 
         public bool? CanAttack;
-        public string initialState = "Auto";
-        public List<string> weapons = new();
+        public string initialState;
+        public List<string> weapons;
         public float? WeaponsRange;
 
         public void AssignDefaults()
