@@ -1228,6 +1228,16 @@ namespace VALVATOR.Config
                         NotifyProgressChanged();
                     });
 
+                var downloadedHash = await UniTask.RunOnThreadPool(
+                    () => ComputeSha256(localFilePath),
+                    cancellationToken: cancellationToken);
+                if (!string.Equals(downloadedHash, fileEntry.sha256, StringComparison.OrdinalIgnoreCase))
+                {
+                    File.Delete(localFilePath);
+                    throw new InvalidOperationException(
+                        $"Downloaded file '{fileEntry.relativePath}' does not match the SHA-256 hash in the remote manifest.");
+                }
+
                 currentSyncProgress.completedFileCount = fileIndex + 1;
                 currentSyncProgress.currentFileBytesDownloaded = currentSyncProgress.currentFileBytesExpected;
                 currentSyncProgress.currentFileProgress = 1f;
