@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Cysharp.Threading.Tasks;
 using ZLinq;
 using UnityEngine;
@@ -22,6 +23,7 @@ namespace Template.Scripts.Utilities
         [SerializeField] bool saveToCsvInEditor = true;
         [SerializeField] string fileName = "DataCapture.csv";
         static string _csvPath;
+        static readonly SemaphoreSlim CsvWriteLock = new(1, 1);
 
         [Header("Data Capture Settings")]
         [SerializeField] List<DataCapturePoint> dataCapturePoints = new()
@@ -87,14 +89,22 @@ namespace Template.Scripts.Utilities
             data.Insert(0, DateTime.Now.ToString(TimestampFormat)); // Also inserts a timestamp
             for (var i = 0; i < data.Count; i++) data[i] = SanitizeCsvInput(data[i]);
             
-            if (!System.IO.File.Exists(_csvPath) || new System.IO.FileInfo(_csvPath).Length == 0)
+            await CsvWriteLock.WaitAsync();
+            try
             {
-                string header = string.Join(",", GenerateCsvHeaders());
-                await FileUtilities.WriteToFileAsync(_csvPath, header + Environment.NewLine);
-            }
+                if (!System.IO.File.Exists(_csvPath) || new System.IO.FileInfo(_csvPath).Length == 0)
+                {
+                    string header = string.Join(",", GenerateCsvHeaders());
+                    await FileUtilities.WriteToFileAsync(_csvPath, header + Environment.NewLine);
+                }
 
-            string line = string.Join(",", data) + Environment.NewLine;
-            await FileUtilities.AppendToFileAsync(_csvPath, line);
+                string line = string.Join(",", data) + Environment.NewLine;
+                await FileUtilities.AppendToFileAsync(_csvPath, line);
+            }
+            finally
+            {
+                CsvWriteLock.Release();
+            }
         }
 
         static List<string> GenerateCsvHeaders()
