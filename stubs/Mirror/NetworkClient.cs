@@ -27,6 +27,7 @@ namespace Mirror
         public static bool active => s_State == ConnectState.Connecting || s_State == ConnectState.Connected;
         public static bool activeHost => s_Host && active;
         public static bool isConnected => s_State == ConnectState.Connected;
+        public static bool isConnecting => s_State == ConnectState.Connecting;
 
         // The server's side of this client's connection (NetworkServer.localConnection for the host); the sender of the
         // [Command]s this client calls (filled in by the weaver).

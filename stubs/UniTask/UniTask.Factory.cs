@@ -1,4 +1,4 @@
-// Stand-in for UniTask's static factories (Delay, DelayFrame, Yield, WaitUntil, WhenAll, RunOnThreadPool, SwitchToMainThread, Void).
+// Stand-in for UniTask's static factories (Delay, DelayFrame, Yield, WaitUntil, WaitWhile, WhenAll, RunOnThreadPool, SwitchToMainThread, Void).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -45,6 +45,10 @@ namespace Cysharp.Threading.Tasks
         public static UniTask WaitUntil(Func<bool> predicate, PlayerLoopTiming timing = PlayerLoopTiming.Update,
             CancellationToken cancellationToken = default)
             => OnFrames(predicate, cancellationToken);
+
+        public static UniTask WaitWhile(Func<bool> predicate, PlayerLoopTiming timing = PlayerLoopTiming.Update,
+            CancellationToken cancellationToken = default)
+            => OnFrames(() => !predicate(), cancellationToken);
 
         // A wait checked at each coming frame; cancellation is seen at the next frame, as UniTask does by default.
         private static UniTask OnFrames(Func<bool> isDone, CancellationToken cancellationToken)

@@ -44,6 +44,13 @@ namespace VALVATOR.Networking
 			{
 				ValvatorNetworkManager.singleton.networkAddress = ipAddress;
 				ValvatorNetworkManager.singleton.StartClient();
+
+				// Wait for the attempt to finish; if it did not connect, allow another attempt
+				await UniTask.WaitWhile(() => NetworkClient.isConnecting);
+				if(!NetworkClient.isConnected)
+				{
+					_isConnecting = false;
+				}
 			}
 		}
 
