@@ -110,10 +110,10 @@ namespace VALVATOR.Networking
 
 			while(_networkDiscoveryInProgress)
 			{
-				if(_serverUri != null)
+				if(_serverUri != null && !NetworkClient.active)
 				{
 					clientNetworkControl.ConnectToNetworkViaNetworkDiscovery(_serverUri);
-					_networkDiscoveryInProgress = false;
+					_serverUri = null;
 				}
 
 				yield return _autoConnectInterval;
