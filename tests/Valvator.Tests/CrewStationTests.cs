@@ -383,6 +383,26 @@ namespace Valvator.Tests
             Assert.True(Table.Get<bool>(defense, "stealthOn"));
         }
 
+        // J22: the last stealth charge cloaks the ship for the charge's whole time (120 s), then stealth goes off.
+        [Fact]
+        public void StealthRunsOnItsLastChargeUntilItsTimeIsUp()
+        {
+            WithStation("Defense", "[ { \"id\": \"Defense\", \"label\": \"Defense\" } ]");
+            OpenStation("Defense");
+            var defense = _ship.GetComponent<VALVATOR.Ship.Defense.DefenseState>();
+            Cue.CreateAndExecute("Inventory.AddSlot", new { id = "StealthCharge", quantity = 1, capacity = 5 }, _ship.Id);
+            Frames(3);
+
+            Flip(InModule<VALVATOR.UI.CrewStations.Defense.StealthUi>(), "stealthSwitch");
+            Frames(60);
+            Assert.Equal(0, _ship.GetComponent<VALVATOR.Ship.Inventory.InventoryState>().GetQuantityForItemId("StealthCharge"));
+            Assert.True(Table.Get<bool>(defense, "stealthOn"), "the last charge did not cloak the ship");
+
+            Time.timeScale = 60f;
+            Frames(125);
+            Assert.False(Table.Get<bool>(defense, "stealthOn"));
+        }
+
         // J23: a hit while the Defense screen is open flashes on the ship image and damages the ship's systems.
         [Fact]
         public void AHitFlashesOnTheDefenseScreenAndDamagesSystems()
