@@ -192,7 +192,13 @@ namespace Template.Scripts.Utilities
         {
             // Submit form
             using UnityWebRequest www = UnityWebRequest.Post(_instance.formUrl, formData);
-            await www.SendWebRequest();
+            try
+            {
+                await www.SendWebRequest();
+            }
+            catch (UnityWebRequestException)
+            {
+            }
             if (string.IsNullOrEmpty(www.error))
             {
                 Debug.Log($"[{nameof(DataCaptureUtility)}] Google Form data submitted successfully!");
