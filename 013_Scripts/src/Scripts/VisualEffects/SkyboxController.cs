@@ -259,9 +259,11 @@ namespace VALVATOR.Visuals
             _resourcesSubdirectory = _resourcesSubdirectory.NormalizePathSeparators();
             relativePath = relativePath.NormalizePathSeparators();
             
-            var actualPath = Path.Combine(ConfigManager.ContentPackPath, _resourcesSubdirectory, relativePath);
+            var skyboxRoot = Path.GetFullPath(Path.Combine(ConfigManager.ContentPackPath, _resourcesSubdirectory));
+            var actualPath = Path.GetFullPath(Path.Combine(skyboxRoot, relativePath));
             
-            if (!Directory.Exists(actualPath))
+            if (!actualPath.StartsWith(skyboxRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
+                !Directory.Exists(actualPath))
             {
                 Debug.LogError($"[SkyboxController] Directory does not exist: {actualPath}");
                 return (false, textures);
