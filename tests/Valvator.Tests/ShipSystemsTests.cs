@@ -345,6 +345,19 @@ namespace Valvator.Tests
         }
 
         [Fact]
+        public void J35_SynthesisIntoAFullSlotKeepsTheIngredients()
+        {
+            Host();
+            Send("Inventory.AddSlot", new { id = "Dilithium", quantity = 4, capacity = 10 });
+            Send("Inventory.AddSlot", new { id = "TractorBeamCharge", quantity = 5, capacity = 5 });
+
+            Send("Inventory.CreateItemFromBlueprint", new { id = "TractorBeamCharge" });
+
+            Assert.Equal(5, Quantity("TractorBeamCharge"));
+            Assert.Equal(4, Quantity("Dilithium"));
+        }
+
+        [Fact]
         public void J49_TimersFireTheirCueCardAndCountersFeedCounterConditions()
         {
             Host();
