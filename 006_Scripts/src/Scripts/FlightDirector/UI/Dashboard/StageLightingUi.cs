@@ -76,15 +76,15 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             if (_pauseUiNotificationCueExecution)
                 return;
 
-            if (!(float.TryParse(xInputField.text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var x) ||
+            if (!(float.TryParse(xInputField.text, NumberStyles.Float, CultureInfo.CurrentCulture, out var x) ||
                  float.TryParse(xInputField.text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out x)))
                 return;
 
-            if (!(float.TryParse(yInputField.text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var y) ||
+            if (!(float.TryParse(yInputField.text, NumberStyles.Float, CultureInfo.CurrentCulture, out var y) ||
                  float.TryParse(yInputField.text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out y)))
                 return;
 
-            if (!(float.TryParse(zInputField.text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var z) ||
+            if (!(float.TryParse(zInputField.text, NumberStyles.Float, CultureInfo.CurrentCulture, out var z) ||
                  float.TryParse(zInputField.text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out z)))
                 return;
 
