@@ -585,7 +585,7 @@ namespace VALVATOR.FlightDirector.UI
                 return;
 
             // Parse the value to ensure it's a valid number
-            if (!float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var parsedValue) &&
+            if (!float.TryParse(value, NumberStyles.Float, CultureInfo.CurrentCulture, out var parsedValue) &&
                 !float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out parsedValue))
                 return;
 
@@ -617,7 +617,7 @@ namespace VALVATOR.FlightDirector.UI
                 return;
 
             // Parse the value to ensure it's a valid number
-            if (!float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var parsedValue) &&
+            if (!float.TryParse(value, NumberStyles.Float, CultureInfo.CurrentCulture, out var parsedValue) &&
                 !float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out parsedValue))
                 return;
 
@@ -693,19 +693,19 @@ namespace VALVATOR.FlightDirector.UI
             if (_pauseUiNotificationCueExecution)
                 return;
             
-            if (!float.TryParse(xRotationEntry.text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, 
+            if (!float.TryParse(xRotationEntry.text, NumberStyles.Float, CultureInfo.CurrentCulture, 
                     out float xRotationValue) &&
                 !float.TryParse(xRotationEntry.text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture,
                     out xRotationValue))
                 return;
 
-            if (!float.TryParse(yRotationEntry.text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, 
+            if (!float.TryParse(yRotationEntry.text, NumberStyles.Float, CultureInfo.CurrentCulture, 
                     out float yRotationValue) &&
                 !float.TryParse(yRotationEntry.text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture,
                     out yRotationValue))
                 return;
             
-            if (!float.TryParse(zRotationEntry.text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, 
+            if (!float.TryParse(zRotationEntry.text, NumberStyles.Float, CultureInfo.CurrentCulture, 
                     out float zRotationValue) &&
                 !float.TryParse(zRotationEntry.text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture,
                     out zRotationValue))
