@@ -81,7 +81,7 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
       {
         return;
       }
-      var success = float.TryParse(valueEntry.text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var result);
+      var success = float.TryParse(valueEntry.text, NumberStyles.Float, CultureInfo.CurrentCulture, out var result);
       if (!success)
       {
         success = float.TryParse(valueEntry.text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result);
