@@ -173,7 +173,7 @@ namespace VALVATOR.FlightDirector.UI
         }
 
         private static bool TryParseFloat(string text, out float result) =>
-            float.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out result)
+            float.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out result)
             || float.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result);
 
         private void MoveDragIndicatorToMousePoint()
