@@ -255,7 +255,7 @@ namespace VALVATOR.FlightDirector.UI
 
         private static bool TryParseFloat(string text, out float result)
         {
-            return float.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out result) ||
+            return float.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out result) ||
                    float.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result);
         }
 
