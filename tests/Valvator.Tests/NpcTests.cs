@@ -257,6 +257,24 @@ namespace Valvator.Tests
             Assert.Equal("#FFFFFF", npc.NpcAppearanceState.SensorSpriteColor);
         }
 
+        // J43: an NPC with targetable engines whose health the FD takes below a fifth has its engines out: it no longer moves.
+        [Fact]
+        public void EnginesOut_NpcStopsMoving()
+        {
+            typeof(CharacterLoader).GetField("_sharedIsLoaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+            Table.ProvideContentPack();
+            System.IO.File.WriteAllText(System.IO.Path.Combine(Application.persistentDataPath, "ContentPack", "Characters", "Example_Tug.json"),
+                "{ \"id\": \"Example_Tug\", \"name\": \"Tug\", \"health\": { \"Value\": 100, \"MaxValue\": 100 }, \"motion\": { \"CanMove\": true }, \"targetableSystems\": { \"Engines\": true } }");
+            Host();
+            SpawnedObject npc = Spawn("Example_Tug", new Vector3(0f, 500f, 0f));
+            Cue.CreateAndExecute("Character.SetHealth", new { value = 10f }, npc.Id);
+            Cue.CreateAndExecute("Character.SetNormalizedSpeed", new { value = 0.5f }, npc.Id);
+            Cue.CreateAndExecute("Character.SetMotionState", new { state = "Meandering" }, npc.Id);
+            Vector3 start = npc.transform.position;
+            Frames(120);
+            Assert.True(Vector3.Distance(npc.transform.position, start) < 1f, $"NPC moved: {npc.transform.position}");
+        }
+
         // J15: with the helm station logged in, the throttle cue sets the ship going and steering turns it, frame by frame.
         [Fact]
         public void HelmThrottleAndSteering_MoveTheShip()
