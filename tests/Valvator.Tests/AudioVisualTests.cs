@@ -338,6 +338,26 @@ namespace Valvator.Tests
             Assert.Equal((2f, 90f), (material.GetFloat("_Exposure"), material.GetFloat("_Rotation")));
         }
 
+        // J57: on a machine whose locale writes decimals with a comma, an exposure typed with a point is that number.
+        [Fact]
+        public void SkyboxExposureTypedInACommaLocale()
+        {
+            var console = HostWithConsole<VALVATOR.FlightDirector.UI.Dashboard.FdSkyboxUi>();
+            var material = Table.Get<Material>(Find<SkyboxController>(), "skyboxMaterial");
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Enter(Table.Get<SliderEntryWidget>(console, "exposureWidget"), "1.5");
+                Frames(20);
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Equal(1.5f, material.GetFloat("_Exposure"));
+        }
+
         // J57 rules: a skybox folder missing a face, or no folder, leaves the skybox as it was.
         [Theory]
         [InlineData("Nebula", "Nebula_up.png")]
