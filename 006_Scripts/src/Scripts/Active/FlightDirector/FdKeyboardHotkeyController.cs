@@ -61,7 +61,8 @@ namespace VALVATOR.FlightDirector
                     var requireShift = keyboardHotkeyConfig.shift || parsed.RequireShift;
                     if (requireShift && !(Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift))) continue;
                     if (!requireShift && (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) &&
-                        variants.Exists(p => p.Key == parsed.Key && p.RequireShift)) continue;
+                        _keyboardHotkeys.Exists(h => !string.IsNullOrEmpty(h?.key) && KeyParsingUtility.ParseFriendlyKeyVariants(h.key)
+                            .Exists(p => p.Key == parsed.Key && (h.shift || p.RequireShift)))) continue;
 
                     if (keyboardHotkeyConfig.ctrl && !(Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))) continue;
                     if (keyboardHotkeyConfig.alt && !(Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt))) continue;
