@@ -534,6 +534,33 @@ namespace Valvator.Tests
             Assert.Equal(new Vector3(120f, 15f, -40f), playerShip.transform.position);
         }
 
+        // J51: "Load last autosave" pressed before any autosave was written loads nothing, and a snapshot saved afterwards
+        // still loads.
+        [Fact]
+        public void ALoadBeforeAnySaveDoesNotBlockTheNextLoad()
+        {
+            AssignedShip ship = HostWithFlightDirector();
+            var status = Last<StatusTextChangedSignal, string>();
+            FdSaveLoadUi saveLoad = Ui<FdSaveLoadUi>();
+            Field<Button>(saveLoad, "loadLastAutosaveButton").onClick.Invoke();
+            Frames(10);
+
+            Cue.CreateAndExecute("Alerts.SetStatusText", new MultipurposeStringValueCue { value = "Before" }, ship.Id);
+            Field<Button>(saveLoad, "saveSnapshotButton").onClick.Invoke();
+            Field<TMP_InputField>(saveLoad, "saveInputField").text = "fd_slot";
+            Field<Button>(saveLoad, "confirmSaveButton").onClick.Invoke();
+            string file = Path.Combine(ConfigManager.ContentPackPath, "Snapshots", "fd_slot.json");
+            Assert.True(EngineLoop.RunUntil(() => File.Exists(file), 300), "no snapshot file");
+
+            Cue.CreateAndExecute("Alerts.SetStatusText", new MultipurposeStringValueCue { value = "After" }, ship.Id);
+            Field<Button>(saveLoad, "loadSnapshotButton").onClick.Invoke();
+            Field<TMP_InputField>(saveLoad, "loadInputField").text = "fd_slot";
+            Field<Toggle>(saveLoad, "playerShipToggle").isOn = true;
+            Field<Toggle>(saveLoad, "miscToggle").isOn = true;
+            Field<Button>(saveLoad, "confirmLoadButton").onClick.Invoke();
+            Assert.True(EngineLoop.RunUntil(() => status() == "Before", 300), "status not restored: " + status());
+        }
+
         // Sets the hyperdrive panel up as the director does: the Frontier star map, at Home, a destination typed, the charge,
         // the prepared and bypass-checks toggles; returns the panel.
         private static FdStarMapHyperdriveUi SetUpJump(float charge, bool prepared, string destination, bool bypass)
