@@ -122,6 +122,23 @@ namespace Valvator.Tests
             Assert.Equal("SENSORS", Table.Get<TMPro.TextMeshProUGUI>(header, "selectedModuleText").text);
         }
     
+        // J8: a module that the console has no canvas for leaves its own tab empty; the modules after it keep their tabs.
+        [Fact]
+        public void AModuleTheConsoleLacksLeavesTheOtherTabsTheirModules()
+        {
+            WithStation("Gunnery", "[ { \"id\": \"Navigation\", \"label\": \"Navigation\" }, { \"id\": \"Radar\", \"label\": \"Radar\" }, " +
+                "{ \"id\": \"Weapons\", \"label\": \"Weapons\" } ]");
+            CrewStationUi ui = OpenStation("Gunnery");
+            HeaderUi header = Table.Get<HeaderUi>(ui, "headerUi");
+
+            header.ModuleButtons[2].Button.onClick.Invoke();
+            Frames(2);
+
+            Assert.False(Table.Get<Canvas>(Modules()[0], "canvas").enabled);
+            Assert.True(Table.Get<Canvas>(Modules().Single(m => m.ModuleIndex == 2), "canvas").enabled);
+            Assert.Equal("WEAPONS", Table.Get<TMPro.TextMeshProUGUI>(header, "selectedModuleText").text);
+        }
+    
         // J32: the alert level and status text that a cue sets show on the station's header: its strips and buttons take the
         // alert colour, the ticker runs the status.
         [Fact]
