@@ -112,6 +112,22 @@ namespace Valvator.Tests
             Assert.True(NetworkClient.isConnected);
         }
 
+        // A wrong address that no server answers; the join panel closed and opened again, the right address joins.
+        [Fact]
+        public void J5_AfterAnUnansweredAddressTheJoinPanelReopenedJoins()
+        {
+            MainMenuController menu = MenuWithServer();
+            bool failed = false;
+            Signals.Get<OnClientDisconnectedSignal>().AddListener(() => failed = true);
+            JoinServerUi join = JoinByAddress(menu, "192.168.1.250");
+            Assert.True(EngineLoop.RunUntil(() => failed, 120), "no failure");
+
+            Table.Get<Button>(join, "closeButton").onClick.Invoke();
+            Frames(2);
+            Joined(menu);
+            Assert.True(NetworkClient.isConnected);
+        }
+
         [Fact]
         public void J6_ADiscoveredServerIsListedAndAutoConnectJoinsIt()
         {
