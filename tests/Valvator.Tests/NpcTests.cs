@@ -275,6 +275,23 @@ namespace Valvator.Tests
             Assert.True(Vector3.Distance(npc.transform.position, start) < 1f, $"NPC moved: {npc.transform.position}");
         }
 
+        // J44: a character built on the fighter as its template, giving only its own weapons range, keeps the fighter's
+        // weapons: made hostile to drones, it fires at one.
+        [Fact]
+        public void CharacterOnATemplate_FiresTheTemplatesWeapons()
+        {
+            typeof(CharacterLoader).GetField("_sharedIsLoaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+            Table.ProvideContentPack();
+            System.IO.File.WriteAllText(System.IO.Path.Combine(Application.persistentDataPath, "ContentPack", "Characters", "Example_Wingman.json"),
+                "{ \"id\": \"Example_Wingman\", \"template\": \"Example_Fighter\", \"name\": \"Wingman\", \"combat\": { \"WeaponsRange\": 1800 } }");
+            Host();
+            SpawnedObject drone = Spawn("Example_Drone", new Vector3(0f, 400f, 0f));
+            SpawnedObject npc = Spawn("Example_Wingman", Vector3.zero);
+            Cue.CreateAndExecute("Character.AddEnemy", new { label = "Drone" }, npc.Id);
+            Assert.Equal(1800f, npc.NpcCombatState.WeaponsRange);
+            Assert.True(EngineLoop.RunUntil(() => drone.NpcHealthState.Health < 100f, 600), "the wingman did not fire");
+        }
+
         // J15: with the helm station logged in, the throttle cue sets the ship going and steering turns it, frame by frame.
         [Fact]
         public void HelmThrottleAndSteering_MoveTheShip()
