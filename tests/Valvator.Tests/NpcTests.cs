@@ -27,6 +27,15 @@ namespace Valvator.Tests
 
         private static bool Gone(SpawnedObject npc) => npc == null && !SpawnedObject.AllSpawnedObjects.Contains(npc);
 
+        // A character file of the content pack; the characters are read once per run of the program (kept in the loader's
+        // statics), so this run reads them afresh.
+        private static void WriteCharacter(string file, string json)
+        {
+            typeof(CharacterLoader).GetField("_sharedIsLoaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+            Table.ProvideContentPack();
+            System.IO.File.WriteAllText(System.IO.Path.Combine(Application.persistentDataPath, "ContentPack", "Characters", file), json);
+        }
+
         // J39: the FD's spawn cue puts the character of the config at the dropped point (FD axes to world axes).
         [Fact]
         public void SpawnCharacter_PutsTheNpcFromItsConfigAtThePoint()
@@ -244,10 +253,7 @@ namespace Valvator.Tests
         [Fact]
         public void CharacterWithoutSensorColour_SpawnsWhole()
         {
-            // The characters are read once per run of the program (kept in the loader's statics): this run reads them afresh.
-            typeof(CharacterLoader).GetField("_sharedIsLoaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
-            Table.ProvideContentPack();
-            System.IO.File.WriteAllText(System.IO.Path.Combine(Application.persistentDataPath, "ContentPack", "Characters", "Example_Buoy.json"),
+            WriteCharacter("Example_Buoy.json",
                 "{ \"id\": \"Example_Buoy\", \"name\": \"Buoy\", \"labels\": [ \"Beacon\" ], \"health\": { \"Value\": 30, \"MaxValue\": 30 } }");
             Host();
             SpawnedObject npc = Spawn("Example_Buoy", Vector3.zero);
@@ -261,9 +267,7 @@ namespace Valvator.Tests
         [Fact]
         public void EnginesOut_NpcStopsMoving()
         {
-            typeof(CharacterLoader).GetField("_sharedIsLoaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
-            Table.ProvideContentPack();
-            System.IO.File.WriteAllText(System.IO.Path.Combine(Application.persistentDataPath, "ContentPack", "Characters", "Example_Tug.json"),
+            WriteCharacter("Example_Tug.json",
                 "{ \"id\": \"Example_Tug\", \"name\": \"Tug\", \"health\": { \"Value\": 100, \"MaxValue\": 100 }, \"motion\": { \"CanMove\": true }, \"targetableSystems\": { \"Engines\": true } }");
             Host();
             SpawnedObject npc = Spawn("Example_Tug", new Vector3(0f, 500f, 0f));
@@ -280,9 +284,7 @@ namespace Valvator.Tests
         [Fact]
         public void CharacterOnATemplate_FiresTheTemplatesWeapons()
         {
-            typeof(CharacterLoader).GetField("_sharedIsLoaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
-            Table.ProvideContentPack();
-            System.IO.File.WriteAllText(System.IO.Path.Combine(Application.persistentDataPath, "ContentPack", "Characters", "Example_Wingman.json"),
+            WriteCharacter("Example_Wingman.json",
                 "{ \"id\": \"Example_Wingman\", \"template\": \"Example_Fighter\", \"name\": \"Wingman\", \"combat\": { \"WeaponsRange\": 1800 } }");
             Host();
             SpawnedObject drone = Spawn("Example_Drone", new Vector3(0f, 400f, 0f));
