@@ -23,7 +23,7 @@ namespace VALVATOR.Config
             Instance = this;
         }
 
-        #region Settters
+        #region Setters
 
         public static void SetString(string key, string value)
         {

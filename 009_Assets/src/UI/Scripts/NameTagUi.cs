@@ -220,9 +220,9 @@ namespace VALVATOR.UI
             RefreshNameAndSprite();
         }
 
-        private void OnIgnoreIdentificationChanged(int targetObjectid, bool value)
+        private void OnIgnoreIdentificationChanged(int targetObjectId, bool value)
         {
-            if (assignedObject == null || assignedObject.Id != targetObjectid)
+            if (assignedObject == null || assignedObject.Id != targetObjectId)
             {
                 return;
             }

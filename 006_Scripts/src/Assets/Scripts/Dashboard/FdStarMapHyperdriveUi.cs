@@ -429,17 +429,17 @@ namespace VALVATOR.FlightDirector.UI.Dashboard
             notJumpingContainer.SetActive(false);
             jumpingContainer.SetActive(true);
 
-            var locatioName = value;
+            var locationName = value;
             foreach (var location in starMap.locations)
             {
                 if (location.id != value) 
                     continue;
                 
-                locatioName = location.name;
+                locationName = location.name;
                 break;
             }
                 
-            jumpingToLabel.text = $"Jumping to {locatioName}";
+            jumpingToLabel.text = $"Jumping to {locationName}";
         }
 
         private void OnHyperdriveLabelChanged(int targetObjectId, string value)

@@ -727,7 +727,7 @@ namespace VALVATOR.Ship.Hyperdrive
         [Server]
         void PlayEnterHyperspaceEffect(string hyperspaceVideo)
         {
-            var preFactorInvoke = new Cue
+            var hyperjumpEffectCue = new Cue
             {
                 type = "Visuals.PlayHyperjumpEffect",
                 Data = new JObject(),
@@ -774,7 +774,7 @@ namespace VALVATOR.Ship.Hyperdrive
             {
                 cues = new List<Cue>
                 {
-                    preFactorInvoke,
+                    hyperjumpEffectCue,
                     wait,
                     hyperspaceVideoCue,
                     hyperspaceLoopSound,

@@ -24,10 +24,10 @@ namespace VALVATOR.NPCs.Steering
 			Transform vehicle = Instantiate(vehiclePrefab, prefabParent);
 			AutonomousVehicle autonomousVehicle = vehicle.GetComponent<AutonomousVehicle>();
 			autonomousVehicle.Initialize(spawnedObject.transform, characterRigidbody);
-			Transform vehicle2dInstance = Instantiate(motion3dPrefab, vehicle);
+			Transform motionInstance = Instantiate(motion3dPrefab, vehicle);
 			autonomousVehicle.InitializeSteeringComponents();
 
-			NpcMotion motion = vehicle2dInstance.GetComponent<NpcMotion>();
+			NpcMotion motion = motionInstance.GetComponent<NpcMotion>();
 			motion.Initialize(spawnedObject, autonomousVehicle, motionBehaviorHandler, warpIn, warpInPosition);
 		}
 	}

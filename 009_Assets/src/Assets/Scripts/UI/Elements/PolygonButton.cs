@@ -269,22 +269,22 @@ namespace VALVATOR.UI
                 return false;
             }
 
-            int num = 0;
+            int crossings = 0;
             for (int i = 0; i < path.Length; i++)
             {
-                Vector2 vector = path[i];
-                Vector2 vector2 = path[(i + 1) % path.Length];
-                if (vector.y > point.y != vector2.y > point.y)
+                Vector2 start = path[i];
+                Vector2 end = path[(i + 1) % path.Length];
+                if (start.y > point.y != end.y > point.y)
                 {
-                    float num2 = (vector2.x - vector.x) * (point.y - vector.y) / (vector2.y - vector.y) + vector.x;
-                    if (point.x < num2)
+                    float crossingX = (end.x - start.x) * (point.y - start.y) / (end.y - start.y) + start.x;
+                    if (point.x < crossingX)
                     {
-                        num++;
+                        crossings++;
                     }
                 }
             }
 
-            return num % 2 != 0;
+            return crossings % 2 != 0;
         }
 
         public bool IsRaycastLocationValid(Vector2 screenPosition, Camera eventCamera)

@@ -75,16 +75,16 @@ namespace Template.Scripts.Utilities
             
             SetPropertyValue(startValue);
 
-            var danTime = fixedDelay + (perSiblingIndexDelay * transform.GetSiblingIndex());
+            var delay = fixedDelay + (perSiblingIndexDelay * transform.GetSiblingIndex());
 
             void DelayCompleted()
             {
                 FadeInternal(startValue, endValue, duration);
             }
 
-            if (danTime > Mathf.Epsilon)
+            if (delay > Mathf.Epsilon)
             {
-                Tween.Delay(danTime,DelayCompleted);
+                Tween.Delay(delay,DelayCompleted);
             }
             else
             {

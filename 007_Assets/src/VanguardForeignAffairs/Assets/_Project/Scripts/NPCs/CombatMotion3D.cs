@@ -46,7 +46,7 @@ namespace VALVATOR.NPCs.Steering
 		{
 			base.AttackTarget(newTarget);
 			_target = newTarget;
-			GetNewUpdateInterval();
+			PickNewUpdateInterval();
 			UpdateSteeringForCurrentState();
 		}
 
@@ -59,7 +59,7 @@ namespace VALVATOR.NPCs.Steering
 		#region UNITY LIFECYCLE
 		private void Start()
 		{
-			GetNewUpdateInterval();
+			PickNewUpdateInterval();
 		}
 
 		private void Update()
@@ -69,7 +69,7 @@ namespace VALVATOR.NPCs.Steering
 			if (Time.time > _lastUpdateTime + _updateInterval)
 			{
 				_lastUpdateTime = Time.time;
-				GetNewUpdateInterval();
+				PickNewUpdateInterval();
 				_targetPointCenter = _target.Position + (GetTargetForward() * offsetFromTarget);
 				_targetPoint = _targetPointCenter + (UnityEngine.Random.insideUnitSphere * randomPointRadius);
 				steerForPoint.TargetPoint = _targetPoint;
@@ -82,7 +82,7 @@ namespace VALVATOR.NPCs.Steering
 			return _target.transform.forward;
 		}
 
-		private void GetNewUpdateInterval()
+		private void PickNewUpdateInterval()
 		{
 			_updateInterval = UnityEngine.Random.Range(minUpdateInterval, maxUpdateInterval);
 		}

@@ -331,24 +331,24 @@ namespace VALVATOR.UI.CrewStations.Communications
         
         private float GetNextSignalSpectrumPosition()
         {
-            var spectrumPosSpectrumPositions = spectrumPositions.Values.AsValueEnumerable().ToList();
+            var positions = spectrumPositions.Values.AsValueEnumerable().ToList();
             
-            if (spectrumPosSpectrumPositions.Count == 0)
+            if (positions.Count == 0)
             {
                 return UnityEngine.Random.value;
             }
             
             const int maxAttempts = 30;
             // tuned small constants: allow nearby spawns when crowded
-            var minDistanceBase = Mathf.Max(0.02f, 0.08f / Mathf.Sqrt(spectrumPosSpectrumPositions.Count));
+            var minDistanceBase = Mathf.Max(0.02f, 0.08f / Mathf.Sqrt(positions.Count));
 
             for (var attempt = 0; attempt < maxAttempts; attempt++)
             {
                 var candidate = UnityEngine.Random.value;
                 var ok = true;
-                for (var i = 0; i < spectrumPosSpectrumPositions.Count; i++)
+                for (var i = 0; i < positions.Count; i++)
                 {
-                    var dist = Mathf.Abs(candidate - spectrumPosSpectrumPositions[i].position);
+                    var dist = Mathf.Abs(candidate - positions[i].position);
                     if (dist < minDistanceBase)
                     {
                         ok = false;
@@ -362,7 +362,7 @@ namespace VALVATOR.UI.CrewStations.Communications
                 }
             }
             
-            var sorted = spectrumPosSpectrumPositions.AsValueEnumerable().OrderBy(x => x.position).ToList();
+            var sorted = positions.AsValueEnumerable().OrderBy(x => x.position).ToList();
 
             var bestStart = 0f;
             var bestEnd = 1f;
