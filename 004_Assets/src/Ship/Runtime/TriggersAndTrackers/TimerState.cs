@@ -130,7 +130,7 @@ namespace VALVATOR.TriggersAndTrackers
                     {
                         if (timer.running)
                         {
-                            timer.secondsRemaining -= (float) SlowUpdateInterval / 1000f;
+                            timer.secondsRemaining -= SlowUpdateInterval / 1000f;
                             
                             if (timer.secondsRemaining <= 0)
                             {

@@ -179,10 +179,10 @@ namespace VALVATOR.NPCs
             SetHealthRegenRate(characterConfig.health.RegenPerSecond);
             SetHealthRegenEnabled(characterConfig.health.RegenEnabled);
 
-            SetMaxShields(((NpcHealthConfig)characterConfig.shields).MaxValue);
-            SetShields(((NpcHealthConfig)characterConfig.shields).Value);
-            SetShieldsRegenRate(((NpcHealthConfig)characterConfig.shields).RegenPerSecond);
-            SetShieldsRegenEnabled(((NpcHealthConfig)characterConfig.shields).RegenEnabled);
+            SetMaxShields(characterConfig.shields.MaxValue);
+            SetShields(characterConfig.shields.Value);
+            SetShieldsRegenRate(characterConfig.shields.RegenPerSecond);
+            SetShieldsRegenEnabled(characterConfig.shields.RegenEnabled);
 
             _targetableSystemsCount = 0;
 

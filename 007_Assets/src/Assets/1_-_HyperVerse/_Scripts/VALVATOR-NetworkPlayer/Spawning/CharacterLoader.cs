@@ -121,7 +121,7 @@ namespace VALVATOR.NPCs.Spawning
                         return (config.id, file);
                     }
 
-                    return (id: (string)null, file: (string)null);
+                    return (null, null);
                 });
 
                 var parseResults = await UniTask.WhenAll(parseTasks);
