@@ -185,66 +185,25 @@ namespace VALVATOR.Motion
 
         private void Awake()
         {
-            SetHelmThrottleCommandSignal setHelmThrottleCommandSignal = Signals.Get<SetHelmThrottleCommandSignal>();
-            setHelmThrottleCommandSignal.AddListener(CmdSetHelmThrottle);
-
-            SetHelmThrottleStringCommandSignal setHelmThrottleStringSignal =
-                Signals.Get<SetHelmThrottleStringCommandSignal>();
-            setHelmThrottleStringSignal.AddListener(CmdSetHelmThrottleString);
-
-            SetHelmHorizontalCommandSignal setHelmHorizontalCommandSignal =
-                Signals.Get<SetHelmHorizontalCommandSignal>();
-            setHelmHorizontalCommandSignal.AddListener(CmdSetHelmHorizontal);
-
-            SetHelmVerticalCommandSignal setHelmVerticalCommandSignal = Signals.Get<SetHelmVerticalCommandSignal>();
-            setHelmVerticalCommandSignal.AddListener(CmdSetHelmVertical);
-
-            SetFdThrottleCommandSignal setFdThrottleCommandSignal = Signals.Get<SetFdThrottleCommandSignal>();
-            setFdThrottleCommandSignal.AddListener(CmdSetFdThrottle);
-
-            SetFdHorizontalCommandSignal setFdHorizontalCommandSignal = Signals.Get<SetFdHorizontalCommandSignal>();
-            setFdHorizontalCommandSignal.AddListener(CmdSetFdHorizontal);
-
-            SetFdVerticalCommandSignal setFdVerticalCommandSignal = Signals.Get<SetFdVerticalCommandSignal>();
-            setFdVerticalCommandSignal.AddListener(CmdSetFdVertical);
-
-            SetFdSteeringOverrideCommandSignal setFdSteeringOverrideCommandSignal =
-                Signals.Get<SetFdSteeringOverrideCommandSignal>();
-            setFdSteeringOverrideCommandSignal.AddListener(CmdSetFdSteeringOverride);
-
-            SetFdThrottleOverrideCommandSignal setFdThrottleOverrideCommandSignal =
-                Signals.Get<SetFdThrottleOverrideCommandSignal>();
-            setFdThrottleOverrideCommandSignal.AddListener(CmdSetFdThrottleOverride);
-
-            SetBoostingCommandSignal setBoostingCommandSignal = Signals.Get<SetBoostingCommandSignal>();
-            setBoostingCommandSignal.AddListener(CmdSetBoosting);
-
-            ReorientCommandSignal reorientCommandSignal = Signals.Get<ReorientCommandSignal>();
-            reorientCommandSignal.AddListener(CmdReorient);
-
-            SetShipPositionCommandSignal setShipPositionCommandSignal = Signals.Get<SetShipPositionCommandSignal>();
-            setShipPositionCommandSignal.AddListener(CmdSetShipPosition);
-
-            ShowGuidanceCommandSignal showGuidanceCommandSignal = Signals.Get<ShowGuidanceCommandSignal>();
-            showGuidanceCommandSignal.AddListener(CmdShowGuidance);
-
-            RequestHelmThrottleSignal requestHelmThrottleSignal = Signals.Get<RequestHelmThrottleSignal>();
-            requestHelmThrottleSignal.AddListener(OnHelmThrottleRequested);
-
-            HyperjumpingToChangedSignal hyperjumpingToChangedSignal = Signals.Get<HyperjumpingToChangedSignal>();
-            hyperjumpingToChangedSignal.AddListener(CmdSetHyperjumpingTo);
-
-            RequestShipSpeedSignal requestShipSpeedSignal = Signals.Get<RequestShipSpeedSignal>();
-            requestShipSpeedSignal.AddListener(OnShipSpeedRequested);
-
-            RefreshHookSignal refreshHookSignal = Signals.Get<RefreshHookSignal>();
-            refreshHookSignal.AddListener(RefreshHooks);
-
-            RequestSaveHelmDataSignal requestSaveHelmDataSignal = Signals.Get<RequestSaveHelmDataSignal>();
-            requestSaveHelmDataSignal.AddListener(OnSaveHelmDataRequested);
-
-            RequestLoadHelmDataSignal requestLoadHelmDataSignal = Signals.Get<RequestLoadHelmDataSignal>();
-            requestLoadHelmDataSignal.AddListener(OnLoadHelmDataRequested);
+            Signals.Get<SetHelmThrottleCommandSignal>().AddListener(CmdSetHelmThrottle);
+            Signals.Get<SetHelmThrottleStringCommandSignal>().AddListener(CmdSetHelmThrottleString);
+            Signals.Get<SetHelmHorizontalCommandSignal>().AddListener(CmdSetHelmHorizontal);
+            Signals.Get<SetHelmVerticalCommandSignal>().AddListener(CmdSetHelmVertical);
+            Signals.Get<SetFdThrottleCommandSignal>().AddListener(CmdSetFdThrottle);
+            Signals.Get<SetFdHorizontalCommandSignal>().AddListener(CmdSetFdHorizontal);
+            Signals.Get<SetFdVerticalCommandSignal>().AddListener(CmdSetFdVertical);
+            Signals.Get<SetFdSteeringOverrideCommandSignal>().AddListener(CmdSetFdSteeringOverride);
+            Signals.Get<SetFdThrottleOverrideCommandSignal>().AddListener(CmdSetFdThrottleOverride);
+            Signals.Get<SetBoostingCommandSignal>().AddListener(CmdSetBoosting);
+            Signals.Get<ReorientCommandSignal>().AddListener(CmdReorient);
+            Signals.Get<SetShipPositionCommandSignal>().AddListener(CmdSetShipPosition);
+            Signals.Get<ShowGuidanceCommandSignal>().AddListener(CmdShowGuidance);
+            Signals.Get<RequestHelmThrottleSignal>().AddListener(OnHelmThrottleRequested);
+            Signals.Get<HyperjumpingToChangedSignal>().AddListener(CmdSetHyperjumpingTo);
+            Signals.Get<RequestShipSpeedSignal>().AddListener(OnShipSpeedRequested);
+            Signals.Get<RefreshHookSignal>().AddListener(RefreshHooks);
+            Signals.Get<RequestSaveHelmDataSignal>().AddListener(OnSaveHelmDataRequested);
+            Signals.Get<RequestLoadHelmDataSignal>().AddListener(OnLoadHelmDataRequested);
         }
 
         private void Start()
@@ -260,66 +219,25 @@ namespace VALVATOR.Motion
 
         private void OnDestroy()
         {
-            SetHelmThrottleCommandSignal setHelmThrottleCommandSignal = Signals.Get<SetHelmThrottleCommandSignal>();
-            setHelmThrottleCommandSignal.RemoveListener(CmdSetHelmThrottle);
-
-            SetHelmThrottleStringCommandSignal setHelmThrottleStringSignal =
-                Signals.Get<SetHelmThrottleStringCommandSignal>();
-            setHelmThrottleStringSignal.RemoveListener(CmdSetHelmThrottleString);
-
-            SetHelmHorizontalCommandSignal setHelmHorizontalCommandSignal =
-                Signals.Get<SetHelmHorizontalCommandSignal>();
-            setHelmHorizontalCommandSignal.RemoveListener(CmdSetHelmHorizontal);
-
-            SetHelmVerticalCommandSignal setHelmVerticalCommandSignal = Signals.Get<SetHelmVerticalCommandSignal>();
-            setHelmVerticalCommandSignal.RemoveListener(CmdSetHelmVertical);
-
-            SetFdThrottleCommandSignal setFdThrottleCommandSignal = Signals.Get<SetFdThrottleCommandSignal>();
-            setFdThrottleCommandSignal.RemoveListener(CmdSetFdThrottle);
-
-            SetFdHorizontalCommandSignal setFdHorizontalCommandSignal = Signals.Get<SetFdHorizontalCommandSignal>();
-            setFdHorizontalCommandSignal.RemoveListener(CmdSetFdHorizontal);
-
-            SetFdVerticalCommandSignal setFdVerticalCommandSignal = Signals.Get<SetFdVerticalCommandSignal>();
-            setFdVerticalCommandSignal.RemoveListener(CmdSetFdVertical);
-
-            SetFdSteeringOverrideCommandSignal setFdSteeringOverrideCommandSignal =
-                Signals.Get<SetFdSteeringOverrideCommandSignal>();
-            setFdSteeringOverrideCommandSignal.RemoveListener(CmdSetFdSteeringOverride);
-
-            SetFdThrottleOverrideCommandSignal setFdThrottleOverrideCommandSignal =
-                Signals.Get<SetFdThrottleOverrideCommandSignal>();
-            setFdThrottleOverrideCommandSignal.RemoveListener(CmdSetFdThrottleOverride);
-
-            SetBoostingCommandSignal setBoostingCommandSignal = Signals.Get<SetBoostingCommandSignal>();
-            setBoostingCommandSignal.RemoveListener(CmdSetBoosting);
-
-            ReorientCommandSignal reorientCommandSignal = Signals.Get<ReorientCommandSignal>();
-            reorientCommandSignal.RemoveListener(CmdReorient);
-
-            SetShipPositionCommandSignal setShipPositionCommandSignal = Signals.Get<SetShipPositionCommandSignal>();
-            setShipPositionCommandSignal.RemoveListener(CmdSetShipPosition);
-
-            ShowGuidanceCommandSignal showGuidanceCommandSignal = Signals.Get<ShowGuidanceCommandSignal>();
-            showGuidanceCommandSignal.RemoveListener(CmdShowGuidance);
-
-            RequestHelmThrottleSignal requestHelmThrottleSignal = Signals.Get<RequestHelmThrottleSignal>();
-            requestHelmThrottleSignal.RemoveListener(OnHelmThrottleRequested);
-
-            HyperjumpingToChangedSignal hyperjumpingToChangedSignal = Signals.Get<HyperjumpingToChangedSignal>();
-            hyperjumpingToChangedSignal.RemoveListener(CmdSetHyperjumpingTo);
-
-            RequestShipSpeedSignal requestShipSpeedSignal = Signals.Get<RequestShipSpeedSignal>();
-            requestShipSpeedSignal.RemoveListener(OnShipSpeedRequested);
-
-            RefreshHookSignal refreshHookSignal = Signals.Get<RefreshHookSignal>();
-            refreshHookSignal.RemoveListener(RefreshHooks);
-
-            RequestSaveHelmDataSignal requestSaveHelmDataSignal = Signals.Get<RequestSaveHelmDataSignal>();
-            requestSaveHelmDataSignal.RemoveListener(OnSaveHelmDataRequested);
-
-            RequestLoadHelmDataSignal requestLoadHelmDataSignal = Signals.Get<RequestLoadHelmDataSignal>();
-            requestLoadHelmDataSignal.RemoveListener(OnLoadHelmDataRequested);
+            Signals.Get<SetHelmThrottleCommandSignal>().RemoveListener(CmdSetHelmThrottle);
+            Signals.Get<SetHelmThrottleStringCommandSignal>().RemoveListener(CmdSetHelmThrottleString);
+            Signals.Get<SetHelmHorizontalCommandSignal>().RemoveListener(CmdSetHelmHorizontal);
+            Signals.Get<SetHelmVerticalCommandSignal>().RemoveListener(CmdSetHelmVertical);
+            Signals.Get<SetFdThrottleCommandSignal>().RemoveListener(CmdSetFdThrottle);
+            Signals.Get<SetFdHorizontalCommandSignal>().RemoveListener(CmdSetFdHorizontal);
+            Signals.Get<SetFdVerticalCommandSignal>().RemoveListener(CmdSetFdVertical);
+            Signals.Get<SetFdSteeringOverrideCommandSignal>().RemoveListener(CmdSetFdSteeringOverride);
+            Signals.Get<SetFdThrottleOverrideCommandSignal>().RemoveListener(CmdSetFdThrottleOverride);
+            Signals.Get<SetBoostingCommandSignal>().RemoveListener(CmdSetBoosting);
+            Signals.Get<ReorientCommandSignal>().RemoveListener(CmdReorient);
+            Signals.Get<SetShipPositionCommandSignal>().RemoveListener(CmdSetShipPosition);
+            Signals.Get<ShowGuidanceCommandSignal>().RemoveListener(CmdShowGuidance);
+            Signals.Get<RequestHelmThrottleSignal>().RemoveListener(OnHelmThrottleRequested);
+            Signals.Get<HyperjumpingToChangedSignal>().RemoveListener(CmdSetHyperjumpingTo);
+            Signals.Get<RequestShipSpeedSignal>().RemoveListener(OnShipSpeedRequested);
+            Signals.Get<RefreshHookSignal>().RemoveListener(RefreshHooks);
+            Signals.Get<RequestSaveHelmDataSignal>().RemoveListener(OnSaveHelmDataRequested);
+            Signals.Get<RequestLoadHelmDataSignal>().RemoveListener(OnLoadHelmDataRequested);
         }
 
         /// <summary>
@@ -730,8 +648,7 @@ namespace VALVATOR.Motion
                 return;
             }
 
-            RequestWeaponSignal requestWeaponSignal = Signals.Get<RequestWeaponSignal>();
-            requestWeaponSignal.Dispatch(guidanceWeaponId, foundWeapon =>
+            Signals.Get<RequestWeaponSignal>().Dispatch(guidanceWeaponId, foundWeapon =>
             {
                 if (foundWeapon == null)
                 {
@@ -750,8 +667,7 @@ namespace VALVATOR.Motion
         [ClientRpc]
         private void ClientRpcShowGuidance(int value, Weapon weapon)
         {
-            GuidanceShownSignal guidanceShownSignal = Signals.Get<GuidanceShownSignal>();
-            guidanceShownSignal.Dispatch(spawnedObject.Id, value, weapon);
+            Signals.Get<GuidanceShownSignal>().Dispatch(spawnedObject.Id, value, weapon);
         }
 
         [Serializable]

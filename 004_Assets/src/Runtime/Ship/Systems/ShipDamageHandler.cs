@@ -38,7 +38,7 @@ namespace VALVATOR.Ship.Systems
         spawnedObject.Id
       );
 
-      float rawIncomingDamage = details.config.effectValue * 1f *
+      float rawIncomingDamage = details.config.effectValue *
                                 defenseState.DamageMultiplier;
 
       if (defenseState.DamageAbsorptionEnabled)

@@ -19,24 +19,18 @@ namespace VALVATOR.Audio
         {
             Signals.Get<SetMusicAlbumCommandSignal>().AddListener(CmdSetMusicAlbum);
             Signals.Get<SetMusicPlaylistCommandSignal>().AddListener(CmdSetMusicPlaylist);
-            var refreshHookSignal = Signals.Get<RefreshHookSignal>();
-            refreshHookSignal.AddListener(RefreshHooks);
-            var requestSaveMusicData = Signals.Get<RequestSaveMusicDataSignal>();
-            requestSaveMusicData.AddListener(OnSaveMusicDataRequested);
-            var requestLoadMusicData = Signals.Get<RequestLoadMusicDataSignal>();
-            requestLoadMusicData.AddListener(OnLoadMusicDataRequested);
+            Signals.Get<RefreshHookSignal>().AddListener(RefreshHooks);
+            Signals.Get<RequestSaveMusicDataSignal>().AddListener(OnSaveMusicDataRequested);
+            Signals.Get<RequestLoadMusicDataSignal>().AddListener(OnLoadMusicDataRequested);
         }
 
         private void OnDestroy()
         {
             Signals.Get<SetMusicAlbumCommandSignal>().RemoveListener(CmdSetMusicAlbum);
             Signals.Get<SetMusicPlaylistCommandSignal>().RemoveListener(CmdSetMusicPlaylist);
-            var refreshHookSignal = Signals.Get<RefreshHookSignal>();
-            refreshHookSignal.RemoveListener(RefreshHooks);
-            var requestSaveMusicData = Signals.Get<RequestSaveMusicDataSignal>();
-            requestSaveMusicData.RemoveListener(OnSaveMusicDataRequested);
-            var requestLoadMusicData = Signals.Get<RequestLoadMusicDataSignal>();
-            requestLoadMusicData.RemoveListener(OnLoadMusicDataRequested);
+            Signals.Get<RefreshHookSignal>().RemoveListener(RefreshHooks);
+            Signals.Get<RequestSaveMusicDataSignal>().RemoveListener(OnSaveMusicDataRequested);
+            Signals.Get<RequestLoadMusicDataSignal>().RemoveListener(OnLoadMusicDataRequested);
         }
 
         private void RefreshHooks(int targetObjectId)

@@ -33,23 +33,17 @@ namespace VALVATOR.Audio
         private void Awake()
         {
             Signals.Get<SetVolumeCommandSignal>().AddListener(CmdSetVolume);
-            var refreshHookSignal = Signals.Get<RefreshHookSignal>();
-            refreshHookSignal.AddListener(RefreshHooks);
-            var requestSaveVolumeData = Signals.Get<RequestSaveVolumeDataSignal>();
-            requestSaveVolumeData.AddListener(OnSaveVolumeDataRequested);
-            var requestLoadVolumeData = Signals.Get<RequestLoadVolumeDataSignal>();
-            requestLoadVolumeData.AddListener(OnLoadVolumeDataRequested);
+            Signals.Get<RefreshHookSignal>().AddListener(RefreshHooks);
+            Signals.Get<RequestSaveVolumeDataSignal>().AddListener(OnSaveVolumeDataRequested);
+            Signals.Get<RequestLoadVolumeDataSignal>().AddListener(OnLoadVolumeDataRequested);
         }
 
         private void OnDestroy()
         {
             Signals.Get<SetVolumeCommandSignal>().RemoveListener(CmdSetVolume);
-            var refreshHookSignal = Signals.Get<RefreshHookSignal>();
-            refreshHookSignal.RemoveListener(RefreshHooks);
-            var requestSaveVolumeData = Signals.Get<RequestSaveVolumeDataSignal>();
-            requestSaveVolumeData.RemoveListener(OnSaveVolumeDataRequested);
-            var requestLoadVolumeData = Signals.Get<RequestLoadVolumeDataSignal>();
-            requestLoadVolumeData.RemoveListener(OnLoadVolumeDataRequested);
+            Signals.Get<RefreshHookSignal>().RemoveListener(RefreshHooks);
+            Signals.Get<RequestSaveVolumeDataSignal>().RemoveListener(OnSaveVolumeDataRequested);
+            Signals.Get<RequestLoadVolumeDataSignal>().RemoveListener(OnLoadVolumeDataRequested);
         }
 
         private void RefreshHooks(int targetObjectId)

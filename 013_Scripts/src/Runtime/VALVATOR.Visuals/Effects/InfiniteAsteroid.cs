@@ -88,8 +88,7 @@ namespace VALVATOR.Visuals.Effects
             var maxRangeCubed = Mathf.Pow(_maxRange, 3);
             var effectiveRange =
                 Mathf.Pow(UnityEngine.Random.Range(minRangeCubed, maxRangeCubed), 1 / 3.0f);
-            var point = center + random * effectiveRange;
-            return point;
+            return center + random * effectiveRange;
         }
 
         /// <summary>

@@ -78,9 +78,7 @@ namespace VALVATOR.Visuals.Effects
                 return asteroid;
             }
 
-            var asteroidObject = Instantiate(asteroidPrefab, transform);
-            var newAsteroid = asteroidObject.GetComponent<InfiniteAsteroid>();
-            return newAsteroid;
+            return Instantiate(asteroidPrefab, transform).GetComponent<InfiniteAsteroid>();
         }
     }
 }

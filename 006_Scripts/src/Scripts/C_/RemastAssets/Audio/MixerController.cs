@@ -16,14 +16,12 @@ namespace VALVATOR.Audio
 
         private void Awake()
         {
-            VolumeChangedSignal volumeChangedSignal = Signals.Get<VolumeChangedSignal>();
-            volumeChangedSignal.AddListener(SetVolume);
+            Signals.Get<VolumeChangedSignal>().AddListener(SetVolume);
         }
 
         private void OnDestroy()
         {
-            VolumeChangedSignal volumeChangedSignal = Signals.Get<VolumeChangedSignal>();
-            volumeChangedSignal.RemoveListener(SetVolume);
+            Signals.Get<VolumeChangedSignal>().RemoveListener(SetVolume);
         }
 
         private void SetVolume(int objectId, string parameterName, float volume)

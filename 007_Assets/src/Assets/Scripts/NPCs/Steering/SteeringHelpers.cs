@@ -26,8 +26,7 @@ namespace VALVATOR.NPCs.Steering
 				return 0f;
 			}
 
-			float targetObjectRadius = targetObject.CharacterState.Size * 0.5f;
-			return targetObjectRadius;
+			return targetObject.CharacterState.Size * 0.5f;
 		}
 	}
 }
