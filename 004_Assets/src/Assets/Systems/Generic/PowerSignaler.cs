@@ -5,7 +5,7 @@ namespace VALVATOR.Ship.Systems
 {
     public class PowerSignaler : SystemSignalerBase
     {
-        protected override float MaxValue => 100f;
+        protected override float MaxValue => PowerController.MaxSystemPower;
         protected override ASignal<int, string, float> TargetSignal =>
             Signals.Get<SystemPowerPercentChangedSignal>();
     }

@@ -96,19 +96,19 @@ namespace VALVATOR.Ship.Systems
 
         if (verticalHitPercent <= 60f)
         {
-          rawShieldDamage = .85f * shieldController.GetNormalizedFrontShields() * damageAfterShields;
+          rawShieldDamage = ShieldConstants.ShieldAbsorptionFactor * shieldController.GetNormalizedFrontShields() * damageAfterShields;
         }
         else if (verticalHitPercent >= 120f)
         {
-          rawShieldDamage = .85f * shieldController.GetNormalizedBackShields() * damageAfterShields;
+          rawShieldDamage = ShieldConstants.ShieldAbsorptionFactor * shieldController.GetNormalizedBackShields() * damageAfterShields;
         }
         else if (shieldHitPercent <= 90f)
         {
-          rawShieldDamage = .85f * shieldController.GetNormalizedRightShields() * damageAfterShields;
+          rawShieldDamage = ShieldConstants.ShieldAbsorptionFactor * shieldController.GetNormalizedRightShields() * damageAfterShields;
         }
         else
         {
-          rawShieldDamage = .85f * shieldController.GetNormalizedLeftShields() * damageAfterShields;
+          rawShieldDamage = ShieldConstants.ShieldAbsorptionFactor * shieldController.GetNormalizedLeftShields() * damageAfterShields;
         }
 
         damageAfterShields -= rawShieldDamage;

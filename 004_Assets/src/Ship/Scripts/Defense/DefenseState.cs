@@ -23,10 +23,10 @@ namespace VALVATOR.Ship.Defense
         [Header("Shields")]
         [SerializeField] private ShieldController shieldController;
         [SyncVar(hook = nameof(ShieldsUpChangedHook))] [SerializeField] private bool shieldsUp;
-        [SyncVar(hook = nameof(AnyShieldLevelChangedHook))] [SerializeField] [Range(0, 6)] private int frontShields;
-        [SyncVar(hook = nameof(AnyShieldLevelChangedHook))] [SerializeField] [Range(0, 6)] private int backShields;
-        [SyncVar(hook = nameof(AnyShieldLevelChangedHook))] [SerializeField] [Range(0, 6)] private int leftShields;
-        [SyncVar(hook = nameof(AnyShieldLevelChangedHook))] [SerializeField] [Range(0, 6)] private int rightShields;
+        [SyncVar(hook = nameof(AnyShieldLevelChangedHook))] [SerializeField] [Range(0, ShieldConstants.MaxIndividualShieldLevel)] private int frontShields;
+        [SyncVar(hook = nameof(AnyShieldLevelChangedHook))] [SerializeField] [Range(0, ShieldConstants.MaxIndividualShieldLevel)] private int backShields;
+        [SyncVar(hook = nameof(AnyShieldLevelChangedHook))] [SerializeField] [Range(0, ShieldConstants.MaxIndividualShieldLevel)] private int leftShields;
+        [SyncVar(hook = nameof(AnyShieldLevelChangedHook))] [SerializeField] [Range(0, ShieldConstants.MaxIndividualShieldLevel)] private int rightShields;
         [SyncVar(hook = nameof(DamageMultiplierChangedHook))] [SerializeField] [Range(0f, 2f)] private float damageMultiplier;
         [SyncVar(hook = nameof(DamageAbsorptionEnabledChangedHook))] [SerializeField, ReadOnly] private bool damageAbsorptionEnabled;
         
@@ -193,7 +193,7 @@ namespace VALVATOR.Ship.Defense
         [Server]
         private static int ClampShieldLevel(int level)
         {
-            return Mathf.Clamp(level, 0, 6);
+            return Mathf.Clamp(level, 0, ShieldConstants.MaxIndividualShieldLevel);
         }
 
         private void AnyShieldLevelChangedHook(int oldValue, int newValue)

@@ -20,10 +20,10 @@ namespace VALVATOR.Ship.Defense
         [SerializeField] private DefenseState defenseState;
         
         [SerializeField, ReadOnly] private bool shieldsUp;
-        [SerializeField, Range(0, 6)] private int frontShields;
-        [SerializeField, Range(0, 6)] private int backShields;
-        [SerializeField, Range(0, 6)] private int leftShields;
-        [SerializeField, Range(0, 6)] private int rightShields;
+        [SerializeField, Range(0, CoreTypes.ShieldConstants.MaxIndividualShieldLevel)] private int frontShields;
+        [SerializeField, Range(0, CoreTypes.ShieldConstants.MaxIndividualShieldLevel)] private int backShields;
+        [SerializeField, Range(0, CoreTypes.ShieldConstants.MaxIndividualShieldLevel)] private int leftShields;
+        [SerializeField, Range(0, CoreTypes.ShieldConstants.MaxIndividualShieldLevel)] private int rightShields;
         [SerializeField, ReadOnly] private int maxLevelSum;
         [SerializeField, ReadOnly] private int currentLevelSum;
 
@@ -91,10 +91,10 @@ namespace VALVATOR.Ship.Defense
         {
             var equalValue = currentLevelSum / 4; // 4 shield regions
             
-            frontShields = Mathf.Min(equalValue, 6);
-            backShields = Mathf.Min(equalValue, 6);
-            leftShields = Mathf.Min(equalValue, 6);
-            rightShields = Mathf.Min(equalValue, 6);
+            frontShields = Mathf.Min(equalValue, CoreTypes.ShieldConstants.MaxIndividualShieldLevel);
+            backShields = Mathf.Min(equalValue, CoreTypes.ShieldConstants.MaxIndividualShieldLevel);
+            leftShields = Mathf.Min(equalValue, CoreTypes.ShieldConstants.MaxIndividualShieldLevel);
+            rightShields = Mathf.Min(equalValue, CoreTypes.ShieldConstants.MaxIndividualShieldLevel);
             
             BalanceLevels();
         }
@@ -166,7 +166,7 @@ namespace VALVATOR.Ship.Defense
         
         private void UserIncreaseFrontShields()
         {
-            if (frontShields == 6) return;
+            if (frontShields == CoreTypes.ShieldConstants.MaxIndividualShieldLevel) return;
             
             if (UnallocatedPowerAvailable())
             {
@@ -178,7 +178,7 @@ namespace VALVATOR.Ship.Defense
                 IncreaseFrontShields();
             }
             
-            if (frontShields == 6) return;
+            if (frontShields == CoreTypes.ShieldConstants.MaxIndividualShieldLevel) return;
             
             if (UnallocatedPowerAvailable())
             {
@@ -190,7 +190,7 @@ namespace VALVATOR.Ship.Defense
                 IncreaseFrontShields();
             }
             
-            if (frontShields == 6) return;
+            if (frontShields == CoreTypes.ShieldConstants.MaxIndividualShieldLevel) return;
             
             if (UnallocatedPowerAvailable())
             {
@@ -205,7 +205,7 @@ namespace VALVATOR.Ship.Defense
         
         private void UserIncreaseBackShields()
         {
-            if (backShields == 6) return;
+            if (backShields == CoreTypes.ShieldConstants.MaxIndividualShieldLevel) return;
             
             if (UnallocatedPowerAvailable())
             {
@@ -217,7 +217,7 @@ namespace VALVATOR.Ship.Defense
                 IncreaseBackShields();
             }
             
-            if (backShields == 6) return;
+            if (backShields == CoreTypes.ShieldConstants.MaxIndividualShieldLevel) return;
             
             if (UnallocatedPowerAvailable())
             {
@@ -229,7 +229,7 @@ namespace VALVATOR.Ship.Defense
                 IncreaseBackShields();
             }
             
-            if (backShields == 6) return;
+            if (backShields == CoreTypes.ShieldConstants.MaxIndividualShieldLevel) return;
             
             if (UnallocatedPowerAvailable())
             {
@@ -244,7 +244,7 @@ namespace VALVATOR.Ship.Defense
         
         private void UserIncreaseLeftShields()
         {
-            if (leftShields == 6) return;
+            if (leftShields == CoreTypes.ShieldConstants.MaxIndividualShieldLevel) return;
             
             if (UnallocatedPowerAvailable())
             {
@@ -256,7 +256,7 @@ namespace VALVATOR.Ship.Defense
                 IncreaseLeftShields();
             }
             
-            if (leftShields == 6) return;
+            if (leftShields == CoreTypes.ShieldConstants.MaxIndividualShieldLevel) return;
             
             if (UnallocatedPowerAvailable())
             {
@@ -268,7 +268,7 @@ namespace VALVATOR.Ship.Defense
                 IncreaseLeftShields();
             }
             
-            if (leftShields == 6) return;
+            if (leftShields == CoreTypes.ShieldConstants.MaxIndividualShieldLevel) return;
             
             if (UnallocatedPowerAvailable())
             {
@@ -283,7 +283,7 @@ namespace VALVATOR.Ship.Defense
         
         private void UserIncreaseRightShields()
         {
-            if (rightShields == 6) return;
+            if (rightShields == CoreTypes.ShieldConstants.MaxIndividualShieldLevel) return;
 
             if (UnallocatedPowerAvailable())
             {
@@ -295,7 +295,7 @@ namespace VALVATOR.Ship.Defense
                 IncreaseRightShields();
             }
             
-            if (rightShields == 6) return;
+            if (rightShields == CoreTypes.ShieldConstants.MaxIndividualShieldLevel) return;
             
             if (UnallocatedPowerAvailable())
             {
@@ -307,7 +307,7 @@ namespace VALVATOR.Ship.Defense
                 IncreaseRightShields();
             }
             
-            if (rightShields == 6) return;
+            if (rightShields == CoreTypes.ShieldConstants.MaxIndividualShieldLevel) return;
             
             if (UnallocatedPowerAvailable())
             {
@@ -376,28 +376,28 @@ namespace VALVATOR.Ship.Defense
 
         private void IncreaseFrontShields()
         {
-            if (frontShields >= 6) return;
+            if (frontShields >= CoreTypes.ShieldConstants.MaxIndividualShieldLevel) return;
             
             frontShields++;
         }
         
         private void IncreaseBackShields()
         {
-            if (backShields >= 6) return;
+            if (backShields >= CoreTypes.ShieldConstants.MaxIndividualShieldLevel) return;
             
             backShields++;
         }
         
         private void IncreaseLeftShields()
         {
-            if (leftShields >= 6) return;
+            if (leftShields >= CoreTypes.ShieldConstants.MaxIndividualShieldLevel) return;
             
             leftShields++;
         }
         
         private void IncreaseRightShields()
         {
-            if (rightShields >= 6) return;
+            if (rightShields >= CoreTypes.ShieldConstants.MaxIndividualShieldLevel) return;
             
             rightShields++;
         }
@@ -439,7 +439,7 @@ namespace VALVATOR.Ship.Defense
         
         private void CalculateMaxAndCurrentLevels()
         {
-            maxLevelSum = (int)Mathf.Lerp(0, 16, Mathf.InverseLerp(0f, 1f, _constraintPercent));
+            maxLevelSum = (int)Mathf.Lerp(0, CoreTypes.ShieldConstants.MaxTotalShieldLevel, Mathf.InverseLerp(0f, 1f, _constraintPercent));
             currentLevelSum = frontShields + backShields + leftShields + rightShields;
         }
         

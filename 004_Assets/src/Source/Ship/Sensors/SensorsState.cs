@@ -141,8 +141,8 @@ namespace VALVATOR.Ship.Sensors
             if (!TimeState.TimeRunning) return;
             
             if (crewStationState.IsModuleLoggedIn(ModuleId)) return;
-            if (powerController.GetPowerPercentForSystem(SystemId) < 0.25f) return;
-            if (systemHealthController.GetHealthPercentForSystem(SystemId) < 0.25f) return;
+            if (powerController.GetPowerPercentForSystem(SystemId) < PowerController.SystemOfflinePercentThreshold) return;
+            if (systemHealthController.GetHealthPercentForSystem(SystemId) < SystemHealthController.SystemOfflinePercentThreshold) return;
             
             _autoIdentifyTargets.Clear();
             var sqrRange = currentSensorRange * currentSensorRange;

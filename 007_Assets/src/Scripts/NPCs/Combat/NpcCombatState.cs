@@ -294,7 +294,7 @@ namespace VALVATOR.NPCs.Combat
         [Server]
         void SetWeaponsRange(float? value)
         {
-            weaponsRange = Mathf.Max(0, value ?? 1500);
+            weaponsRange = Mathf.Max(0, value ?? NpcCombatConfig.DefaultWeaponsRange);
         }
         #endregion
 

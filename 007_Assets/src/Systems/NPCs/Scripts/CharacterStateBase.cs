@@ -200,9 +200,9 @@ namespace VALVATOR.NPCs
             SetName(characterConfig.name);
             SetClassification(characterConfig.classification);
             SetDescription(characterConfig.description);
-            SetSize(characterConfig.Size ?? 10f);
+            SetSize(characterConfig.Size ?? CharacterConfig.DefaultSize);
             SetCommSignal(characterConfig.CommSignal ?? false);
-            SetDetectability(characterConfig.Detectability ?? 1f);
+            SetDetectability(characterConfig.Detectability ?? CharacterConfig.DefaultDetectability);
             SetCanBeTowed(characterConfig.CanBeTowed ?? true);
             SetPhysics(characterConfig.physics);
             SetBehavior(characterConfig.behavior);

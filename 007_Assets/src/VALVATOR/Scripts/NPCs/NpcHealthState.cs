@@ -299,7 +299,7 @@ namespace VALVATOR.NPCs
                 effectiveDamage *= 0.25f;
             }
 
-            var shieldsDamage = effectiveDamage * 0.85f;
+            var shieldsDamage = effectiveDamage * CoreTypes.ShieldConstants.ShieldAbsorptionFactor;
             if (shieldsDamage > shields)
             {
                 shieldsDamage = shields;
@@ -378,7 +378,7 @@ namespace VALVATOR.NPCs
                 return;
             }
 
-            var target = Mathf.Clamp(newValue ?? 100f, 0f, maxHealth);
+            var target = Mathf.Clamp(newValue ?? NpcHealthConfig.DefaultValue, 0f, maxHealth);
             var healthDelta = target - health;
 
             UpdateTargetableSystemHealth(healthDelta, targetSystem);
@@ -498,7 +498,7 @@ namespace VALVATOR.NPCs
                 return;
             }
 
-            NetworkmaxHealth = Mathf.Max(0f, newValue ?? 100f);
+            NetworkmaxHealth = Mathf.Max(0f, newValue ?? NpcHealthConfig.DefaultMaxValue);
             if (maxHealth <= 0)
             {
                 _maxHealthFraction = 0;
@@ -541,7 +541,7 @@ namespace VALVATOR.NPCs
                 return;
             }
 
-            NetworkhealthRegenPerSecond = newValue ?? 1f;
+            NetworkhealthRegenPerSecond = newValue ?? NpcHealthConfig.DefaultRegenPerSecond;
         }
 
         private void HealthRegenPerSecondChangedHook(float oldValue, float newValue)
@@ -629,7 +629,7 @@ namespace VALVATOR.NPCs
                 return;
             }
 
-            Networkshields = Mathf.Clamp(newValue ?? 100f, 0f, maxShields);
+            Networkshields = Mathf.Clamp(newValue ?? NpcHealthConfig.DefaultValue, 0f, maxShields);
         }
 
         [Server]
@@ -676,7 +676,7 @@ namespace VALVATOR.NPCs
                 return;
             }
 
-            NetworkmaxShields = Mathf.Max(0f, newValue ?? 100f);
+            NetworkmaxShields = Mathf.Max(0f, newValue ?? NpcHealthConfig.DefaultMaxValue);
         }
 
         private void MaxShieldsChangedHook(float oldValue, float newValue)
@@ -711,7 +711,7 @@ namespace VALVATOR.NPCs
                 return;
             }
 
-            NetworkshieldsRegenPerSecond = newValue ?? 1f;
+            NetworkshieldsRegenPerSecond = newValue ?? NpcHealthConfig.DefaultRegenPerSecond;
         }
 
         private void ShieldsRegenPerSecondChangedHook(float oldValue, float newValue)

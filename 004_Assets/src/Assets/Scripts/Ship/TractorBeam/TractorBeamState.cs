@@ -233,7 +233,7 @@ namespace VALVATOR.Ship.TractorBeam
             var powerPercent = powerController.GetPowerPercentForSystem(SystemId);
             var healthPercent = systemHealthController.GetHealthPercentForSystem(SystemId);
 
-            if (powerPercent >= 0.25f && healthPercent >= 0.25f)
+            if (powerPercent >= PowerController.SystemOfflinePercentThreshold && healthPercent >= SystemHealthController.SystemOfflinePercentThreshold)
             {
                 return;
             }

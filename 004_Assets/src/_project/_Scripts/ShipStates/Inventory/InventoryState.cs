@@ -165,9 +165,9 @@ namespace VALVATOR.Ship.Inventory
                 return;
             if(crewStationState.IsModuleLoggedIn(ModuleId))
                 return;
-            if(powerController.GetPowerPercentForSystem(SystemId) < 0.25f)
+            if(powerController.GetPowerPercentForSystem(SystemId) < PowerController.SystemOfflinePercentThreshold)
                 return;
-            if(systemHealthController.GetHealthPercentForSystem(SystemId) < 0.25f)
+            if(systemHealthController.GetHealthPercentForSystem(SystemId) < SystemHealthController.SystemOfflinePercentThreshold)
                 return;
 
             var eligibleItems = new List<string>();

@@ -419,7 +419,7 @@ namespace VALVATOR.NPCs
         [Server]
         private void SetAggroRange(float? value)
         {
-            aggroRange = Mathf.Max(0.0f, value ?? 2000.0f);
+            aggroRange = Mathf.Max(0.0f, value ?? NpcMotionConfig.DefaultAggroRange);
         }
 
         [Command(requiresAuthority = false)]

@@ -298,7 +298,7 @@ namespace VALVATOR.NPCs.Spawning
             }
 
             var rot = Quaternion.Euler(rotationVector);
-            var scale = Vector3.one * (characterConfig.Size ?? 10f);
+            var scale = Vector3.one * (characterConfig.Size ?? CharacterConfig.DefaultSize);
 
             var go = Instantiate(prefab, spawnPosition, rot);
             go.transform.localScale = scale;

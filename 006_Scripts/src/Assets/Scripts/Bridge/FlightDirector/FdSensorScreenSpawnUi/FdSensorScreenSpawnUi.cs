@@ -223,7 +223,7 @@ namespace VALVATOR.FlightDirector.UI
                 spawnOverrides.CommSignal = commSignalToggle.isOn;
             }
 
-            float baseSize = _characterConfigToSpawn.Size ?? 10f;
+            float baseSize = _characterConfigToSpawn.Size ?? CharacterConfig.DefaultSize;
             if (TryParseFloat(sizeInputField.text, out float size))
             {
                 sizeInputField.SetTextWithoutNotify(size.ToString(CultureInfo.CurrentCulture));
@@ -287,7 +287,7 @@ namespace VALVATOR.FlightDirector.UI
                 : DefaultSpriteColor;
             commSignalToggle.isOn = sourceItem.CharacterConfig.CommSignal ?? false;
             sizeInputField.text =
-                (sourceItem.CharacterConfig.Size ?? 10f).ToString(CultureInfo.CurrentCulture);
+                (sourceItem.CharacterConfig.Size ?? CharacterConfig.DefaultSize).ToString(CultureInfo.CurrentCulture);
 
             scrollRect.verticalNormalizedPosition = 1f;
         }

@@ -9,7 +9,7 @@ namespace VALVATOR.UI.CrewStations.Defense
     [Serializable]
     public class ShieldSegmentUi
     {
-        [Range(0, 6)]
+        [Range(0, CoreTypes.ShieldConstants.MaxIndividualShieldLevel)]
         public int level;
 
         [SerializeField] private Image[] images;
@@ -34,7 +34,7 @@ namespace VALVATOR.UI.CrewStations.Defense
 
         public void SetLevel(int newLevel)
         {
-            level = Mathf.Clamp(newLevel, 0, 6);
+            level = Mathf.Clamp(newLevel, 0, CoreTypes.ShieldConstants.MaxIndividualShieldLevel);
             Refresh();
         }
 
