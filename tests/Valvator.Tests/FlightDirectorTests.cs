@@ -35,6 +35,9 @@ namespace Valvator.Tests
         {
             PlayerPrefs.SetInt("Server Module Flight Director", 1);
             StartToMainMenu();
+            // The start's own load reads the content pack first; the pack is changed once it is done.
+            var started = ConfigManager.Instance.GetConfigsStatusAsync();
+            Assert.True(EngineLoop.RunUntil(() => started.Status != UniTaskStatus.Pending, 600), "configs did not load at start");
             contentPack?.Invoke(ConfigManager.ContentPackPath);
             var configs = ConfigManager.Instance.GetConfigsStatusAsync(true);
             Assert.True(EngineLoop.RunUntil(() => configs.Status != UniTaskStatus.Pending, 600), "configs did not load");
@@ -49,6 +52,19 @@ namespace Valvator.Tests
         private static T Ui<T>() where T : Component => UnityEngine.Object.FindObjectsByType<T>().First();
 
         private static T Field<T>(object ui, string field) => Table.Get<T>(ui, field);
+
+        // A snapshot file written whole (the save writes it after creating it).
+        private static bool Written(string file)
+        {
+            try
+            {
+                return File.Exists(file) && Newtonsoft.Json.Linq.JToken.Parse(File.ReadAllText(file)) != null;
+            }
+            catch (Newtonsoft.Json.JsonException)
+            {
+                return false;
+            }
+        }
 
         private static void WriteCueCard(string contentPack, string id, string cuesJson) =>
             File.WriteAllText(Path.Combine(contentPack, "Scripting", "CueCards", id + ".json"),
@@ -516,7 +532,7 @@ namespace Valvator.Tests
             Field<TMP_InputField>(saveLoad, "saveInputField").text = "fd_snapshot";
             Field<Button>(saveLoad, "confirmSaveButton").onClick.Invoke();
             string file = Path.Combine(ConfigManager.ContentPackPath, "Snapshots", "fd_snapshot.json");
-            Assert.True(EngineLoop.RunUntil(() => File.Exists(file), 300), "no snapshot file");
+            Assert.True(EngineLoop.RunUntil(() => Written(file), 300), "no snapshot file");
 
             Cue.CreateAndExecute("Alerts.SetStatusText", new MultipurposeStringValueCue { value = "After" }, ship.Id);
             DragShipBlip("300", "200", "-50");
@@ -550,7 +566,7 @@ namespace Valvator.Tests
             Field<TMP_InputField>(saveLoad, "saveInputField").text = "fd_slot";
             Field<Button>(saveLoad, "confirmSaveButton").onClick.Invoke();
             string file = Path.Combine(ConfigManager.ContentPackPath, "Snapshots", "fd_slot.json");
-            Assert.True(EngineLoop.RunUntil(() => File.Exists(file), 300), "no snapshot file");
+            Assert.True(EngineLoop.RunUntil(() => Written(file), 300), "no snapshot file");
 
             Cue.CreateAndExecute("Alerts.SetStatusText", new MultipurposeStringValueCue { value = "After" }, ship.Id);
             Field<Button>(saveLoad, "loadSnapshotButton").onClick.Invoke();

@@ -27,13 +27,15 @@ namespace Valvator.Tests
 
         private static bool Gone(SpawnedObject npc) => npc == null && !SpawnedObject.AllSpawnedObjects.Contains(npc);
 
-        // A character file of the content pack; the characters are read once per run of the program (kept in the loader's
-        // statics), so this run reads them afresh.
-        private static void WriteCharacter(string file, string json)
+        // A game hosted with one more character file in the content pack. The characters are read once per run of the
+        // program (kept in the loader's statics), so this run reads them afresh, and spawns wait until that read is done.
+        private static void HostWithCharacter(string file, string json)
         {
             typeof(CharacterLoader).GetField("_sharedIsLoaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
             Table.ProvideContentPack();
             System.IO.File.WriteAllText(System.IO.Path.Combine(Application.persistentDataPath, "ContentPack", "Characters", file), json);
+            Host();
+            Assert.True(EngineLoop.RunUntil(() => UnityEngine.Object.FindFirstObjectByType<CharacterLoader>().IsLoaded, 600), "characters not read");
         }
 
         // J39: the FD's spawn cue puts the character of the config at the dropped point (FD axes to world axes).
@@ -253,9 +255,8 @@ namespace Valvator.Tests
         [Fact]
         public void CharacterWithoutSensorColour_SpawnsWhole()
         {
-            WriteCharacter("Example_Buoy.json",
+            HostWithCharacter("Example_Buoy.json",
                 "{ \"id\": \"Example_Buoy\", \"name\": \"Buoy\", \"labels\": [ \"Beacon\" ], \"health\": { \"Value\": 30, \"MaxValue\": 30 } }");
-            Host();
             SpawnedObject npc = Spawn("Example_Buoy", Vector3.zero);
             Frames(2);
             Assert.Equal(30f, npc.NpcHealthState.Health);
@@ -267,9 +268,8 @@ namespace Valvator.Tests
         [Fact]
         public void EnginesOut_NpcStopsMoving()
         {
-            WriteCharacter("Example_Tug.json",
+            HostWithCharacter("Example_Tug.json",
                 "{ \"id\": \"Example_Tug\", \"name\": \"Tug\", \"health\": { \"Value\": 100, \"MaxValue\": 100 }, \"motion\": { \"CanMove\": true }, \"targetableSystems\": { \"Engines\": true } }");
-            Host();
             SpawnedObject npc = Spawn("Example_Tug", new Vector3(0f, 500f, 0f));
             Cue.CreateAndExecute("Character.SetHealth", new { value = 10f }, npc.Id);
             Cue.CreateAndExecute("Character.SetNormalizedSpeed", new { value = 0.5f }, npc.Id);
@@ -284,9 +284,8 @@ namespace Valvator.Tests
         [Fact]
         public void CharacterOnATemplate_FiresTheTemplatesWeapons()
         {
-            WriteCharacter("Example_Wingman.json",
+            HostWithCharacter("Example_Wingman.json",
                 "{ \"id\": \"Example_Wingman\", \"template\": \"Example_Fighter\", \"name\": \"Wingman\", \"combat\": { \"WeaponsRange\": 1800 } }");
-            Host();
             SpawnedObject drone = Spawn("Example_Drone", new Vector3(0f, 400f, 0f));
             SpawnedObject npc = Spawn("Example_Wingman", Vector3.zero);
             Cue.CreateAndExecute("Character.AddEnemy", new { label = "Drone" }, npc.Id);
