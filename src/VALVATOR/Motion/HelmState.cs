@@ -436,13 +436,13 @@ namespace VALVATOR.Motion
         private void HelmHorizontalHook(float oldValue, float newValue)
         {
             UpdateAxis(newValue, ref _lastHelmHorizontalSyncTime, ref _startHelmHorizontal, ref _rawHelmHorizontal,
-                helmHorizontal, -1f, 1f);
+                -1f, 1f);
         }
 
         private void HelmVerticalHook(float oldValue, float newValue)
         {
             UpdateAxis(newValue, ref _lastHelmVerticalSyncTime, ref _startHelmVertical, ref _rawHelmVertical,
-                helmVertical, -1f, 1f);
+                -1f, 1f);
         }
 
         #endregion
@@ -488,12 +488,12 @@ namespace VALVATOR.Motion
         private void FdHorizontalHook(float oldValue, float newValue)
         {
             UpdateAxis(newValue, ref _lastFdHorizontalSyncTime, ref _startFdHorizontal, ref _rawFdHorizontal,
-                fdHorizontal, -1f, 1f);
+                -1f, 1f);
         }
 
         private void FdVerticalHook(float oldValue, float newValue)
         {
-            UpdateAxis(newValue, ref _lastFdVerticalSyncTime, ref _startFdVertical, ref _rawFdVertical, fdVertical, -1f,
+            UpdateAxis(newValue, ref _lastFdVerticalSyncTime, ref _startFdVertical, ref _rawFdVertical, -1f,
                 1f);
         }
 
@@ -768,7 +768,7 @@ namespace VALVATOR.Motion
         }
 
         private void UpdateAxis(float newValue, ref float lastSyncTime, ref float startValue, ref float rawValue,
-            float currentValue, float minClamp, float maxClamp)
+            float minClamp, float maxClamp)
         {
             lastSyncTime = Time.time;
             startValue = rawValue;
