@@ -207,6 +207,22 @@ namespace Valvator.Tests
             Frames(30);
             Assert.Equal(new Vector3(30f, 5f, 60f), playerShip.transform.position);
             Assert.Equal(90f, playerShip.transform.eulerAngles.y, 1);
+
+            // Another blip dropped off the map while the ship's confirmation is open leaves that confirmation to the ship.
+            var scout = SpawnFromTray("Scout");
+            Vector3 scoutAt = scout.transform.position;
+            FdSensorScreenMoveUi move = Ui<FdSensorScreenMoveUi>();
+            Input.SimulateMousePosition(Vector3.zero);
+            ((FdSensorBlipUi)Blips()[playerShip]).OnEndDrag(null);
+            Field<TMP_InputField>(move, "xInputField").text = "300";
+            Field<TMP_InputField>(move, "yInputField").text = "200";
+            Field<TMP_InputField>(move, "zInputField").text = "0";
+            Input.SimulateMousePosition(new Vector3(5000f, 5000f, 0f));
+            ((FdSensorBlipUi)Blips()[scout]).OnEndDrag(null);
+            Field<Button>(move, "confirmMoveButton").onClick.Invoke();
+            Frames(30);
+            Assert.Equal(new Vector3(300f, 0f, 200f), playerShip.transform.position);
+            Assert.True(Vector3.Distance(scoutAt, scout.transform.position) < 50f, "the dropped-off blip moved");
         }
 
         // J48: a cue typed into the manual entry field runs on the ship; so does one pasted into the cue field.
@@ -693,6 +709,20 @@ namespace Valvator.Tests
             Assert.Equal("Example_Drone", Field<List<FdSpawnTrayItemUi>>(Ui<FdSpawnTrayUi>(), "spawnTrayItems").First(i => i.gameObject.activeSelf).Id);
 
             Assert.NotNull(SpawnFromTray("Scout"));
+
+            // Another character dropped off the map while the drone's confirmation is open leaves that confirmation to the drone.
+            Field<List<SpawnTrayMenuItemUi>>(Ui<FdSpawnTrayUi>(), "spawnTrayMenuItems")[0].Button.onClick.Invoke();
+            var items = Field<List<FdSpawnTrayItemUi>>(Ui<FdSpawnTrayUi>(), "spawnTrayItems").Where(i => i.gameObject.activeSelf).ToList();
+            FdSensorScreenSpawnUi spawn = Ui<FdSensorScreenSpawnUi>();
+            Input.SimulateMousePosition(Vector3.zero);
+            items.First(i => i.Id == "Example_Drone").OnEndDrag(null);
+            Field<TMP_InputField>(spawn, "nameInputField").text = "Drone Two";
+            Input.SimulateMousePosition(new Vector3(5000f, 5000f, 0f));
+            items.First(i => i.Id == "Example_Fighter").OnEndDrag(null);
+            Field<Button>(spawn, "confirmSpawnButton").onClick.Invoke();
+            VALVATOR.NPCs.Spawning.SpawnedObject second = null;
+            Assert.True(EngineLoop.RunUntil(() => (second = Blips().Keys.FirstOrDefault(o => o != null && o.CharacterState?.CharacterName == "Drone Two")) != null, 300), "not spawned");
+            Assert.Equal("Example_Drone", second.CharacterState.CharacterId);
         }
 
         // Clicks a blip on the sensor map, as the director selects a character.

@@ -88,7 +88,6 @@ namespace VALVATOR.FlightDirector.UI
         internal void OnMoveBlipEndDrag(SpawnedObject draggedObject)
         {
             IsBlipBeingDragged = false;
-            _draggedObject = draggedObject;
             MoveDragIndicatorToMousePoint();
             dragToMoveIndicator.SetVisible(false);
 
@@ -101,6 +100,7 @@ namespace VALVATOR.FlightDirector.UI
                 return;
             }
 
+            _draggedObject = draggedObject;
             float hiddenCoordinate = GetHiddenCoordinateForViewAngle(draggedObject, fdSensorScreenUi.TopDownView);
             Vector3 spawnCoordinates =
                 fdSensors.CalculateSensorPoint(blipContainer, hiddenCoordinate, Input.mousePosition, fdSensorScreenUi.ViewAngleDegrees);

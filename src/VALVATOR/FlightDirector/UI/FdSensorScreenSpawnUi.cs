@@ -151,8 +151,6 @@ namespace VALVATOR.FlightDirector.UI
 
         internal void OnBlipEndDrag(FdSpawnTrayItemUi draggedCharacter)
         {
-            _characterIdToSpawn = draggedCharacter.Id;
-            _characterConfigToSpawn = draggedCharacter.CharacterConfig;
             MoveDragIndicatorToMousePoint();
             dragToSpawnIndicator.SetVisible(false);
 
@@ -160,6 +158,9 @@ namespace VALVATOR.FlightDirector.UI
             {
                 return;
             }
+
+            _characterIdToSpawn = draggedCharacter.Id;
+            _characterConfigToSpawn = draggedCharacter.CharacterConfig;
 
             Vector3 sensorPoint = fdSensors.CalculateSensorPoint(
                 blipContainer,
