@@ -491,7 +491,7 @@ namespace Valvator.Tests
         [Fact]
         public void SystemsPanelDamagePowerReinforceExposeRepairSpeedAbsorption()
         {
-            HostWithFlightDirector();
+            AssignedShip ship = HostWithFlightDirector();
             var health = new Dictionary<string, float>();
             var power = new Dictionary<string, float>();
             Signals.Get<SystemHealthPercentChangedSignal>().AddListener((id, system, value) => health[system] = value);
@@ -524,6 +524,13 @@ namespace Valvator.Tests
             var repairs = UnityEngine.Object.FindObjectsByType<VALVATOR.Ship.CrewStations.Repairs.RepairControllerBase>().Single();
             Assert.Equal(0.5f, Field<RepairsConfig>(repairs, "settings").repairAmountPerSecond, 2);
             Assert.Equal(damageAbsorption.isOn, absorption());
+
+            // Reinforced a second time (a cue card), then switched off on the panel, the system is no longer reinforced.
+            Cue.CreateAndExecute("Systems.SetReinforced", new { system = "Shields", value = true }, ship.Id);
+            Frames(5);
+            rows["Shields"].reinforceToggle.isOn = false;
+            Frames(5);
+            Assert.DoesNotContain("Shields", reinforced());
 
             var before = rows.ToDictionary(row => row.Key, row => row.Value.sliderWidget.Value);
             Field<Button>(systems, "damageAllSystemsButton").onClick.Invoke();

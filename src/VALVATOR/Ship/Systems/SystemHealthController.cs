@@ -318,7 +318,10 @@ namespace VALVATOR.Ship.Systems
     {
       if (value)
       {
-        reinforcedSystems.Add(key);
+        if (!reinforcedSystems.Contains(key))
+        {
+          reinforcedSystems.Add(key);
+        }
         exposedSystems.Remove(key);
       }
       else
@@ -331,7 +334,10 @@ namespace VALVATOR.Ship.Systems
     {
       if (value)
       {
-        exposedSystems.Add(key);
+        if (!exposedSystems.Contains(key))
+        {
+          exposedSystems.Add(key);
+        }
         reinforcedSystems.Remove(key);
       }
       else
