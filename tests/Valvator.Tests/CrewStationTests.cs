@@ -512,6 +512,10 @@ namespace Valvator.Tests
             Table.Get<UnityEngine.UI.Button>(fdCalls, "outgoingAcceptButton").onClick.Invoke();
             Frames(30);
             Assert.True(Table.Get<GameObject>(calls, "callInProgressContainer").activeSelf);
+
+            // With the sensor blips hidden, the spectrum shows no signal.
+            Cue.CreateAndExecute("Sensors.SetBlipVisibility", new { value = false }, _ship.Id);
+            Assert.True(EngineLoop.RunUntil(() => Table.Get<List<float>>(spectrum, "spikePositions").Count == 0, 120), "signals still shown");
         }
     
         // Opens the comms station, the flight director sends an encrypted mail, the crew tunes the decryption waves

@@ -191,9 +191,9 @@ namespace VALVATOR.UI.CrewStations.Communications
                     {
                         signalSpikePositions.Add(signalSpikePosition.Value.position);
                     }
-
-                    signalSpectrumController.SetSpikePositions(signalSpikePositions);
                 }
+
+                signalSpectrumController.SetSpikePositions(signalSpikePositions);
             }
             catch (OperationCanceledException)
             {
