@@ -106,11 +106,11 @@ namespace VALVATOR.NPCs.Combat
             {
                 _target.ApplyWeaponHit(_source, hitPoint, _weapon, _targetSystem);
                 beamWeaponState.PlayImpactEffect(hitPoint);
-                beamWeaponState.SetIsAlive(false);
 
                 var randomHitSound = _weapon.config.impactSounds.GetRandomItem();
                 soundEffectPlayer.PlaySoundEffectByIdRpc(randomHitSound);
             }
+            beamWeaponState.SetIsAlive(false);
             _completed = true;
         }
     }
