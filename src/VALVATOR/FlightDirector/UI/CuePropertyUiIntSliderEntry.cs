@@ -59,13 +59,13 @@ namespace VALVATOR.FlightDirector.UI
         {
             base.Populate(cue, key, value);
 
+            slider.minValue = Mathf.Min(min, max);
+            slider.maxValue = Mathf.Max(min, max);
+
             if (value == null)
             {
                 return;
             }
-
-            slider.minValue = Mathf.Min(min, max);
-            slider.maxValue = Mathf.Max(min, max);
 
             var floatValue = Mathf.Clamp(value.Value, slider.minValue, slider.maxValue);
 
